@@ -1,0 +1,103 @@
+using System;
+
+namespace Mint.Hardware
+{
+    public enum MotorSwitch
+    {
+        Left = 0,
+        Right = 1
+    }
+
+    public class MotorAvailableChangedArgs : HappenedNowArgs
+    {
+        public bool IsAvailable { get; }
+        public MotorAvailableChangedArgs(bool isAvailable)
+        {
+            this.IsAvailable = isAvailable;
+        }
+    }
+
+    public class EndSwitchStatusChangedArgs : HappenedNowArgs
+    {
+        public MotorSwitch MotorSwitch { get; }
+        public bool IsPressed { get; }
+        /// <summary>
+        /// Nullable, so an event may carry no latch state.
+        /// </summary>
+        public bool? IsLatched { get; }
+        public uint PositionMicrostepsInLatchingMoment { get; }
+
+        /// <summary>
+        /// posMicrosteps is unsigned, so a latched position cannot be negative.
+        /// </summary>
+        public EndSwitchStatusChangedArgs(MotorSwitch motorSwitch, bool isPressed, bool? isLatched, uint posMicrosteps)
+        {
+            this.MotorSwitch = motorSwitch;
+            this.IsPressed = isPressed;
+            this.IsLatched = isLatched;
+            this.PositionMicrostepsInLatchingMoment = posMicrosteps;
+        }
+
+        /// <summary>
+        /// Each getter answers only for the switch named in MotorSwitch; for the other switch it
+        /// returns false or 0, never null.
+        /// </summary>
+        public bool? GetIsLeftSwitchLatched() => MotorSwitch == MotorSwitch.Left ? IsLatched : false;
+        public bool? GetIsRightSwitchLatched() => MotorSwitch == MotorSwitch.Right ? IsLatched : false;
+        /// <summary>
+        /// A 0 returned for the other switch looks the same as a real latch at position 0.
+        /// </summary>
+        public uint GetLeftSwitchLatchedPosition() => MotorSwitch == MotorSwitch.Left ? PositionMicrostepsInLatchingMoment : 0u;
+        public uint GetRightSwitchLatchedPosition() => MotorSwitch == MotorSwitch.Right ? PositionMicrostepsInLatchingMoment : 0u;
+        public bool GetIsLeftSwitchPressed() => MotorSwitch == MotorSwitch.Left ? IsPressed : false;
+        public bool GetIsRightSwitchPressed() => MotorSwitch == MotorSwitch.Right ? IsPressed : false;
+    }
+
+    public class PositionChangedArgs : HappenedNowArgs
+    {
+        public int MotorPosition { get; }
+        public PositionChangedArgs(int position)
+        {
+            this.MotorPosition = position;
+        }
+    }
+
+    public class MotorIsHomingChangedArgs : HappenedNowArgs
+    {
+        public bool IsHoming { get; }
+        public MotorIsHomingChangedArgs(bool value)
+        {
+            this.IsHoming = value;
+        }
+    }
+
+    public class HardwareErrorOccuredArgs : HappenedNowArgs
+    {
+        public string? Message { get; }
+        public ErrorLevels ErrorLevel { get; }
+        public HardwareErrorOccuredArgs(string? message, ErrorLevels errorLevel)
+        {
+            this.Message = message;
+            this.ErrorLevel = errorLevel;
+        }
+    }
+
+    /// <summary>
+    /// Observables for motor state: end switches, actual and target positions, connection,
+    /// availability, homing and hardware errors.
+    /// </summary>
+    public interface IPushMotorState
+    {
+        IObservable<EndSwitchStatusChangedArgs> EndSwitchStatusChanged { get; }
+        IObservable<PositionChangedArgs> ActualPositionChanged { get; }
+        /// <summary>
+        /// Target and actual positions come on separate streams that share one argument type.
+        /// </summary>
+        IObservable<PositionChangedArgs> TargetPositionChanged { get; }
+        IObservable<bool> DeviceIsConnectedChanged { get; }
+        IObservable<MotorAvailableChangedArgs> MotorAvailableChanged { get; }
+        IObservable<MotorIsHomingChangedArgs> MotorIsHomingChanged { get; }
+        IObservable<HardwareErrorOccuredArgs> HardwareErrorOccured { get; }
+    }
+
+}

@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.Reactive.Linq;
+using System.Runtime.Serialization;
+using System.Security.Principal;
+using Mint.Abstractions;
+using Mint.Abstractions.Generic;
+using Mint.ConfSourceControl;
+using Mint.GraphsData;
+using Mint.Logging;
+using Mint.MintInterfaces;
+using Mint.Sensing;
+using Mint.Services;
+using Newtonsoft.Json;
+using PostSharp.Patterns.Diagnostics;
+using Topas4Server.Extras;
+using Topas4Server.Model;
+using Topas4Server.Services;
+using Topas4Server.Utils;
+
+
+namespace Mint.Services
+{
+    /// <summary>
+    /// CollectionDataContract serializes this type as a plain list of ranges.
+    /// </summary>
+    [CollectionDataContract]
+    public class ForbiddenMotorPositionRangeData : List<ForbiddenMotorPositionRange>
+    {
+        /// <summary>
+        /// Copies the given ranges into this list. AddRange throws if positions is null.
+        /// </summary>
+        public ForbiddenMotorPositionRangeData(IEnumerable<ForbiddenMotorPositionRange> positions)
+        {
+            AddRange(positions); 
+        }
+
+        public ForbiddenMotorPositionRangeData()
+        {
+        }
+    }
+}
