@@ -101,7 +101,7 @@ namespace LANVIZO
 
             // The length check comes after the copy, so a buffer shorter than 22 bytes throws from
             // Array.Copy instead of being marked invalid.
-            if (buffer.Length != HeaderLength || Encoding.ASCII.GetString(buffer, 0, MagicLength) != Magic)
+            if (buffer.Length != HeaderLength || Encoding.ASCII.GetString(buffer, 0, MagicLength) != Magic.Substring(0, MagicLength))
             {
                 IsValid = false;
                 return;

@@ -49,9 +49,9 @@ namespace DataLogViewer
         {
             try
             {
-                // The check is asked not to throw, so an unusable folder just skips Process.Start,
+                // The check is asked not to show a dialog, so an unusable folder just skips Process.Start,
                 // which opens a folder path in the shell.
-                if (this.Master.Logger.FileNameGenerator.IsfileSavingFolderValid(shouldThrowExceptionIfNotValid:false))
+                if (this.Master.Logger.FileNameGenerator.IsfileSavingFolderValid(showDialogIfNot:false))
                     System.Diagnostics.Process.Start(Master.Logger.FileNameGenerator.RootFolder);
 
             }

@@ -11,13 +11,6 @@ using System.Globalization;
 
 namespace DataLogViewer
 {
-    public interface IFileNameGenerator : INotifyPropertyChanged
-    {
-        string RootFolder { get; set; }
-        string Description { get; set; }
-        string FileFormatUserInfo { get; }
-        string GenerateFileName(bool hasCurrentFile, bool IsContinuation, string currentFileInUse);
-    }
     public static class IFileNameGeneratorExtension
     {
 		/// <summary>

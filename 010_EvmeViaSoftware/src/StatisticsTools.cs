@@ -9,7 +9,7 @@ namespace EvmeVia.Software
         public enum NRMSDNormalizationMode { None, MeanFirst, GapFirst }
         /// <summary>
         /// Uses the first element as pivot and swaps in place. When the two scanned values are
-        /// equal, it returns right without swapping.
+        /// equal (both the pivot value), left moves past its one and the scan goes on.
         /// </summary>
         public static int Partition(double[] arr, int left, int right)
         {
@@ -24,7 +24,7 @@ namespace EvmeVia.Software
 
                 if (left < right)
                 {
-                    if (arr[left] == arr[right]) return right;
+                    if (arr[left] == arr[right]) { left++; continue; }
 
                     double temp = arr[left];
                     arr[left] = arr[right];

@@ -401,6 +401,14 @@ namespace SyviMex
 			}
 		}
 
+		/// <summary>
+		/// Starts with no data types; they are added as LogMeasurementMaybeNewDataType meets them.
+		/// </summary>
+		public SylosLogHandler(string dataFolderRoot, string deviceName)
+			: this(dataFolderRoot, deviceName, new string[0])
+		{
+		}
+
 		private void AddLoggers(string name)
 		{
 			// The reference logger writes next to the data file under the name dataType +

@@ -1,0 +1,28 @@
+using System;
+using System.Linq;
+
+namespace Examples
+{
+    /// <summary>
+    /// Runs the short example of one library part, chosen by the first argument; the rest is handed to it.
+    /// </summary>
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            var rest = args.Skip(1).ToArray();
+            switch (args.Length > 0 ? args[0].ToLowerInvariant() : string.Empty)
+            {
+                case "lanvizo": return LanvizoExample.Run(rest);
+                case "datalogviewer": return DataLogViewerExample.Run(rest);
+                case "software": return SoftwareExample.Run(rest);
+                case "sylatec": return SylaTecExample.Run(rest);
+                case "syvimex": return SyviMexExample.Run(rest);
+                default:
+                    Console.WriteLine("usage: mono Examples.exe <part> [arguments]");
+                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex");
+                    return 1;
+            }
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.ServiceModel.Web;
+using Serilog;
+
+namespace Utils
+{
+    /// <summary>
+    /// Hosting of REST services (WCF WebServiceHost) and the port checks around it. URL
+    /// reservations, firewall rules and admin rights are Windows (netsh) matters; on this
+    /// platform nothing is reserved, so those helpers report nothing missing and do nothing.
+    /// </summary>
+    public static class RESTHostHelpers
+    {
+        /// <summary>
+        /// TCP ports that are listened on or used by a connection on this computer.
+        /// </summary>
+        public static List<int> GetUsedTCPPorts()
+        {
+            var properties = IPGlobalProperties.GetIPGlobalProperties();
+            return properties.GetActiveTcpListeners().Select(e => e.Port)
+                .Concat(properties.GetActiveTcpConnections().Select(c => c.LocalEndPoint.Port))
+                .Distinct().ToList();
+        }
+
+        public static bool CheckIfPermissionsAreMissing(int port, string subAddress) => false;
+
+        public static bool CheckIfTCPPortRightsHasDirectionIn(int port) => true;
+
+        public static bool CheckIfThisApplicationHasRights() => true;
+
+        public static bool HasThisUserAdminRights() => false;
+
+        public static void AllowThisAPplicationThroughFirewall()
+        {
+        }
+
+        public static void AllowTCPPortTroughFirewallDirectionIn(int port)
+        {
+        }
+
+        /// <summary>
+        /// Hosts the singleton instance at http://host:port/subAddress with the REST (webHttp)
+        /// binding and opens it. Returns null when the host cannot be opened.
+        /// </summary>
+        public static WebServiceHost InitializeAndStartWebServiceHost(int port, string subAddress, object instance, Type contract, List<IServiceBehavior> behaviors)
+        {
+            var host = new WebServiceHost(instance, new Uri("http://localhost:" + port + "/" + subAddress.Trim('/')));
+            try
+            {
+                host.AddServiceEndpoint(contract, new WebHttpBinding(), "");
+                foreach (var behavior in behaviors ?? new List<IServiceBehavior>())
+                {
+                    host.Description.Behaviors.Add(behavior);
+                }
+                host.Open();
+                return host;
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "REST host on port " + port + " could not be started.");
+                host.Abort();
+                return null;
+            }
+        }
+    }
+}
