@@ -18,9 +18,10 @@ namespace Examples
                 case "software": return SoftwareExample.Run(rest);
                 case "sylatec": return SylaTecExample.Run(rest);
                 case "syvimex": return SyviMexExample.Run(rest);
+                case "powermeters": return PowerMetersExample.Run(rest);
                 default:
                     Console.WriteLine("usage: mono Examples.exe <part> [arguments]");
-                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex");
+                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters");
                     return 1;
             }
         }

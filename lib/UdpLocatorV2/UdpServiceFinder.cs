@@ -18,7 +18,7 @@ namespace UdpLocatorV2
     public static class UdpServiceFinder
     {
         /// <summary>
-        /// Asks the locator group on every local address.
+        /// Asks every local address.
         /// </summary>
         public static List<T> Find<T>(T request, int timeoutMs) where T : PeerDescription
         {
@@ -26,29 +26,19 @@ namespace UdpLocatorV2
         }
 
         /// <summary>
-        /// Asks the given addresses (null: every local address). A local address is asked through
-        /// the multicast group on that interface, so every sender on it answers; others by unicast.
+        /// Asks the given addresses (null: every local address), each by a datagram to its locator port.
         /// </summary>
         public static List<T> Find<T>(T request, List<IPAddress> addresses, int timeoutMs) where T : PeerDescription
         {
             var found = new List<T>();
-            var localIPs = UdpServiceSender.FindAllLocalIPs();
             var payload = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { request.Identifier, SenderGUID = Guid.NewGuid().ToString() }));
             using (var client = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
             {
-                foreach (var ip in addresses ?? localIPs)
+                foreach (var ip in addresses ?? UdpServiceSender.FindAllLocalIPs())
                 {
                     try
                     {
-                        if (localIPs.Contains(ip))
-                        {
-                            client.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, ip.GetAddressBytes());
-                            client.Send(payload, payload.Length, new IPEndPoint(UdpServiceFinderCommon.MulticastIP, UdpServiceFinderCommon.MulticastPort));
-                        }
-                        else
-                        {
-                            client.Send(payload, payload.Length, new IPEndPoint(ip, UdpServiceFinderCommon.MulticastPort));
-                        }
+                        client.Send(payload, payload.Length, new IPEndPoint(ip, UdpServiceFinderCommon.MulticastPort));
                     }
                     catch (SocketException e)
                     {

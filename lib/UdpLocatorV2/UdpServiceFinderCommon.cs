@@ -3,7 +3,8 @@ using System.Net;
 namespace UdpLocatorV2
 {
     /// <summary>
-    /// Multicast group and port on which senders listen for discovery requests.
+    /// The locator port on which senders listen for discovery requests, and the multicast group that
+    /// devices such as the ThermoLogger board listen on.
     /// </summary>
     public static class UdpServiceFinderCommon
     {

@@ -13,9 +13,8 @@ using Serilog;
 namespace UdpLocatorV2
 {
     /// <summary>
-    /// Answers discovery requests: listens on the locator port (multicast group joined on every
-    /// local address, loopback included) and replies to the caller with its description as JSON
-    /// when the requested identifier matches.
+    /// Answers discovery requests: listens on the locator port of every local address and replies
+    /// to the caller with its description as JSON when the requested identifier matches.
     /// </summary>
     public class UdpServiceSender : IDisposable
     {
@@ -37,17 +36,6 @@ namespace UdpLocatorV2
             listener = new UdpClient();
             listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Client.Bind(new IPEndPoint(IPAddress.Any, UdpServiceFinderCommon.MulticastPort));
-            foreach (var ip in FindAllLocalIPs())
-            {
-                try
-                {
-                    listener.JoinMulticastGroup(UdpServiceFinderCommon.MulticastIP, ip);
-                }
-                catch (SocketException e)
-                {
-                    Log.Debug("UdpServiceSender could not join the locator group on " + ip + ": " + e.Message);
-                }
-            }
             new Thread(ReceiveLoop) { IsBackground = true, Name = "UdpServiceSender" }.Start();
         }
 
@@ -85,7 +73,7 @@ namespace UdpLocatorV2
                 }
                 catch (Exception e)
                 {
-                    // Other traffic on the group (not JSON) is ignored; a closed socket ends the loop.
+                    // Other traffic on the port (not JSON) is ignored; a closed socket ends the loop.
                     if (!disposed)
                         Log.Verbose("UdpServiceSender ignored a datagram: " + e.Message);
                 }
