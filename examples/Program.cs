@@ -19,9 +19,11 @@ namespace Examples
                 case "sylatec": return SylaTecExample.Run(rest);
                 case "syvimex": return SyviMexExample.Run(rest);
                 case "powermeters": return PowerMetersExample.Run(rest);
+                case "carbide": return CarbideExample.Run(rest);
+                case "pharos": return PharosExample.Run(rest);
                 default:
                     Console.WriteLine("usage: mono Examples.exe <part> [arguments]");
-                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters");
+                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos");
                     return 1;
             }
         }

@@ -60,6 +60,7 @@ namespace EvmeVia.Hardware.Carbide.RestAPI
             // The reset clears nothing but the index is put back explicitly.
             SetSomeRandomValues();
             State.SelectedPresetIndex = LastIndex;
+            State.LastExecutedPresetIndex = LastIndex;
         }
 
         public void DisableOutput()

@@ -12,7 +12,7 @@ namespace Utils
         /// Rounds to the given number of significant digits: 1234.567 with 3 gives "1230" and 0.5
         /// gives "0.5". With keepTrailingZeros the digits are padded, so 0.5 with 3 gives "0.500".
         /// </summary>
-        public static string ToNiceString(double value, int significantDigits, bool keepTrailingZeros)
+        public static string ToNiceString(this double value, int significantDigits, bool keepTrailingZeros)
         {
             if (double.IsNaN(value) || double.IsInfinity(value) || value == 0)
             {
