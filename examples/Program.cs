@@ -21,9 +21,11 @@ namespace Examples
                 case "powermeters": return PowerMetersExample.Run(rest);
                 case "carbide": return CarbideExample.Run(rest);
                 case "pharos": return PharosExample.Run(rest);
+                case "yadp": return YadpExample.Run(rest);
+                case "propertyeditor": return PropertyEditorExample.Run(rest);
                 default:
                     Console.WriteLine("usage: mono Examples.exe <part> [arguments]");
-                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos");
+                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos, yadp, propertyeditor");
                     return 1;
             }
         }

@@ -16,5 +16,5 @@ namespace EvmeVia.Protocols.Yadp
     /// <param name="offset">starting index in array</param>
     /// <param name="count">number of elements to count</param>
     /// <param name="seed">seeding the calculator</param>
-    public delegate ushort Crc16CalculatorDelegate(byte[] data, int offset, int count, ushort seed);      
+    public delegate ushort Crc16CalculatorDelegate(byte[] data, int offset, int count, ushort seed = 0xFFFF);      
 }

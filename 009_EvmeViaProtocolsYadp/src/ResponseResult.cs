@@ -20,7 +20,7 @@ namespace EvmeVia.Protocols.Yadp
         WrongIndex = 0x40,
         DoesNotExist = 0x50,
         InsufficientRights = 0x60,
-        Timeout = 0x70,
+        TimeOut = 0x70,
         WrongDeviceAddress = 0x80,
         IncorrectValue = 0x90,
         WrongState  = 0xA0

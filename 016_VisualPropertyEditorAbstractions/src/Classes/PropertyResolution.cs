@@ -257,10 +257,10 @@ namespace VisualPropertyEditor.Abstractions.Classes
             if (prop.PropertyType.IsGenericType)
             {
                 if (prop.PropertyType.GetInterfaces()
-                    .Any(i => i.GetGenericTypeDefinition() == typeof(ICollection<>)))
+                    .Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(ICollection<>)))
                 {
                     if (prop.PropertyType.GetInterfaces()
-                        .Any(i => i.GetGenericTypeDefinition() == typeof(IList<>)))
+                        .Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IList<>)))
                     {
                         //list
                         propertyDescription.InnerPropertyDescriptions = new ObservableCollection<PropertyDescription>();
