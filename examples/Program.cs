@@ -23,9 +23,10 @@ namespace Examples
                 case "pharos": return PharosExample.Run(rest);
                 case "yadp": return YadpExample.Run(rest);
                 case "propertyeditor": return PropertyEditorExample.Run(rest);
+                case "mint": return MintExample.Run(rest);
                 default:
                     Console.WriteLine("usage: mono Examples.exe <part> [arguments]");
-                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos, yadp, propertyeditor");
+                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos, yadp, propertyeditor, mint");
                     return 1;
             }
         }

@@ -1,7 +1,9 @@
 using System;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using Serilog;
 
 namespace Utils
@@ -17,8 +19,22 @@ namespace Utils
         /// </summary>
         public static T DeepCloneUsingJsonSerialization<T>(this T source)
         {
-            var settings = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace };
-            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(source, settings), settings);
+            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(source, ReadSettings), ReadSettings);
+        }
+
+        /// <summary>
+        /// Settable members are replaced; get-only collections (filled in place) are reused.
+        /// </summary>
+        private static readonly JsonSerializerSettings ReadSettings = new JsonSerializerSettings { ContractResolver = new ReplaceWhereWritableResolver() };
+
+        private class ReplaceWhereWritableResolver : DefaultContractResolver
+        {
+            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+            {
+                var property = base.CreateProperty(member, memberSerialization);
+                property.ObjectCreationHandling = property.Writable ? ObjectCreationHandling.Replace : ObjectCreationHandling.Reuse;
+                return property;
+            }
         }
 
         /// <summary>
@@ -28,7 +44,7 @@ namespace Utils
         {
             try
             {
-                return JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+                return JsonConvert.DeserializeObject<T>(json, ReadSettings);
             }
             catch (Exception ex)
             {

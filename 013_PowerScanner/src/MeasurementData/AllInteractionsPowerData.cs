@@ -8,7 +8,6 @@ using System.Reactive.Subjects;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using PowerMeters;
-using PowerMeters.HardRelatedStuff;
 using Utils;
 
 namespace PowerScanner.src.MeasurementData

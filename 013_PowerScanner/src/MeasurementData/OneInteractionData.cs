@@ -9,7 +9,6 @@ using System.Runtime.Serialization;
 using Mint.OpticalSystem;
 using Newtonsoft.Json;
 using PowerMeters;
-using PowerMeters.HardRelatedStuff;
 using PowerScanner.GlobalUtilities;
 using Utils;
 

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using PowerMeters;
-using PowerMeters.HardRelatedStuff;
 using Utils;
 
 namespace PowerScanner.src.MeasurementData

@@ -189,7 +189,7 @@ namespace Mint.Abstractions
         /// </summary>
         private void InitializeParser()
         {
-            if (ParserType == MotorSuperUnitsParserEnum.MxParser)
+            if (ParserType == MotorSuperUnitsParserEnum.mXParser)
             {
                 Parser = new MxParserSuperUnitsParser();
             }

@@ -10,7 +10,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.ComponentModel.Design;
 using System.Runtime.InteropServices;
-using Mint.Helper;
 using Newtonsoft.Json;
 using Mint.Services;
 

@@ -2,7 +2,6 @@ using System.Runtime.Serialization;
 using MemBus;
 using Newtonsoft.Json;
 using Utils;
-using My.SylosCommon;
 
 namespace Mint.Configuration
 {

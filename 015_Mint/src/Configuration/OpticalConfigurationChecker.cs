@@ -12,7 +12,7 @@ using Utils;
 // ReSharper disable once CheckNamespace
 namespace Mint.Configuration
 {
-	public class OpticalConfigurationChecker
+	public partial class OpticalConfigurationChecker
 	{
 		public List<SanityCheckItem> CheckSanity(OpticalDevicesConfiguration conf, List<MotorData> motors)
 		{

@@ -1,3 +1,4 @@
+using Mint.Hardware.Topas3;
 using Mint.OpticalSystem;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

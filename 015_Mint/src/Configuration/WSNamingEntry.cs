@@ -1,3 +1,4 @@
+using Mint.Hardware.Topas3;
 using Mint.Abstractions.Generic;
 using Mint.OpticalSystem;
 using System;

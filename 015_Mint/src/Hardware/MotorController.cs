@@ -40,7 +40,7 @@ namespace Mint.Hardware
             GetBasicMotorConfiguration = getBasicMotorConfiguration;
 
             IsMovingData = new LastMoveData(
-                stopMoving: () =>
+                powerDown: () =>
                 {
                     // With the motor unavailable, the current is not written and false is
                     // returned.
@@ -556,6 +556,12 @@ namespace Mint.Hardware
         }
 
 
+        /// <summary>
+        /// Nothing in the program turns position control off, so there is nothing to send.
+        /// </summary>
+        protected override void SetMotorIsPositionControlEnabled()
+        {
+        }
         protected override void SetMotorAcceleration()
         {
             ClientService.SetMotorAcceleration(Index, _acceleration);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
-using DotNetUtilities;
 
 namespace Mint.OpticalSystem
 {
@@ -100,7 +99,7 @@ namespace Mint.OpticalSystem
         /// Leading "NON-" tokens are stripped first, so "NON-NON-SH-SIG" gives index 1, the same as
         /// "SH-SIG".
         /// </summary>
-        public static int CalculateDeviceIndex(string interaction)
+        public static int CalculateDeviceIndex(this string interaction)
         {
             // Upper-casing lets lower-case "non-" prefixes be stripped as well.
             interaction = interaction.ToUpperInvariant();
@@ -139,7 +138,7 @@ namespace Mint.OpticalSystem
         /// are too few tokens it pads the front with "NON-", e.g. "SIG" for index 2 gives
         /// "NON-NON-SIG".
         /// </summary>
-        public static string ShrinkOrExtendForSpecificDevice(string originalInteraction, int deviceIndex)
+        public static string ShrinkOrExtendForSpecificDevice(this string originalInteraction, int deviceIndex)
         {
             // The culture-sensitive ToUpper here differs from the ToUpperInvariant used elsewhere.
             originalInteraction = originalInteraction.ToUpper();
@@ -234,12 +233,12 @@ namespace Mint.OpticalSystem
         /// Trims spaces around each device token and each override, e.g. " SH &gt; SIG - I" gives
         /// "SH&gt;SIG-I".
         /// </summary>
-        public static string TrimIllegalWhitespaces(string fullName)
+        public static string TrimIllegalWhitespaces(this string fullName)
         {
             return JointInteractions(SplitFullInteraction(fullName).Select(d => d.Trim()).Select(d => string.Join(InteractionSH.SameLevelSeparator, SplitOneStageToSimpleOverrides(d).Select(s => s.Trim()))));
         }
 
-        public static List<string> SplitFullInteraction(string fullName)
+        public static List<string> SplitFullInteraction(this string fullName)
         {
             return fullName.Split(Separator.ToCharArray()).ToList();
         }
@@ -332,7 +331,7 @@ namespace Mint.OpticalSystem
         /// "@" or equal tokens always match; "#" on the left matches anything but NON; bracket
         /// lists match if they share an entry.
         /// </summary>
-        public static bool DoesExpandedInteractionMatch(string fullInteractionToExpand, string checkIfThisMatch)
+        public static bool DoesExpandedInteractionMatch(this string fullInteractionToExpand, string checkIfThisMatch)
         {
             if(fullInteractionToExpand == checkIfThisMatch)
             {

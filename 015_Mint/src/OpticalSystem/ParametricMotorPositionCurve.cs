@@ -1,7 +1,5 @@
 using System;
 using System.ComponentModel;
-using Topas4.CalibrationDataNamespce;
-using DotNetUtilities;
 using Mint.Abstractions;
 using System.Runtime.Serialization;
 

@@ -20,7 +20,7 @@ namespace Mint.OpticalSystem
         [System.Obsolete("currently not used")]
         public int Code { get; set; }
 
-        public SanityCheckItem(string description, string pathLastItem, bool isCritical)
+        public SanityCheckItem(string description, string pathLastItem, bool isCritical = true)
         {
             Description = description;
             // The constructor stores only the leaf of the path. Parents are added later through

@@ -4,18 +4,9 @@ using System.Runtime.Serialization;
 using System.Security.Principal;
 using Mint.Abstractions;
 using Mint.Abstractions.Generic;
-using Mint.ConfSourceControl;
-using Mint.GraphsData;
-using Mint.Logging;
-using Mint.MintInterfaces;
-using Mint.Sensing;
 using Mint.Services;
 using Newtonsoft.Json;
 using PostSharp.Patterns.Diagnostics;
-using Topas4Server.Extras;
-using Topas4Server.Model;
-using Topas4Server.Services;
-using Topas4Server.Utils;
 
 
 namespace Mint.Services

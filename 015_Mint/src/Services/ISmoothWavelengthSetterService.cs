@@ -3,7 +3,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using Mint.Abstractions;
-using Mint.Services.SerializationSurrogates;
 using System.ComponentModel;
 
 namespace Mint.Services

@@ -198,9 +198,13 @@ public class MessageData : INotifyPropertyChanged
     /// </summary>
     public bool HasValidImage => ImageAsImage is not null;
 
-    private BitmapImage? imageAsImage;
+    private object? imageAsImage;
 
-    public BitmapImage? ImageAsImage
+    /// <summary>
+    /// The BitmapImage that SetImageData made, typed object so that MessageData loads and
+    /// serializes where WPF's PresentationCore is absent (Mono).
+    /// </summary>
+    public object? ImageAsImage
     {
         get => imageAsImage;
         set

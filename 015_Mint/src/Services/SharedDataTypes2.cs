@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Mint.Motors;
 using PostSharp.Patterns.Diagnostics;
 
 namespace Mint.Services

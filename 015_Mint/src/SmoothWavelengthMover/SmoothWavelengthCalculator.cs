@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using MoreLinq;
 using Mint.Services;
-using MintCommon;
 using Newtonsoft.Json;
 using Utils;
 

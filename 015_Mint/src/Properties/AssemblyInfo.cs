@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("Mint.Tests")]
+[assembly: InternalsVisibleTo("Examples")]
