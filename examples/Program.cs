@@ -24,9 +24,11 @@ namespace Examples
                 case "yadp": return YadpExample.Run(rest);
                 case "propertyeditor": return PropertyEditorExample.Run(rest);
                 case "mint": return MintExample.Run(rest);
+                case "canproviders": return CanProvidersExample.Run(rest);
+                case "evmeviahardware": return EvmeViaHardwareExample.Run(rest);
                 default:
                     Console.WriteLine("usage: mono Examples.exe <part> [arguments]");
-                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos, yadp, propertyeditor, mint");
+                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos, yadp, propertyeditor, mint, canproviders, evmeviahardware");
                     return 1;
             }
         }

@@ -56,7 +56,6 @@ namespace EvmeVia.Hardware {
                 Handshake = Handshake.None,
                 RtsEnable = true,
                 DtrEnable = true,
-                ReceivedBytesThreshold = 1,
                 NewLine = "\r\n",
                 Encoding = Encoding.ASCII,
                 ReadBufferSize = BufferSize,

@@ -64,5 +64,20 @@ namespace Utils
                 return BitConverter.ToString(hash).Replace("-", "");
             }
         }
+
+        /// <summary>
+        /// Empty when the file parses as a non-null T, else the reason it does not.
+        /// </summary>
+        public static string CheckJsonFileSanity<T>(this string path)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<T>(System.IO.File.ReadAllText(path), ReadSettings) == null ? "File holds no object." : "";
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+        }
     }
 }

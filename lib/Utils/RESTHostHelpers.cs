@@ -6,6 +6,7 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using Serilog;
+using WCFRestHelpGenerator.Generator;
 
 namespace Utils
 {
@@ -41,6 +42,49 @@ namespace Utils
 
         public static void AllowTCPPortTroughFirewallDirectionIn(int port)
         {
+        }
+
+        public static void AllowUDPPortTroughFirewallDirectionIn(int port)
+        {
+        }
+
+        /// <summary>
+        /// The netsh commands that reserve the port's URLs and open it in the firewall: none here.
+        /// </summary>
+        public static List<string> GetNetshURLAndFirewallCommands(int port) => new List<string>();
+
+        public static List<string> GetNetshCommandsOfPortsThatNeedToBeAllowed(int[] ports) => new List<string>();
+
+        public static void RunNetshAsAdmin(string[] commands)
+        {
+        }
+
+        /// <summary>
+        /// Like InitializeAndStartWebServiceHost, with JSON as the default reply format and no
+        /// size limit on messages. The help page (helpPath, with the sample objects of
+        /// helpObjects) is rendered by the help generator, which is not part of this build.
+        /// </summary>
+        public static WebServiceHost InitializeAndStartWebServiceHostWithNiceHelp(int port, string subAddress, object instance, Type contract, List<IServiceBehavior> behaviors, string helpPath, PremadeObjectFinder helpObjects)
+        {
+            var host = new WebServiceHost(instance, new Uri("http://localhost:" + port + "/" + subAddress.Trim('/')));
+            try
+            {
+                var binding = new WebHttpBinding { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue };
+                var endpoint = host.AddServiceEndpoint(contract, binding, "");
+                endpoint.Behaviors.Add(new WebHttpBehavior { DefaultOutgoingResponseFormat = WebMessageFormat.Json });
+                foreach (var behavior in behaviors ?? new List<IServiceBehavior>())
+                {
+                    host.Description.Behaviors.Add(behavior);
+                }
+                host.Open();
+                return host;
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "REST host on port " + port + " could not be started.");
+                host.Abort();
+                return null;
+            }
         }
 
         /// <summary>

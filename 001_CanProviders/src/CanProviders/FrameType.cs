@@ -7,6 +7,7 @@ namespace CanProviders
     {
         BroadcastFrame = 0, SetRegisterResponseFrame = 1, GetRegisterResponseFrame = 2,
         OutgoingRawFrame = 3, IncomingRawFrame = 7, SetRegisterCommandFrame = 5, GetRegisterCommandFrame = 6,
+        SetRegisterRequest = SetRegisterCommandFrame, GetRegisterRequest = GetRegisterCommandFrame,
         Invalid = 0xFF
     }
 }

@@ -6,6 +6,7 @@ namespace CanProviders
     public enum ResponseStatus : byte
     {
         Success = 0, UnsupportedCommand = 1, InvalidRegisterAddress = 2, InvalidIndex = 3, TypeError = 4,
-        DecryptionFailed = 5, InsufficientAccessLevel = 8, UnknownError = 0xFF
+        DecryptionFailed = 5, InsufficientAccessLevel = 8, UnknownError = 0xFF,
+        OperationOK = Success, OK = Success, INVALID = UnknownError
     }
 }

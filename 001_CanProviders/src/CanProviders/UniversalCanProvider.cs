@@ -75,11 +75,11 @@ namespace CanProviders
                     attemptsCount = SetRegisterRetries;
                     // Set and get frames are packed the same way. They differ only in the retry
                     // count and in the frame type added to the id.
-                    msgData = ByteManipulationsHelper.RegisterAndIndexAndDataTo8Bytes(writeRegisterData: writeRegisterData, registerAddress: registerAddress, index: index);
+                    msgData = ByteManipulationsHelper.RegisterAndIndexAndDataTo8Bytes(data4bytes: writeRegisterData, registerAddress: registerAddress, index: index);
                     break;
                 case FrameType.GetRegisterCommandFrame:
                     attemptsCount = GetRegisterRetries;
-                    msgData = ByteManipulationsHelper.RegisterAndIndexAndDataTo8Bytes(writeRegisterData: writeRegisterData, registerAddress: registerAddress, index: index);
+                    msgData = ByteManipulationsHelper.RegisterAndIndexAndDataTo8Bytes(data4bytes: writeRegisterData, registerAddress: registerAddress, index: index);
                     break;
                 default:
                     throw new ArgumentException(frameType.ToString() + " is not supported via this method");
@@ -125,7 +125,7 @@ namespace CanProviders
         {
             byte[] msgData;
             FrameType frameType = FrameType.SetRegisterCommandFrame;
-            msgData = ByteManipulationsHelper.RegisterAndIndexAndDataTo8Bytes(writeRegisterData: writeRegisterData, registerAddress: registerAddress, index: index);
+            msgData = ByteManipulationsHelper.RegisterAndIndexAndDataTo8Bytes(data4bytes: writeRegisterData, registerAddress: registerAddress, index: index);
             ByteManipulationsHelper.PrepareFrameCRC(msgData);
             // The id is built the same way as in SendAndReceive: baseId plus the frame type cast
             // to byte.

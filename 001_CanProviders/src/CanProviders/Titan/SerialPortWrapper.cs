@@ -272,7 +272,6 @@ namespace CanProviders.Titan
                 Handshake = Handshake.None,
                 RtsEnable = true,
                 DtrEnable = true,
-                ReceivedBytesThreshold = 1,
                 NewLine = "\r",
                 Encoding = Encoding.ASCII,
                 ReadBufferSize = BufferSize,

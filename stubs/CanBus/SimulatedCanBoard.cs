@@ -1,0 +1,90 @@
+// Stand-in for the register boards on the CAN bus behind the adapter stand-ins (TotalPhase Komodo,
+// UcanDotNET, the Eth motor board stand-in): a device, not rebuilt, only its register protocol.
+// A frame to BaseId + 5 sets a register, one to BaseId + 6 gets it; bytes 0-2 carry the register
+// and index, byte 3 the CRC-8 (poly 0x07, init 0xFF, over bytes 0-2 and 4-7; a frame with a wrong
+// one is dropped), bytes 4-7 the value. The reply goes to BaseId + 1 (set) or BaseId + 2 (get),
+// echoes bytes 0-2, and carries status 0 in byte 3, or 2 for a register never set.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace CanBusSimulation
+{
+    public class SimulatedCanBoard
+    {
+        private static readonly List<SimulatedCanBoard> Bus = new List<SimulatedCanBoard>();
+
+        public SimulatedCanBoard(int baseId)
+        {
+            BaseId = baseId;
+        }
+
+        public int BaseId { get; }
+
+        /// <summary>
+        /// Register values by (register, index).
+        /// </summary>
+        public Dictionary<(int Register, int Index), uint> Registers { get; } = new Dictionary<(int Register, int Index), uint>();
+
+        /// <summary>
+        /// Number of coming requests the board leaves unanswered, as a busy or absent board does.
+        /// </summary>
+        public int IgnoreRequests { get; set; }
+
+        public SimulatedCanBoard Attach()
+        {
+            lock (Bus)
+                Bus.Add(this);
+            return this;
+        }
+
+        public void Detach()
+        {
+            lock (Bus)
+                Bus.Remove(this);
+        }
+
+        /// <summary>
+        /// Puts a frame on the bus and returns the replies of the boards attached.
+        /// </summary>
+        public static List<Tuple<int, byte[]>> Transmit(int id, byte[] data)
+        {
+            lock (Bus)
+                return Bus.Select(board => board.Receive(id, data)).Where(reply => reply != null).ToList();
+        }
+
+        private Tuple<int, byte[]> Receive(int id, byte[] data)
+        {
+            var type = id - BaseId;
+            if ((type != 5 && type != 6) || data.Length != 8 || data[3] != Crc8(data))
+                return null;
+            if (IgnoreRequests > 0)
+            {
+                IgnoreRequests--;
+                return null;
+            }
+            var key = (data[0] | data[1] << 8, (int)data[2]);
+            var reply = (byte[])data.Clone();
+            reply[3] = 0;
+            if (type == 5)
+                Registers[key] = BitConverter.ToUInt32(data, 4);
+            else if (Registers.TryGetValue(key, out var value))
+                Array.Copy(BitConverter.GetBytes(value), 0, reply, 4, 4);
+            else
+                reply[3] = 2;
+            return Tuple.Create(BaseId + (type == 5 ? 1 : 2), reply);
+        }
+
+        private static byte Crc8(byte[] data)
+        {
+            byte crc = 0xFF;
+            foreach (var b in data.Take(3).Concat(data.Skip(4)))
+            {
+                crc ^= b;
+                for (int i = 0; i < 8; i++)
+                    crc = (byte)((crc & 0x80) != 0 ? (crc << 1) ^ 0x07 : crc << 1);
+            }
+            return crc;
+        }
+    }
+}
