@@ -14,6 +14,7 @@ using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.ApplicationInsights.Extensibility.Implementation;
 using CommandLine;
 using Mint.ApplicationRelated.Logging;
+using PostSharp.Patterns.Diagnostics;
 using Serilog;
 using Utils.Telemetry;
 

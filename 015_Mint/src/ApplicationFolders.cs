@@ -67,7 +67,7 @@ namespace Mint
             return "Unknown";
         }
 
-        public static string ExecutableDirectory => Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        public static string ExecutableDirectory => AppDomain.CurrentDomain.BaseDirectory;
 
         public static string CompanyName { get; set; } = "Contoso Photonics";
     }

@@ -350,7 +350,7 @@ namespace Mint
         }
         #region Position and target position
 
-        protected abstract void SetMotorIsPositionControlEnabled();
+        protected virtual void SetMotorIsPositionControlEnabled() { }
 
         /// <summary>
         ///     Check if is possible to move according to switches position.

@@ -276,7 +276,7 @@ namespace Mint
                     // The relaunch happens only once. The command-line flag marks that admin
                     // rights were already requested, which stops an endless relaunch loop and lets
                     // the program continue with partial permissions.
-                    if (!App.CommandLineParams.HasPreviousAdminRightsRequest)
+                    if (!HasPreviousAdminRightsRequest())
                     {
                         Log.Error("Permissions are still missing. Relaunching with admin rights...");
                         MintServer.Default.RelaunchMyself(true);
@@ -360,6 +360,12 @@ namespace Mint
             }
         }
         //The restServices differ from services from WebSockets
+        /// <summary>
+        /// Kept apart from StartAll: only this method needs the WPF App type, so StartAll also
+        /// runs where WPF is absent.
+        /// </summary>
+        private static bool HasPreviousAdminRightsRequest() => App.CommandLineParams.HasPreviousAdminRightsRequest;
+
         private bool CheckIfFIrewallPermissionsAreMissing()
         {
             // The shutter interlock service URL serves as a sample to test the URL reservation on

@@ -12,7 +12,7 @@ namespace Mint
     /// Interaction logic for MainWindow.xaml
     /// </summary>
     [AddINotifyPropertyChangedInterface]
-    public partial class MainWindow : MahApps.Metro.Controls.MetroWindow, IMainWindowInjection
+    public partial class MainWindow : MahApps.Metro.Controls.MetroWindow, IMainWindowInjection, System.ComponentModel.INotifyPropertyChanged
     {
         /// <summary>
         /// Property change event raised by PropertyChanged.Fody. The raising calls are woven into IL at compile time.

@@ -1,46 +1,21 @@
 using Accord;
-using Apparatus.Eth.Abstractions.Main;
-using ApplicationsInsightsHelper;
-using Carbide;
 using CommandLine;
-using doubleToNiceString;
-using exceptionLogger;
-using GenericCollections;
 using LibGit2Sharp;
 using EvmeVia.Abstractions;
-using EvmeVia.Abstractions.Config;
-using EvmeVia.Abstractions.Hardware;
-using EvmeVia.Abstractions.PowerManagement;
-using EvmeVia.Implementation;
-using EvmeVia.Instrumentation.Calibration;
-using EvmeVia.Tools;
-using EvmeVia.Tools.Logger;
-using EvmeVia.Tools.MemoryGrids;
-using EvmeVia.Tools.SylosDataLog;
 using Mint.Abstractions;
-using Mint.Abstractions.Motors;
 using Mint.Abstractions.Services.DataClasses;
-using Mint.AccessControl;
 using Mint.Configuration;
 using Mint.ConfSourceControl;
 using Mint.Hardware;
 using Mint.Hardware.Peripherals;
-using Mint.ImportExport.Backup;
 using Mint.Laser;
 using Mint.OpticalSystem;
-using Mint.OpticalSystem.MainConfig.Separation;
 using Mint.Sensing;
 using Mint.Services;
 using Mint.SmoothWavelengthMover;
 using Mint.Tools;
-using Mint.Tools.HardwareUnits;
 using Mint.Tools.Loggers;
-using Mint.Tools.MintAlarms;
 using Mint.Tools.MoveMotorSometimes;
-using Mint.Tools.RabbitMqMessages;
-using Mint.Tools.RequestProcessing;
-using Mint.Tools.SanityChecker;
-using Mint.Tools.SanityChecker.Checkers;
 using Mint.TrayNotification;
 using Nito.AsyncEx;
 using PostSharp.Extensibility;
@@ -54,7 +29,6 @@ using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using TelemetryMetricHelper;
-using UpdateStateHelper;
 
 namespace Mint
 {
@@ -76,18 +50,6 @@ namespace Mint
         IMoveMotorSometimesServiceInjection,
         INotificationIconInjection
     {
-        /// <summary>
-        /// Falls back from the general configuration to the log configuration and then to a fixed
-        /// text, so log lines still carry a device name before the general configuration is loaded
-        /// or when it has no name.
-        /// </summary>
-        private string DeviceNameForLogsOrAlias => GeneralConfiguration?.DeviceName ?? LogConfig?.DeviceName ?? "Unknown";
-
-        /// <summary>
-        /// Every SaveToDisk and LoadFromDisk delegate below depends on this persister.
-        /// </summary>
-        private ConfigurationPersister ConfPersister { get; set; }
-
         /// <summary>
         /// 
         /// All of the device's external interfaces should be here. 

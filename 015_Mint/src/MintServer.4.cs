@@ -1,6 +1,4 @@
-using ApplicationsInsightsHelper;
 using BasicLaserInterface;
-using JsonSerializationHelpers;
 using EvmeVia.Abstractions;
 using EvmeVia.Hardware;
 using Microsoft.ApplicationInsights.DataContracts;

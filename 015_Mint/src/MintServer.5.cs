@@ -19,19 +19,13 @@ using PostSharp.Patterns.Diagnostics;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Patterns.Xaml;
-using RestServices;
 using Mint.Abstractions;
 using Mint.Abstractions.Services.DataClasses;
-using Mint.API;
-using Mint.Commons;
 using Mint.Configuration;
 using Mint.Hardware;
 using Mint.Hardware.Peripherals;
 using Mint.Laser;
-using Mint.Logging;
-using Mint.Motors;
 using Mint.OpticalSystem;
-using Mint.PowerControl;
 using Mint.Sensing;
 using Mint.Services;
 using Mint.Tools;
@@ -39,15 +33,10 @@ using Mint.Tools.MoveMotorSometimes;
 using Mint.TrayNotification;
 using Serilog;
 using Utils;
-using UpdaterHelpers;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.ApplicationInsights.DataContracts;
 using System.Windows.Forms;
-using Mint.Abstractions.Diagnostics;
 using Mint.Abstractions.Services;
-using Mint.Services.Diagnostics;
-using Mint.Configuration.HardwareConfigs;
-using Mint.Abstractions.HardwareConfigs;
 
 namespace Mint
 {

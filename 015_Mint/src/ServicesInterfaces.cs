@@ -4,7 +4,6 @@ using Mint.Abstractions.Services;
 using Mint.Hardware;
 using Mint.OpticalSystem;
 using Mint.Services;
-using Mint.Utils;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -81,17 +80,6 @@ namespace Mint
 
 namespace Mint.Laser
 {
-    /// <summary>
-    /// Ordered from most to least restrictive; StrictNo is zero, so a default value means the
-    /// shutter may not open.
-    /// </summary>
-    internal enum CanOpenShutterEnum
-    {
-        StrictNo = 0,
-        No = 1,
-        Yes = 2
-    }
-
     public interface ILaserOutputControl : IDisposable, INotifyPropertyChanged
     {
         void DisableOutput();

@@ -5,7 +5,6 @@ using Mint.Hardware;
 using Mint.Hardware.EthMotorBoardV0;
 using Mint.Laser;
 using Mint.Services;
-using Mint.Utils;
 using System;
 
 namespace Mint

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace Mint
 {
-	public class ShutterInterlockController : IDisposable, System.ComponentModel.INotifyPropertyChanged
+	public partial class ShutterInterlockController : IDisposable, System.ComponentModel.INotifyPropertyChanged
 	{
 		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 		protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
@@ -265,7 +265,7 @@ namespace Mint
 		/// EndCloseShutterUntilNotice can restore it. clearPastValueToFalse drops it instead, so
 		/// the shutter stays closed afterwards.
 		/// </summary>
-		public void CloseShutterUntilNotice(string id, CloseShutterReason reason, int initiatingMotor, bool clearPastValueToFalse = false)
+		public void CloseShutterUntilNotice(string id, CloseShutterReason reason, int initiatingMotor = -1, bool clearPastValueToFalse = false)
 		{
 			if (string.IsNullOrEmpty(id))
 			{

@@ -1128,7 +1128,7 @@ namespace Mint
         {
             if (!Output.IsUndefined && Output.OtherDevicesOutputs.Any())
             {
-                if (e.PropertyName == nameof(IShutterControl.IsShutterOpen))
+                if (e.PropertyName == nameof(ShutterInterlockController.IsShutterOpen))
                 {
                     foreach (var otherDeviceOutput in Output.OtherDevicesOutputs)
                     {

@@ -35,6 +35,10 @@ namespace Mint.Hardware
 			Exception =ex;
 			Anything = anything;
 		}
+		public HardwareErrorOccuredArgs(string description, bool isCritical = false, Exception ex = null)
+			: this(description, isCritical, ex, null)
+		{
+		}
 		public HardwareErrorOccuredArgs(string description, bool hardwareResetRecommended, object anything)
 		{
 			Description = description;
@@ -62,7 +66,7 @@ namespace Mint.Hardware
 		public string FailureDescription { get; set; } = "";
 		public int LatchedPositionDifference { get; set; }
 
-		public MotorHomingResult(bool isSuccess, string failureDescription, int latchedPositionDifference)
+		public MotorHomingResult(bool isSuccess, string failureDescription, int latchedPositionDifference = 0)
 		{
 			IsSuccess = isSuccess;
 			FailureDescription = failureDescription;

@@ -5,24 +5,6 @@ using System.Threading;
 
 namespace Mint.Hardware
 {
-    public interface ILeftSwitchHomerInputs
-    {
-
-        bool GetIsLeftSwitchPressed(int index);
-        void SetLeftSwitchNoIgnore(int index);
-
-
-        bool GetIsEndSwitchLatched(int index);
-        int? GetLatchedPosition(int index);
-        void SetLatchingOn(int index);
-
-        int GetActualPosition(int motorIndex);
-        void StartMovingToPosition(int motorIndex, int position);
-        void SetPositionNoMovement(int motorIndex, int position);
-
-        void SetLowSpeed(int index);
-        void SetNormalSpeed(int index);
-    }
     internal class LeftSwitchHomer
     {
         ILeftSwitchHomerInputs Master { get; }
@@ -43,7 +25,7 @@ namespace Mint.Hardware
         /// </summary>
         public async Task<int> HomeAsync(CancellationToken cancellationToken, int motorIndex, 
             int zeroOffsetMicroStep, int maximalPosition,
-            int maxMsForFullRangeTravel, int? positionToReturn)
+            int maxMsForFullRangeTravel, int? positionToReturn = null)
         {
             Master.SetLeftSwitchNoIgnore(motorIndex);
             int positionBeforeReset = Master.GetActualPosition(motorIndex);

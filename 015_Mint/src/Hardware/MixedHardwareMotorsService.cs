@@ -135,10 +135,6 @@ internal class MixedHardwareMotorsService : MotorBoardMotorsServiceBase, IDispos
         }
     }
 
-    public MixedHardwareMotorsService()
-    {
-    }
-
     /// <summary>
     /// Chooses the shutter and interlock implementation from the boards fitted. Only Eth_V0 and
     /// Topas3_V0 boards can carry shutters. A board with no motor counts as Demo and is filtered

@@ -119,7 +119,7 @@ namespace IxteTo
             return ret;
         }
 
-        public Topas3Board.MotorHelper Motors { get; }
+        public MotorHelper Motors { get; }
         private WinUSBDevice BaseDevice { get; }
         private Byte InterruptPipeId { get; }
         private Byte BulkInPipeId { get; }
@@ -153,7 +153,7 @@ namespace IxteTo
                 throw;
             }
 
-            Motors = new Topas3Board.MotorHelper(SendCommand);
+            Motors = new MotorHelper(SendCommand);
 
             // Bulk transfers time out after 1000 ms, so a silent board makes ReadPipe return an
             // empty buffer instead of blocking forever.

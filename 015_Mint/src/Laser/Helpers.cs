@@ -2,18 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using BasicLaserInterface;
-using EvmeVia.Onyx.Control;
 using EvmeVia.Hardware.Carbide.RestAPI;
-using EvmeVia.Hardware.Carbide.Control;
 using EvmeVia.Hardware.Pharos.RestAPI;
 using System.Threading.Tasks;
-using EvmeVia.Hardware.Pharos.Control;
 using Utils;
-using EvmeVia.Hardware.Pharos.ControlExtender;
 using PostSharp.Patterns.Diagnostics;
 using PostSharp.Patterns.Diagnostics.Backends.ApplicationInsights;
 using System.Net;
-using WebServerAndClientHelpersNewtonSoftVersion;
 using Mint.Configuration;
 
 namespace Mint.Laser
@@ -187,7 +182,7 @@ namespace Mint.Laser
             {
                 { typeof(LaserControlConfiguration), ConfigurationFileNames.LaserControl }
             },
-            rootFolder: ApplicationFolders.SettingsFolder);
+            pathsRoot: ApplicationFolders.SettingsFolder);
 
             persister.SaveToFile(config);
         }

@@ -321,7 +321,7 @@ namespace Mint.OpticalSystem
             }
             return result;
         }
-        public static List<string> SplitOneStageToSimpleOverrides(string oneStageInteraction)
+        public static List<string> SplitOneStageToSimpleOverrides(this string oneStageInteraction)
         {
             return oneStageInteraction.Split(SameLevelSeparator.ToCharArray()).ToList();
         }

@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using static Mint.Sensing.MotorController;
-using Range = Utils.Range;
 
 namespace Mint.Sensing
 {

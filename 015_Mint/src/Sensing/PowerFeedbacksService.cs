@@ -1,4 +1,3 @@
-using MathUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using EvmeVia.Hardware.Basic;
 using PowerScanner.src.MeasurementData;
 using System;
 using System.Collections.Generic;
@@ -6,12 +5,8 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using EvmeVia.SpectrumAlgorithms;
 using Mint.OpticalSystem;
-using Mint.AD15;
-using Mint.TunableDevices;
 using Mint.Abstractions;
-using Mint.OpticalExpert;
 using Mint.Services;
 
 namespace Mint.Sensing
@@ -401,8 +396,8 @@ namespace Mint.Sensing
                         points.Last(d => d.Wavelength <= measuredWavelength);
                     var startPoint = points.First(d => d.Wavelength >= measuredWavelength);
                     expectedValue =
-                        spectrumAlg.findYfromX2D(endPoint.Wavelength, startPoint.Wavelength,
-                            endPoint.PowerMinusBackground, startPoint.PowerMinusBackground, measuredWavelength);
+                        EvmeVia.Software.NumericTools.InterpolateLinear(new[] { endPoint.Wavelength, startPoint.Wavelength },
+                            new[] { endPoint.PowerMinusBackground, startPoint.PowerMinusBackground }, measuredWavelength);
                 }
             }
 

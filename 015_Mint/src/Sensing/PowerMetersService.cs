@@ -74,7 +74,7 @@ namespace Mint.Sensing
                 // The path relative to the measurements folder picks the key. "root\abc\x.json"
                 // gives ["abc","x.json"] and key "abc". "root\x.json" keeps the root key. Deeper
                 // nesting still uses only the first folder.
-                var path = f.FullName.Substring(ApplicationFolders.PowerMeasurementsData.Length).Split('\\').Where(d => !string.IsNullOrWhiteSpace(d)).ToList();
+                var path = f.FullName.Substring(ApplicationFolders.PowerMeasurementsData.Length).Split('\\', '/').Where(d => !string.IsNullOrWhiteSpace(d)).ToList();
                 if (path.Count > 1)
                 {
                     confName = path.First();

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using System.Windows.Media.Media3D;
-using Mint.MintSM;
 
 namespace Mint.Sensing
 {

@@ -1,4 +1,3 @@
-using MintCommunication.Interfaces.WCF.AuthenticationCommands;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,7 @@
 using System.IO;
 using System.Runtime.Serialization;
-using Mint.Miscellaneous;
 using Mint.Sensing;
 using Mint.Services;
-using Mint.Software;
 
 namespace Mint.Services
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.ServiceModel;
 using Mint.Abstractions.Generic;
 using Mint.ConfSourceControl;
-using Mint.Logging;
 using Mint.Services;
 using PostSharp.Patterns.Diagnostics;
 using PostSharp.Patterns.Model;

@@ -7,7 +7,6 @@ using System.IO;
 using System.Runtime.Remoting.Messaging;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using Mint.CoreHelpers;
 using Serilog;
 using static Mint.Services.IGeneralInformationService;
 

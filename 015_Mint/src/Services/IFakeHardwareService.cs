@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Runtime.Remoting.Messaging;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using Mint.CoreHelpers;
 using Serilog;
 using static Mint.Services.IGeneralInformationService;
 

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Linq;
 using System.ServiceModel;
-using Mint.Services.Contracts;
 using Mint.Abstractions;
 using System.ServiceModel.Web;
 

@@ -1,4 +1,3 @@
-using Mint.Services.Contracts;
 using Mint.Tools.MoveMotorSometimes;
 using System.ComponentModel;
 using System.ServiceModel;

@@ -1,4 +1,3 @@
-using Mint.Services.Contracts;
 using System.ComponentModel;
 using System.ServiceModel;
 using System.ServiceModel.Web;

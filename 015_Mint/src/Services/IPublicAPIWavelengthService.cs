@@ -1,4 +1,3 @@
-using Mint.Autotunes;
 using Mint.OpticalSystem;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,3 @@
-using Mint.OpticalSystem.Tools;
-using Mint.ServicesDataClasses;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using Mint.Abstractions;
 using Mint.OpticalSystem;
-using Mint.Services.SerializationSurrogates;
 using System.ComponentModel;
 
 

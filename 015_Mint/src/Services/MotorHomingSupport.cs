@@ -1,7 +1,5 @@
 using System.Runtime.Serialization;
 using Mint.Abstractions.Generic;
-using Mint.Model;
-using Mint.Motors;
 using Mint.Services;
 using PostSharp.Patterns.Diagnostics;
 

@@ -1,4 +1,3 @@
-using Mint.Abstractions.Logs;
 using Serilog;
 using System;
 using System.Linq;
@@ -6,7 +5,6 @@ using System.ServiceModel;
 using Mint.Abstractions.Generic;
 using Mint.Configuration;
 using Mint.OpticalSystem;
-using Mint.VectorMath.LTT;
 using System.Web;
 using System.ServiceModel.Web;
 using System.Security.Cryptography;
@@ -25,7 +23,7 @@ namespace Mint.Services
 			OnSetActiveConfiguration = onSetActiveConfiguration;
 		}
 
-		public OpticalConfigurationRESTService()
+		public OpticalConfigurationRESTService() : base(null)
 		{
 		}
 

@@ -9,7 +9,6 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Net;
 using Mint.Abstractions.Generic;
-using Mint.Common;
 using System.IO;
 using Newtonsoft.Json;
 using ApplicationInsightsWeaver;
@@ -97,7 +96,7 @@ namespace Mint.Services
         /// </summary>
         private void AddTweakedMotors(PresetData preset)
         {
-            var checkRes = Control.CheckIfWavelengengthCanBeSet(preset.Wavelength, preset.Interaction, new List<OpticalSystem.InteractionPriority>());
+            var checkRes = Control.CheckIfWavelengengthCanBeSet(preset.Wavelength, preset.Interaction, new List<OpticalSystem.InteractionPriority>(), false, false);
 
             if (checkRes.IsSuccess)
             {

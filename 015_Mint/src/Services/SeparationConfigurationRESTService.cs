@@ -30,7 +30,7 @@ namespace Mint.Services
 		{
 		}
 
-		public SeparationConfigurationRESTService()
+		public SeparationConfigurationRESTService() : base(null)
 		{
 		}
 

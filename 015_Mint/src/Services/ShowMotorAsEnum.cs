@@ -1,5 +1,4 @@
 using System.Reactive.Linq;
-using Mint.ServicesDataClasses;
 
 namespace Mint.Services
 {

@@ -239,7 +239,7 @@ namespace Mint.Services
             }
         }
 
-        [ModifyTelemetry]
+        [InterceptTelemetry]
         void ModifyTelemetry(EventTelemetry data)
         {
             // Calls to SetOpenCloseShutter are logged under the same names as SetShutterOpen and

@@ -1,5 +1,4 @@
 using Mint.Abstractions;
-using Mint.Helpers;
 using Mint.Hardware;
 using Mint.OpticalSystem;
 using MoreLinq;
@@ -10,15 +9,6 @@ using Mint.Abstractions.Services.DataClasses;
 
 namespace Mint.Services
 {
-    public interface IShutterOpenHoursCounterInputs
-    {
-        Func<ShutterOpenHours> LoadFromDisk { get; }
-        Func<ShutterOpenHours, bool> SaveToDisk { get; }
-        Func<OutputData> GetCurrentOpticalData { get; }
-        IObservable<OpticalSystemData> OutputPropertyChangedSub { get; }
-        IShutterInterlockHardwareService ShutterHardware { get; }
-    }
-
     public class ShutterOpenHoursCounter : IDisposable
     {
         private IShutterOpenHoursCounterInputs Injected { get; }

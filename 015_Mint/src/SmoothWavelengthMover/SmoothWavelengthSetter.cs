@@ -227,7 +227,7 @@ namespace Mint.SmoothWavelengthMover
                 }
 
                 _IsExecutingScanNow = value;
-                OnPropertyChanged(nameof(ISmoothWavelengthSetterService.IsExecutingScanNow));
+                OnPropertyChanged(nameof(IsExecutingScanNow));
             }
         }
 
@@ -1569,7 +1569,7 @@ namespace Mint.SmoothWavelengthMover
                 var endPos = 18000;
                 var measureTill = 12000;
                 // The first motor in the list is passed as the master index.
-                var pDebug = new SmoothWavelengthSettingMotorsDebugInfo(motorIndexes, 10000, motorIndexes.First(), isForwardScan: true);
+                var pDebug = new SmoothWavelengthSettingMotorsDebugInfo(motorIndexes, 10000, motorIndexes.First(), isDirectionForward: true);
                 motorIndexes.ForEach(x => Injected.Motors[x].TargetPosition = startPos);
                 var thidDestList = motorIndexes.Select(x => Tuple.Create(x, startPos)).ToList();
                 var sth = WaitWillAllMotorsReachedTargetDestinations(thidDestList);

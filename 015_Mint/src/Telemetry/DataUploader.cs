@@ -7,7 +7,6 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Utils;
-using WebServerAndClientHelpersNewtonSoftVersion;
 
 namespace Mint.Telemetry
 {

@@ -5,7 +5,6 @@ using PostSharp.Patterns.Diagnostics;
 using System.IO;
 using Utils;
 using Utils.Telemetry;
-using WebServerAndClientHelpersNewtonSoftVersion;
 
 namespace Mint.Telemetry
 {

@@ -11,8 +11,6 @@ using Serilog.Core;
 using Serilog.Events;
 using Serilog.Sinks.File;
 using Serilog.Sinks.RichTextBox.Themes;
-using Serilog.TelemetryConverter;
-using ApplicationFolders = ApplicationsInsightsHelper.ApplicationFolders;
 
 namespace Mint.ApplicationRelated.Logging
 {

@@ -203,7 +203,7 @@ namespace Mint.Hardware.CyvotraCan
 
             // The CAN id is base id * 8 + frame type, which is the inverse of the decoding in
             // MessageBase. For example, base 20 gives id 160 + type.
-            return new WriteRegisterMessage(baseId * 8u + (byte)FrameType.SetRegisterRequest, 0, messageData);
+            return new WriteRegisterMessage(baseId * 8u + (byte)FrameType.SetRegisterFrame, 0, messageData);
             
 
         }
@@ -276,7 +276,7 @@ namespace Mint.Hardware.CyvotraCan
             data[1] = (byte) ((register & 0xff00) / 256);
             data[2] = registerIndex;
 
-            return new RequestReadRegisterMessage(baseId * 8u + (byte)FrameType.GetRegisterRequest, 0, data);
+            return new RequestReadRegisterMessage(baseId * 8u + (byte)FrameType.GetRegister, 0, data);
         }
 
         public static RequestReadRegisterMessage Create(byte baseId, ushort register)

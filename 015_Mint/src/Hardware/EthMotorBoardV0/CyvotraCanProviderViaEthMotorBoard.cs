@@ -132,7 +132,7 @@ namespace Mint.Hardware.EthMotorBoardV0
         {
             // This is the inverse of BytesArrayToUint32String. Each number gives 4 bytes, most
             // significant byte first.
-            return data.Split(' ').Skip(wordsToSkip).Select(d => UInt32.Parse(d, CultureInfo.InvariantCulture)).SelectMany(d => BitConverter.GetBytes(d).Reverse()).ToArray();
+            return data.Split(' ').Skip(wordsToSkip).Select(d => UInt32.Parse(d, CultureInfo.InvariantCulture)).SelectMany(d => Enumerable.Reverse(BitConverter.GetBytes(d))).ToArray();
         }
 
         public void SendMessage(int canId, byte[] data)

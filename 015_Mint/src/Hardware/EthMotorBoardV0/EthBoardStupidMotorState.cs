@@ -1,6 +1,4 @@
-using EthInterfaces;
 using Mint.Hardware;
-using Mint.Hardware.Motors;
 using Newtonsoft.Json;
 using System.Xml.Serialization;
 
@@ -43,5 +41,7 @@ namespace Mint.Hardware.EthMotorBoardV0
         public double MinSpeed { get; set; }
         public double CurrentSpeed { get; set; }
         public bool IsWatingForTimeToStop { get; set; } = false;
+
+        public bool ShouldStartStopingNow() => BrakingDistance.ShouldStartStopingNow(ActualPosition, BoardTargetPos, StepsLeftTillRealTarget, CurrentSpeed, MinSpeed, Deceleration);
     }
 }

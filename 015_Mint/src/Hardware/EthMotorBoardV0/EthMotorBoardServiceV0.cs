@@ -13,7 +13,6 @@ namespace Mint.Hardware.EthMotorBoardV0
     using UdpLocatorV2;
     using Utils;
     using EthInterfaces;
-    using ApplicationsInsightsHelper;
     using Mint.Abstractions.Services;
     using Newtonsoft.Json;
     using System.Globalization;

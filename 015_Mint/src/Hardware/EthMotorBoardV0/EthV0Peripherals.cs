@@ -1,4 +1,3 @@
-using DateTimePrecise;
 using Mint.Configuration;
 using Mint.Hardware.Peripherals;
 using SyviMex;

@@ -1,4 +1,3 @@
-using Mint.Utility.Logging;
 using Newtonsoft.Json;
 
 namespace Mint.Hardware.EthMotorBoardV0

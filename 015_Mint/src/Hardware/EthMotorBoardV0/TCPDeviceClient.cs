@@ -1,4 +1,3 @@
-using Mint.Utils;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;

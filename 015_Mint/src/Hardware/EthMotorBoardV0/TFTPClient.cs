@@ -1,4 +1,4 @@
-using Mint.Utils;
+using Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using System.Reactive.Linq;
-using JsonSerializationHelpers;
 using Mint.Hardware.PiezoV0;
 
 namespace Mint.Hardware.HarpiaV0

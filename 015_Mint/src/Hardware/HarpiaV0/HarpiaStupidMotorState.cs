@@ -45,5 +45,7 @@ namespace Mint.Hardware.HarpiaV0
         public double CurrentSpeed { get; set; }
 
         public bool IsWatingForTimeToStop { get; set; }
+
+        public bool ShouldStartStopingNow() => BrakingDistance.ShouldStartStopingNow(ActualPosition, BoardTargetPos, StepsLeftTillRealTarget, CurrentSpeed, MinSpeed, Deceleration);
     }
 }

@@ -44,7 +44,7 @@ namespace Mint.Hardware.HarpiaV0
 		/// interleaving with it.
 		/// </summary>
 		private bool IsReadingValuesFromBoardNow = false;
-		Dictionary<int, EvmeVia.Hardware.HarpiaStupidMotorState> MotorStates = new Dictionary<int, EvmeVia.Hardware.HarpiaStupidMotorState>();
+		Dictionary<int, HarpiaStupidMotorState> MotorStates = new Dictionary<int, HarpiaStupidMotorState>();
 		private Dictionary<int, byte> MotorBoardIndexes = new Dictionary<int, byte>();
 
 		/// <summary>
@@ -77,10 +77,6 @@ namespace Mint.Hardware.HarpiaV0
             }
 			
 			Homer = new LeftSwitchHomer(this);
-		}
-
-		public HarpiaV0MotorBoard()
-		{
 		}
 
 		private int ApplyInversionComingFromBoard(int motorIndex, int position)

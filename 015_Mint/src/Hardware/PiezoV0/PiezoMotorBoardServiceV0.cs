@@ -2,7 +2,6 @@ using ApplicationInsightsWeaver;
 using CommandLine;
 using EvmeVia.Abstractions;
 using Mint.Configuration;
-using Mint.Hardware.MotorBoard;
 using MoreLinq;
 using Newtonsoft.Json;
 using Serilog;
@@ -128,7 +127,7 @@ namespace Mint.Hardware.PiezoV0
                      GetMotorAddress(motorConfiguration.Index);
                 }
 
-                Log.Information("Connection to Piezo motor board " + addresPrefix + " successful.");
+                Serilog.Log.Information("Connection to Piezo motor board " + addresPrefix + " successful.");
             }
 
             try
@@ -362,7 +361,7 @@ namespace Mint.Hardware.PiezoV0
                         Logger.Client.TrackMetric("PiezoBoardTemp", status.MaxTemperature, dict);
                         if (status.MaxTemperature > 85.0)
                         {
-                            Log.Warning("Piezo board temperature is high: " + status.MaxTemperature.ToString("N1"));
+                            Serilog.Log.Warning("Piezo board temperature is high: " + status.MaxTemperature.ToString("N1"));
                         }
                     }
                 }
@@ -426,7 +425,7 @@ namespace Mint.Hardware.PiezoV0
                     this.HandleCommunicationError(status);
                     if (status != null)
                     {
-                        bag.State = new List<MotorState> { status.Value != PiezoMotorBoardV0.SlipStickStatus.Done ? MotorState.Moving : MotorState.Idle };
+                        bag.State = new List<MotorState> { status.Value != PiezoMotorBoardV0.SlipStickStatus.Idle ? MotorState.Moving : MotorState.Idle };
                     }
                     else
                     {

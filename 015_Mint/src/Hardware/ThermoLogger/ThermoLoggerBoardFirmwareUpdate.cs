@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using Mint.Abstractions.Services;
 using Mint.Hardware.EthMotorBoardV0;
-using ThermoLoggerBoardV0;
+using static Mint.Hardware.ThermoLogger.ThermoLoggerBoardV0;
 using UdpLocatorV2;
 
 namespace Mint.Hardware.ThermoLogger

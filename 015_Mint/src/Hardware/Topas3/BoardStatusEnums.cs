@@ -15,7 +15,8 @@ namespace Mint.Hardware.Topas3
         Failure_5Volts      = 0x10,
         Failure_24Volts     = 0x20,
         Overcurrent         = 0x40,
-        DetectorsEnabled    = 0x80
+        DetectorsEnabled    = 0x80,
+        IsOpenedSensors     = ShutterOpened     // all shutter-opened sensor bits
     }
 
     internal enum DeviceType

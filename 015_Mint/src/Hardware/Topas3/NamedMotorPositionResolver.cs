@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Mint.Abstractions.Generic;
 using Mint.OpticalSystem;
+using Mint.Configuration;
 
 namespace Mint.Hardware.Topas3
 {

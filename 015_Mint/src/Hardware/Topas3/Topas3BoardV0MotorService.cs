@@ -3,7 +3,6 @@
 using EvmeVia.Hardware.Topas3Board;
 using Mint.Configuration;
 using Mint.Services;
-using PropertyChanged;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -78,9 +77,6 @@ namespace Mint.Hardware.Topas3 {
       }
 
       Homer = new LeftSwitchHomer(this);
-    }
-
-    public Topas3BoardV0MotorService() {
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 using System.Reactive.Disposables;
 using System.Threading;
 using System.Threading.Tasks;
-using IxteTo = EvmeVia.Hardware.Topas3Board;
+using EvmeVia.Hardware.Topas3Board;
 
 namespace Mint.Hardware.Topas3
 {
@@ -23,7 +23,7 @@ namespace Mint.Hardware.Topas3
         {
             var res = new List<Topas3MotorModuleState>();
             foreach (var g in HardwareConfiguration.Motors
-                .Where(d => !IxteTo.MotorHelper.IsExtensionMotor((byte)d.SectionIndex))
+                .Where(d => !MotorHelper.IsExtensionMotor((byte)d.SectionIndex))
                 .GroupBy(x => x.MotorBoardIndex * 1000 + x.SectionIndex).ToList())
             {
                 var count = g.Count();
@@ -205,7 +205,7 @@ namespace Mint.Hardware.Topas3
                     .Select(d => (Topas3MotorConfiguration)d)
                     .ToDictionary(
                     s => new MotorAddress(0, (byte)s.SectionIndex, (byte)s.Socket),
-                    d => new IxteTo.MotorHelper.InitialMotorSettings
+                    d => new MotorHelper.InitialMotorSettings
                     {
                         DecreasePowerEnumVal = (byte)d.CurrentDecreaseFactor,
                         ReverseDirection = d.ReverseDirection,
@@ -699,7 +699,7 @@ namespace Mint.Hardware.Topas3
             // Extension motors count as stopped when actual equals target, with short sleeps
             // around the board calls. Other motors count as stopped at zero velocity. After 5 s
             // the loop gives up and the method continues anyway.
-            bool isExtension = IxteTo.MotorHelper.IsExtensionMotor(address);
+            bool isExtension = MotorHelper.IsExtensionMotor(address);
             if (isExtension)
                 Thread.Sleep(100);
 
@@ -927,7 +927,7 @@ namespace Mint.Hardware.Topas3
 
         #endregion
         #region ILeftSwitchHomerInputs implementation
-        private int MaximumNumberOfSteps => (int)IxteTo.MotorHelper.MaxValueForPositions; 
+        private int MaximumNumberOfSteps => (int)MotorHelper.MaxValueForPositions; 
         /// <summary>
         /// Mirrored mode holds only during the second phase of FirstLeftThenRight homing. Every
         /// homer input below checks this before translating positions or switches.

@@ -155,6 +155,25 @@ namespace Mint.Hardware.Topas3
             }
         }
 
+        /// <summary>
+        /// Closes the gaps between neighbouring wavelength ranges of one interaction: where one range ends
+        /// before the next begins, both meet half way, so every wavelength between them has a position.
+        /// </summary>
+        private static void ModifyRangeEndpoints(IEnumerable<SeparationCurveMotorPoint> points)
+        {
+            var sorted = points.OrderBy(x => x.Input.From).ToList();
+            for (int i = 1; i < sorted.Count; i++)
+            {
+                DoubleRange previous = sorted[i - 1].Input, next = sorted[i].Input;
+                if (previous.To < next.From)
+                {
+                    double middle = (previous.To + next.From) / 2;
+                    previous.To = middle;
+                    next.From = middle;
+                }
+            }
+        }
+
         private static List<string> TryToLocateRealCurvePaths(string iniFile, List<string> absolutePathCurves)
         {
             if (string.IsNullOrEmpty(iniFile))

@@ -1,4 +1,3 @@
-using MintServerBackendNotifierAndUtils;
 using Newtonsoft.Json;
 using SyviMex;
 using System;
@@ -79,23 +78,23 @@ namespace Mint.Tools.Loggers
                     {
                         Logger1D.LogMeasurementMaybeNewDataType(
                            dataType: motor.Title + " Steps",
-                           time: now,
-                           value: motor.ActualPosition);
+                           timestamp: now,
+                           data: motor.ActualPosition);
                     }
                     if (Config.LogUnits)
                     {
                         Logger1D.LogMeasurementMaybeNewDataType(
                             dataType: motor.Title + " Units",
-                            time: now,
-                            value: motor.ActualPositionInUnits);
+                            timestamp: now,
+                            data: motor.ActualPositionInUnits);
                     }
 
                     if (Config.LogSuperUnits)
                     {
                         Logger1D.LogMeasurementMaybeNewDataType(
                             dataType: motor.Title + " SuperUnits",
-                            time: now,
-                            value: motor.ActualPositionInSuperUnits);
+                            timestamp: now,
+                            data: motor.ActualPositionInSuperUnits);
                     }
                 }
             }

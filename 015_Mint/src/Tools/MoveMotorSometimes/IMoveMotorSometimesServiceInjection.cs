@@ -1,10 +1,8 @@
 using System.Reactive.Linq;
 using Mint.Services;
 using Mint;
-using Mint.OpticalSystem.ControlStates;
 using Mint.Abstractions;
 using System.Runtime.Remoting.Contexts;
-using Mint.Services.SerializationSurrogates;
 using System.Reactive.Disposables;
 
 namespace Mint.Tools.MoveMotorSometimes

@@ -1,4 +1,3 @@
-using MintServerBackendNotifierAndUtils;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -334,8 +333,8 @@ namespace Mint.Tools.MoveMotorSometimes
             // Sent once per tick while the output is enabled. TimeSpent is formatted with the
             // invariant culture so the decimal separator is always a dot.
             var metric = new Microsoft.ApplicationInsights.DataContracts.MetricTelemetry(
-                name: "MotorPosForMotorMover",
-                value: LastSeenTargetPosition);
+                metricName: "MotorPosForMotorMover",
+                metricValue: LastSeenTargetPosition);
             metric.Properties.Add(
                 key: "TimeSpent",
                 value: (LastTimerPeriodMilliseconds / 1000d).ToString(System.Globalization.CultureInfo.InvariantCulture));

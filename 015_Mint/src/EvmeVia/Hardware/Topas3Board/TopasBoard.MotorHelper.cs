@@ -113,7 +113,7 @@ namespace EvmeVia.Hardware.Topas3Board
 
 			//!!! WARNING !!!
 			//код ниже не учитывает настроек для концевика с противоположной стороны
-			SendMotorCommandRaw(data: 0, section: 0, TopasCommand.ResetMotors);
+			SendMotorCommandRaw(data: 0, section: 0, TopasCommand.SetBoardInitFlag);
 			// Per-motor settings are sent only after the reset command, so the reset cannot wipe
 			// them.
 			foreach (var kvp in initialSettings)
@@ -205,7 +205,7 @@ namespace EvmeVia.Hardware.Topas3Board
 			try
 			{
 				SendMotorCommandRaw((uint)numberOfMotorsInsSection << 24, section,
-					TopasCommand.SetMotorCountInSection);
+					TopasCommand.SetMotorCountInSections);
 			}
 			catch { }
 		}
@@ -508,7 +508,7 @@ namespace EvmeVia.Hardware.Topas3Board
 
 			uint value = (uint)milliAmpsWithMargin;
 			value <<= 24;
-			SendMotorCommandRaw(data: value, section: (byte)(address.Section * 3 + address.Socket), TopasCommand.SetMotorCurrent);
+			SendMotorCommandRaw(data: value, section: (byte)(address.Section * 3 + address.Socket), TopasCommand.SetCurrent);
 		}
 
 		private uint ReadRAM(byte no, byte address)
