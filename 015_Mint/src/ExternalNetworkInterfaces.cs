@@ -301,7 +301,7 @@ namespace Mint
 
             // The IP filter behavior is built after Injected is set and before any host is
             // created, because CreateHost reads it.
-            BehaviorsForRestServices = new List<IServiceBehavior>() { new IPAddressFilterBehaviorAttribute(Injected.IpFilter.CheckIpAddress) };
+            BehaviorsForRestServices = new List<IServiceBehavior>() { new IPAddressFilterBehaviorAttribute(Injected.IpFilter.CheckIpAddress), new RestFaultErrorHandler() };
 
 
             #region RestServices

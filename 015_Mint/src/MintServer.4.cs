@@ -380,9 +380,9 @@ namespace Mint
 
             if (args.Exception != null)
             {
-                App.Telemetry.TrackException(new ExceptionTelemetry(args.Exception));
+                ApplicationInsightsWeaver.Logger.Client.TrackException(new ExceptionTelemetry(args.Exception));
             }
-            App.Telemetry.TrackEvent(buffer);
+            ApplicationInsightsWeaver.Logger.Client.TrackEvent(buffer);
 
             if (args.HardwareResetRecommended)
             {

@@ -47,11 +47,19 @@ namespace Utils
 
         private bool IsCallerAllowed()
         {
-            var properties = OperationContext.Current.IncomingMessageProperties;
-            var address = (properties.TryGetValue(RemoteEndpointMessageProperty.Name, out var remote) ? (remote as RemoteEndpointMessageProperty)?.Address : null)
-                ?? MonoCallerAddress(OperationContext.Current.RequestContext);
+            var address = CallerAddress();
             var method = WebOperationContext.Current?.IncomingRequest.Method ?? "";
             return address != null && Filter(address, method);
+        }
+
+        /// <summary>
+        /// The address of the caller of the current operation; null when it is unknown.
+        /// </summary>
+        public static string CallerAddress()
+        {
+            var properties = OperationContext.Current.IncomingMessageProperties;
+            return (properties.TryGetValue(RemoteEndpointMessageProperty.Name, out var remote) ? (remote as RemoteEndpointMessageProperty)?.Address : null)
+                ?? MonoCallerAddress(OperationContext.Current.RequestContext);
         }
 
         /// <summary>

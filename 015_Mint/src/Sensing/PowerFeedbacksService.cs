@@ -118,7 +118,7 @@ namespace Mint.Sensing
 
 			if ( item == null )
 			{
-				throw new WebFaultException<string>( $"Invalid power feedback index. Available: {string.Join( ", ", Feedbacks.Select( d => d.Index ).ToArray() )}"
+				throw RestFault.Create( $"Invalid power feedback index. Available: {string.Join( ", ", Feedbacks.Select( d => d.Index ).ToArray() )}"
 					, HttpStatusCode.NotFound );
 			}
 		}

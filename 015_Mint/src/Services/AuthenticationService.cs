@@ -39,8 +39,7 @@ namespace Mint.Services
 
         private static string GetCallerIP()
         {
-            var ip = (OperationContext.Current.IncomingMessageProperties[System.ServiceModel.Channels.RemoteEndpointMessageProperty.Name] as System.ServiceModel.Channels.RemoteEndpointMessageProperty).Address;
-            return ip;
+            return Utils.IPAddressFilterBehaviorAttribute.CallerAddress();
         }
 
         public async void StartAuthenticationByInterlock()

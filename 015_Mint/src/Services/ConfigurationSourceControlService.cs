@@ -81,7 +81,7 @@ namespace Mint.Services
             {
                 // Only ArgumentException becomes HTTP 404; any other exception reaches the client
                 // as a regular fault.
-                throw new System.ServiceModel.Web.WebFaultException<string>(ex.Message, System.Net.HttpStatusCode.NotFound);
+                throw RestFault.Create(ex.Message, System.Net.HttpStatusCode.NotFound);
             }
 
             // This is outside the try, so IO failures while zipping are not turned into 404.
@@ -115,7 +115,7 @@ namespace Mint.Services
             }
             catch (ArgumentException ex)
             {
-                throw new System.ServiceModel.Web.WebFaultException<string>(ex.Message, System.Net.HttpStatusCode.NotFound);
+                throw RestFault.Create(ex.Message, System.Net.HttpStatusCode.NotFound);
             }
         }
 
@@ -137,7 +137,7 @@ namespace Mint.Services
             }
             catch (ArgumentException ex)
             {
-                throw new System.ServiceModel.Web.WebFaultException<string>(ex.Message, System.Net.HttpStatusCode.NotFound);
+                throw RestFault.Create(ex.Message, System.Net.HttpStatusCode.NotFound);
             }
         }
 
@@ -149,7 +149,7 @@ namespace Mint.Services
             }
             catch (ArgumentException ex)
             {
-                throw new System.ServiceModel.Web.WebFaultException<string>(ex.Message, System.Net.HttpStatusCode.NotFound);
+                throw RestFault.Create(ex.Message, System.Net.HttpStatusCode.NotFound);
             }
         }
 
@@ -161,7 +161,7 @@ namespace Mint.Services
             }
             catch (ArgumentException ex)
             {
-                throw new System.ServiceModel.Web.WebFaultException<string>(ex.Message, System.Net.HttpStatusCode.NotFound);
+                throw RestFault.Create(ex.Message, System.Net.HttpStatusCode.NotFound);
             }
         }
 

@@ -57,7 +57,7 @@ namespace Mint.Services
                     var eth = mixed.Services
                         .FirstOrDefault(d => d is EthMotorBoardServiceV0);
                     if (eth == null)
-                        throw new WebFaultException(HttpStatusCode.BadRequest);
+                        throw RestFault.Create(HttpStatusCode.BadRequest);
                     return SendCommandToEthBoard(command, eth as EthMotorBoardServiceV0);
                 }
                 case EthMotorBoardServiceV0 eth:
@@ -66,7 +66,7 @@ namespace Mint.Services
                 }
             }
 
-            throw new WebFaultException(HttpStatusCode.BadRequest);
+            throw RestFault.Create(HttpStatusCode.BadRequest);
         }
 
         private static PassTroughCommandReponse SendCommandToEthBoard(PassTroughCommand command,
@@ -104,7 +104,7 @@ namespace Mint.Services
                 string preparationIdentifier) //Delete the temporary zip
         {
             if (preparationIdentifier == null || !Guid.TryParseExact(preparationIdentifier, "D", out _))
-                throw new WebFaultException(HttpStatusCode.BadRequest);
+                throw RestFault.Create(HttpStatusCode.BadRequest);
 
             var outputTempFile =
                 TempZipFileFromGUID(preparationIdentifier);
@@ -168,7 +168,7 @@ namespace Mint.Services
 
             result.ServerVersion =
                 new Version(
-                        FileVersionInfo.GetVersionInfo(Process.GetCurrentProcess().MainModule.FileName).FileVersion)
+                        FileVersionInfo.GetVersionInfo(currentAssembly.Location).FileVersion)
                     .ToString();
             result.ServerName = assemblyName.Name;
 
@@ -296,7 +296,7 @@ namespace Mint.Services
                     {
                         //will not wait for reponse, so that we need some delay
                         await Task.Delay(500);
-                        Application.Current.Dispatcher.Invoke(() =>
+                        RunOnUiThread(() =>
                         {
                             Evil.Dispose();
                             Evil.MainAsNewTask();
@@ -320,11 +320,33 @@ namespace Mint.Services
             Task.Factory.StartNew(async () =>
             {
                 Log.Debug("Exiting due to the external request.");
-                await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    ((MainWindow) Application.Current.MainWindow).ExitApplication();
-                }));
+                if (HeadlessStart.IsRunning)
+                    HeadlessStart.RequestStop();
+                else
+                    await ExitWpfApplication();
             });
+        }
+
+        /// <summary>
+        /// Headless (the console start) the action runs here; under the WPF shell on its UI thread.
+        /// WPF is named only in the two methods below: its types cannot load where WPF is absent.
+        /// </summary>
+        private static void RunOnUiThread(Action action)
+        {
+            if (HeadlessStart.IsRunning)
+                action();
+            else
+                InvokeOnWpfDispatcher(action);
+        }
+
+        private static void InvokeOnWpfDispatcher(Action action) => Application.Current.Dispatcher.Invoke(action);
+
+        private static Task ExitWpfApplication()
+        {
+            return Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                ((MainWindow) Application.Current.MainWindow).ExitApplication();
+            })).Task;
         }
 
         public void RestartApplication()

@@ -31,7 +31,7 @@ namespace Mint.Services
         {
             if (!Master.Motors.ContainsKey(motorIndex) || !Master.Motors[motorIndex].IsAvailable)
             {
-                throw new WebFaultException<string>("Invalid motor index. Either no such motor or motor is unavailable", HttpStatusCode.NotFound);
+                throw RestFault.Create("Invalid motor index. Either no such motor or motor is unavailable", HttpStatusCode.NotFound);
             }
         }
 
@@ -486,7 +486,7 @@ namespace Mint.Services
 
             MotorHomingResult result = Master.Motors[motorIndex].LastHomingResult;
             if (result == null)
-                throw new WebFaultException<string>("No reset procedures were performed for this motor.", HttpStatusCode.NotFound);
+                throw RestFault.Create("No reset procedures were performed for this motor.", HttpStatusCode.NotFound);
             var ret = new MotorHomingProcedureResult
             {
                 FailureDescription = result.FailureDescription,

@@ -54,7 +54,7 @@ namespace Mint.Services
         private PresetData FindMatchOrThrow(string guid)
         {
             var item = Data.Items.FirstOrDefault(d => d.GUID == guid);
-            if (item == null) { throw new WebFaultException<string>("Preset with guid " + guid + " does not exist.", HttpStatusCode.NotFound); }
+            if (item == null) { throw RestFault.Create("Preset with guid " + guid + " does not exist.", HttpStatusCode.NotFound); }
             return item;
         }
 
@@ -73,7 +73,7 @@ namespace Mint.Services
             // rejected with 409 Conflict.
             if (opticalSystemData.IsUndefined)
             {
-                throw new WebFaultException<string>("Preset can be saved only if output is set. ", HttpStatusCode.Conflict);
+                throw RestFault.Create("Preset can be saved only if output is set. ", HttpStatusCode.Conflict);
             }
             PresetData snapshot = new PresetData
             {
@@ -219,7 +219,7 @@ namespace Mint.Services
             // reported as 404.
             if (string.IsNullOrWhiteSpace(newConfigGUID))
             {
-                throw new WebFaultException<string>("Configuration with supplied GUID: " + guidOfCOnfigurationToClone + " not found.", HttpStatusCode.NotFound);
+                throw RestFault.Create("Configuration with supplied GUID: " + guidOfCOnfigurationToClone + " not found.", HttpStatusCode.NotFound);
             }
             return newConfigGUID;
         }

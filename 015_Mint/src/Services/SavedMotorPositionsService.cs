@@ -77,7 +77,7 @@ namespace Mint.Services
             // Rejected as HTTP 400 so a REST caller sees the reason instead of a generic fault.
             if(string.IsNullOrWhiteSpace(position.Name))
             {
-                throw new WebFaultException<string>("No position name given.", HttpStatusCode.BadRequest);
+                throw RestFault.Create("No position name given.", HttpStatusCode.BadRequest);
             }
 
             if(string.IsNullOrWhiteSpace(position.Folder))

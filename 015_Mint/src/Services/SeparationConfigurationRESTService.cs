@@ -40,7 +40,7 @@ namespace Mint.Services
 			var path = Combine(ApplicationFolders.ImagesFolder, name);
 			if (!File.Exists(path))
 			{
-				throw new WebFaultException<string>($"Image with name {name} not found.", HttpStatusCode.NotFound);
+				throw RestFault.Create($"Image with name {name} not found.", HttpStatusCode.NotFound);
 			}
 			WebOperationContext.Current.OutgoingResponse.ContentType = MimeMapping.GetMimeMapping(name);
 			return new MemoryStream(File.ReadAllBytes(path));
@@ -70,7 +70,7 @@ namespace Mint.Services
 			var path = Combine(ApplicationFolders.ImagesFolder, names.OldName);
 			if (!File.Exists(path))
 			{
-				throw new WebFaultException<string>($"Image with name {names.OldName} not found.", HttpStatusCode.NotFound);
+				throw RestFault.Create($"Image with name {names.OldName} not found.", HttpStatusCode.NotFound);
 			}
 			var newPath = Combine(ApplicationFolders.ImagesFolder, names.NewName);
 			if (File.Exists(newPath))
@@ -85,7 +85,7 @@ namespace Mint.Services
 			var path = Combine(ApplicationFolders.ImagesFolder, name);
 			if (!File.Exists(path))
 			{
-				throw new WebFaultException<string>($"Image with name {name} not found.", HttpStatusCode.NotFound);
+				throw RestFault.Create($"Image with name {name} not found.", HttpStatusCode.NotFound);
 			}
 			File.Delete(path);
 		}

@@ -67,7 +67,7 @@ namespace Mint.Services
                 // delayed clear is scheduled for them.
                 if (!Master.AllShuters.Any(d => d.Index == target.Index))
                 {
-                    throw new WebFaultException(HttpStatusCode.NotFound);
+                    throw RestFault.Create(HttpStatusCode.NotFound);
                 }
                 // Every call gets its own stamp, so a repeated call with the same key renews the
                 // hold rather than sharing the earlier one.
@@ -102,7 +102,7 @@ namespace Mint.Services
             {
                 if (!Master.AllShuters.Any(d => d.Index == target.Index))
                 {
-                    throw new WebFaultException(HttpStatusCode.NotFound);
+                    throw RestFault.Create(HttpStatusCode.NotFound);
                 }
                 // With -100 as the floor, any timed key for this bare key matches, including one
                 // stamped up to 100 seconds in the future; an empty exact-match string only
@@ -295,7 +295,7 @@ namespace Mint.Services
             {
                 if (!Master.AllShuters.Any(d => d.Index == target.Index))
                 {
-                    throw new WebFaultException(HttpStatusCode.NotFound);
+                    throw RestFault.Create(HttpStatusCode.NotFound);
                 }
                 Master.OpenCloseSpecificShutter(target);
             }
