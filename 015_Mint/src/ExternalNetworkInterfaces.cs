@@ -701,7 +701,9 @@ namespace Mint
         void StartOpticalSystemServices()
         {
             WavelengthServiceHost = CreateHost(new WavelengthService(Injected.WlControl), typeof(IWavelengthService));
-            PresetsServiceHost = CreateHost(new PresetsService(Injected.WlControl, Injected.PresetsData, Injected), typeof(IPresetsService));
+            var presetsService = new PresetsService(Injected.WlControl, Injected.PresetsData, Injected);
+            PresetsServiceHost = CreateHost(presetsService, typeof(IPresetsService));
+            CreateHost(presetsService, typeof(IPublicAPIPresetsService));
             
             // The public wavelength endpoint gets its own WavelengthService instance, which wraps
             // the same wavelength control.

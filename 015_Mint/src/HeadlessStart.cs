@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using CommandLine;
 using Microsoft.ApplicationInsights.Extensibility;
+using Mint.ApplicationRelated.Logging;
 using Serilog;
 using Serilog.Events;
 
@@ -18,9 +19,15 @@ namespace Mint
         private static readonly ManualResetEventSlim Stop = new ManualResetEventSlim();
 
         /// <summary>
-        /// True when this console start runs the process (then there is no WPF shell).
+        /// True when the process runs the server without the WPF shell (this console start, or a
+        /// host that prepared the process the same way).
         /// </summary>
         public static bool IsRunning { get; private set; }
+
+        /// <summary>
+        /// The log file of this run (the file sink's path).
+        /// </summary>
+        public static CaptureFilePathHook LogFile { get; } = new CaptureFilePathHook();
 
         /// <summary>
         /// Ends the console start: the server is stopped with its state saved and the process exits.
@@ -40,6 +47,7 @@ namespace Mint
             TelemetryConfiguration.Active.DisableTelemetry = File.Exists(Path.Combine(ApplicationFolders.ConfigurationFolder, "DoNotTrack"));
             ThreadPool.GetMinThreads(out _, out var completionPortThreads);
             ThreadPool.SetMinThreads(200, completionPortThreads);
+            IsRunning = true;
         }
 
         public static int Main(string[] args)
@@ -51,11 +59,10 @@ namespace Mint
                 .MinimumLevel.Verbose()
                 .WriteTo.File(Path.Combine(ApplicationFolders.LogsFolder, "log_.txt"), LogEventLevel.Verbose,
                     outputTemplate: "[{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} {Level:u3}] {Message:lj}{NewLine}{Exception}",
-                    rollingInterval: RollingInterval.Day, retainedFileCountLimit: 31)
+                    rollingInterval: RollingInterval.Day, retainedFileCountLimit: 31, hooks: LogFile)
                 .WriteTo.Console(LogEventLevel.Information, "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
                 .CreateLogger();
 
-            IsRunning = true;
             Console.CancelKeyPress += (s, e) =>
             {
                 e.Cancel = true;

@@ -26,7 +26,9 @@ namespace UdpLocatorV2
         }
 
         /// <summary>
-        /// Asks the given addresses (null: every local address), each by a datagram to its locator port.
+        /// Asks the given addresses (null: every local address), each by a datagram to its locator port;
+        /// this computer's own addresses are asked once, through the locator group on loopback, so that
+        /// every service on it answers.
         /// </summary>
         public static List<T> Find<T>(T request, List<IPAddress> addresses, int timeoutMs) where T : PeerDescription
         {
@@ -34,7 +36,12 @@ namespace UdpLocatorV2
             var payload = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { request.Identifier, SenderGUID = Guid.NewGuid().ToString() }));
             using (var client = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
             {
-                foreach (var ip in addresses ?? UdpServiceSender.FindAllLocalIPs())
+                client.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, IPAddress.Loopback.GetAddressBytes());
+                var localIPs = UdpServiceSender.FindAllLocalIPs();
+                var targets = (addresses ?? localIPs)
+                    .Select(ip => localIPs.Contains(ip) ? UdpServiceFinderCommon.MulticastIP : ip)
+                    .Distinct();
+                foreach (var ip in targets)
                 {
                     try
                     {

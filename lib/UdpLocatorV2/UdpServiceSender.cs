@@ -13,8 +13,9 @@ using Serilog;
 namespace UdpLocatorV2
 {
     /// <summary>
-    /// Answers discovery requests: listens on the locator port of every local address and replies
-    /// to the caller with its description as JSON when the requested identifier matches.
+    /// Answers discovery requests: listens on the locator port of every local address (and on the
+    /// locator group through loopback) and replies to the caller with its description as JSON when
+    /// the requested identifier matches.
     /// </summary>
     public class UdpServiceSender : IDisposable
     {
@@ -36,6 +37,8 @@ namespace UdpLocatorV2
             listener = new UdpClient();
             listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Client.Bind(new IPEndPoint(IPAddress.Any, UdpServiceFinderCommon.MulticastPort));
+            // Several services on one computer share the port; only a group datagram reaches them all.
+            listener.JoinMulticastGroup(UdpServiceFinderCommon.MulticastIP, IPAddress.Loopback);
             new Thread(ReceiveLoop) { IsBackground = true, Name = "UdpServiceSender" }.Start();
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using Serilog;
@@ -60,16 +61,17 @@ namespace Utils
         }
 
         /// <summary>
-        /// Like InitializeAndStartWebServiceHost, with JSON as the default reply format and no
-        /// size limit on messages. The help page (helpPath, with the sample objects of
-        /// helpObjects) is rendered by the help generator, which is not part of this build.
+        /// Like InitializeAndStartWebServiceHost, with JSON as the default reply format, no
+        /// size limit on messages, and a request without a body read as an empty message. The
+        /// help page (helpPath, with the sample objects of helpObjects) is rendered by the help
+        /// generator, which is not part of this build.
         /// </summary>
         public static WebServiceHost InitializeAndStartWebServiceHostWithNiceHelp(int port, string subAddress, object instance, Type contract, List<IServiceBehavior> behaviors, string helpPath, PremadeObjectFinder helpObjects)
         {
             var host = new WebServiceHost(instance, new Uri("http://localhost:" + port + "/" + subAddress.Trim('/')));
             try
             {
-                var binding = new WebHttpBinding { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue };
+                var binding = new CustomBinding(new EmptyBodyEncodingElement(), new HttpTransportBindingElement { ManualAddressing = true, MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue });
                 var endpoint = host.AddServiceEndpoint(contract, binding, "");
                 endpoint.Behaviors.Add(new WebHttpBehavior { DefaultOutgoingResponseFormat = WebMessageFormat.Json });
                 foreach (var behavior in behaviors ?? new List<IServiceBehavior>())

@@ -2,8 +2,10 @@
 // one port, over UDP (one datagram each way) and TCP (one command per connection). It answers
 // [GET ]FIRMWARE_VERSION and [GET ]HARDWARE_VERSION, and puts "CAN_TRANSMIT id w1 w2" (two
 // big-endian data words) on the simulated CAN bus (SimulatedCanBoard), answering "8 w1 w2" with the
-// reply frame's data, or not at all when no board replied. Other commands get "ERR 1". With
-// AnswersUdp false it stands for a board that takes commands over TCP only.
+// reply frame's data, or not at all when no board replied. Other commands get the board's answer
+// (EthMotorBoardStandIn.Board.cs), or "ERR 1" for one it does not know. With AnswersUdp false it stands
+// for a board that takes commands over TCP only. Made on an address and port 80 it is a whole board:
+// motors, shutters, discovery and bootloader.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -14,22 +16,32 @@ using System.Threading;
 
 namespace CanBusSimulation
 {
-    public class EthMotorBoardStandIn : IDisposable
+    public partial class EthMotorBoardStandIn : IDisposable
     {
-        private readonly UdpClient Udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        private readonly UdpClient Udp;
         private readonly TcpListener Tcp;
 
         public EthMotorBoardStandIn()
+            : this(IPAddress.Loopback, 0)
         {
+        }
+
+        public EthMotorBoardStandIn(IPAddress address, int port)
+        {
+            Udp = new UdpClient(new IPEndPoint(address, port));
             Port = ((IPEndPoint)Udp.Client.LocalEndPoint).Port;
-            Tcp = new TcpListener(IPAddress.Loopback, Port);
+            Tcp = new TcpListener(address, Port);
+            if (port != 0)
+            {
+                StartBoard(address);
+            }
             Tcp.Start();
             new Thread(ServeUdp) { IsBackground = true }.Start();
             new Thread(ServeTcp) { IsBackground = true }.Start();
         }
 
         public int Port { get; }
-        public string Address => "127.0.0.1:" + Port;
+        public string Address => ((IPEndPoint)Udp.Client.LocalEndPoint).Address + ":" + Port;
         public string FirmwareVersion { get; set; } = "4.2";
         public string HardwareVersion { get; set; } = "1.0";
         public bool AnswersUdp { get; set; } = true;
@@ -83,7 +95,7 @@ namespace CanBusSimulation
                 return HardwareVersion + "\r\n";
             var words = command.Split(' ');
             if (words[0] != "CAN_TRANSMIT" || words.Length != 4)
-                return "ERR 1\r\n";
+                return (AnswerBoard(command, words) ?? "ERR 1") + "\r\n";
             var data = words.Skip(2).SelectMany(w => BitConverter.GetBytes(uint.Parse(w, CultureInfo.InvariantCulture)).Reverse()).ToArray();
             var reply = SimulatedCanBoard.Transmit(int.Parse(words[1], CultureInfo.InvariantCulture), data).FirstOrDefault();
             if (reply == null)
@@ -96,6 +108,7 @@ namespace CanBusSimulation
         {
             Udp.Close();
             Tcp.Stop();
+            StopBoard();
         }
     }
 }

@@ -261,11 +261,13 @@ namespace Mint.Sensing
 
         /// <summary>
         /// Explicit implementation, so callers must go through IConfigurationManagerClient to
-        /// clone. The copy holds whatever the JSON round trip restores, including the GUID.
+        /// clone. The copy gets a new GUID, so adding it does not replace the original.
         /// </summary>
         SensingConfiguration IConfigurationManagerClient<SensingConfiguration>.DeepClone()
         {
-            return JsonSerializationHelpers.DeepCloneUsingJsonSerialization<SensingConfiguration>(this);
+            var clone = JsonSerializationHelpers.DeepCloneUsingJsonSerialization<SensingConfiguration>(this);
+            clone.GUID = Guid.NewGuid().ToString();
+            return clone;
         }
     }
 }

@@ -412,7 +412,7 @@ namespace Mint.ServiceClients
 			{
 				using (var writer = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonWriter(ms, System.Text.Encoding.UTF8, true, true, "  "))
 				{
-					var serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(instance.GetType(), System.Reflection.Assembly.GetAssembly(instance.GetType()).GetTypes());
+					var serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(instance.GetType(), KnownTypes(instance.GetType()));
 					serializer.WriteObject(writer, instance);
 					writer.Flush();
 					return System.Text.Encoding.UTF8.GetString(ms.ToArray());
@@ -424,9 +424,26 @@ namespace Mint.ServiceClients
 			using (var ms = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)))
 			{
 				ms.Position = 0;
-				var serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(type, System.Reflection.Assembly.GetAssembly(type).GetTypes());
+				var serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(type, KnownTypes(type));
 				return serializer.ReadObject(ms);
 			}
+		}
+
+		/// <summary>
+		/// The data contracts of the type's assembly that load: the assembly's WPF types don't under Mono.
+		/// </summary>
+		private static System.Collections.Generic.IEnumerable<System.Type> KnownTypes(System.Type type)
+		{
+			System.Type[] types;
+			try
+			{
+				types = type.Assembly.GetTypes();
+			}
+			catch (System.Reflection.ReflectionTypeLoadException e)
+			{
+				types = e.Types;
+			}
+			return System.Linq.Enumerable.Where(types, t => t != null && !t.ContainsGenericParameters && t.IsDefined(typeof(System.Runtime.Serialization.DataContractAttribute), false));
 		}
 	}
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using System.ServiceModel;
 using Mint.Abstractions.Generic;
 using Mint.ConfSourceControl;
@@ -151,6 +152,13 @@ namespace Mint.Services
             {
                 throw RestFault.Create(ex.Message, System.Net.HttpStatusCode.NotFound);
             }
+            // The server reloads from the restored files after the reply has gone out.
+            Task.Run(async () =>
+            {
+                await Task.Delay(500);
+                MintServer.Default.StopAll(true);
+                await MintServer.Default.MainAsNewTask();
+            });
         }
 
         public ConfSourceControlCommitFullInfo CompareTwoCommits(string BaseCommitSha, string BCommitSha)

@@ -201,7 +201,7 @@ namespace Mint.Services
 
         public Stream GetThisRunTracelog()
         {
-            var path = SerilogHelpers.FilePathHook.Path;
+            var path = HeadlessStart.IsRunning ? HeadlessStart.LogFile.Path : WpfLogFilePath();
             if (path == null || !File.Exists(path))
                 return SerializationHelpers.ToStream("Error getting log file");
 
@@ -329,7 +329,7 @@ namespace Mint.Services
 
         /// <summary>
         /// Headless (the console start) the action runs here; under the WPF shell on its UI thread.
-        /// WPF is named only in the two methods below: its types cannot load where WPF is absent.
+        /// WPF is named only in the methods below: its types cannot load where WPF is absent.
         /// </summary>
         private static void RunOnUiThread(Action action)
         {
@@ -338,6 +338,8 @@ namespace Mint.Services
             else
                 InvokeOnWpfDispatcher(action);
         }
+
+        private static string WpfLogFilePath() => SerilogHelpers.FilePathHook.Path;
 
         private static void InvokeOnWpfDispatcher(Action action) => Application.Current.Dispatcher.Invoke(action);
 

@@ -51,7 +51,7 @@ namespace Mint.Services
     }
 
     /// <summary>
-    /// Answers a <see cref="RestFaultException"/> with its status code and its text as a JSON string.
+    /// Answers a <see cref="RestFaultException"/> with its status code and its text (else the code's name) as a JSON string.
     /// </summary>
     internal class RestFaultErrorHandler : IErrorHandler, IServiceBehavior
     {
@@ -61,7 +61,7 @@ namespace Mint.Services
         {
             if (!(error is RestFaultException restFault))
                 return;
-            fault = Message.CreateMessage(version, null, restFault.Detail, new DataContractJsonSerializer(typeof(string)));
+            fault = Message.CreateMessage(version, null, restFault.Detail ?? restFault.Message, new DataContractJsonSerializer(typeof(string)));
             fault.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
             var response = new HttpResponseMessageProperty { StatusCode = restFault.StatusCode };
             response.Headers[HttpResponseHeader.ContentType] = "application/json";

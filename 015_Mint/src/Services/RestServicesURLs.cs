@@ -39,6 +39,7 @@ namespace Mint.Services
         public static string PublicApiSmoothWavelengthSetterService => "PublicAPI/SmoothWavelengthSetter";
         public static string PublicApiAuthenticationService => "PublicAPI/Authentication";
         public static string PublicApiSaveMotorPositionsService => "PublicAPI/SavedMotorPositions";
+        public static string PublicApiPresets => "PublicAPI/" + Presets;
 
         /// <summary>
         /// Only exact type matches count. A class that implements one of these interfaces, or a
@@ -102,6 +103,8 @@ namespace Mint.Services
             // The internal service uses "SavedPositions", but this one uses "SavedMotorPositions".
             if (serviceType == typeof(IPublicAPISavedMotorPositionsService))
                 return PublicApiSaveMotorPositionsService;
+            if (serviceType == typeof(IPublicAPIPresetsService))
+                return PublicApiPresets;
 
 
             throw new ArgumentException("type " + serviceType.FullName + " does not resolve to Rest Url");

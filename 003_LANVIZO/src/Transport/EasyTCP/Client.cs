@@ -1,4 +1,4 @@
-using LANVIZO.Utils;
+using Utils;
 using EasyTcp4;
 using EasyTcp4.ClientUtils;
 using EasyTcp4.Protocols.Tcp;

@@ -5,7 +5,7 @@ using EasyTcp4.ServerUtils;
 
 using EasyTcp4.Protocols.Tcp;
 using System.IO;
-using LANVIZO.Utils;
+using Utils;
 
 namespace LANVIZO.Transport.EasyTCP
 {

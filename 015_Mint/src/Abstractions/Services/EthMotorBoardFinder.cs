@@ -85,6 +85,11 @@ namespace Mint.Abstractions.Services
 
         #endregion
 
+        /// <summary>
+        /// Where the ARP table is read from on Linux.
+        /// </summary>
+        public static string LinuxArpTableFile { get; set; } = "/proc/net/arp";
+
         [Obsolete("this is bad idea if PC is coming online later than board")]
         public static List<IPAddress> FindPossibleBoardIPAddresses()
         {
@@ -104,6 +109,10 @@ namespace Mint.Abstractions.Services
         /// <returns>List of ARP table entries</returns>
         private static List<ArpEntry> GetArpTable()
         {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                return GetArpTableFromProc();
+            }
             int bytesNeeded = 0;
             // The first call with a null buffer only asks for the required size, so
             // ERROR_INSUFFICIENT_BUFFER is the expected reply.
@@ -155,6 +164,32 @@ namespace Mint.Abstractions.Services
             {
                 FreeMibTable(buffer);
             }
+        }
+
+        /// <summary>
+        /// The same table on Linux: /proc/net/arp, one row per line after the header ("IP address, HW type,
+        /// Flags, HW address, Mask, Device"). Flag 0x4 (permanent) is a static entry, 0x2 (complete) a
+        /// dynamic one, anything else is not yet resolved.
+        /// </summary>
+        private static List<ArpEntry> GetArpTableFromProc()
+        {
+            var result = new List<ArpEntry>();
+            foreach (var line in System.IO.File.ReadAllLines(LinuxArpTableFile).Skip(1))
+            {
+                var f = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (f.Length < 4 || !IPAddress.TryParse(f[0], out IPAddress ip))
+                {
+                    continue;
+                }
+                int flags = Convert.ToInt32(f[2], 16);
+                var type = (flags & 0x4) != 0 ? ArpEntryType.Static : (flags & 0x2) != 0 ? ArpEntryType.Dynamic : ArpEntryType.Invalid;
+                var mac = f[3].Split(':').Select(d => Convert.ToByte(d, 16)).ToArray();
+                if (mac.Any(d => d != 0))
+                {
+                    result.Add(new ArpEntry { Address = ip, Mac = mac, Type = type });
+                }
+            }
+            return result;
         }
 
         private static void ArpEntry_add(List<ArpEntry> result2, MIB_IPNETROW row, IPAddress ip)

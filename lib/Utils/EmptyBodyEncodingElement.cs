@@ -1,12 +1,15 @@
-// Part of the Carbide laser stand-in's host: WCF's web encoder, except that a request without a body and
-// content type (a command POST) is read as an empty message, where Mono's encoder throws.
+// WCF's web encoder, except that a request without a body (a PUT/POST command, with or without a content type) is
+// read as an empty message, and a fault is written as its reason's text: Mono's encoder throws on both on a pool
+// thread, which ends the process. Used by RESTHostHelpers; stubs/ compiles this same file for the Carbide laser
+// stand-in's host (internal in both assemblies).
 using System;
 using System.IO;
+using System.Text;
 using System.ServiceModel.Channels;
 
-namespace CarbideLaser
+namespace Utils
 {
-    public class EmptyBodyEncodingElement : MessageEncodingBindingElement
+    internal class EmptyBodyEncodingElement : MessageEncodingBindingElement
     {
         private readonly WebMessageEncodingBindingElement Inner = new WebMessageEncodingBindingElement();
 
@@ -79,7 +82,10 @@ namespace CarbideLaser
 
             public override Message ReadMessage(Stream stream, int maxSizeOfHeaders, string contentType)
             {
-                return contentType == null ? Message.CreateMessage(MessageVersion.None, (string)null) : Inner.ReadMessage(stream, maxSizeOfHeaders, contentType);
+                var body = new MemoryStream();
+                stream.CopyTo(body);
+                body.Position = 0;
+                return contentType == null || body.Length == 0 ? Message.CreateMessage(MessageVersion.None, (string)null) : Inner.ReadMessage(body, maxSizeOfHeaders, contentType);
             }
 
             public override Message ReadMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType)
@@ -89,6 +95,14 @@ namespace CarbideLaser
 
             public override void WriteMessage(Message message, Stream stream)
             {
+                if (message.IsFault)
+                {
+                    // Mono's encoder cannot write the fault of an unhandled error either, and throws on
+                    // the same pool thread: the fault's reason goes out as text.
+                    var text = Encoding.UTF8.GetBytes(MessageFault.CreateFault(message, int.MaxValue).Reason.GetMatchingTranslation().Text);
+                    stream.Write(text, 0, text.Length);
+                    return;
+                }
                 Inner.WriteMessage(message, stream);
             }
 
