@@ -41,7 +41,7 @@ namespace Mint.Tests.Mint.Server
 
         private static void WaitUntil(Func<bool> done)
         {
-            for (int i = 0; i < 100 && !done(); i++)
+            for (int i = 0; i < 300 && !done(); i++)
                 Thread.Sleep(30);
         }
 
@@ -59,6 +59,8 @@ namespace Mint.Tests.Mint.Server
         private void WithBeam(Action action)
         {
             Call("Optical/WavelengthControl/Output", "PUT", "{\"Interaction\":\"SIG\",\"Wavelength\":1300}");
+            // The shutter opens only once the output is set (slow on the first setting after a restart).
+            WaitUntil(() => !ServerFixture.Server.WlControl.OutputSnapshot.IsWavelengthSettingInProgress);
             Call("ShutterInterlock/OpenShutter", "PUT", "{}");
             Call("LaserControl/EnableOutput", "POST", "{}");
             try
