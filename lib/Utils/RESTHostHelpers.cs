@@ -68,25 +68,8 @@ namespace Utils
         /// </summary>
         public static WebServiceHost InitializeAndStartWebServiceHostWithNiceHelp(int port, string subAddress, object instance, Type contract, List<IServiceBehavior> behaviors, string helpPath, PremadeObjectFinder helpObjects)
         {
-            var host = new WebServiceHost(instance, new Uri("http://localhost:" + port + "/" + subAddress.Trim('/')));
-            try
-            {
-                var binding = new CustomBinding(new EmptyBodyEncodingElement(), new HttpTransportBindingElement { ManualAddressing = true, MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue });
-                var endpoint = host.AddServiceEndpoint(contract, binding, "");
-                endpoint.Behaviors.Add(new WebHttpBehavior { DefaultOutgoingResponseFormat = WebMessageFormat.Json });
-                foreach (var behavior in behaviors ?? new List<IServiceBehavior>())
-                {
-                    host.Description.Behaviors.Add(behavior);
-                }
-                host.Open();
-                return host;
-            }
-            catch (Exception e)
-            {
-                Log.Error(e, "REST host on port " + port + " could not be started.");
-                host.Abort();
-                return null;
-            }
+            var binding = new CustomBinding(new EmptyBodyEncodingElement(), new HttpTransportBindingElement { ManualAddressing = true, MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue });
+            return OpenHost(port, subAddress, instance, contract, behaviors, binding, new WebHttpBehavior { DefaultOutgoingResponseFormat = WebMessageFormat.Json });
         }
 
         /// <summary>
@@ -95,10 +78,17 @@ namespace Utils
         /// </summary>
         public static WebServiceHost InitializeAndStartWebServiceHost(int port, string subAddress, object instance, Type contract, List<IServiceBehavior> behaviors)
         {
+            return OpenHost(port, subAddress, instance, contract, behaviors, new WebHttpBinding(), null);
+        }
+
+        private static WebServiceHost OpenHost(int port, string subAddress, object instance, Type contract, List<IServiceBehavior> behaviors, Binding binding, WebHttpBehavior webBehavior)
+        {
             var host = new WebServiceHost(instance, new Uri("http://localhost:" + port + "/" + subAddress.Trim('/')));
             try
             {
-                host.AddServiceEndpoint(contract, new WebHttpBinding(), "");
+                var endpoint = host.AddServiceEndpoint(contract, binding, "");
+                if (webBehavior != null)
+                    endpoint.Behaviors.Add(webBehavior);
                 foreach (var behavior in behaviors ?? new List<IServiceBehavior>())
                 {
                     host.Description.Behaviors.Add(behavior);
