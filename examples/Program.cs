@@ -26,9 +26,10 @@ namespace Examples
                 case "mint": return MintExample.Run(rest);
                 case "canproviders": return CanProvidersExample.Run(rest);
                 case "evmeviahardware": return EvmeViaHardwareExample.Run(rest);
+                case "ethboard": return EthBoardExample.Run(rest);
                 default:
                     Console.WriteLine("usage: mono Examples.exe <part> [arguments]");
-                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos, yadp, propertyeditor, mint, canproviders, evmeviahardware");
+                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos, yadp, propertyeditor, mint, canproviders, evmeviahardware, ethboard");
                     return 1;
             }
         }
