@@ -29,7 +29,7 @@ namespace PowerMeters
         /// <summary>
         /// How long GetPower waits for a pushed reading before the meter counts as lost.
         /// </summary>
-        public TimeSpan PushTimeout { get; set; } = TimeSpan.FromSeconds(5);
+        private TimeSpan PushTimeout { get; } = TimeSpan.FromSeconds(5);
 
         /// <summary>
         /// Time stamp of the last reading as the server took it.

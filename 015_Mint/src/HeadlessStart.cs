@@ -80,7 +80,6 @@ namespace Mint
             if (parameters.AutoStart)
                 server.MainAsNewTask().Wait();
             Stop.Wait();
-            server.StopAll(true);
             server.Dispose();
             Log.CloseAndFlush();
             return 0;

@@ -385,21 +385,7 @@ namespace Mint
 
         FullLaserState IPowerMetersServiceInjection.LaserState => LaserControl.GetStatus();
 
-        ShutterInterlockState IPowerMetersServiceInjection.Shutters
-        {
-            get
-            {
-                var state = new ShutterInterlockState
-                {
-                    IsInterlockOpen = ShutterInterlock.IsInterlockOpen,
-                    IsShutterOpen = ShutterInterlock.IsShutterOpen,
-                    IsShutterTemporarilyClosedDueSafetyReasons = ShutterInterlock.IsShutterClosedUntilNotice,
-                    IsShutterOpenIgnoringTemporarily = ShutterInterlock.ShutterStateExceptUntilNotice
-                };
-                state.Shutters.AddRange(ShutterInterlock.AllShuters);
-                return state;
-            }
-        }
+        ShutterInterlockState IPowerMetersServiceInjection.Shutters => new ShutterInterlockService().GetState();
 
         string IPowerMetersServiceInjection.CurrentlyActiveOpticalConfigurationName => OpticalDevicesConf.Name;
 

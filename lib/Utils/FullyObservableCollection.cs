@@ -12,18 +12,6 @@ namespace Utils
     {
         public event System.EventHandler<ItemPropertyChangedEventArgs> ItemPropertyChanged;
 
-        public FullyObservableCollection()
-        {
-        }
-
-        public FullyObservableCollection(IEnumerable<T> items) : base(items)
-        {
-            foreach (var item in this)
-            {
-                item.PropertyChanged += Item_PropertyChanged;
-            }
-        }
-
         public void AddRange(IEnumerable<T> items)
         {
             foreach (var item in items)

@@ -1,5 +1,5 @@
 // Stands in for Accord.NET's BrentSearch (Accord.Math.Optimization, not served for this use): finds a
-// minimum of a one-variable function on [LowerBound, UpperBound] by Brent's method (golden section with
+// minimum of a one-variable function between the two bounds by Brent's method (golden section with
 // parabolic steps).
 using System;
 
@@ -8,20 +8,18 @@ namespace Accord.Math.Optimization
     public class BrentSearch
     {
         private readonly Func<double, double> function;
+        private readonly double lowerBound;
+        private readonly double upperBound;
         private readonly int maxIterations;
 
         public BrentSearch(Func<double, double> function, double lowerBound, double upperBound, double tol = 1e-6, int maxIterations = 500)
         {
             this.function = function;
-            LowerBound = lowerBound;
-            UpperBound = upperBound;
+            this.lowerBound = lowerBound;
+            this.upperBound = upperBound;
             Tolerance = tol;
             this.maxIterations = maxIterations;
         }
-
-        public double LowerBound { get; set; }
-
-        public double UpperBound { get; set; }
 
         public double Tolerance { get; set; }
 
@@ -35,7 +33,7 @@ namespace Accord.Math.Optimization
         public bool Minimize()
         {
             const double golden = 0.3819660112501051;
-            double a = System.Math.Min(LowerBound, UpperBound), b = System.Math.Max(LowerBound, UpperBound);
+            double a = System.Math.Min(lowerBound, upperBound), b = System.Math.Max(lowerBound, upperBound);
             if (double.IsNaN(a) || double.IsInfinity(a) || double.IsNaN(b) || double.IsInfinity(b))
             {
                 return false;

@@ -13,7 +13,6 @@ namespace Unosquare.Labs.EmbedIO
     public enum RoutingStrategy
     {
         Wildcard,
-        Regex,
     }
 
     public class WebServer : IDisposable

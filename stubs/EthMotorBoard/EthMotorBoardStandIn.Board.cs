@@ -2,11 +2,11 @@
 // 127.0.0.2: the commands of the product's EthTopasBoard client on port 80 ("GET POSITION 0",
 // "GOTO 0 1000", "SET SHUTTER 0 1", ...), with a simple motor model per socket (constant speed from
 // MAX_SPEED, a left switch at physical 0 and a right one at Travel that stop the motor when enabled),
-// shutters, interlock, board name; the discovery reply (UdpLocatorV2 JSON on port 47686); and the
+// shutters, a closed interlock, board name; the discovery reply (UdpLocatorV2 JSON on port 47686); and the
 // bootloader: PREPARE_BOOTLOADER, TFTP write on port 69 into the slave flash, CRC-8 and copy commands
 // on port 1574, SYSTEM_RESET that starts the copied firmware (its version in the image's last 4 bytes).
 // With Identifier "ThermoLogger" it stands for the ThermoLogger board (same protocol), whose two
-// temperature/humidity sensors answer "GET SENSORS <channel>" from Temperatures and Humidities.
+// temperature/humidity sensors answer "GET SENSORS <channel>" with fixed readings.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -43,17 +43,16 @@ namespace CanBusSimulation
 
         public string Identifier { get; set; } = "EthMotorBoard";
         public string BoardName { get; set; } = "";
-        public double[] Temperatures { get; set; } = { 21.5, double.NaN };
-        public double[] Humidities { get; set; } = { 40, double.NaN };
-        public string BootloaderVersion { get; set; } = "4.20";
-        public bool IsInBootloaderMode { get; private set; }
+        private readonly double[] Temperatures = { 21.5, double.NaN };
+        private readonly double[] Humidities = { 40, double.NaN };
+        private string BootloaderVersion = "4.20";
+        private bool IsInBootloaderMode;
         public double[] Shutters { get; } = new double[2];
-        public bool InterlockOpen { get; set; }
 
         /// <summary>
         /// Physical distance between the two limit switches, in steps.
         /// </summary>
-        public double Travel { get; set; } = 200000;
+        private const double Travel = 200000;
 
         private static string Inv(FormattableString s) => FormattableString.Invariant(s);
 
@@ -233,7 +232,7 @@ namespace CanBusSimulation
                 case "GET MOTOR_COUNT": return Motors.Length.ToString(CultureInfo.InvariantCulture);
                 case "GET SHUTTERS": return Inv($"{{\"Shutter0\": {Shutters[0]}, \"Shutter1\": {Shutters[1]}}}");
                 case "SET SHUTTER": Shutters[s] = n[3]; return "ERR 0";
-                case "GET INTERLOCK": return InterlockOpen ? "1" : "0";
+                case "GET INTERLOCK": return "0"; // the interlock input stays closed
                 case "GET ALL":
                     return w[2] == "POSITION" ? All(Counter) : w[2] == "STATUS" ? All(Status) : "[" + string.Join(",", Motors.Select(SwitchJson)) + "]";
                 case "GET POSITION": return Counter(m).ToString(CultureInfo.InvariantCulture);

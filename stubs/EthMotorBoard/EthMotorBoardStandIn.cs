@@ -43,7 +43,7 @@ namespace CanBusSimulation
         public int Port { get; }
         public string Address => ((IPEndPoint)Udp.Client.LocalEndPoint).Address + ":" + Port;
         public string FirmwareVersion { get; set; } = "4.2";
-        public string HardwareVersion { get; set; } = "1.0";
+        private const string HardwareVersion = "1.0";
         public bool AnswersUdp { get; set; } = true;
 
         private void ServeUdp()

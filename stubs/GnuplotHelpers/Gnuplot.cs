@@ -16,8 +16,6 @@ namespace GnuplotHelpers.PlotterLib
         public enum PlotMarkersType
         {
             Line,
-            Points,
-            LinePoints,
         }
 
         public class AxisOptions
@@ -44,7 +42,6 @@ namespace GnuplotHelpers.PlotterLib
             public bool CreateMirroringY2Axis { get; set; }
             public bool LeaveTemporaryFiles { get; set; }
             public List<string> AdditionalCommandsToInsert { get; set; } = new List<string>();
-            public string GnuplotExecutable { get; set; } = "gnuplot";
 
             /// <summary>
             /// The resolution at which an image of the given pixel width fills the width of an A4
@@ -108,7 +105,6 @@ namespace GnuplotHelpers.PlotterLib
                         AppendAxis(script, "y2", options.Y2AxisOptions);
                     }
                     options.AdditionalCommandsToInsert.ForEach(c => script.AppendLine(c));
-                    var style = options.PlotType == PlotMarkersType.Line ? "lines" : options.PlotType == PlotMarkersType.Points ? "points" : "linespoints";
                     var plots = new List<string>();
                     for (var i = 0; i < data.Plots.Count; i++)
                     {
@@ -116,12 +112,12 @@ namespace GnuplotHelpers.PlotterLib
                         var file = Path.Combine(folder, "data" + i + ".txt");
                         File.WriteAllLines(file, plot.X.Zip(plot.Y, (x, y) => x.ToString("R", CultureInfo.InvariantCulture) + "\t" + y.ToString("R", CultureInfo.InvariantCulture)));
                         var color = string.IsNullOrWhiteSpace(plot.ColorCode) ? "" : " lc rgb '" + plot.ColorCode + "'";
-                        plots.Add("'" + Escape(file) + "' using 1:2 with " + style + " lw " + options.PlotLineWidth.ToString(CultureInfo.InvariantCulture) + color + " title '" + Escape(plot.Title) + "'");
+                        plots.Add("'" + Escape(file) + "' using 1:2 with lines lw " + options.PlotLineWidth.ToString(CultureInfo.InvariantCulture) + color + " title '" + Escape(plot.Title) + "'");
                     }
                     script.AppendLine("plot " + string.Join(", ", plots));
                     var scriptFile = Path.Combine(folder, "plot.gp");
                     File.WriteAllText(scriptFile, script.ToString());
-                    Run(options.GnuplotExecutable, scriptFile);
+                    Run("gnuplot", scriptFile);
                 }
                 finally
                 {

@@ -11,11 +11,8 @@ namespace PostSharp.Aspects
     {
         public MethodExecutionArgs(object instance, Arguments arguments)
         {
-            Instance = instance;
             Arguments = arguments;
         }
-
-        public object Instance { get; }
 
         public Arguments Arguments { get; }
 

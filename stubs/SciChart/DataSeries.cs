@@ -9,7 +9,6 @@ namespace SciChart.Charting.Model.DataSeries
 {
     public enum RangeMode
     {
-        None,
         ZoomToFit,
     }
 

@@ -12,16 +12,6 @@ namespace SciChart.Data.Model
 
     public class DateRange : IRange
     {
-        public DateRange()
-        {
-        }
-
-        public DateRange(DateTime min, DateTime max)
-        {
-            Min = min;
-            Max = max;
-        }
-
         public IComparable Min { get; set; } = DateTime.MinValue;
         public IComparable Max { get; set; } = DateTime.MinValue;
     }

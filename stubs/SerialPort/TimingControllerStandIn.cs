@@ -13,9 +13,9 @@ namespace SerialDeviceSimulation
 {
     public class TimingControllerStandIn : PtySerialDevice
     {
-        public string HardwareVersion { get; set; } = "HV1";
-        public string FirmwareVersion { get; set; } = "FW2";
-        public int Channels { get; set; } = 4;
+        private const string HardwareVersion = "HV1";
+        private const string FirmwareVersion = "FW2";
+        private const int Channels = 4;
         public Dictionary<string, int> Values { get; } = new Dictionary<string, int>();
 
         public TimingControllerStandIn()

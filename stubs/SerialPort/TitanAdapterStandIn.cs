@@ -13,8 +13,8 @@ namespace SerialDeviceSimulation
 {
     public class TitanAdapterStandIn : PtySerialDevice
     {
-        public int SerialNumber { get; set; } = 1234;
-        public string Version { get; set; } = "1013";
+        public int SerialNumber { get; } = 1234;
+        private const string Version = "1013";
         private bool Timestamps;
 
         protected override byte[] Answer(string command)

@@ -40,10 +40,8 @@ namespace TotalPhase
 
         public struct km_can_info_t
         {
-            public ulong timestamp;
             public uint status;
             public uint events;
-            public km_can_ch_t channel;
         }
 
         private class km_can_packet_and_data

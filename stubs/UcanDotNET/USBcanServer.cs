@@ -23,7 +23,6 @@ namespace UcanDotNET
             public byte m_bFF;
             public byte m_bDLC;
             public byte[] m_bData;
-            public int m_dwTime;
         }
 
         public struct tUcanHardwareInfoEx
@@ -36,7 +35,6 @@ namespace UcanDotNET
 
         public struct tUcanChannelInfo
         {
-            public int m_dwBaudrate;
         }
 
         public bool IsHardwareInitialized { get; private set; }
@@ -71,7 +69,6 @@ namespace UcanDotNET
             hardwareInfo.m_dwFwVersionEx = 0x00030205;
             hardwareInfo.m_bDeviceNr = 0;
             hardwareInfo.m_UcanHandle = 1;
-            channel0Info.m_dwBaudrate = 1000000;
             return USBCAN_SUCCESSFUL;
         }
 

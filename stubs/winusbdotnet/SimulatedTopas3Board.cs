@@ -24,7 +24,7 @@ namespace winusbdotnet
         }
 
         public string SerialNumber { get; }
-        public bool ShutterOpen { get; private set; }
+        private bool ShutterOpen;
 
         public static List<SimulatedTopas3Board> Boards
         {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using System.Threading;
 using BasicLaserInterface;
 using CarbideLaser;
 using EvmeVia.Hardware.Carbide.RestAPI;
@@ -22,6 +21,7 @@ namespace Mint.Tests.Carbide
 
     /// <summary>
     /// CarbideControl against the product's demo device served on 127.0.0.1 (a fresh one per test).
+    /// DemoCarbide runs as the program's Fake laser in Server/ScanLaserSensingTests.
     /// </summary>
     public class CarbideControlTests : IDisposable
     {
@@ -82,29 +82,20 @@ namespace Mint.Tests.Carbide
 
             Assert.Equal(LaserStatus.GoingToStandby, laser.GetBasicData().ActualStatus);
         }
+    }
 
+    /// <summary>
+    /// Apart from the tests above: a host that is opened and closed without a request can hold its
+    /// Close for a minute under Mono.
+    /// </summary>
+    public class CarbideControlHelperTests
+    {
         [Fact]
         public void StateNamesMapToStatusWithUnknownNamesAsError()
         {
             Assert.Equal(LaserStatus.Standby, CarbideControlHelper.ParseStateNameToStatus("StateStandingBy"));
             Assert.Equal(LaserStatus.Operational, CarbideControlHelper.ParseStateNameToStatus("OperationalState"));
             Assert.Equal(LaserStatus.Error, CarbideControlHelper.ParseStateNameToStatus("InFieldUpdate"));
-        }
-
-        [Fact]
-        public void DemoCarbideAppliesAPresetAfterHousekeeping()
-        {
-            var demo = new DemoCarbide();
-            demo.ExecutePreset(1);
-            Assert.Equal(LaserStatus.Housekeeping, demo.GetBasicData().ActualStatus);
-
-            Thread.Sleep(2300);
-            var data = demo.GetBasicData();
-            Assert.Equal(LaserStatus.Operational, data.ActualStatus);
-            Assert.Equal(1, data.SelectedPresetIndex);
-            Assert.Equal(2, data.PulsePickerDivider);
-            Assert.InRange(data.RepetitionRate, 49, 51);
-            Assert.InRange(data.Power, 4.8, 5.2);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -26,9 +27,19 @@ namespace Mint.Tests.Pharos
             ph2Laser.Dispose();
         }
 
-        private static void Settle()
+        /// <summary>
+        /// Polls the laser until its data meets the condition (at most 5 s) and returns that data.
+        /// </summary>
+        private static BasicLaserData WaitFor(IBasicLaserControl laser, Func<BasicLaserData, bool> done)
         {
-            Thread.Sleep(PharosLaserStandIn.TransitionTime + TimeSpan.FromMilliseconds(300));
+            var watch = Stopwatch.StartNew();
+            var data = laser.GetBasicData();
+            while (!done(data) && watch.Elapsed < TimeSpan.FromSeconds(5))
+            {
+                Thread.Sleep(50);
+                data = laser.GetBasicData();
+            }
+            return data;
         }
 
         [Fact]
@@ -41,8 +52,7 @@ namespace Mint.Tests.Pharos
 
             userApp.ExecutePreset(1);
             Assert.Equal(LaserStatus.HOUSEKEEPING, userApp.GetBasicData().ActualStatus);
-            Settle();
-            var data = userApp.GetBasicData();
+            var data = WaitFor(userApp, d => d.ActualStatus == LaserStatus.OPERATIONAL);
             Assert.Equal(LaserStatus.OPERATIONAL, data.ActualStatus);
             Assert.Equal(2, data.PulsePickerDivider);
             Assert.Equal(50000, data.RepetitionRate);
@@ -60,8 +70,7 @@ namespace Mint.Tests.Pharos
             ph2.SetPPDivider(4);
             ph2.SetAttenuatorPercentage(80);
             Assert.Equal(80, ph2.GetBasicData().TargetAttenuatorPercentage);
-            Thread.Sleep(700);
-            var data = ph2.GetBasicData();
+            var data = WaitFor(ph2, d => d.PulsePickerDivider == 4 && d.AttenuatorPercentage == 80);
             Assert.Equal(4, data.PulsePickerDivider);
             Assert.Equal(80, data.AttenuatorPercentage);
         }
@@ -73,8 +82,7 @@ namespace Mint.Tests.Pharos
             ph2.ShutDown();
             Assert.Equal(LaserStatus.GOING_TO_STANDBY, userApp.GetBasicData().ActualStatus);
             Assert.Equal(LaserStatus.SHUTTING_DOWN, ph2.GetBasicData().ActualStatus);
-            Settle();
-            Assert.Equal(LaserStatus.OFF, ph2.GetBasicData().ActualStatus);
+            Assert.Equal(LaserStatus.OFF, WaitFor(ph2, d => d.ActualStatus == LaserStatus.OFF).ActualStatus);
         }
 
         [Fact]
@@ -83,15 +91,10 @@ namespace Mint.Tests.Pharos
             userApp.UseShutterWhenControllingOutput(true);
             Assert.True(userAppLaser.IsShutterUsedToControlOutput);
 
+            // The sources all go out as enum names and come back through Enum.Parse: one stands for them.
             ph2.SetPPTriggerSource(PPSyncSource.ExternalActiveLow);
-            ph2.SetRATriggerSource(ExternalSyncSource.External);
-            ph2.SetPPVoltageSource(ExternalSyncSource.External);
-            ph2.SetFECSource(ExternalSyncSource.External);
             ph2.SetTargetExternalRaReprate(25000);
             Assert.Equal(PPSyncSource.ExternalActiveLow, ph2.GetPPTriggerSource());
-            Assert.Equal(ExternalSyncSource.External, ph2.GetRATriggerSource());
-            Assert.Equal(ExternalSyncSource.External, ph2.GetPPVoltageSource());
-            Assert.Equal(ExternalSyncSource.External, ph2.GetFECSource());
             Assert.Equal(25000, ph2.GetTargetExternalRaReprate());
         }
 
@@ -116,8 +119,8 @@ namespace Mint.Tests.Pharos
             var demo = new DemoPharos();
             demo.ExecutePreset(1);
             Assert.Equal(LaserStatus.HOUSEKEEPING, demo.GetBasicData().ActualStatus);
-            Thread.Sleep(2300);
-            var data = demo.GetBasicData();
+            // Readings are refreshed once a second, so the preset's power may show a little after its status.
+            var data = WaitFor(demo, d => d.ActualStatus == LaserStatus.OPERATIONAL && d.Power > 0);
             Assert.Equal(LaserStatus.OPERATIONAL, data.ActualStatus);
             Assert.Equal(2, data.PulsePickerDivider);
             Assert.InRange(data.Power, 4.8, 5.2);

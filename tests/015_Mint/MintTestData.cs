@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
 using Mint.Abstractions;
 using Mint.Configuration;
 using Mint.OpticalSystem;
@@ -27,5 +30,16 @@ namespace Mint.Tests.Mint
         public static OpticalDevicesConfiguration Optical => LoadManager().ActiveConfiguration;
 
         public static Dictionary<int, List<NamedMotorPosition>> NoNames => new Dictionary<int, List<NamedMotorPosition>>();
+
+        /// <summary>
+        /// Polls the condition until it holds, for at most ms milliseconds; returns whether it holds.
+        /// </summary>
+        public static bool WaitUntil(Func<bool> done, int ms = 5000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < ms)
+                Thread.Sleep(20);
+            return done();
+        }
     }
 }

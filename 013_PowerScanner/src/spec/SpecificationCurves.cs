@@ -250,7 +250,7 @@ namespace PowerScanner.src.spec
             {
                 AzureTried = true;
 
-                string raw = TryGetHTTPContent("https://updater.vendor.example/opatester/take00/curves/Spec.json");
+                string raw = string.IsNullOrWhiteSpace(SpecUrl) ? "" : TryGetHTTPContent(SpecUrl);
                 if (!string.IsNullOrWhiteSpace(raw))
                 {
                     AzureSpec = raw;

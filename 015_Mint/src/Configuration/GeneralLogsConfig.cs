@@ -10,8 +10,6 @@ namespace Mint.Configuration
         /// </summary>
         public string Alias { get; set; } = "";
 
-        public string DeviceName { get; set; } = "";
-
         /// <summary>
         /// Folder under which every logger writes.
         /// </summary>

@@ -135,6 +135,10 @@ internal class MixedHardwareMotorsService : MotorBoardMotorsServiceBase, IDispos
         }
     }
 
+    public MixedHardwareMotorsService() : base(null, null)
+    {
+    }
+
     /// <summary>
     /// Chooses the shutter and interlock implementation from the boards fitted. Only Eth_V0 and
     /// Topas3_V0 boards can carry shutters. A board with no motor counts as Demo and is filtered

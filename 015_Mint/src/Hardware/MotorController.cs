@@ -556,12 +556,6 @@ namespace Mint.Hardware
         }
 
 
-        /// <summary>
-        /// Nothing in the program turns position control off, so there is nothing to send.
-        /// </summary>
-        protected override void SetMotorIsPositionControlEnabled()
-        {
-        }
         protected override void SetMotorAcceleration()
         {
             ClientService.SetMotorAcceleration(Index, _acceleration);

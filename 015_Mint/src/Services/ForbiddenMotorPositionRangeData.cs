@@ -4,6 +4,8 @@ using System.Runtime.Serialization;
 using System.Security.Principal;
 using Mint.Abstractions;
 using Mint.Abstractions.Generic;
+using Mint.ConfSourceControl;
+using Mint.Sensing;
 using Mint.Services;
 using Newtonsoft.Json;
 using PostSharp.Patterns.Diagnostics;

@@ -1,5 +1,3 @@
-using System;
-using System.Diagnostics;
 using System.Threading;
 using Xunit;
 
@@ -12,33 +10,9 @@ namespace Mint.Tests.Mint
         /// </summary>
         private static bool IsOpenAfterBoardReport(ShutterInterlockController shutter, bool expected)
         {
-            var watch = Stopwatch.StartNew();
-            while (shutter.IsShutterOpen != expected && watch.Elapsed < TimeSpan.FromSeconds(2))
-                Thread.Sleep(20);
+            MintTestData.WaitUntil(() => shutter.IsShutterOpen == expected, 2000);
             Thread.Sleep(120);
             return shutter.IsShutterOpen;
-        }
-
-        [Fact]
-        public void ForbiddenRangeClosesTheOpenShutterUntilTheMotorLeavesIt()
-        {
-            using (var rig = new DemoRig())
-            {
-                var shutter = rig.ShutterInterlock;
-                shutter.IsShutterOpen = true;
-                Assert.True(IsOpenAfterBoardReport(shutter, true));
-
-                shutter.CloseShutterUntilNotice("Motor 0 (M0) is in forbidden range.", CloseShutterReason.MotorForbiddenRange, 0);
-                shutter.IsShutterOpen = true;
-
-                Assert.False(IsOpenAfterBoardReport(shutter, false));
-                Assert.True(shutter.IsShutterClosedUntilNotice);
-
-                shutter.EndCloseShutterUntilNotice("Motor 0 (M0) is in forbidden range.");
-
-                Assert.True(IsOpenAfterBoardReport(shutter, true));
-                Assert.False(shutter.IsShutterClosedUntilNotice);
-            }
         }
 
         [Fact]
@@ -48,14 +22,20 @@ namespace Mint.Tests.Mint
             {
                 var shutter = rig.ShutterInterlock;
                 shutter.IsShutterOpen = true;
+                Assert.True(IsOpenAfterBoardReport(shutter, true));
+
                 shutter.CloseShutterUntilNotice("in range", CloseShutterReason.MotorForbiddenRange, 0);
                 shutter.CloseShutterUntilNotice("homing", CloseShutterReason.MotorHoming, 1);
+                shutter.IsShutterOpen = true;
+                Assert.False(IsOpenAfterBoardReport(shutter, false));
 
                 shutter.EndCloseShutterUntilNotice("in range");
                 Assert.False(IsOpenAfterBoardReport(shutter, false));
+                Assert.True(shutter.IsShutterClosedUntilNotice);
 
                 shutter.EndCloseShutterUntilNotice("homing");
                 Assert.True(IsOpenAfterBoardReport(shutter, true));
+                Assert.False(shutter.IsShutterClosedUntilNotice);
             }
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -17,16 +16,6 @@ namespace Mint.Tests.Mint
 {
     public class EthBoardV0Tests
     {
-        internal static bool WaitFor(Func<bool> condition, int ms = 5000)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < ms)
-            {
-                Thread.Sleep(20);
-            }
-            return condition();
-        }
-
         /// <summary>
         /// A firmware image whose last four bytes carry the version (major, minor, build in bytes 2, 1, 0).
         /// </summary>
@@ -74,13 +63,13 @@ namespace Mint.Tests.Mint
                 Assert.True(service.Connect());
                 // 4.2 is older than the shipped 4.5 image: it went over TFTP and the board restarted with it.
                 Assert.Equal("4.5.0", board.FirmwareVersion);
-                Assert.True(WaitFor(() => motor.IsAvailable && motor.ActualPosition == 1000));
+                Assert.True(MintTestData.WaitUntil(() => motor.IsAvailable && motor.ActualPosition == 1000));
 
                 motor.TargetPositionInUnits = 20;
-                Assert.True(WaitFor(() => motor.ActualPosition == 2000));
+                Assert.True(MintTestData.WaitUntil(() => motor.ActualPosition == 2000));
 
                 motor.TargetPosition = 90000;
-                Assert.True(WaitFor(() => motor.ActualPosition > 3000));
+                Assert.True(MintTestData.WaitUntil(() => motor.ActualPosition > 3000));
                 motor.StopMoving();
                 Thread.Sleep(300);
                 int stoppedAt = motor.ActualPosition;
@@ -89,15 +78,15 @@ namespace Mint.Tests.Mint
                 Assert.InRange(stoppedAt, 3000, 60000);
 
                 motor.StartHoming();
-                Assert.True(WaitFor(() => motor.LastHomingResult != null, 15000));
+                Assert.True(MintTestData.WaitUntil(() => motor.LastHomingResult != null, 15000));
                 Assert.True(motor.LastHomingResult.IsSuccess);
 
                 shutters.Connect();
                 shutters.SetHasPositionSensor(0, true);
                 shutters.OpenCloseShutter(0, true);
-                Assert.True(WaitFor(() => !shutters.AreAllShuttersStrictlyClosed()));
+                Assert.True(MintTestData.WaitUntil(() => !shutters.AreAllShuttersStrictlyClosed()));
                 shutters.OpenCloseShutter(0, false);
-                Assert.True(WaitFor(() => shutters.AreAllShuttersStrictlyClosed()));
+                Assert.True(MintTestData.WaitUntil(() => shutters.AreAllShuttersStrictlyClosed()));
             }
             EthMotorBoardFinder.LinuxArpTableFile = "/proc/net/arp";
         }

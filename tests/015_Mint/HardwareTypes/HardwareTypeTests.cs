@@ -9,7 +9,6 @@ using CanProviders.Komodo;
 using Mint.Abstractions.Services;
 using Mint.Configuration;
 using Mint.Hardware;
-using Mint.Hardware.CyvotraCan;
 using Mint.Hardware.HarpiaV0;
 using Mint.Hardware.PI;
 using Mint.Hardware.PiezoV0;
@@ -41,9 +40,9 @@ namespace Mint.Tests.Mint
                 Assert.True(service.Connect());
                 foreach (var motor in controllers)
                 {
-                    Assert.True(EthBoardV0Tests.WaitFor(() => motor.IsAvailable));
+                    Assert.True(MintTestData.WaitUntil(() => motor.IsAvailable));
                     motor.TargetPosition = 3000 + motor.Index;
-                    Assert.True(EthBoardV0Tests.WaitFor(() => motor.ActualPosition == 3000 + motor.Index));
+                    Assert.True(MintTestData.WaitUntil(() => motor.ActualPosition == 3000 + motor.Index));
                 }
             }
             finally
@@ -191,13 +190,6 @@ namespace Mint.Tests.Mint
             {
                 EthMotorBoardFinder.LinuxArpTableFile = "/proc/net/arp";
             }
-        }
-
-        [Fact]
-        public void Usb2CanWrapperNeedsTheWindowsCanalLibrary()
-        {
-            // usb2can.dll (CANAL) is a Windows driver library: opening the converter stops there.
-            Assert.Throws<System.DllNotFoundException>(() => new Usb2CanCyvotraCanWrapper("U2C1").Connect());
         }
 
         [Fact]

@@ -15,10 +15,6 @@ namespace Mint.Tests.Mint
     public interface IAccessProbeService
     {
         [OperationContract]
-        [WebInvoke(UriTemplate = "/Value", Method = "PUT")]
-        int Put(int value);
-
-        [OperationContract]
         [WebInvoke(UriTemplate = "/Value", Method = "DELETE")]
         void Delete();
     }
@@ -26,8 +22,6 @@ namespace Mint.Tests.Mint
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class AccessProbeService : IAccessProbeService
     {
-        public int Put(int value) => value + 1;
-
         public void Delete()
         {
         }
@@ -35,10 +29,10 @@ namespace Mint.Tests.Mint
 
     public class AccessControlTests
     {
-        private static int Send(string url, string method)
+        private static int Delete(string url)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
-            request.Method = method;
+            request.Method = "DELETE";
             request.ContentType = "application/json";
             request.Timeout = 10000;
             using (var body = request.GetRequestStream())
@@ -56,8 +50,12 @@ namespace Mint.Tests.Mint
             }
         }
 
+        /// <summary>
+        /// Refused PUTs run over HTTP in Server/ShutterAndAccessTests; Mono leaves the caller's
+        /// address out of a DELETE, so the filter finds it another way.
+        /// </summary>
         [Fact]
-        public void OnlyWhitelistedCallersMayChangeThings()
+        public void OnlyWhitelistedCallersMayDelete()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -75,10 +73,8 @@ namespace Mint.Tests.Mint
             try
             {
                 var url = "http://127.0.0.1:" + port + "/SN/v0/";
-                Assert.Equal(200, Send(url + "Local/Value", "PUT"));
-                Assert.Equal(200, Send(url + "Local/Value", "DELETE"));
-                Assert.Equal(403, Send(url + "Other/Value", "PUT"));
-                Assert.Equal(403, Send(url + "Other/Value", "DELETE"));
+                Assert.Equal(200, Delete(url + "Local/Value"));
+                Assert.Equal(403, Delete(url + "Other/Value"));
             }
             finally
             {

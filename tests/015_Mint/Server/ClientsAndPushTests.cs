@@ -8,6 +8,7 @@ using Mint.ServiceClients;
 using Mint.Services;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Mint.Tests.Mint.MintTestData;
 
 namespace Mint.Tests.Mint.Server
 {
@@ -36,12 +37,6 @@ namespace Mint.Tests.Mint.Server
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 return client.UploadString(Fixture.Url(service), method, json ?? "");
             }
-        }
-
-        private static void WaitUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-                Thread.Sleep(50);
         }
 
         /// <summary>
@@ -142,6 +137,7 @@ namespace Mint.Tests.Mint.Server
 
             // The first output of a fresh server takes longer than the clients' 2 s timeout.
             Call("PUT", "Optical/WavelengthControl/Output", "{\"Interaction\":\"SIG\",\"Wavelength\":1440}");
+            WaitForOutput();
 
             var result = wavelength.SetOutput(new WavelengthDataSingleInteraction { Interaction = "SIG", Wavelength = 1450 });
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Mint.Services;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -44,8 +43,7 @@ namespace Mint.Tests.Mint.Server
         private double MotorAt1300()
         {
             Send("PUT", "Optical/WavelengthControl/Output", "{\"Interaction\":\"SIG\",\"Wavelength\":1300}");
-            for (int i = 0; i < 100 && ServerFixture.Server.WlControl.OutputSnapshot.IsWavelengthSettingInProgress; i++)
-                Thread.Sleep(50);
+            MintTestData.WaitUntil(() => !ServerFixture.Server.WlControl.OutputSnapshot.IsWavelengthSettingInProgress);
             return double.Parse(Send("GET", "Motors/ActualPositionInUnits?id=0", null), System.Globalization.CultureInfo.InvariantCulture);
         }
 
@@ -111,8 +109,7 @@ namespace Mint.Tests.Mint.Server
 
             var control = server.WlControl;
             Send("PUT", root + "RestoreConfigurationToCommit", "{\"CommitSha\":\"" + before + "\",\"FilesToRestore\":[\"SeparationDevices.json\"]}");
-            for (int i = 0; i < 200 && !(server.StartupOk && server.WlControl != control); i++)
-                Thread.Sleep(50);
+            MintTestData.WaitUntil(() => server.StartupOk && server.WlControl != control, 10000);
             Assert.True(server.StartupOk);
             Assert.DoesNotContain(server.FullSeparationConfigurationInfo.GetConfigurations(), c => c.GUID == "conftest-set");
         }

@@ -6,6 +6,7 @@ using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Mint.Tests.Mint.MintTestData;
 using static Mint.Tests.Mint.Server.ShutterAndAccessTests;
 
 namespace Mint.Tests.Mint.Server

@@ -5,6 +5,7 @@ using System.Threading;
 using Mint.Services;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Mint.Tests.Mint.MintTestData;
 
 namespace Mint.Tests.Mint.Server
 {
@@ -52,12 +53,6 @@ namespace Mint.Tests.Mint.Server
             WaitUntil(() => Number("Motors/ActualPositionInUnits?id=" + motor) == units);
         }
 
-        private static void WaitUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-                Thread.Sleep(50);
-        }
-
         [Fact]
         public void Motors_MoveStopAndHome_RefusedWhileHoming()
         {
@@ -70,7 +65,7 @@ namespace Mint.Tests.Mint.Server
             MoveAndWait(0, 20);
             Send("PUT", "Motors/MaximalVelocity?id=0", "50");   // ~570 steps/s
             Send("PUT", "Motors/TargetPosition?id=0", "4000");
-            Thread.Sleep(200);
+            WaitUntil(() => Number("Motors/ActualPosition?id=0") > 2000);
             Send("POST", "Motors/Stop?id=0", "{}");
             Thread.Sleep(100);
             var stoppedAt = Number("Motors/ActualPosition?id=0");

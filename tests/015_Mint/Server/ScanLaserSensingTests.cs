@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using BasicLaserInterface;
 using CarbideLaser;
 using EvmeVia.Hardware.Carbide.RestAPI;
@@ -39,11 +38,7 @@ namespace Mint.Tests.Mint.Server
             }
         }
 
-        private static void WaitUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++)
-                Thread.Sleep(30);
-        }
+        private static void WaitUntil(Func<bool> done) => MintTestData.WaitUntil(done, 9000);
 
         private double Position(int motor) => (double)Call("Motors/")["Motors"][motor]["ActualPositionInUnits"];
 
@@ -137,26 +132,22 @@ namespace Mint.Tests.Mint.Server
         public void Laser_CarbideFoundAndSetUpOnLoopback_DrivenByTheProgramsControl()
         {
             var file = Path.Combine(ApplicationFolders.SettingsFolder, ConfigurationFileNames.LaserControl);
-            var host = CarbideLaserHost.Start(new CarbideDevice(), typeof(ICarbideDevice), URLHelper.CarbideSubAPIAddress(IPAddress.Loopback));
+            var address = URLHelper.CarbideSubAPIAddress(IPAddress.Loopback);
+            var host = CarbideLaserHost.Start(new CarbideDevice(), typeof(ICarbideDevice), address);
             try
             {
+                // A freshly opened host can be slow to answer its first request, longer than the probe waits.
+                WaitUntil(() => { try { new WebClient().DownloadString(address + "Basic"); return true; } catch (WebException) { return false; } });
                 var found = Call("LaserControl/FindLasersByIP", "PUT", "\"127.0.0.1\"");
                 Assert.Equal((int)LaserControllerType.Carbide, (int)found.Single()["Type"]);
 
                 Call("LaserControl/SetupLaser", "PUT", "{\"Type\":2,\"Address\":\"127.0.0.1\"}");
                 Assert.Equal(2, (int)JObject.Parse(File.ReadAllText(file))["Type"]);
 
+                // Its commands are those of CarbideControlTests, wrapped as for the Fake laser above.
                 var laser = new CommonLaserControl(LaserControllerType.Carbide);
                 Assert.True(laser.Start("127.0.0.1", TimeSpan.FromSeconds(3)).Result);
                 Assert.Equal(new[] { "Orpheus-F pump", "200 kHz" }, laser.GetPresets().Select(p => p.Name));
-                laser.ExecutePreset(1);
-                Assert.Equal(1, laser.GetStatus().SelectedPresetIndex);
-                laser.EnableOutput();
-                Assert.True(laser.IsOutputEnabled);
-                laser.DisableOutput();
-                laser.GoToStandby();
-                Assert.False(laser.IsOutputEnabled);
-                Assert.Equal(LaserStatus.GoingToStandby, laser.GetStatus().ActualStatus);
                 laser.Dispose();
             }
             finally

@@ -1,12 +1,12 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Threading;
 using Mint.Configuration;
 using Mint.ServiceClients;
 using Mint.Services;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Mint.Tests.Mint.MintTestData;
 
 namespace Mint.Tests.Mint.Server
 {
@@ -27,12 +27,6 @@ namespace Mint.Tests.Mint.Server
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 return JObject.Parse(client.UploadString(url, "PUT", "{\"Interaction\":\"SIG\",\"Wavelength\":" + wavelength + "}").Replace("NaN", "null"));
             }
-        }
-
-        private static void WaitUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-                Thread.Sleep(50);
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using System.Threading;
 using Mint.Hardware;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Mint.Tests.Mint.MintTestData;
 
 namespace Mint.Tests.Mint.Server
 {
@@ -42,12 +43,6 @@ namespace Mint.Tests.Mint.Server
         {
             using (var client = new WebClient())
                 return JToken.Parse(client.DownloadString(url));
-        }
-
-        internal static void WaitUntil(Func<bool> done, int ms = 5000)
-        {
-            for (int i = 0; i < ms / 50 && !done(); i++)
-                Thread.Sleep(50);
         }
 
         private JToken Shutter(int index) => Get(Fixture.Url("ShutterInterlock/State"))["Shutters"].Single(s => (int)s["Index"] == index);

@@ -30,7 +30,6 @@ namespace EvmeVia.Hardware
 
         public string IpAddress { get; }
         public bool IsConnected { get; private set; }
-        public string FirmwareVersion { get; private set; }
         public EthMotorBoardClient UdpClient { get; }
         public EthMotorBoardClient TcpClient { get; }
         private EthMotorBoardClient Client { get; set; }
@@ -55,7 +54,7 @@ namespace EvmeVia.Hardware
             {
                 try
                 {
-                    board.FirmwareVersion = client.SendAndReceive("GET FIRMWARE_VERSION").TrimEnd('\r', '\n');
+                    client.SendAndReceive("GET FIRMWARE_VERSION");
                     board.Client = client;
                     board.IsConnected = true;
                     if (!Devices.Any(d => d.Address == address))

@@ -1,3 +1,4 @@
+using EthInterfaces;
 using Mint.Hardware;
 using Newtonsoft.Json;
 using System.Xml.Serialization;

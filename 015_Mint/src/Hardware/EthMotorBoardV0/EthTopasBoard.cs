@@ -89,15 +89,12 @@ namespace Mint.Hardware.EthMotorBoardV0
         private IDeviceClient<EthTopasBoardError> client;
 
         public IPAddress Address { get; }
-        public int Port { get; set; } = 80;
+        private const int Port = 80;
         public string Name { get; private set; }
         public string HardwareVersion { get; private set; }
         public Version FirmwareVersion { get; private set; } = new Version();
         public bool IsConnected { get; private set; }
         public bool IgnoreErrors { get; set; }
-        public int Errors { get; private set; }
-        public long CommandCount { get; private set; }
-        public double LastCommandDuration { get; private set; }
         public TimeSpan MaxAllowableCommandDuration { get; set; } = TimeSpan.FromSeconds(4);
         public Action<Exception, string, MessageResult<EthTopasBoardError>> IgnoredExceptionsHandler { get; set; }
 
@@ -148,8 +145,6 @@ namespace Mint.Hardware.EthMotorBoardV0
                     }
                     result = client.SendAndReceive(message, tries);
                     ++tries;
-                    ++CommandCount;
-                    LastCommandDuration = result.Duration;
                     // A failed send may return at once; the wait still counts against the time limit.
                     totalDuration += Math.Max(result.Duration, result.IsSuccess ? 0 : 100);
                     result.IsSuccess = result.IsSuccess && !string.IsNullOrEmpty(result.Response);
@@ -180,7 +175,6 @@ namespace Mint.Hardware.EthMotorBoardV0
             {
                 if (IgnoreErrors)
                 {
-                    ++Errors;
                     IgnoredExceptionsHandler?.Invoke(e, caller, result);
                     return default;
                 }

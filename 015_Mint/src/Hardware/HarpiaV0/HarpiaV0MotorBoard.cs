@@ -79,6 +79,10 @@ namespace Mint.Hardware.HarpiaV0
 			Homer = new LeftSwitchHomer(this);
 		}
 
+		public HarpiaV0MotorBoard() : base(null, null)
+		{
+		}
+
 		private int ApplyInversionComingFromBoard(int motorIndex, int position)
 		{
 			return MotorStates[motorIndex].Inverter.ApplyComingFromBoard(position);

@@ -3,6 +3,7 @@
 using EvmeVia.Hardware.Topas3Board;
 using Mint.Configuration;
 using Mint.Services;
+using PropertyChanged;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -77,6 +78,9 @@ namespace Mint.Hardware.Topas3 {
       }
 
       Homer = new LeftSwitchHomer(this);
+    }
+
+    public Topas3BoardV0MotorService() : base(null, null) {
     }
 
     /// <summary>
