@@ -21,7 +21,7 @@ namespace Examples
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("usage: ethboard <address> <program folder> [firmware version]");
+                Console.WriteLine("usage: ethboard <address> <program folder> [firmware version] [piezo] [harpia]");
                 return 1;
             }
             var firmware = Path.Combine(args[1], "Resources", "Firmware");
