@@ -20,6 +20,12 @@ namespace Mint.Tests.Mint
         /// </summary>
         public const string OpticalDevicesJson = @"{""Configurations"":[{""GUID"":""g1"",""Name"":""Default"",""OpticalDevices"":[{""Index"":0,""Title"":""OPA"",""Interactions"":[{""Type"":""SIG"",""InputPoints"":[{""Input"":800,""Output"":1150,""Function"":""Linear""},{""Input"":800,""Output"":1600,""Function"":""Linear""}],""MotorPositionCurves"":[{""MotorIndex"":0,""Offset"":0,""ConflictOption"":""Overwrite"",""Points"":[{""Input"":1150,""Output"":30,""Function"":""Linear""},{""Input"":1600,""Output"":25,""Function"":""Linear""}]},{""MotorIndex"":1,""Offset"":0,""ConflictOption"":""Overwrite"",""Points"":[{""Input"":1150,""Output"":2.0,""Function"":""Linear""},{""Input"":1600,""Output"":2.5,""Function"":""Linear""}]}]},{""Type"":""IDL"",""InputPoints"":[{""Input"":800,""Output"":1600,""Function"":""Linear""},{""Input"":800,""Output"":2628.5714,""Function"":""Linear""}],""MotorPositionCurves"":[{""MotorIndex"":0,""Offset"":0,""ConflictOption"":""Overwrite"",""Points"":[{""Input"":1600,""Output"":25,""Function"":""Linear""},{""Input"":2628.5714,""Output"":30,""Function"":""Linear""}]}]}]},{""Index"":1,""Title"":""Mixer"",""Interactions"":[{""Type"":""SH-SIG"",""BackgroundMotor"":2,""BackgroundOffset"":3,""InputPoints"":[{""Input"":1150,""Output"":575,""Function"":""Linear""},{""Input"":1600,""Output"":800,""Function"":""Linear""}],""MotorPositionCurves"":[{""MotorIndex"":2,""Offset"":0.5,""ConflictOption"":""Overwrite"",""Points"":[{""Input"":575,""Output"":40,""Function"":""Linear""},{""Input"":800,""Output"":50,""Function"":""Linear""}]}]}]}]}],""ActiveConfigurationGUID"":""g1""}";
 
+        /// <summary>
+        /// Motors.json of one demo board with one motor of 100 steps a unit.
+        /// </summary>
+        public const string OneDemoMotorJson = @"{""HardwareType"":""Demo"",""MotorBoards"":[{""Index"":0,""Address"":""demo""}],
+                ""Motors"":[{""Index"":0,""Title"":""M0"",""HardwareType"":""Demo"",""MotorBoardIndex"":0,""Factor"":100,""MinimalVelocity"":10,""MaximalVelocity"":100,""Acceleration"":100,""MaximalPosition"":100000}]}";
+
         public static ConfigurationManager<OpticalDevicesConfiguration> LoadManager(List<string> saved = null)
         {
             var manager = JsonConvert.DeserializeObject<ConfigurationManager<OpticalDevicesConfiguration>>(OpticalDevicesJson);

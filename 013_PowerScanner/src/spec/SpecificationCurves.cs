@@ -33,7 +33,7 @@ namespace PowerScanner.src.spec
 
         private OneInteractionData FindMatch(string interaction, string givenName, AllInteractionsPowerData data, bool lowerBound)
         {
-            var match = data.Interactions.FirstOrDefault(d => CheckInteractionMatches(Guid.NewGuid().ToString(), givenName, d.GivenName, lowerBound));
+            var match = data.Interactions.FirstOrDefault(d => CheckInteractionMatches(interaction, givenName, d.GivenName, lowerBound));
             return match ?? new OneInteractionData();
         }
 

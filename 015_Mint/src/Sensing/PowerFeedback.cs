@@ -217,9 +217,10 @@ namespace Mint.Sensing
             }
 
             // The setpoint is re-derived from the normalized value times the out-of-band
-            // multiplier, and the integral restarts because the target moved. When both are zero,
-            // 0/0 gives NaN and the block is skipped.
-            if (Math.Abs(SetpointNormalizedToFullOutputPower * Injected.MeasuredPowerOutOfBandMultiplier / Setpoint) > 0.01)
+            // multiplier when it is more than 1% away from the current one, and the integral
+            // restarts because the target moved. When both are zero, 0/0 gives NaN and the block is
+            // skipped.
+            if (Math.Abs(SetpointNormalizedToFullOutputPower * Injected.MeasuredPowerOutOfBandMultiplier / Setpoint - 1) > 0.01)
             {
                 _Setpoint = SetpointNormalizedToFullOutputPower * Injected.MeasuredPowerOutOfBandMultiplier;
                 PID.ResetIntegral();

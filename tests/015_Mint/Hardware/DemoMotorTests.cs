@@ -16,8 +16,7 @@ namespace Mint.Tests.Mint
         [Fact]
         public void StoppedHomingEndsUnsuccessfully()
         {
-            var conf = JsonConvert.DeserializeObject<HardwareConfiguration>(@"{""HardwareType"":""Demo"",""MotorBoards"":[{""Index"":0,""Address"":""demo""}],
-                ""Motors"":[{""Index"":0,""Title"":""M0"",""HardwareType"":""Demo"",""MotorBoardIndex"":0,""Factor"":100,""MinimalVelocity"":10,""MaximalVelocity"":100,""Acceleration"":100,""MaximalPosition"":100000}]}");
+            var conf = JsonConvert.DeserializeObject<HardwareConfiguration>(MintTestData.OneDemoMotorJson);
             using (var board = new DemoMotorBoardService(conf, new Dictionary<int, int> { { 0, 1000 } }))
             using (var motor = new MotorController(0, board, conf.GetMotorConfiguration))
             {

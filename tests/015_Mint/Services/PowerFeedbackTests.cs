@@ -2,8 +2,12 @@ using System.Collections.Generic;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using EvmeVia.Software.PIDController;
+using Mint.Configuration;
+using Mint.Hardware;
+using Mint.Hardware.Demo;
 using Mint.Sensing;
 using Mint.Services;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Mint.Tests.Mint
@@ -35,8 +39,9 @@ namespace Mint.Tests.Mint
         private class Injection : IPowerFeedbackInjection
         {
             public PowerFeedbackConfiguration Conf { get; } = new PowerFeedbackConfiguration { IsEnabled = true };
+            public CommonMotorClientBase Motor { get; set; }
             public PowerFeedbackConfiguration Configuration(int index) => Conf;
-            public CommonMotorClientBase MaybeGetMotor(int index) => null;
+            public CommonMotorClientBase MaybeGetMotor(int index) => Motor;
             public double MeasuredPowerOutOfBandMultiplier => 1;
         }
 
@@ -65,6 +70,37 @@ namespace Mint.Tests.Mint
             power.OnNext(Reading(5, "IDL"));
             Assert.False(feedback.HasValidSetpoint);
             Assert.False(feedback.IsFeedbackEnabled);
+        }
+
+        /// <summary>
+        /// With an unmoved setpoint the integral keeps adding up: each correction here is far below
+        /// one motor step, so the motor stays put and every reading of 9 against 10 reaches the PID.
+        /// </summary>
+        [Fact]
+        public async Task TheIntegralAddsUpWhileTheSetpointStays()
+        {
+            var conf = JsonConvert.DeserializeObject<HardwareConfiguration>(MintTestData.OneDemoMotorJson);
+            using (var board = new DemoMotorBoardService(conf, new Dictionary<int, int> { { 0, 1000 } }))
+            using (var motor = new MotorController(0, board, conf.GetMotorConfiguration))
+            {
+                Assert.True(board.Connect());
+                Assert.True(MintTestData.WaitUntil(() => motor.IsAvailable && motor.ActualPositionInSuperUnits == 10));
+                var injection = new Injection { Motor = motor };
+                injection.Conf.PID = new PIDControllerSettings { PGain = 0, IGain = 0.001 };
+                var power = new Subject<PowerMeterData>();
+                var feedback = new PowerFeedback(injection, 0, power);
+
+                var locking = feedback.LockToCurrent();
+                power.OnNext(Reading(10, "SIG"));
+                await locking;
+                for (int i = 0; i < 3; i++)
+                {
+                    power.OnNext(Reading(9, "SIG"));
+                }
+
+                Assert.Equal(0.0003, feedback.PID.IntegralCorrection, 9);
+                Assert.Equal(1000, motor.TargetPosition);
+            }
         }
     }
 }
