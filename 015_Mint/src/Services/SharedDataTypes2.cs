@@ -160,6 +160,17 @@ namespace Mint.Services
         /// </summary>
         [DataMember]
         public bool CollectMotorPositionsDebugInfo { get; set; } = false;
+
+        /// <summary>
+        /// The data contract serializer makes the object without running the initializers above,
+        /// so a request that leaves these members out gets their defaults here.
+        /// </summary>
+        [OnDeserializing]
+        private void SetDefaults(StreamingContext context)
+        {
+            MaxSpeedError = 0.03;
+            MaxMotorPositionError = 16;
+        }
     }
 
     /// <summary>
@@ -179,6 +190,12 @@ namespace Mint.Services
 
         [DataMember]
         public bool SelectMaxSpeedFastOnServerSide { get; set; } = false;
+
+        [OnDeserializing]
+        private void SetRepeatsDefault(StreamingContext context)
+        {
+            Repeats = 1;
+        }
     }
 
     [DataContract]

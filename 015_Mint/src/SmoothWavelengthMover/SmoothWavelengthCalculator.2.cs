@@ -73,12 +73,20 @@ namespace Mint.SmoothWavelengthMover
 
         /// <summary>
         /// Backward pass: keeps the target speed and finds the initial speed with which the
-        /// segment lasts targetTime (ending in a stop when stopped). When that is out of reach, the
-        /// initial speed is the nearest one the acceleration allows. The start position follows.
+        /// segment lasts targetTime. A stop that every motor reaches in time keeps the speed and
+        /// start it comes with, since the board stops at the target itself. When that is out of
+        /// reach, the initial speed is the nearest one the acceleration allows. The start position
+        /// follows.
         /// </summary>
         private bool AdjustTargetSpeedToMeetTargetTimeDeccelerating(MotorOneStepData stepData, int motorIndex, double targetTime, bool stopped, bool mustRestart)
         {
             var motorParameters = Injected.PhysicalMotorParameters[motorIndex];
+            stepData.Acceleration = motorParameters.Acceleration;
+            stepData.TimeSpent = targetTime;
+            if (stopped && !mustRestart)
+            {
+                return true;
+            }
             var initialSpeed = mustRestart ? double.NaN : CalcInitialSpeed(stepData, motorParameters, targetTime, 8, stopped);
             if (double.IsNaN(initialSpeed))
             {
@@ -87,8 +95,6 @@ namespace Mint.SmoothWavelengthMover
                 initialSpeed = stepData.TargetSpeed + Math.Sign(wanted) * Math.Min(Math.Abs(wanted), reachable);
             }
             stepData.InitialSpeed = initialSpeed;
-            stepData.Acceleration = motorParameters.Acceleration;
-            stepData.TimeSpent = targetTime;
             stepData.StartPos = stepData.ActualEndPos - CalculateMotorDistance(initialSpeed, stepData.TargetSpeed, targetTime, motorParameters);
             return true;
         }

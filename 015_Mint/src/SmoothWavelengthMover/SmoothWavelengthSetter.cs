@@ -564,7 +564,7 @@ namespace Mint.SmoothWavelengthMover
                         // the targets each new stage gives them.
                         if (motorTouple == data.MasterMotorIndex)
                         {
-                            readyForNextStepMasterMotor = isReady;
+                            readyForNextStepMasterMotor = isReady && (now - thisSegmentStartTime).TotalSeconds >= data.MotorSpeeds[currentStage][motorTouple].TimeSpent - UpdateWhenSecondsLeft;
                         }
                         var motorPos = x.Item2;
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using Mint.Configuration;
 using Mint.Hardware;
 using Mint.Hardware.Demo;
@@ -28,6 +29,27 @@ namespace Mint.Tests.Mint
                 motor.StopHoming();
                 Assert.True(MintTestData.WaitUntil(() => !motor.IsHoming && motor.LastHomingResult != null));
                 Assert.False(motor.LastHomingResult.IsSuccess);
+            }
+        }
+
+        /// <summary>
+        /// Read in a busy loop, as the smooth scan reads it, the motor still moves at its speed:
+        /// 100 board units are about 1144 steps/s.
+        /// </summary>
+        [Fact]
+        public void PolledMotorMovesAtItsSpeed()
+        {
+            var conf = JsonConvert.DeserializeObject<HardwareConfiguration>(MintTestData.OneDemoMotorJson);
+            using (var board = new DemoMotorBoardService(conf, new Dictionary<int, int> { { 0, 1000 } }))
+            {
+                Assert.True(board.Connect());
+                var watch = Stopwatch.StartNew();
+                board.SetMotorTargetPosition(0, 50000);
+                while (watch.ElapsedMilliseconds < 300)
+                {
+                    board.GetMotorActualPosition(0);
+                }
+                Assert.InRange(board.GetMotorActualPosition(0) - 1000, 0.8 * 1144 * watch.Elapsed.TotalSeconds, 1.2 * 1144 * watch.Elapsed.TotalSeconds);
             }
         }
     }

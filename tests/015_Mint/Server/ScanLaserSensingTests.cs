@@ -42,8 +42,10 @@ namespace Mint.Tests.Mint.Server
 
         private double Position(int motor) => (double)Call("Motors/")["Motors"][motor]["ActualPositionInUnits"];
 
-        private JToken Scan(int repeats, double speed = 200) => Call("Optical/SmoothWavelengthSetter/MoveFromAToB", "PUT",
-            "{\"Interaction\":\"SIG\",\"StartWavelength\":1300,\"EndWavelength\":1320,\"NanometersPerSeconds\":" + speed + ",\"Repeats\":" + repeats + "}");
+        private JToken Scan(int repeats, double speed = 200, string more = "") => Call("Optical/SmoothWavelengthSetter/MoveFromAToB", "PUT",
+            "{\"Interaction\":\"SIG\",\"StartWavelength\":1300,\"EndWavelength\":1320,\"NanometersPerSeconds\":" + speed + ",\"Repeats\":" + repeats + more + "}");
+
+        private double Pace() => (double)Call("Optical/SmoothWavelengthSetter/Status")["NanometersPerSecondIncludingStartStop"];
 
         private bool ScanRunning() => (bool)Call("Optical/SmoothWavelengthSetter/Status")["IsRunning"];
 
@@ -72,7 +74,7 @@ namespace Mint.Tests.Mint.Server
         }
 
         [Fact]
-        public void SmoothScan_MovesDemoMotorsFromAToB_StopsOnStartOrEndOrAtOnce_RefusesTooSlow()
+        public void SmoothScan_MovesDemoMotorsFromAToBAtTheAskedPace_StopsOnStartOrEndOrAtOnce_RefusesWithoutErrorAllowed()
         {
             var max = Call("Optical/SmoothWavelengthSetter/CalculateMaxPossibleSpeedForSmoothMovement", "PUT", "{\"Interaction\":\"SIG\",\"StartWavelength\":1300,\"EndWavelength\":1320}");
             Assert.True((bool)max["IsSuccess"]);
@@ -83,6 +85,7 @@ namespace Mint.Tests.Mint.Server
             // SIG 1320 nm: motor 0 at 30 - 5 * 170 / 450 deg, motor 1 at 2 + 0.5 * 170 / 450 mm.
             Assert.Equal(28.11, Position(0));
             Assert.Equal(2.19, Position(1));
+            Assert.InRange(Pace(), 100, 250);
 
             Assert.True((bool)Scan(40)["IsSuccess"]);
             Call("Optical/SmoothWavelengthSetter/StopScanOnStartingPosition", "PUT", "{}");
@@ -99,8 +102,13 @@ namespace Mint.Tests.Mint.Server
             WaitUntil(() => !ScanRunning());
             Assert.Equal(0, (int)Call("Optical/SmoothWavelengthSetter/Status")["RepeatsLeft"]);
 
-            // The Delay motor has 50 steps over the whole curve: too coarse to follow slowly.
-            var refused = Scan(1, 40);
+            // At 20 nm/s motor 0 moves less than a step in some segments; their planned time still counts.
+            Assert.True((bool)Scan(1, 20)["IsSuccess"]);
+            WaitUntil(() => !ScanRunning() && Position(0) == 28.11);
+            Assert.InRange(Pace(), 10, 25);
+
+            // The Delay motor has 50 steps over the whole curve: too coarse to follow with no position or timing error allowed.
+            var refused = Scan(1, 40, ",\"MaxMotorPositionError\":0,\"MaxSpeedError\":0");
             Assert.False((bool)refused["IsSuccess"]);
             Assert.Contains("Delay", (string)refused["ErrorMessage"]);
         }

@@ -18,6 +18,11 @@ namespace Mint.Hardware.Demo
         DateTime HomingStarted { get; set; }
 
         DateTime LastRecalculation { get; set; }
+
+        /// <summary>
+        /// The part of a step travelled since the last whole one, carried to the next call.
+        /// </summary>
+        double StepFraction { get; set; }
         public PhysicalMotorParameters PhysicalParameters { get; set; }
 
         TimeSpan PlannedHomingDuration { get; set; }
@@ -75,11 +80,14 @@ namespace Mint.Hardware.Demo
                     var typicalPhase = this.PhysicalParameters.MaxVelocity;
                     var typicalSpeed = Math.Sign(diff) * typicalPhase;
                     double stepsSinceLastCycle = (currentTimeStamp - this.LastRecalculation).TotalSeconds;
-                    double distance = SmoothWavelengthCalculator.CalculateMotorDistance(typicalSpeed, typicalSpeed, stepsSinceLastCycle, this.PhysicalParameters);
+                    double distance = this.StepFraction + SmoothWavelengthCalculator.CalculateMotorDistance(typicalSpeed, typicalSpeed, stepsSinceLastCycle, this.PhysicalParameters);
                     // Clamp so the motor stops exactly on the target instead of overshooting.
                     if (Math.Abs(distance) > Math.Abs(diff))
                         distance = diff;
-                    this.ActualPosition += (int)Math.Round(distance);
+                    // Whole steps are travelled and the rest is carried, so frequent calls move the
+                    // motor at its speed rather than not at all or a step each.
+                    this.ActualPosition += (int)distance;
+                    this.StepFraction = distance - (int)distance;
 
                 }
             }
