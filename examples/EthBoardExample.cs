@@ -1,19 +1,25 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Runtime.InteropServices;
+using System.Threading;
 using CanBusSimulation;
+using CarbideLaser;
+using PharosLaser;
 
 namespace Examples
 {
     /// <summary>
     /// Runs the Eth motor board stand-in for the program started with HardwareType Eth_V0 (or Mixed_V0):
-    /// ethboard &lt;address&gt; &lt;program folder&gt; [firmware version] [piezo] [harpia]. The board listens on the address
-    /// (a loopback one such as 127.0.0.12, port 80: run as root) until Enter. The program's firmware
+    /// ethboard &lt;address&gt; &lt;program folder&gt; [firmware version] [piezo] [harpia] [carbide] [pharos]. The board
+    /// listens on the address (a loopback one such as 127.0.0.12, port 80: run as root) until Enter, or, when its
+    /// input is closed (started with &amp; in a script), until the script ends. The program's firmware
     /// images are the maker's files and are not shipped: images of version 4.5 are written into the
     /// program's Resources/Firmware when missing, so a board reporting an older version is updated.
     /// "piezo" and "harpia" put those CAN boards on the board's simulated bus, for Mixed_V0 ("B0"), and
     /// for Piezo_V0 and Harpia_V0 through the program's Komodo stand-in with SIMULATED_CAN_BUS_RELAY set
-    /// to the address.
+    /// to the address. "carbide" and "pharos" serve the Carbide and Pharos user app stand-ins on 127.0.0.1 as
+    /// well, for the program's laser control (LaserControl.json).
     /// </summary>
     internal static class EthBoardExample
     {
@@ -21,7 +27,7 @@ namespace Examples
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("usage: ethboard <address> <program folder> [firmware version] [piezo] [harpia]");
+                Console.WriteLine("usage: ethboard <address> <program folder> [firmware version] [piezo] [harpia] [carbide] [pharos]");
                 return 1;
             }
             var firmware = Path.Combine(args[1], "Resources", "Firmware");
@@ -29,6 +35,8 @@ namespace Examples
             WriteImageIfMissing(Path.Combine(firmware, "EthMotorBoardFirmwareLast.bin"), 4, 5, 3000);
             WriteImageIfMissing(Path.Combine(firmware, "EthMotorBoardBootloaderLast.bin"), 4, 20, 600);
             using (var board = new EthMotorBoardStandIn(IPAddress.Parse(args[0]), 80) { FirmwareVersion = args.Length > 2 ? args[2] : "4.5.0" })
+            using (Array.IndexOf(args, "carbide") > 1 ? CarbideLaserHost.Start(new CarbideExample.CarbideDevice(), typeof(CarbideExample.ICarbideDevice), EvmeVia.Hardware.Carbide.RestAPI.URLHelper.CarbideSubAPIAddress(IPAddress.Loopback)) : null)
+            using (Array.IndexOf(args, "pharos") > 1 ? new PharosLaserStandIn(EvmeVia.Hardware.Pharos.RestAPI.URLHelper.PharosOnAppPort, EvmeVia.Hardware.Pharos.RestAPI.URLHelper.PharosOnAppAPIVersion) : null)
             {
                 if (Array.IndexOf(args, "piezo") > 1)
                 {
@@ -53,11 +61,20 @@ namespace Examples
                     harpia.WriteAlsoSets[0x31] = 0x11;
                 }
                 Console.WriteLine("Eth motor board stand-in on " + args[0] + ":80, firmware " + board.FirmwareVersion + "; Enter stops it");
-                Console.ReadLine();
+                // A job started with & in a script reads an empty input and ignores Ctrl+C: it serves until the
+                // script (its parent) ends, so it outlives the program that the script runs.
+                if (Console.ReadLine() == null)
+                {
+                    var parent = getppid();
+                    while (getppid() == parent)
+                        Thread.Sleep(200);
+                }
                 Console.WriteLine("board name '" + board.BoardName + "', firmware " + board.FirmwareVersion + ", shutters " + string.Join(", ", board.Shutters));
             }
             return 0;
         }
+
+        [DllImport("libc")] private static extern int getppid();
 
         /// <summary>
         /// A firmware image whose last four bytes carry the version (major, minor, build in bytes 2, 1, 0).
