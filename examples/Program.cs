@@ -19,6 +19,7 @@ namespace Examples
                 case "sylatec": return SylaTecExample.Run(rest);
                 case "syvimex": return SyviMexExample.Run(rest);
                 case "powermeters": return PowerMetersExample.Run(rest);
+                case "powerscanner": return PowerScannerExample.Run(rest);
                 case "carbide": return CarbideExample.Run(rest);
                 case "pharos": return PharosExample.Run(rest);
                 case "yadp": return YadpExample.Run(rest);
@@ -29,7 +30,7 @@ namespace Examples
                 case "ethboard": return EthBoardExample.Run(rest);
                 default:
                     Console.WriteLine("usage: mono Examples.exe <part> [arguments]");
-                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, carbide, pharos, yadp, propertyeditor, mint, canproviders, evmeviahardware, ethboard");
+                    Console.WriteLine("parts: lanvizo, datalogviewer, software, sylatec, syvimex, powermeters, powerscanner, carbide, pharos, yadp, propertyeditor, mint, canproviders, evmeviahardware, ethboard");
                     return 1;
             }
         }

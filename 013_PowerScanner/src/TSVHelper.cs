@@ -21,7 +21,7 @@ namespace PowerScanner.src
 			for (var i = 0; i < maxRows; i++)
 			{
 				var row = interactions.Aggregate("",
-					(current, t) => current + ((t.Count > i) ? (t[i] + "\t") : "\t\t"));
+					(current, t) => current + ((t.Count > i) ? (t[i] + "\t") : "\t\t\t\t"));
 				lines.Add(row);
 			}
 			return string.Join(Environment.NewLine, lines);
@@ -42,7 +42,8 @@ namespace PowerScanner.src
 			foreach (var device in interactionData.PowerDevices)
 			{
 				// The serial number sits alone in a row, marking where each device block begins.
-				returned.Add(device.PowerDeviceSerialNumber);
+				// Its row has the four columns too, so a next interaction's columns stay aligned.
+				returned.Add(device.PowerDeviceSerialNumber + "\t\t\t");
 				foreach (var point in device.MeasurementPoints)
 				{
 					returned.Add(doubleToNiceString.ToNiceString(point.Wavelength, 5, false) + "\t" + SomePowerToString(point.Power) + "\t"

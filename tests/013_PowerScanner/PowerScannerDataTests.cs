@@ -54,16 +54,33 @@ namespace Mint.Tests.PowerScanner
             Assert.Equal("DEMO-1_powerMeasurements.json", back.DefaultSerializationFileName);
             Assert.Equal(new[] { 1200.0, 1300.0 }, back.Interactions.Single().Points.Select(x => x.Wavelength));
             Assert.Equal(100.123, back.Interactions[0].Points[0].Power);
-            Assert.Equal(new[] { "\tSIG\tSIG\tSIG", "PM-7", "1200\t100.12\t0.5\t99.62", "1300\t\t0\t" }, tsv.Skip(2));
+            Assert.Equal(new[] { "\tSIG\tSIG\tSIG", "PM-7\t\t\t", "1200\t100.12\t0.5\t99.62", "1300\t\t0\t" }, tsv.Skip(2));
         }
 
         [Fact]
-        public void PowerDataIsKeptInAChunkOfThePngAndReplacedOnSave()
+        public void TwoInteractionsShareOneTsvTableInAlignedColumns()
+        {
+            var data = Measured();
+            var idler = new OneInteractionData(new BasicInteractionInfo { Type = "IDL" });
+            idler.AddPoints(new[] { 2000.0 });
+            idler.Points[0].Power = 50;
+            idler.PowerDevices.Add(new PowerDeviceWrapper("PM-8") { MeasurementPoints = idler.Points });
+            data.Interactions.Insert(0, idler);
+
+            var rows = TSVHelper.AllInteractionsDataToTsv(data).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+
+            // The shorter idler block is padded with its four columns, so the signal stays in columns 5 to 8.
+            Assert.Equal(new[] { "PM-8\t\t\t\tPM-7\t\t\t\t", "2000\t50\t0\t50\t1200\t100.12\t0.5\t99.62\t", "\t\t\t\t1300\t\t0\t\t" }, rows.Skip(3));
+        }
+
+        [Fact]
+        public void PowerDataIsKeptInAChunkOfThePngBesideTheReflectanceAndReplacedOnSave()
         {
             var file = Path.Combine(folder, "plot.png");
             File.WriteAllBytes(file, Convert.FromBase64String(OnePixelPng));
             var helper = new DataInPNGChunkHelper();
             Assert.Null(helper.TryReadPowerDataDataFromPNGFile(file));
+            helper.AddWSDataToPNGFile(file, new SingleWSMeasurementData { Reflectances = { new[] { 90.0 } } });
 
             helper.AddPowerDataDataToPNGFile(file, new AllInteractionsPowerData { DeviceSN = "OLD" });
             helper.AddPowerDataDataToPNGFile(file, Measured());
@@ -72,6 +89,7 @@ namespace Mint.Tests.PowerScanner
 
             Assert.Equal("DEMO-1", helper.TryReadPowerDataDataFromPNGFile(file).DeviceSN);
             Assert.Equal(length, new FileInfo(file).Length);
+            Assert.Equal(90.0, helper.TryReadWSReflectanceDtaFromPNGFile(file).Reflectances[0][0]);
         }
 
         [Fact]
