@@ -327,6 +327,7 @@ namespace Mint
 
 
             StartWebPage();
+            WaitUntilRestServicesAnswer();
 
             // The public URL is assigned whether or not its hosts started. It is built from the
             // port block that passed the availability check, not the starting port.
@@ -338,6 +339,29 @@ namespace Mint
             ServiceAdvertiser = new UdpServiceSender(LocatorDescriptionProvider);
 
             IsStarted = true;
+        }
+
+        /// <summary>
+        /// Returns once the REST services answer a call (at most after 30 s). Under Mono each host
+        /// keeps two pool threads waiting for requests and the pool adds about ten threads a
+        /// second, so for some seconds after the hosts open a call waits for the pool, longer than
+        /// the 2 s timeout of the clients in Mint.ServiceClients.
+        /// </summary>
+        private void WaitUntilRestServicesAnswer()
+        {
+            var request = WebRequest.Create("http://127.0.0.1:" + RestServicesPort + "/" + RestServicesURLs.BuildUrlPostPort(Injected.DeviceSerialNumber, typeof(IGeneralInformationService), RestHostVersion) + "/GeneralInformation");
+            request.Timeout = 30000;
+            try
+            {
+                request.GetResponse().Dispose();
+            }
+            catch (WebException e)
+            {
+                // An error status is an answer too.
+                if (e.Response == null)
+                    Log.Warning(e, "The REST services did not answer at start.");
+                e.Response?.Dispose();
+            }
         }
 
         private void RequestAllNetshPermissions()

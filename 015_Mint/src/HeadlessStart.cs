@@ -37,8 +37,8 @@ namespace Mint
         /// <summary>
         /// What the process needs before the server starts: invariant culture, telemetry off when
         /// Configuration/DoNotTrack exists, and enough pool threads (under Mono each REST host keeps
-        /// pool threads waiting for requests; with the default minimum the first call waits about
-        /// 15 s for the pool to grow).
+        /// pool threads waiting for requests; with the default minimum the pool grows so slowly
+        /// that the start waits about 30 s for the REST services to answer).
         /// </summary>
         internal static void PrepareProcess()
         {

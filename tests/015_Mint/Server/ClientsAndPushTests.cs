@@ -135,10 +135,6 @@ namespace Mint.Tests.Mint.Server
             var wavelength = new WavelengthServiceRestSharpClient(Fixture.Url("Optical/WavelengthControl"));
             var motors = new MotorsServiceRestSharpClient(Fixture.Url("Motors"));
 
-            // The first output of a fresh server takes longer than the clients' 2 s timeout.
-            Call("PUT", "Optical/WavelengthControl/Output", "{\"Interaction\":\"SIG\",\"Wavelength\":1440}");
-            WaitForOutput();
-
             var result = wavelength.SetOutput(new WavelengthDataSingleInteraction { Interaction = "SIG", Wavelength = 1450 });
 
             Assert.True(result.IsSuccess, result.ErrorMessage);
