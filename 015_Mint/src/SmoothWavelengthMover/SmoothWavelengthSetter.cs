@@ -560,8 +560,10 @@ namespace Mint.SmoothWavelengthMover
                         var x = ShouldMoveToNextSegmentForMotor(motorTouple, data.MotorSpeeds[currentStage][motorTouple], isLast);
                         motorStates.Add(x);
                         var isReady = x.Item1;
-                        // Only the master's readiness advances the stage. The other motors follow
-                        // the targets each new stage gives them.
+                        // Only the master's readiness advances the stage, and not before the
+                        // stage's planned time is up, so a stage in which it moves less than a
+                        // whole step still takes its time. The other motors follow the targets
+                        // each new stage gives them.
                         if (motorTouple == data.MasterMotorIndex)
                         {
                             readyForNextStepMasterMotor = isReady && (now - thisSegmentStartTime).TotalSeconds >= data.MotorSpeeds[currentStage][motorTouple].TimeSpent - UpdateWhenSecondsLeft;

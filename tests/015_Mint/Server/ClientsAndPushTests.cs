@@ -135,6 +135,11 @@ namespace Mint.Tests.Mint.Server
             var wavelength = new WavelengthServiceRestSharpClient(Fixture.Url("Optical/WavelengthControl"));
             var motors = new MotorsServiceRestSharpClient(Fixture.Url("Motors"));
 
+            // In this test process the first call to the server the fixture started can still take
+            // longer than the clients' 2 s timeout (the program's own start waits that out).
+            Call("PUT", "Optical/WavelengthControl/Output", "{\"Interaction\":\"SIG\",\"Wavelength\":1440}");
+            WaitForOutput();
+
             var result = wavelength.SetOutput(new WavelengthDataSingleInteraction { Interaction = "SIG", Wavelength = 1450 });
 
             Assert.True(result.IsSuccess, result.ErrorMessage);
