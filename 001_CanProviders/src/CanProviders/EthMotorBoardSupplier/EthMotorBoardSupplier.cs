@@ -115,9 +115,9 @@ namespace CanProviders.EthMotorBoardSupplier
             var acquired = false;
             try
             {
-                // Waits at most 100 ms, and the transmit runs even when the mutex was not
-                // acquired; only an acquired mutex is released.
-                acquired = _communicationMutex.WaitOne(100);
+                // Waits until the mutex is acquired before the transmit runs; only an acquired
+                // mutex is released.
+                acquired = _communicationMutex.WaitOne();
                 var response = EthMotorBoard.CanTransmit(baseId, BytesServices.BytesArrayToTwoWordsString(data)).TrimEnd('\r', '\n');
                 var canResponse = CheckCanResponse(response);
                 return new Tuple<bool, byte, byte[]>(canResponse.Success, canResponse.DataByte, canResponse.Data);
