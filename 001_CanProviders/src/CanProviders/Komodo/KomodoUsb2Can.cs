@@ -187,60 +187,68 @@ namespace CanProviders.Komodo
             var dataLength = data.Length;
 
             SingleOperationMutex.WaitOne();
-            WriteToKomodo((uint)baseId, data);
-
-            // The reply window is measured from after the write; the default Timeout is 50 ms.
-            var started = DateTime.UtcNow;
-            var rxdata = new byte[dataLength];
-            TotalPhase.KomodoApi.km_can_info_t rxinfo;
-            rxinfo = new TotalPhase.KomodoApi.km_can_info_t();
-            TotalPhase.KomodoApi.km_can_packet_t rxpacket;
-            rxpacket = new TotalPhase.KomodoApi.km_can_packet_t();
-
-            do
+            try
             {
+                WriteToKomodo((uint)baseId, data);
 
-                //  Read a packet from the CAN buffers
-                TotalPhase.KomodoApi.km_can_read(Handle, ref rxinfo, ref rxpacket, dataLength, rxdata);
+                // The reply window is measured from after the write; the default Timeout is 50 ms.
+                var started = DateTime.UtcNow;
+                var rxdata = new byte[dataLength];
+                TotalPhase.KomodoApi.km_can_info_t rxinfo;
+                rxinfo = new TotalPhase.KomodoApi.km_can_info_t();
+                TotalPhase.KomodoApi.km_can_packet_t rxpacket;
+                rxpacket = new TotalPhase.KomodoApi.km_can_packet_t();
 
-                //  If the packet-loss bit was set, print that also.  The packet-loss bit indicates
-                //  that there was not enough room in the adapter to store a CAN packet received
-                //  from the bus.
-                if (rxinfo.status == 0x40000000u)
+                do
                 {
-                    Trace.WriteLine("Komodo returned info.status for packet loss");
-                    TotalPhase.KomodoApi.km_disable(Handle);
-                    TotalPhase.KomodoApi.km_enable(Handle);
-                }
 
-                // A frame counts as the reply only if status and events are clear and its first
-                // three bytes echo the request.
-                if ((rxinfo.status == 0u) && (rxinfo.events == 0)&& rxdata[0] == data[0] && rxdata[1] == data[1] && rxdata[2] == data[2])
-                {
-                    // Frames whose id has the low three bits clear are skipped.
-                    if ((rxpacket.id & 0x07) == 0)
+                    //  Read a packet from the CAN buffers
+                    TotalPhase.KomodoApi.km_can_read(Handle, ref rxinfo, ref rxpacket, dataLength, rxdata);
+
+                    //  If the packet-loss bit was set, print that also.  The packet-loss bit indicates
+                    //  that there was not enough room in the adapter to store a CAN packet received
+                    //  from the bus.
+                    if (rxinfo.status == 0x40000000u)
+                    {
+                        Trace.WriteLine("Komodo returned info.status for packet loss");
+                        TotalPhase.KomodoApi.km_disable(Handle);
+                        TotalPhase.KomodoApi.km_enable(Handle);
+                    }
+
+                    // A frame counts as the reply only if status and events are clear and its first
+                    // three bytes echo the request.
+                    if ((rxinfo.status == 0u) && (rxinfo.events == 0)&& rxdata[0] == data[0] && rxdata[1] == data[1] && rxdata[2] == data[2])
+                    {
+                        // Frames whose id has the low three bits clear are skipped.
+                        if ((rxpacket.id & 0x07) == 0)
+                        {
+                            continue;
+                        }
+
+                        // A non-OK status byte is only logged; the reply is still returned as a
+                        // success.
+                        if (rxdata[3] != (byte)ResponseStatus.OK)
+                        {
+                            Trace.WriteLine($"CAN WARNING ({System.Enum.GetName(typeof(ResponseStatus), rxdata[3])}), baseId: {rxpacket.id}, address: {BitConverter.ToString(rxdata)}, sent: {BitConverter.ToString(data)}");
+                        }
+
+                        SingleOperationMutex.ReleaseMutex();
+
+                        return new Tuple<bool, byte, byte[]>(true, rxdata[0], rxdata);
+                    }
+                    else
                     {
                         continue;
                     }
 
-                    // A non-OK status byte is only logged; the reply is still returned as a
-                    // success.
-                    if (rxdata[3] != (byte)ResponseStatus.OK)
-                    {
-                        Trace.WriteLine($"CAN WARNING ({System.Enum.GetName(typeof(ResponseStatus), rxdata[3])}), baseId: {rxpacket.id}, address: {BitConverter.ToString(rxdata)}, sent: {BitConverter.ToString(data)}");
-                    }
 
-                    SingleOperationMutex.ReleaseMutex();
-
-                    return new Tuple<bool, byte, byte[]>(true, rxdata[0], rxdata);
-                }
-                else
-                {
-                    continue;
-                }
-
-
-            } while (DateTime.UtcNow - started < Timeout);
+                } while (DateTime.UtcNow - started < Timeout);
+            }
+            catch
+            {
+                SingleOperationMutex.ReleaseMutex();
+                throw;
+            }
 
             SingleOperationMutex.ReleaseMutex();
 
@@ -250,8 +258,9 @@ namespace CanProviders.Komodo
         }
 
         /// <summary>
-        /// Returns the first frame read whose payload has any nonzero byte, so an all-zero payload
-        /// counts as nothing received. This method does not take SingleOperationMutex.
+        /// Returns the first frame read whose payload has any nonzero byte and that the filter
+        /// accepts, so an all-zero payload counts as nothing received. This method does not take
+        /// SingleOperationMutex.
         /// </summary>
         public Tuple<bool, int, byte[]> GetBroadcastMessage(TimeSpan timeout, Func<int, byte[], bool> filter)
         {
@@ -265,7 +274,7 @@ namespace CanProviders.Komodo
             do
             {
                 TotalPhase.KomodoApi.km_can_read(Handle, ref rxinfo, ref rxpacket, 8, data);
-                if (data.Any(singleByte => singleByte != 0x00))
+                if (data.Any(singleByte => singleByte != 0x00) && (filter == null || filter((int)rxpacket.id, data)))
                 {
                     return new Tuple<bool, int, byte[]>(true, (int)rxpacket.id, data);
                 }
