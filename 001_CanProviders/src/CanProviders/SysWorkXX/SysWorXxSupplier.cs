@@ -42,6 +42,7 @@ namespace CanProviders.SysWorkXX
             }
             if (ConnectionHandler.ConnectToDevice(deviceId, CurrentUsbCanServer))
             {
+                device.IsConnected = true;
                 Connected = true;
                 return true;
             }
