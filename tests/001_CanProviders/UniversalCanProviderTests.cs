@@ -35,7 +35,7 @@ namespace Mint.Tests.CanProviders
             using (var ethBoard = new EthMotorBoardStandIn { AnswersUdp = name != "ethtcp" })
             using (var titan = new TitanAdapterStandIn())
             {
-                // Serial reads wait without limit for the first reply byte, so the test bounds them.
+                // A hung exchange would block the test run, so the test bounds it.
                 var run = Task.Run(() =>
                 {
                     using (var supplier = Connect(name, ethBoard, titan))
@@ -85,6 +85,29 @@ namespace Mint.Tests.CanProviders
             var supplier = new global::CanProviders.EthMotorBoardSupplier.EthMotorBoardSupplier(EthMotorBoard.LoadDevice(address));
             Assert.False(supplier.Connect(0));
             Assert.False(new UniversalCanProvider(supplier).GetRegister(BaseId, 1, 0).Item1);
+        }
+
+        private class SilentSerialDevice : PtySerialDevice
+        {
+            protected override byte[] Answer(string command) => null;
+        }
+
+        [Fact]
+        public void TitanCommandWithoutAnswerReturnsInsteadOfHanging()
+        {
+            using (var device = new SilentSerialDevice())
+            {
+                var wrapper = new global::CanProviders.Titan.SerialPortWrapper();
+                var run = Task.Run(() => Assert.Equal(0, wrapper.GetSerialNumber(device.PortName)));
+                try
+                {
+                    Assert.True(run.Wait(TimeSpan.FromSeconds(5)), "GetSerialNumber hung");
+                }
+                finally
+                {
+                    wrapper.Dispose();
+                }
+            }
         }
 
         private static ICyvotraCanSupplier Connect(string name, EthMotorBoardStandIn ethBoard, TitanAdapterStandIn titan)

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using System.Linq;
+using System.Threading;
 using CanProviders.src.Titan;
 
 namespace CanProviders.Titan
@@ -320,10 +321,16 @@ namespace CanProviders.Titan
         private  string WriteReadFromSerialPort(string message, SerialPort serialPort, int bytes = -1, bool readTo = true)
         {
             WriteToSerialPort(serialPort, message);
-            // Spins until at least one reply byte is buffered. This wait has no time limit.
+            // Waits until at least one reply byte is buffered, up to the read timeout.
+            var waitWatch = Stopwatch.StartNew();
             while (serialPort.BytesToRead == 0)
             {
-                
+                if (serialPort.ReadTimeout != SerialPort.InfiniteTimeout && waitWatch.ElapsedMilliseconds > serialPort.ReadTimeout)
+                {
+                    Trace.WriteLine("Read from port timeout");
+                    return string.Empty;
+                }
+                Thread.Sleep(1);
             }
             var result = ReadFromSerialPort(serialPort, readTo, bytes);
             return result;
@@ -351,9 +358,14 @@ namespace CanProviders.Titan
                     }
                     else
                     {
-                        // Returns only what is already buffered, which may be just part of the
-                        // reply.
+                        // Collects buffered data until a "\r" arrives or the read timeout passes.
                         result = serialPort.ReadExisting();
+                        var readWatch = Stopwatch.StartNew();
+                        while (!result.Contains("\r") && readWatch.ElapsedMilliseconds < serialPort.ReadTimeout)
+                        {
+                            Thread.Sleep(1);
+                            result += serialPort.ReadExisting();
+                        }
                     }
                 }
                 catch (TimeoutException ex)
