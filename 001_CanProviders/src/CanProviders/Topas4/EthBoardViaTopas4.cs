@@ -33,7 +33,7 @@ namespace CanProviders.Topas4
                 return false;
 
             var reponse = SendWait("HARDWARE_VERSION");
-            if (reponse == null)
+            if (reponse == null || !reponse.TargetFound)
                 return false;
 
             Connected = true;
