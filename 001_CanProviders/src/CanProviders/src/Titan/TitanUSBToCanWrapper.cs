@@ -100,12 +100,18 @@ namespace CanProviders.src.Titan
                 Size = 8
             };
             Mutex.WaitOne();
-            var result = SerialPortWrapper.Write(TxMsg, PortName);
-            if (!result)
+            try
             {
-                Trace.WriteLine($"TitanUsb2Can.SendMessage CAN_Write retuned {result}");
+                var result = SerialPortWrapper.Write(TxMsg, PortName);
+                if (!result)
+                {
+                    Trace.WriteLine($"TitanUsb2Can.SendMessage CAN_Write retuned {result}");
+                }
             }
-            Mutex.ReleaseMutex();
+            finally
+            {
+                Mutex.ReleaseMutex();
+            }
         }
 
         public Tuple<bool, byte, byte[]> SendMessageAndWaitForResponse(int canId, byte[] data)
@@ -120,33 +126,38 @@ namespace CanProviders.src.Titan
             // Size is always 8, whatever the length of data.
             TxMsg.Size = 8;
             // The mutex is held from the write until a reply or the timeout, so SendMessage calls
-            // cannot interleave with this exchange. Each return path releases it.
+            // cannot interleave with this exchange. The finally block releases it on every path.
             Mutex.WaitOne();
-            SerialPortWrapper.Write(TxMsg, PortName);
-            start = DateTime.Now;
-            do
+            try
             {
-                ReturnValue = SerialPortWrapper.Read(PortName, ref RxMsg);
-                // A read counts as the reply only when its first three data bytes echo the first
-                // three bytes sent, so both request and reply data need at least three bytes.
-                // Other reads are logged and the loop keeps waiting.
-                if (ReturnValue == 1 && RxMsg[0].Data[0] == data[0] && RxMsg[0].Data[1] == data[1] && RxMsg[0].Data[2] == data[2])
+                SerialPortWrapper.Write(TxMsg, PortName);
+                start = DateTime.Now;
+                do
                 {
-                    // A matching reply is accepted only when the low three bits of its Id are
-                    // non-zero. For example 0x101 is returned, while 0x100 is skipped and waiting
-                    // continues.
-                    if ((RxMsg[0].Id & 0x7) != 0)
+                    ReturnValue = SerialPortWrapper.Read(PortName, ref RxMsg);
+                    // A read counts as the reply only when its first three data bytes echo the first
+                    // three bytes sent, so both request and reply data need at least three bytes.
+                    // Other reads are logged and the loop keeps waiting.
+                    if (ReturnValue == 1 && RxMsg[0].Data[0] == data[0] && RxMsg[0].Data[1] == data[1] && RxMsg[0].Data[2] == data[2])
                     {
-                        Mutex.ReleaseMutex();
-                        return new Tuple<bool, byte, byte[]>(true, RxMsg[0].Data[0], RxMsg[0].Data);
+                        // A matching reply is accepted only when the low three bits of its Id are
+                        // non-zero. For example 0x101 is returned, while 0x100 is skipped and waiting
+                        // continues.
+                        if ((RxMsg[0].Id & 0x7) != 0)
+                        {
+                            return new Tuple<bool, byte, byte[]>(true, RxMsg[0].Data[0], RxMsg[0].Data);
+                        }
                     }
-                }
-                else
-                {
-                    Trace.WriteLine($"TitanUsb2Can.SendMessageAndWaitForReponse CAN_Read returned {ReturnValue}");
-                }
-            } while (DateTime.Now - start < Timeout);
-            Mutex.ReleaseMutex();
+                    else
+                    {
+                        Trace.WriteLine($"TitanUsb2Can.SendMessageAndWaitForReponse CAN_Read returned {ReturnValue}");
+                    }
+                } while (DateTime.Now - start < Timeout);
+            }
+            finally
+            {
+                Mutex.ReleaseMutex();
+            }
 
             // On timeout the result is false with 0xff, and the request data is returned
             // unchanged.
@@ -160,7 +171,7 @@ namespace CanProviders.src.Titan
             do
             {
                 var result = SerialPortWrapper.Read(PortName, ref RxMsg);
-                if (result > 0)
+                if (result > 0 && (filter == null || filter((int)RxMsg[0].Id, RxMsg[0].Data)))
                 {
                     return new Tuple<bool, int, byte[]>(true, (int)RxMsg[0].Id, RxMsg[0].Data);
                 }
