@@ -110,6 +110,16 @@ namespace Mint.Tests.CanProviders
             }
         }
 
+        [Fact]
+        public void SysWorXxFailedWriteReleasesTheMutex()
+        {
+            var sysWorXx = new SysWorXxSupplier();
+            sysWorXx.Connect(sysWorXx.GetAvailableDevices()[0].Id);
+            sysWorXx.Disconnect();
+            Assert.False(sysWorXx.SendMessageAndWaitForResponse(BaseId + 6, new byte[8]).Item1);
+            Assert.True(Task.Run(() => sysWorXx.SendMessage(BaseId + 6, new byte[8])).Wait(TimeSpan.FromSeconds(5)), "the mutex was kept");
+        }
+
         private static ICyvotraCanSupplier Connect(string name, EthMotorBoardStandIn ethBoard, TitanAdapterStandIn titan)
         {
             switch (name)

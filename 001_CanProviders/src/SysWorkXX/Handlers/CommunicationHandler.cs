@@ -41,8 +41,8 @@ namespace SysWorkXX.Handlers
 
         /// <summary>
         /// The mutex is taken in SendMessge. On a matching reply it is released inside ReadMessage,
-        /// and on timeout it is released here. When the send fails, this method returns without
-        /// releasing the mutex.
+        /// and on timeout it is released here. When the send fails, the mutex is not held on
+        /// return.
         /// </summary>
         public Tuple<bool, byte, byte[]> SendMessageAndWaitForReponse(Mutex communicationMutex, USBcanServer uSBcanServer, byte[] data, int baseId)
         {
@@ -64,13 +64,21 @@ namespace SysWorkXX.Handlers
             // wait.
             DateTime start = DateTime.Now;
 
-            do
+            try
             {
-                if (ReadMessage(uSBcanServer, MessagesToRead, CountRxSuccess, MessagesToWrite, baseId, communicationMutex))
+                do
                 {
-                    return new Tuple<bool, byte, byte[]>(true, MessagesToRead[0].m_bData[0], MessagesToRead[0].m_bData);
-                }
-            } while (DateTime.Now - start < this.Timeout);
+                    if (ReadMessage(uSBcanServer, MessagesToRead, CountRxSuccess, MessagesToWrite, baseId, communicationMutex))
+                    {
+                        return new Tuple<bool, byte, byte[]>(true, MessagesToRead[0].m_bData[0], MessagesToRead[0].m_bData);
+                    }
+                } while (DateTime.Now - start < this.Timeout);
+            }
+            catch
+            {
+                communicationMutex.ReleaseMutex();
+                throw;
+            }
 
             communicationMutex.ReleaseMutex();
 
@@ -119,16 +127,21 @@ namespace SysWorkXX.Handlers
         }
 
         /// <summary>
-        /// The 500 ms wait result is ignored, so the write goes ahead even if the mutex was not
-        /// acquired. CountTxSuccess is passed by value, so the caller's counter is not updated.
+        /// If the mutex is not acquired within 500 ms, nothing is written and false is returned.
+        /// On a failed write the mutex is released before returning. CountTxSuccess is passed by
+        /// value, so the caller's counter is not updated.
         /// </summary>
         private static bool SendMessge(Mutex communicationMutex, USBcanServer uSBcanServer, USBcanServer.tCanMsgStruct[] MessagesToWrite, int CountTxSuccess)
         {
-            communicationMutex.WaitOne(500);
+            if (!communicationMutex.WaitOne(500))
+            {
+                return false;
+            }
             byte result = uSBcanServer.WriteCanMsg(0, ref MessagesToWrite, ref CountTxSuccess);
             if (result != (byte)ResponseStatus.OperationOK)
             {
                 Trace.WriteLine($"USBcanServer.WriteCanMsg ERR 0x" + result.ToString("X2"));
+                communicationMutex.ReleaseMutex();
                 return false;
             }
 
