@@ -474,15 +474,19 @@ namespace DataLogViewer
 				return;
 			// Names are captured before the reload so that each chart keeps the series it showed,
 			// matched by name.
-			var currentlySelected = this.SurfaceVms.Select(x => x.Name).ToList();
+			var surfaceVms = this.SurfaceVms;
+			if (surfaceVms == null)
+				return;
+			var currentlySelected = surfaceVms.Select(x => x.Name).ToList();
 
 			var readed = new DataReader();
-			FileData = readed.readWholeFile(filePath);
-			bool hasData = FileData.Values.Count > 0;
+			var fileData = readed.readWholeFile(filePath);
+			FileData = fileData;
+			bool hasData = fileData.Values.Count > 0;
 
-			for (int i = 0; i < SurfaceVms.Count; i++)
+			for (int i = 0; !disposed && i < surfaceVms.Count; i++)
 			{
-				var surfVM = SurfaceVms[i];
+				var surfVM = surfaceVms[i];
 				surfVM.NotifyDataChanged();
 				if (hasData)
 				{
@@ -491,14 +495,14 @@ namespace DataLogViewer
 					// Charts beyond the series count fall back to the last series. An unnamed
 					// chart is shown only if the file has a series at its own index. Example: with
 					// 3 series, unnamed charts 3 and 4 get series 2 and are hidden.
-					int index = Math.Min(FileData.Values.Count - 1, i);
+					int index = Math.Min(fileData.Values.Count - 1, i);
 					if (currentlySelected[i] == "")
 						surfVM.Show = (index == i);
-					var namedOne = FileData.Values.Where(x => x.SeriesName == currentlySelected[i]).FirstOrDefault();
-					surfVM.GraphDataSeries = namedOne == null ? FileData.Values[index] : namedOne;
+					var namedOne = fileData.Values.Where(x => x.SeriesName == currentlySelected[i]).FirstOrDefault();
+					surfVM.GraphDataSeries = namedOne == null ? fileData.Values[index] : namedOne;
 				}));
 				}
-				else if (FileData.IsFileEmpty && emptyFileReloadRetries < emptyFileReloadMaxRetries) //maybe I just have not seen data beacuse the file was to short?
+				else if (fileData.IsFileEmpty && emptyFileReloadRetries < emptyFileReloadMaxRetries) //maybe I just have not seen data beacuse the file was to short?
 				{
 					emptyFileReloadRetries++;
 				}
