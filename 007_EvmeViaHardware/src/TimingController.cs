@@ -1,5 +1,6 @@
 using EvmeVia.Abstractions;
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
@@ -98,6 +99,8 @@ namespace EvmeVia.Hardware {
                 }
                 catch (Exception ex) {
                     myLogger.LogEvent("Timing Controller: Serial exception when connecting to " + tmpPort + ": " + ex.Message);
+                    if (!Connected && mySerialPort.IsOpen)
+                        mySerialPort.Close();
                 }
             }
 
@@ -220,9 +223,12 @@ namespace EvmeVia.Hardware {
                             myLogger.LogEvent($"set:en {channel} 1");
                         }
                         WriteToSerialPort($"set:en {channel} 1\r\n");
-                        // Waits with no timeout for more than 2 bytes of reply, which is enough
+                        // Waits up to the read timeout for more than 2 bytes of reply, which is enough
                         // for "OK" followed by at least one more character.
+                        var enableWaitStart = DateTime.UtcNow;
                         while (mySerialPort.BytesToRead <= 2) {
+                            if ((DateTime.UtcNow - enableWaitStart).TotalMilliseconds > mySerialPort.ReadTimeout)
+                                throw new TimeoutException();
                             Thread.Sleep(serialReadSleep);
                         }
                         var strRead = mySerialPort.ReadExisting().ToString();
@@ -255,7 +261,10 @@ namespace EvmeVia.Hardware {
                         mySerialPort.DiscardOutBuffer();
 
                         WriteToSerialPort($"set:en {channel} 0\r\n");
+                        var disableWaitStart = DateTime.UtcNow;
                         while (mySerialPort.BytesToRead <= 2) {
+                            if ((DateTime.UtcNow - disableWaitStart).TotalMilliseconds > mySerialPort.ReadTimeout)
+                                throw new TimeoutException();
                             Thread.Sleep(serialReadSleep);
                         }
                         var strRead = mySerialPort.ReadExisting().ToString();
@@ -296,7 +305,10 @@ namespace EvmeVia.Hardware {
                         WriteToSerialPort($"read:en {channel}\r\n");
                         Thread.Sleep(serialReadSleep);
                         var strRead = new byte[6];
-                        mySerialPort.Read(strRead, 0, 6);
+                        int outputBytesRead = 0;
+                        while (outputBytesRead < 6) {
+                            outputBytesRead += mySerialPort.Read(strRead, outputBytesRead, 6 - outputBytesRead);
+                        }
                         output = BitConverter.ToInt32(strRead, 0);
                         if (Verbose)
                             myLogger.LogEvent($"{output}");
@@ -313,8 +325,8 @@ namespace EvmeVia.Hardware {
         }
 
         /// <summary>
-        /// Only the output buffer is cleared here, so bytes still waiting from an earlier command
-        /// can be decoded as this delay. The value is taken as a raw integer.
+        /// Both buffers are cleared before the command, and all 6 reply bytes are awaited.
+        /// The value is taken as a raw integer.
         /// </summary>
         public bool GetDelay(int channel, out double delayInNanoseconds) {
             delayInNanoseconds = 0;
@@ -324,11 +336,15 @@ namespace EvmeVia.Hardware {
                     lock (mySerialObject) {
                         IsBusy = true;
                         mySerialPort.DiscardOutBuffer();
+                        mySerialPort.DiscardInBuffer();
 
                         WriteToSerialPort($"read:del {channel}\r\n");
                         Thread.Sleep(serialReadSleep);
                         var strRead = new byte[6];
-                        mySerialPort.Read(strRead, 0, 6);
+                        int delayBytesRead = 0;
+                        while (delayBytesRead < 6) {
+                            delayBytesRead += mySerialPort.Read(strRead, delayBytesRead, 6 - delayBytesRead);
+                        }
                         delayInNanoseconds = BitConverter.ToInt32(strRead, 0);
                         if (Verbose)
                             myLogger.LogEvent($"{delayInNanoseconds}");
@@ -362,9 +378,9 @@ namespace EvmeVia.Hardware {
                         mySerialPort.DiscardOutBuffer();
                         mySerialPort.DiscardInBuffer();
 
-                        // The delay is formatted with the current culture, so a fractional value
-                        // may be sent with a comma as the decimal separator.
-                        WriteToSerialPort($"set:del {channel} {delayInNanoseconds}\r\n");
+                        // The delay is formatted with the invariant culture, so a fractional value
+                        // is always sent with a dot as the decimal separator.
+                        WriteToSerialPort($"set:del {channel} {delayInNanoseconds.ToString(CultureInfo.InvariantCulture)}\r\n");
                         Thread.Sleep(serialReadSleep);
 
                         strRead = mySerialPort.ReadExisting().ToString();
@@ -397,7 +413,10 @@ namespace EvmeVia.Hardware {
                         WriteToSerialPort($"read:freq\r\n");
                         Thread.Sleep(serialReadSleep);
                         var strRead = new byte[6];
-                        mySerialPort.Read(strRead, 0, 6);
+                        int frequencyBytesRead = 0;
+                        while (frequencyBytesRead < 6) {
+                            frequencyBytesRead += mySerialPort.Read(strRead, frequencyBytesRead, 6 - frequencyBytesRead);
+                        }
                         frequency = BitConverter.ToInt32(strRead, 0);
                         if (Verbose)
                             myLogger.LogEvent($"{frequency}");
@@ -442,8 +461,8 @@ namespace EvmeVia.Hardware {
         }
 
         /// <summary>
-        /// Only the output buffer is cleared, so earlier pending input can be decoded as the
-        /// source.
+        /// Both buffers are cleared before the command, so earlier pending input is not decoded
+        /// as the source.
         /// </summary>
         public bool GetTriggerSource(out int source) {
             source = 0;
@@ -452,11 +471,15 @@ namespace EvmeVia.Hardware {
                     lock (mySerialObject) {
                         IsBusy = true;
                         mySerialPort.DiscardOutBuffer();
+                        mySerialPort.DiscardInBuffer();
 
                         WriteToSerialPort($"read:trig\r\n");
                         Thread.Sleep(serialReadSleep);
                         var strRead = new byte[6];
-                        mySerialPort.Read(strRead, 0, 6);
+                        int sourceBytesRead = 0;
+                        while (sourceBytesRead < 6) {
+                            sourceBytesRead += mySerialPort.Read(strRead, sourceBytesRead, 6 - sourceBytesRead);
+                        }
                         source = BitConverter.ToInt32(strRead, 0);
                         if (Verbose)
                             myLogger.LogEvent($"{source}");
