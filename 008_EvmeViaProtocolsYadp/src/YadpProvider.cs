@@ -218,87 +218,93 @@ namespace EvmeVia.Protocols.Yadp
                 return;
             }
             _isProcessing = true;
-            ArrayList generalPackets;
-            var obj = _processingLock;
-            lock (obj)
+            try
             {
-                // Only the scan of the buffer is locked; matching and raising events run outside
-                // that lock, so AddRawData is not blocked.
-                generalPackets = GetGeneralPackets();
-            }
-            lock (_setLock)
-            {
-                var setRegisterResponses = Utility.PickSetRegisterResponsePackets(generalPackets);
-                for (var i = 0; i < setRegisterResponses.Count; i++)
+                ArrayList generalPackets;
+                var obj = _processingLock;
+                lock (obj)
                 {
-                    var response = (ISetRegisterResponse)setRegisterResponses[i];
-                    for (var j = 0; j < _floatingSetRegisterCommands.Count; j++)
+                    // Only the scan of the buffer is locked; matching and raising events run outside
+                    // that lock, so AddRawData is not blocked.
+                    generalPackets = GetGeneralPackets();
+                }
+                lock (_setLock)
+                {
+                    var setRegisterResponses = Utility.PickSetRegisterResponsePackets(generalPackets);
+                    for (var i = 0; i < setRegisterResponses.Count; i++)
                     {
-                        var setRegisterSyncDataHolder = (SetRegisterSyncDataHolder)_floatingSetRegisterCommands[j];
-                        if (setRegisterSyncDataHolder.CommandRequest.RegisterAddress != response.RegisterAddress || setRegisterSyncDataHolder.CommandRequest.Index != response.Index)
+                        var response = (ISetRegisterResponse)setRegisterResponses[i];
+                        for (var j = 0; j < _floatingSetRegisterCommands.Count; j++)
                         {
-                            continue;
+                            var setRegisterSyncDataHolder = (SetRegisterSyncDataHolder)_floatingSetRegisterCommands[j];
+                            if (setRegisterSyncDataHolder.CommandRequest.RegisterAddress != response.RegisterAddress || setRegisterSyncDataHolder.CommandRequest.Index != response.Index)
+                            {
+                                continue;
+                            }
+                            setRegisterSyncDataHolder.CommandResponse = response;
+                            // Setting the response before signalling lets the waiting sender see it as
+                            // soon as WaitOne returns.
+                            setRegisterSyncDataHolder.RequestBlocker.Set();
+                            // The loop keeps going after removal, so the item that moves into slot j
+                            // is skipped, and other pending commands with the same address and index
+                            // can still match.
+                            _floatingSetRegisterCommands.RemoveAt(j);
                         }
-                        setRegisterSyncDataHolder.CommandResponse = response;
-                        // Setting the response before signalling lets the waiting sender see it as
-                        // soon as WaitOne returns.
-                        setRegisterSyncDataHolder.RequestBlocker.Set();
-                        // The loop keeps going after removal, so the item that moves into slot j
-                        // is skipped, and other pending commands with the same address and index
-                        // can still match.
-                        _floatingSetRegisterCommands.RemoveAt(j);
                     }
                 }
-            }
-            lock (_getLock)
-            {
-                var getRegisterResponses = Utility.PickGetRegisterResponsePackets(generalPackets);
-                for (var k = 0; k < getRegisterResponses.Count; k++)
+                lock (_getLock)
                 {
-                    var response2 = (IGetRegisterResponse)getRegisterResponses[k];
-                    for (var l = 0; l < _floatingGetRegisterCommands.Count; l++)
+                    var getRegisterResponses = Utility.PickGetRegisterResponsePackets(generalPackets);
+                    for (var k = 0; k < getRegisterResponses.Count; k++)
                     {
-                        var getRegisterSyncDataHolder = (GetRegisterSyncDataHolder)_floatingGetRegisterCommands[l];
-                        if (getRegisterSyncDataHolder.CommandRequest.RegisterAddress != response2.RegisterAddress || getRegisterSyncDataHolder.CommandRequest.Index != response2.Index)
+                        var response2 = (IGetRegisterResponse)getRegisterResponses[k];
+                        for (var l = 0; l < _floatingGetRegisterCommands.Count; l++)
                         {
-                            continue;
+                            var getRegisterSyncDataHolder = (GetRegisterSyncDataHolder)_floatingGetRegisterCommands[l];
+                            if (getRegisterSyncDataHolder.CommandRequest.RegisterAddress != response2.RegisterAddress || getRegisterSyncDataHolder.CommandRequest.Index != response2.Index)
+                            {
+                                continue;
+                            }
+                            getRegisterSyncDataHolder.CommandResponse = response2;
+                            getRegisterSyncDataHolder.RequestBlocker.Set();
+                            _floatingGetRegisterCommands.RemoveAt(l);
                         }
-                        getRegisterSyncDataHolder.CommandResponse = response2;
-                        getRegisterSyncDataHolder.RequestBlocker.Set();
-                        _floatingGetRegisterCommands.RemoveAt(l);
                     }
                 }
+                // Matched responses are still raised as events in addition to releasing waiting
+                // senders.
+                var array = (IBroadcastRegister[])Utility.PickBroadcastPackets(generalPackets).ToArray(typeof(IBroadcastRegister));
+                var array2 = (ISetRegisterCommand[])Utility.PickSetRegisterCommandPackets(generalPackets).ToArray(typeof(ISetRegisterCommand));
+                var array3 = (IGetRegisterCommand[])Utility.PickGetRegisterCommandPackets(generalPackets).ToArray(typeof(IGetRegisterCommand));
+                var array4 = (ISetRegisterResponse[])Utility.PickSetRegisterResponsePackets(generalPackets).ToArray(typeof(ISetRegisterResponse));
+                var array5 = (IGetRegisterResponse[])Utility.PickGetRegisterResponsePackets(generalPackets).ToArray(typeof(IGetRegisterResponse));
+                if (array2.Length != 0)
+                {
+                    // Events are raised with a null sender, in the order set commands, get commands,
+                    // broadcasts, set responses, get responses.
+                    SetRegisterCommandsReceived(null, new SetRegisterCommandsReceivedEventArgs(ref array2));
+                }
+                if (array3.Length != 0)
+                {
+                    GetRegisterCommandsReceived(null, new GetRegisterCommandsReceivedEventArgs(ref array3));
+                }
+                if (array.Length != 0)
+                {
+                    BroadcastRegistersReceived(null, new BroadcastRegistersReceivedEventArgs(ref array));
+                }
+                if (array4.Length != 0)
+                {
+                    SetRegisterResponsesReceived(null, new SetRegisterResponsesReceivedEventArgs(ref array4));
+                }
+                if (array5.Length != 0)
+                {
+                    GetRegisterResponsesReceived(null, new GetRegisterResponsesReceivedEventArgs(ref array5));
+                }
             }
-            // Matched responses are still raised as events in addition to releasing waiting
-            // senders.
-            var array = (IBroadcastRegister[])Utility.PickBroadcastPackets(generalPackets).ToArray(typeof(IBroadcastRegister));
-            var array2 = (ISetRegisterCommand[])Utility.PickSetRegisterCommandPackets(generalPackets).ToArray(typeof(ISetRegisterCommand));
-            var array3 = (IGetRegisterCommand[])Utility.PickGetRegisterCommandPackets(generalPackets).ToArray(typeof(IGetRegisterCommand));
-            var array4 = (ISetRegisterResponse[])Utility.PickSetRegisterResponsePackets(generalPackets).ToArray(typeof(ISetRegisterResponse));
-            var array5 = (IGetRegisterResponse[])Utility.PickGetRegisterResponsePackets(generalPackets).ToArray(typeof(IGetRegisterResponse));
-            if (array2.Length != 0)
+            finally
             {
-                // Events are raised with a null sender, in the order set commands, get commands,
-                // broadcasts, set responses, get responses.
-                SetRegisterCommandsReceived(null, new SetRegisterCommandsReceivedEventArgs(ref array2));
+                _isProcessing = false;
             }
-            if (array3.Length != 0)
-            {
-                GetRegisterCommandsReceived(null, new GetRegisterCommandsReceivedEventArgs(ref array3));
-            }
-            if (array.Length != 0)
-            {
-                BroadcastRegistersReceived(null, new BroadcastRegistersReceivedEventArgs(ref array));
-            }
-            if (array4.Length != 0)
-            {
-                SetRegisterResponsesReceived(null, new SetRegisterResponsesReceivedEventArgs(ref array4));
-            }
-            if (array5.Length != 0)
-            {
-                GetRegisterResponsesReceived(null, new GetRegisterResponsesReceivedEventArgs(ref array5));
-            }
-            _isProcessing = false;
         }
 
         public void SendBroadcast(IBroadcastRegister broadcastRegister)

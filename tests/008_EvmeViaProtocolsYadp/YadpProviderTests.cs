@@ -57,6 +57,29 @@ namespace Mint.Tests.Yadp
         }
 
         [Fact]
+        public void AHandlerThatThrowsDoesNotStopLaterProcessing()
+        {
+            var provider = new YadpProvider();
+            var received = new List<IGetRegisterCommand>();
+            var first = true;
+            provider.GetRegisterCommandsReceived += (s, e) =>
+            {
+                if (first)
+                {
+                    first = false;
+                    throw new InvalidOperationException();
+                }
+                received.AddRange(e.GetRegisterCommands);
+            };
+            var packet = new GetRegisterCommand(0x2222).FullPacket;
+            provider.AddRawData(packet, 0, packet.Length);
+            Assert.Throws<InvalidOperationException>(() => provider.ProcessRawData());
+            provider.AddRawData(packet, 0, packet.Length);
+            provider.ProcessRawData();
+            Assert.Equal(0x2222, Assert.Single(received).RegisterAddress);
+        }
+
+        [Fact]
         public void FrameIsStartLengthPayloadAndCcittFalseCrcLittleEndian()
         {
             Assert.Equal(0x29B1, YadpProvider.CalculateCrc16(Encoding.ASCII.GetBytes("123456789"), 0, 9));
