@@ -463,6 +463,8 @@ namespace EvmeVia.Software
                 // it was before this call, which may be null.
                 loadFactoryDefault = LoadFactoryDefaultWhenFailure;
                 Logger.LogEvent("AppConfiguration.InitalizeConfigFile exception thrown when initializing config file: " + exc.Message);
+                if (!loadFactoryDefault)
+                    return;
             }
 
             // Try to load the factory default config file
@@ -601,9 +603,8 @@ namespace EvmeVia.Software
 
         public static void SetParameter(string section, string parameter, IFormattable value, string type, string[] chooseFrom = null)
         {
-            // This uses the current culture's ToString, while doubles are read back with en-US. On
-            // a comma-decimal culture the stored value then fails to parse.
-            SetParameter(section, parameter, value.ToString(), type, chooseFrom);
+            // Values are formatted in en-US format so that they match the en-US parsing on read.
+            SetParameter(section, parameter, value.ToString(null, new CultureInfo("en-US")), type, chooseFrom);
         }
 
         public static void SetParameter(string section, string parameter, string value, string type, string[] chooseFrom = null)
