@@ -134,8 +134,8 @@ namespace EvmeVia.Software
             return func;
         }
         /// <summary>
-        /// The window covers i-1 to i+length-2, padded with the first or last sample beyond the
-        /// ends. Taking element length/2 of the sorted window centres it on i when length is 3. A
+        /// The window covers i-length/2 to i-length/2+length-1, padded with the first or last sample beyond the
+        /// ends. Taking element length/2 of the sorted window centres it on i when length is odd. A
         /// length of 0 makes ElementAt throw.
         /// </summary>
         public static void MedianFilter(double[] input, out double[] output, int length)
@@ -145,7 +145,7 @@ namespace EvmeVia.Software
             for (int i = 0; i < input.Count(); i++)
             {
                 currentWindow = new List<double>();
-                for (int j = i - 1; j < i - 1 + length; j++)
+                for (int j = i - length / 2; j < i - length / 2 + length; j++)
                 {
                     if (j < 0)
                     {
