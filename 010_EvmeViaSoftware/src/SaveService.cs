@@ -229,10 +229,12 @@ namespace EvmeVia.Software
                     string collectionName = LocalPropertyIdentifier;
                     string propertyName = property.Name;
                     Type propertyType = property.PropertyType;
-                    // Only double sequences are joined here; other values are written with their
-                    // string form.
+                    // Double and string sequences are joined here; other values are written with
+                    // their string form.
                     object value = typeof(IEnumerable<double>).IsAssignableFrom(propertyType) ?
                         string.Join(ArrayDelimiter.ToString(), property.GetValue(TargetViewModel) as IEnumerable<double>)
+                        : typeof(IEnumerable<string>).IsAssignableFrom(propertyType) ?
+                        string.Join(ArrayDelimiter.ToString(), (property.GetValue(TargetViewModel) as IEnumerable<string>) ?? Enumerable.Empty<string>())
                         : property.GetValue(TargetViewModel);
                     file.WriteLine($"{PropertyLinePrefix}{PropertyLineDelimiter}{collectionName}{PropertyLineDelimiter}{propertyName}{PropertyLineDelimiter}{propertyType}{PropertyLineDelimiter}{value}");
                 }

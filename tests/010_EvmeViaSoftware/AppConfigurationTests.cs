@@ -48,6 +48,7 @@ namespace Mint.Tests.EvmeViaSoftware
             [SavedParameter] public int Count { get; set; }
             [SavedParameter] public DayOfWeek Day { get; set; }
             [SavedParameter] public List<double> Values { get; set; }
+            [SavedParameter] public List<string> Tags { get; set; }
             public Nested Child { get; set; } = new Nested();
         }
 
@@ -127,7 +128,7 @@ namespace Mint.Tests.EvmeViaSoftware
         [Fact]
         public void SaveServiceRoundTripsOwnAndNestedProperties()
         {
-            var model = new Model { Count = 7, Day = DayOfWeek.Friday, Values = new List<double> { 1.5, 3 } };
+            var model = new Model { Count = 7, Day = DayOfWeek.Friday, Values = new List<double> { 1.5, 3 }, Tags = new List<string> { "x", "y" } };
             model.Child.Gain = 0.25;
             model.Child.Names = new List<string> { "a", "b" };
             new SaveService(model, typeof(Model), "model.txt", new RecordingLogger(), "Model").Save();
@@ -140,6 +141,7 @@ namespace Mint.Tests.EvmeViaSoftware
             Assert.Equal(7, loaded.Count);
             Assert.Equal(DayOfWeek.Friday, loaded.Day);
             Assert.Equal(new[] { 1.5, 3 }, loaded.Values);
+            Assert.Equal(new[] { "x", "y" }, loaded.Tags);
             Assert.Equal(0.25, loaded.Child.Gain);
             Assert.Equal(new[] { "a", "b" }, loaded.Child.Names);
         }
