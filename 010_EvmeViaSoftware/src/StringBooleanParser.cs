@@ -63,7 +63,7 @@ namespace EvmeVia.Software
             expression = expression.Replace("  ", " "); // replace multiple spaces
 
             // Only an exactly empty string returns the configured default. Whitespace-only input
-            // continues and fails in bool.Parse.
+            // continues and fails when the first token is read.
             if (expression == "")
             {
                 return ReturnOnEmptyString;
@@ -91,14 +91,14 @@ namespace EvmeVia.Software
                     var newExp = expression.Substring(begin, end - begin);
 
                     expression = expression.Remove(begin - 1, end - begin + 2);
-                    expression = expression.Insert(begin - 1, Parse(newExp).ToString());
+                    expression = expression.Insert(begin - 1, Parse(newExp).ToString().ToUpper());
                     index = 0;
                 }
                 else index++;
             }
 
             // List all variables
-            var expressionVariables = expression.Split(' ').ToList();
+            var expressionVariables = expression.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             // Process not symbols
             for (int i = 0; i < expressionVariables.Count; i++)
             {
