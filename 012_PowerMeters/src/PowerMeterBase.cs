@@ -471,8 +471,8 @@ namespace PowerMeters
             var ret = new List<double>();
 
             // Matches a decimal number, an optional single whitespace, then lowercase ASCII
-            // letters. Input is lowercased first.
-            Regex rx = new Regex(@"([0-9]+[\.]?[0-9]*)(?:[\s]?)([a-z]+)");
+            // letters or the micro sign. Input is lowercased first.
+            Regex rx = new Regex(@"([0-9]+[\.]?[0-9]*)(?:[\s]?)([a-zµ]+)");
 
             foreach (string value in powers)
             {
@@ -858,9 +858,19 @@ namespace PowerMeters
                 // the call made from inside the acquisition loop.
                 IsInitialized = false;
                 IsAvailable = false;
-                // Cancelling only signals the loop to exit. The loop is not awaited, so a GetPower
-                // call in progress may finish after this point.
+                // Cancelling signals the loop to exit. Unless called from the loop itself, the loop
+                // is awaited so a GetPower call in progress finishes before the device is closed.
                 cts.Cancel();
+                if (acqTask != null && Task.CurrentId != acqTask.Id)
+                {
+                    try
+                    {
+                        acqTask.Wait();
+                    }
+                    catch (AggregateException)
+                    {
+                    }
+                }
                 GetReadyToStop();
                 ClosePowerMeter(SerialNumber);
                 runningDevices.RemoveAll(x => x.SerialNumber == SerialNumber);
