@@ -156,9 +156,11 @@ namespace PowerScanner.src.MeasurementData
         public void ResubscribeToInteractionsData()
         {
             // subscribe those methods to fire when the contained collection (and elements) change
+            Interactions.CollectionChanged -= Interactions_CollectionChanged;
             Interactions.CollectionChanged += Interactions_CollectionChanged;
-            // Handlers are added without removing first, so call this once per loaded object; each
-            // extra call makes Changed fire one more time per change.
+            // Handlers are removed before adding, so each handler stays attached once however often
+            // this is called.
+            Interactions.ItemPropertyChanged -= Interactions_ItemPropertyChanged;
             Interactions.ItemPropertyChanged += Interactions_ItemPropertyChanged;
         }
 
