@@ -158,23 +158,17 @@ namespace Mint.Abstractions.Generic
             var output = new System.Collections.Generic.List<DoubleRange>();
             var toJoin = ranges.ToList();
             toJoin.Add(this);
-            // Includes this range, sorted by From, then joined in neighbouring pairs (0,1), (2,3)
-            // and so on.
+            // Includes this range, sorted by From, then each one joined onto the last range kept
+            // so far.
             toJoin = toJoin.OrderBy(x => x.From).ToList();
 
-            // Ceiling covers an odd count: 5 ranges take 3 passes, and the last range is carried
-            // over alone.
-            for (int i = 0; i < Math.Ceiling(toJoin.Count / 2.0); i++)
+            foreach (var range in toJoin)
             {
-                if (i*2 + 1 == toJoin.Count)
-                {
-                    output.Add(toJoin[i*2]);
-                }
-                else
-                {
-                    var newPartJoin = toJoin[i * 2].JoinRanges(toJoin[i * 2 + 1]);
-                    output.AddRange(newPartJoin);
-                }
+                if (output.Count == 0) { output.Add(range); continue; }
+                var last = output[output.Count - 1];
+                output.RemoveAt(output.Count - 1);
+                var newPartJoin = last.JoinRanges(range);
+                output.AddRange(newPartJoin);
             }
 
             // Recursion stops when a pass merges nothing or leaves a single range.
