@@ -206,7 +206,15 @@ namespace Mint.Abstractions
 
         public string GetParserError()
         {
-            return Parser.CreateReturnError(Expression);
+            lock (ParserLock)
+            {
+                if (Parser == null || NeedToReInit)
+                {
+                    InitializeParser();
+                }
+
+                return Parser.CreateReturnError(Expression);
+            }
         }
 
         /// <summary>
