@@ -162,7 +162,7 @@ namespace Mint.Abstractions.Services
             }
             finally
             {
-                FreeMibTable(buffer);
+                Marshal.FreeCoTaskMem(buffer);
             }
         }
 
