@@ -80,6 +80,18 @@ namespace Mint.Tests.Mint
         }
 
         [Fact]
+        public void RemovingAnInactiveSetIsSaved()
+        {
+            var saved = new List<string>();
+            var manager = MintTestData.LoadManager(saved);
+            var cloneGuid = manager.AddNewConfigurationByCloningExisting("g1");
+
+            Assert.True(manager.RemoveConfiguration(cloneGuid));
+            var reloaded = JsonConvert.DeserializeObject<ConfigurationManager<OpticalDevicesConfiguration>>(saved.Last());
+            Assert.Equal(new[] { "g1" }, reloaded.GetConfigurations().Select(x => x.GUID));
+        }
+
+        [Fact]
         public void OpticalCheckerPassesTheDeviceAndWarnsOfAShortCurve()
         {
             var conf = MintTestData.Optical;

@@ -146,6 +146,10 @@ namespace Mint.Configuration
                     Configurations.Remove(prexists);
                 }
                 this.Configurations.Add(conf);
+                if (conf.GUID == ActiveConfigurationGUID)
+                {
+                    HandleDevicesConfChanged();
+                }
                 SaveConfigurationOnChange(this);
             }
         }
@@ -215,6 +219,10 @@ namespace Mint.Configuration
                 // the first remaining one, or create "Default" if none remain.
                 int countRemoved = this.Configurations.RemoveAll(x => x.GUID == guid);
                 CheckToMakeSureHaveActiveConfiguration();
+                if (countRemoved > 0)
+                {
+                    SaveConfigurationOnChange(this);
+                }
                 return countRemoved > 0;
             }
         }
