@@ -132,8 +132,8 @@ namespace Mint.Configuration
             // uniqueness check, so any number of them may coexist. Both sides of the comparison
             // must apply the same filter or the counts will not match.
             if (conf.MotorBoards
-                    .Where(d => d.Address.ToLowerInvariant() != AutoBoardName)
-                    .DistinctBy(x => x.Address).Count() != conf.MotorBoards.Count(d => d.Address.ToLowerInvariant() != AutoBoardName))
+                    .Where(d => d.Address?.ToLowerInvariant() != AutoBoardName)
+                    .DistinctBy(x => x.Address).Count() != conf.MotorBoards.Count(d => d.Address?.ToLowerInvariant() != AutoBoardName))
             {
                 result += "Motor board addresses are not unique" + Environment.NewLine;
             }
