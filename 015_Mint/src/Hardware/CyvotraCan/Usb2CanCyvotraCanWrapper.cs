@@ -356,7 +356,7 @@ namespace Mint.Hardware.CyvotraCan
 
         /// <summary>
         /// This is a plain Dictionary that is written from the timer thread and read by
-        /// GetMessageIfAvailable without a lock.
+        /// GetMessageIfAvailable, both under a lock on the dictionary itself.
         /// </summary>
         private Dictionary<int, ConcurrentQueue<ReceivedDataMessage>> Data { get; } =
             new Dictionary<int, ConcurrentQueue<ReceivedDataMessage>>();
@@ -415,10 +415,12 @@ namespace Mint.Hardware.CyvotraCan
         /// </summary>
         public Tuple<bool, ReceivedDataMessage> GetMessageIfAvailable(int baseId)
         {
-            if (Data.ContainsKey(baseId) == false)
-                return new Tuple<bool, ReceivedDataMessage>(false, null);
-
-            var buffer = Data[baseId];
+            ConcurrentQueue<ReceivedDataMessage> buffer;
+            lock (Data)
+            {
+                if (Data.TryGetValue(baseId, out buffer) == false)
+                    return new Tuple<bool, ReceivedDataMessage>(false, null);
+            }
 
             if (buffer.IsEmpty == false)
             {
@@ -453,18 +455,24 @@ namespace Mint.Hardware.CyvotraCan
             //if dictionary contains no FIFO
             //but it is registered listener,
             //then create FIFO for it.
-            if (Data.ContainsKey(baseId) == false)
-                Data[baseId] = new ConcurrentQueue<ReceivedDataMessage>();
+            lock (Data)
+            {
+                if (Data.ContainsKey(baseId) == false)
+                    Data[baseId] = new ConcurrentQueue<ReceivedDataMessage>();
 
-            Data[baseId].Enqueue(readMessageResult);
+                Data[baseId].Enqueue(readMessageResult);
+            }
 
             // Only the first unanswered match is completed. Duplicate requests for the same
             // register are answered one reply at a time.
-            var found = MessagesAwaitingReply.FirstOrDefault(x => x.IsMatch(readMessageResult) && !x.HasAnswer);
-            if (found != null)
+            lock (MessagesAwaitingReply)
             {
-                found.SetAnswer(readMessageResult);
-                found.ReceivedEvent.Set();
+                var found = MessagesAwaitingReply.FirstOrDefault(x => x.IsMatch(readMessageResult) && !x.HasAnswer);
+                if (found != null)
+                {
+                    found.SetAnswer(readMessageResult);
+                    found.ReceivedEvent.Set();
+                }
             }
         }
 
@@ -497,7 +505,24 @@ namespace Mint.Hardware.CyvotraCan
             //we assume that if ReceivedEvent has stopped waiting, it is because there is an answer.
 
             //try to remove item from concurrent collection.
-            if (MessagesAwaitingReply.TryTake(out _) && awaiting.Answer != null)
+            bool removed = false;
+            lock (MessagesAwaitingReply)
+            {
+                var others = new List<MessageWaitingForReply>();
+                while (MessagesAwaitingReply.TryTake(out var item))
+                {
+                    if (ReferenceEquals(item, awaiting))
+                    {
+                        removed = true;
+                        break;
+                    }
+                    others.Add(item);
+                }
+                foreach (var item in others)
+                    MessagesAwaitingReply.Add(item);
+            }
+
+            if (removed && awaiting.Answer != null)
                 return new Tuple<bool, ReceivedDataMessage>(true, awaiting.Answer);
 
             return new Tuple<bool, ReceivedDataMessage>(false, null);
