@@ -48,6 +48,17 @@ namespace Mint.Tests.Mint
                 ""Motors"":[{""Index"":0,""Title"":""M0"",""HardwareType"":""Eth_V0"",""MotorBoardIndex"":0,""Socket"":""M2"",""Factor"":100,""MinimalVelocity"":10,""MaximalVelocity"":20000,""Acceleration"":100,""MaximalPosition"":100000,""ZeroOffset"":10}]}");
 
         [Fact]
+        public void SpeedInBoardUnitsIsTheInverseOfThePhysicalSpeed()
+        {
+            var conf = EthConfiguration("127.0.0.2");
+            using (var service = new EthMotorBoardServiceV0(conf, new Dictionary<int, int> { { 0, 1000 } }, "SN1"))
+            {
+                var motor = conf.GetMotorConfiguration(0);
+                Assert.Equal(19968, service.ConvertSpeedToBoardUnits(0, service.ConvertSpeedToPhysicalUnits(0, 20000, motor), motor));
+            }
+        }
+
+        [Fact]
         public void EthBoardUpdatesFirmwareThenMovesStopsHomesAndSwitchesShutter()
         {
             // The board is found in the ARP table (a copy naming the stand-in) and by discovery.

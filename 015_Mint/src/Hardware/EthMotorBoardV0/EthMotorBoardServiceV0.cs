@@ -1959,10 +1959,11 @@ namespace Mint.Hardware.EthMotorBoardV0
         }
         public override int ConvertSpeedToBoardUnits(int motorIndex, double speed, object additional)
         {
-            var usMax = ValueConverters.FromSpeedDouble(speed);
+            // Maximum speed is format 18, as in ToMaximumSpeedDouble.
+            var usMax = StepConverters.StepsPerSecondToStepsPerTick(speed, 18);
 
             // This is the inverse of ConvertSpeedToPhysicalUnits, truncated to int.
-            var value = (int)(usMax / this.MaxSpeedDivisionFactor / Math.Pow(2, ((dynamic)additional).StepDivision));
+            var value = (int)(usMax * this.MaxSpeedDivisionFactor / Math.Pow(2, ((dynamic)additional).StepDivision));
 
             return value;
         }
