@@ -66,6 +66,9 @@ namespace Mint.Hardware.EthMotorBoardV0
         ulong NotConnectedReads { get; set; }
         DateTime LastTemperatureAndHumidityReadUTC { get; set; }
 
+        readonly Dictionary<int, ulong> notConnectedReadsPerBoard = new Dictionary<int, ulong>();
+        readonly Dictionary<int, DateTime> lastReadUTCPerBoard = new Dictionary<int, DateTime>();
+
         bool _IsInTimerCallback = false;
         void UpdateStateTimerCallback(object state)
         {
@@ -93,13 +96,20 @@ namespace Mint.Hardware.EthMotorBoardV0
 
                         // After three reads in a row with no sensor connected, reads are throttled
                         // to one per 10 seconds; one successful read resets the count.
-                        if (NotConnectedReads < 3 || (DateTime.UtcNow - LastTemperatureAndHumidityReadUTC).TotalSeconds > 10)
+                        ulong boardNotConnectedReads;
+                        notConnectedReadsPerBoard.TryGetValue(board.Key, out boardNotConnectedReads);
+                        DateTime boardLastReadUTC;
+                        lastReadUTCPerBoard.TryGetValue(board.Key, out boardLastReadUTC);
+
+                        if (boardNotConnectedReads < 3 || (DateTime.UtcNow - boardLastReadUTC).TotalSeconds > 10)
                         {
                             LastTemperatureAndHumidityReadUTC = DateTime.UtcNow;
+                            lastReadUTCPerBoard[board.Key] = LastTemperatureAndHumidityReadUTC;
 
                             sht11Reads = b.GetTemperatureAndHumidity();
 
-                            NotConnectedReads = (sht11Reads == null || !sht11Reads.AnySensorConnected) ? NotConnectedReads + 1 : 0;
+                            NotConnectedReads = (sht11Reads == null || !sht11Reads.AnySensorConnected) ? boardNotConnectedReads + 1 : 0;
+                            notConnectedReadsPerBoard[board.Key] = NotConnectedReads;
                         }
 
                         if (!String.IsNullOrWhiteSpace(((SylosLogHandlerAny)SylosLogger).dataFolderRoot) && sht11Reads != null && sht11Reads.AnySensorConnected)
