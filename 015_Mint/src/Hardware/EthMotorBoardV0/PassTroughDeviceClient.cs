@@ -38,8 +38,8 @@ namespace Mint.Hardware.EthMotorBoardV0
             TargetBoard = targetBoard;
             Client = new RestClient(passThroughUri)
             {
-                ReadWriteTimeout = 10,
-                Timeout = 10,
+                ReadWriteTimeout = ReadTimeout,
+                Timeout = ReadTimeout,
             };
 
         }
