@@ -65,6 +65,11 @@ namespace Mint.Hardware.EthMotorBoardV0
 
         public TcpDeviceClient()
         {
+            PacketRateCalculator = new Utils.EventRateCalculator
+            {
+                CalculationRange = TimeSpan.FromSeconds(3),
+                OnNewRate = DumpRate,
+            };
         }
 
         public int ReadTimeout { get; set; } = 300;
