@@ -247,6 +247,10 @@ namespace Mint.Hardware.EthMotorBoardV0
                     break;
 
             }
+            if (!TransferFinished.IsSet)
+            {
+                TransferError = "Cancelled by user.";
+            }
             HasTransferFinished = true;
             return new TransferResult() { IsSuccess = string.IsNullOrWhiteSpace(TransferError), ErrorDescription = TransferError };
 
@@ -312,7 +316,7 @@ namespace Mint.Hardware.EthMotorBoardV0
                     }
                     else
                     {
-                        if ((MaxAckedBlockIndex + 1) < BlocksToSend)
+                        if ((MaxAckedBlockIndex + 1) <= BlocksToSend)
                         {
                             SendDataPacket(MaxAckedBlockIndex + 1);
                         }
