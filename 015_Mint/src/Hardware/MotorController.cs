@@ -65,8 +65,11 @@ namespace Mint.Hardware
 
             // Named positions and forbidden ranges are loaded once here, not on each connect.
             var basicConfig = GetBasicMotorConfiguration(index);
-            NamedPositions.AddRange(basicConfig.NamedPositions);
-            ForbiddenRanges.AddRange(basicConfig.ForbiddenRanges);
+            if (basicConfig != null)
+            {
+                NamedPositions.AddRange(basicConfig.NamedPositions);
+                ForbiddenRanges.AddRange(basicConfig.ForbiddenRanges);
+            }
 
             StuffToDispose.Add(
                 ClientService.MotorAvailableChanged
