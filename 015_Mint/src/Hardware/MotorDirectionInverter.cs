@@ -87,7 +87,7 @@ namespace Mint.Hardware
         {
             if (boardPosition > MaximumNumberOfSteps / 2 && !Invert || boardPosition < MaximumNumberOfSteps / 2 && Invert)
             {
-                return Apply(boardPosition);
+                return MaximumNumberOfSteps - boardPosition;
             }
             return boardPosition;
         }
