@@ -165,15 +165,14 @@ namespace Mint.Hardware.PI
                         StartHomingProcedure(motor.Index, 0, 0, 5000);
                     }
 
-                    // Leaves as soon as any one motor reports that it is not homing, not when all
-                    // of them have finished.
+                    // Leaves only when every motor of the board reports that it is not homing.
                     while (true)
                     {
                         //When we found any motor that is not homing 
                         //it is working in NOT mode and will find some other motors that is not homing.
                         //NOT mode should only happen when all motors of one device are not homing.
                         // ReSharper disable once PossibleNullReferenceException
-                        if (motorsPerBoard.Any(d => GetMotorIsHoming(d.Index) == false))
+                        if (motorsPerBoard.All(d => GetMotorIsHoming(d.Index) == false))
                             break;
 
 
@@ -442,11 +441,12 @@ namespace Mint.Hardware.PI
 
                 }
 
-                // On success the motor returns to its pre-homing target. No MotorIsHomingChanged
-                // event is raised on this path.
+                // On success the motor returns to its pre-homing target and a MotorIsHomingChanged
+                // event is raised.
                 SetMotorTargetPosition(motorIndex, beforeTargetPosition);
 
                 IsMotorHomingDict[motorIndex].IsHoming = false;
+                MotorIsHomingChangedSub.OnNext(new MotorIsHomingChangedArgs(motorIndex, false, new MotorHomingResult(true, String.Empty, 0)));
             });
         }
 
