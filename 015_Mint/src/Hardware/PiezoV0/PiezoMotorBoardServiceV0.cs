@@ -625,7 +625,7 @@ namespace Mint.Hardware.PiezoV0
                 catch
                 {
                     //shut down
-                    return;
+                    continue;
                 }
 
             }
