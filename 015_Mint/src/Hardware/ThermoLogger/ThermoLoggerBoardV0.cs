@@ -854,6 +854,10 @@ namespace Mint.Hardware.ThermoLogger
         public Version GetFirmwareVersion()
         {
             var strFWVersion = this.ProcessCommand("GET FIRMWARE_VERSION", ValueConverters.ToString);
+            if (strFWVersion == null)
+            {
+                return new Version();
+            }
             // v2 firmware gives a "." seperated string, while v1 firmware gives a number...
             if (strFWVersion.Contains("."))
             {
@@ -929,6 +933,10 @@ namespace Mint.Hardware.ThermoLogger
         public string GetBoardName()
         {
             string tmpName = this.ProcessCommand("GET BOARD_NAME", ValueConverters.ToString);
+            if (tmpName == null)
+            {
+                return null;
+            }
             // Trailing whitespace is removed, and Name is updated as a side effect of every
             // successful read.
             this.Name = tmpName.TrimEnd();
