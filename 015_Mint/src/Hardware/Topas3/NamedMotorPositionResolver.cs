@@ -237,7 +237,7 @@ namespace Mint.Hardware.Topas3
             // Picks the name that most interactions agree on; null results group together, so a
             // majority of unmatched interactions makes null the winner. First throws if there are
             // no points, and hardNames stays null for any device other than Topas or Orpheus.
-            var max = hardNames.GroupBy(x => x?.LongName).OrderByDescending(x => x.Count()).Select(x => Tuple.Create(x.First(), x.Count())).First();
+            var max = hardNames.GroupBy(x => x?.LongName).OrderByDescending(x => x.Count()).ThenBy(x => x.Key == null).Select(x => Tuple.Create(x.First(), x.Count())).First();
 
             
             var resHard = max.Item1;
