@@ -71,7 +71,7 @@ namespace Mint.Hardware.Topas3
             result.IsUndervoltage = magicASetter(0x200, 5) != 0;
             result.IsOverCurrent = magicASetter(16, 4) != 0;
 
-            var temperature = magicASetter(0xC00, 6);
+            var temperature = magicASetter(0xC0, 6);
 
             if (temperature == 0) result.Temperature = Topas3MotorModuleStateTemperature.OK;
             if (temperature == 1) result.Temperature = Topas3MotorModuleStateTemperature.Warning;
