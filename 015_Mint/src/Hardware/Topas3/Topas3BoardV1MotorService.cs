@@ -222,6 +222,12 @@ namespace Mint.Hardware.Topas3
                 }
                 catch (Exception ex)
                 {
+                    foreach (var conex in devices.Where(d => !Boards.ContainsValue(d)))
+                        try
+                        {
+                            conex.Dispose();
+                        }
+                        catch { }
                     HardwareErrorOccuredSub.OnNext(new HardwareErrorOccuredArgs("Topas device initialization failed: ", true, ex));
                     return false;
                 }
@@ -632,6 +638,7 @@ namespace Mint.Hardware.Topas3
             try
             {
                 Boards[address.Board].Motors.SetTargetPosition(address, (uint)value);
+                TargetPositions[motorIndex] = value;
             }
             catch (Exception ex)
             {
