@@ -386,10 +386,10 @@ namespace Mint.Hardware.Topas3
                 }
                 foreach (var point in addList)
                 {
-                    // The new point is inserted at the index of the last point with a smaller
-                    // input, which puts it before that point. Last throws if no such point exists.
+                    // The new point is inserted right after the last point with a smaller
+                    // input. Last throws if no such point exists.
                     var insertID = motorCurve.Points.IndexOf(motorCurve.Points.Last(p => p.Input < point.Input));
-                    motorCurve.Points.Insert(insertID, point);
+                    motorCurve.Points.Insert(insertID + 1, point);
                 }
             }
         }
