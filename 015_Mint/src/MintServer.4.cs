@@ -369,12 +369,13 @@ namespace Mint
 
             if (args.Exception?.Data != null)
             {
-                // Data is an IDictionary, so each item is a DictionaryEntry; dynamic binding picks
-                // a ToString(IFormatProvider) overload at run time, which fails for key or value
-                // types that lack one, and a key equal to one already added throws.
-                foreach (dynamic e in args.Exception.Data)
+                // Data is an IDictionary, so each item is a DictionaryEntry; keys and values are
+                // formatted with the invariant culture, and a key equal to one already added is skipped.
+                foreach (System.Collections.DictionaryEntry e in args.Exception.Data)
                 {
-                    buffer.Properties.Add(e.Key.ToString(CultureInfo.InvariantCulture), e.Value.ToString(CultureInfo.InvariantCulture));
+                    var key = Convert.ToString(e.Key, CultureInfo.InvariantCulture);
+                    if (!buffer.Properties.ContainsKey(key))
+                        buffer.Properties.Add(key, Convert.ToString(e.Value, CultureInfo.InvariantCulture));
                 }
             }
 
