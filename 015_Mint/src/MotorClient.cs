@@ -55,11 +55,7 @@ namespace Mint
         /// </summary>
         public void SendForbiddenRangesToServer(IEnumerable<ForbiddenMotorPositionRange> ranges)
         {
-            try
-            {
-                ClientService.OverwriteForbiddenMotorPositionRanges(Index, new Mint.Services.ForbiddenMotorPositionRangeData(ranges));
-            }
-            catch (Exception) { }
+            ClientService.OverwriteForbiddenMotorPositionRanges(Index, new Mint.Services.ForbiddenMotorPositionRangeData(ranges));
         }
 
         [IgnoreTelemetry]
