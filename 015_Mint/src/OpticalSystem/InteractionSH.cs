@@ -484,7 +484,8 @@ namespace Mint.OpticalSystem
 
         public static bool IsInteractionSimple(string interaction)
         {
-            return !interaction.Contains(Star) && !interaction.Contains(Any) && !interaction.Contains(AnyExceptNon) && !interaction.Contains("[")&& !interaction.Contains(InteractionSH.SameLevelSeparator);
+            return !interaction.Contains(Star) && !interaction.Contains(Any) && !interaction.Contains(AnyExceptNon) && !interaction.Contains("[")&& !interaction.Contains(InteractionSH.SameLevelSeparator)
+                && !SplitFullInteraction(interaction).Any(x => IsInteractionStar(x));
         }
 
         /// <summary>
@@ -553,7 +554,7 @@ namespace Mint.OpticalSystem
 
                 // if its not the first - we will soon add non;
                 var firstInteraction = SplitFullInteraction(interaction).First();
-                if (firstInteraction == Non || firstInteraction == Star
+                if (firstInteraction == Non || IsInteractionStar(firstInteraction)
                     || IsInteractionAny(firstInteraction)
                     || IsInteractionAnyExceptNon(firstInteraction)
                     || ExpandInteractionMatcher(firstInteraction).Count() > 1)
