@@ -38,7 +38,11 @@ namespace Mint.OpticalSystem
                 if (object.Equals(_OnInitMessenger, value))
                     return;
 
+                if (_OnInitMessenger != null)
+                    _OnInitMessenger.PropertyChanged -= OnInitMessenger_PropertyChanged;
                 _OnInitMessenger = value;
+                if (_OnInitMessenger != null)
+                    _OnInitMessenger.PropertyChanged += OnInitMessenger_PropertyChanged;
                 this.OnPropertyChanged();
             }
         }
