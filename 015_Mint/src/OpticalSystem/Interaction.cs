@@ -176,7 +176,9 @@ namespace Mint.OpticalSystem
             set
             {
                 if (Object.Equals(explicitOutputRange, value)) return;
+                if (explicitOutputRange != null) explicitOutputRange.PropertyChanged -= ExplicitOutputRange_PropertyChanged;
                 explicitOutputRange = value;
+                if (explicitOutputRange != null) explicitOutputRange.PropertyChanged += ExplicitOutputRange_PropertyChanged;
                 OnPropertyChanged(nameof(OutputRange));
                 OnPropertyChanged();
             }

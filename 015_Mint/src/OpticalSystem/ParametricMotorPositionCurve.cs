@@ -29,19 +29,19 @@ namespace Mint.OpticalSystem
         private string targetMotorTitle;
 
         /// <summary>
-        /// The setter does not move the PropertyChanged handler to a new calculator, so after a
-        /// replacement (including by deserialization) changes in it are no longer forwarded.
+        /// The setter moves the PropertyChanged handler to a new calculator, so after a
+        /// replacement (including by deserialization) changes in it are still forwarded.
         /// </summary>
         [DataMember]
-        public MotorSuperUnits SuperUnitsCalculator { get => superUnitsCalculator; set { if (object.Equals(superUnitsCalculator, value)) { return; } superUnitsCalculator = value; OnPropertyChanged(nameof(SuperUnitsCalculator)); } }
+        public MotorSuperUnits SuperUnitsCalculator { get => superUnitsCalculator; set { if (object.Equals(superUnitsCalculator, value)) { return; } if (superUnitsCalculator != null) { superUnitsCalculator.PropertyChanged -= SuperUnitsCalculator_PropertyChanged; } superUnitsCalculator = value; if (superUnitsCalculator != null) { superUnitsCalculator.PropertyChanged += SuperUnitsCalculator_PropertyChanged; } OnPropertyChanged(nameof(SuperUnitsCalculator)); } }
         private MotorSuperUnits superUnitsCalculator = new MotorSuperUnits();
 
 
 
 
         /// <summary>
-        /// DataContract deserialization skips constructors, so this subscription does not exist on
-        /// deserialized instances.
+        /// DataContract deserialization skips constructors; deserialized instances are subscribed
+        /// by the SuperUnitsCalculator setter instead.
         /// </summary>
         public ParametricMotorPositionCurve()
         {

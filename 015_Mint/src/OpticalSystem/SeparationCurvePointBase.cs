@@ -56,7 +56,9 @@ namespace Mint.OpticalSystem
                 if (object.Equals(_Input, value))
                     return;
 
+                if (_Input != null) _Input.PropertyChanged -= this.Output_PropertyChanged;
                 _Input = value;
+                if (_Input != null) _Input.PropertyChanged += this.Output_PropertyChanged;
                 this.OnPropertyChanged();
             }
         }
@@ -84,8 +86,8 @@ namespace Mint.OpticalSystem
 
         protected SeparationCurvePointBase()
         {
-            // Bound to the initial range instance. Edits inside that range are raised again as a
-            // change of Input.
+            // Edits inside the range are raised again as a change of Input; the Input setter moves
+            // this to a new range.
             this.Input.PropertyChanged += this.Output_PropertyChanged;
         }
 
