@@ -92,7 +92,7 @@ namespace Mint.Sensing
                 // Example with Alpha 0.2 and Beta 0.1: the estimate is 10, speed 0, the
                 // measurement is 15 and 0.5 s have passed. The prediction is 10 and the new
                 // estimate is 10 + 0.2*5 = 11. The new speed is 0 + 0.1*5/0.5 = 1.
-                var xkestimate = LastEstimate + LastSpeedEstimate;
+                var xkestimate = LastEstimate + LastSpeedEstimate * (time - LastPointTime).TotalSeconds;
                 // If time equals LastPointTime, the division gives an infinite speed, or NaN when
                 // the residual is also zero.
                 var deltaT = time - LastPointTime;
