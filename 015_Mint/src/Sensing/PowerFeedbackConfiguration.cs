@@ -183,6 +183,13 @@ namespace Mint.Sensing
             ValidMotorRange.PropertyChanged += ValidMotorRange_PropertyChanged;
         }
 
+        [OnDeserialized]
+        private void OnDeserializedSubscribe(StreamingContext context)
+        {
+            if (PID != null) { PID.PropertyChanged -= PID_PropertyChanged; PID.PropertyChanged += PID_PropertyChanged; }
+            if (ValidMotorRange != null) { ValidMotorRange.PropertyChanged -= ValidMotorRange_PropertyChanged; ValidMotorRange.PropertyChanged += ValidMotorRange_PropertyChanged; }
+        }
+
         private void ValidMotorRange_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // A literal rather than nameof, so it must be kept equal to the property name if that
