@@ -414,7 +414,7 @@ namespace Mint.Sensing
             {
                 if (last.Interaction != current.Interaction)
                     return false;
-                if (last.Wavelength != current.Wavelength)
+                if (!last.Wavelength.Equals(current.Wavelength))
                     return false;
             }
 

@@ -63,11 +63,11 @@ namespace Mint.Sensing
         public string Interaction { get; set; } = "";
 
         /// <summary>
-        /// True only when there is both a non-blank interaction and a wavelength. Either one on its
-        /// own gives false.
+        /// True when there is a non-blank interaction or a wavelength. Either one on its
+        /// own gives true.
         /// </summary>
         [JsonIgnore]
-        public bool HasInteractionOrWavelengthInfo => !String.IsNullOrWhiteSpace(Interaction) && !Double.IsNaN(Wavelength);
+        public bool HasInteractionOrWavelengthInfo => !String.IsNullOrWhiteSpace(Interaction) || !Double.IsNaN(Wavelength);
 
         /// <summary>
         /// Keeps the numbers so they can still be shown, but marks the reading invalid and clears

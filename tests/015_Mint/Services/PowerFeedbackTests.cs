@@ -72,6 +72,25 @@ namespace Mint.Tests.Mint
             Assert.False(feedback.IsFeedbackEnabled);
         }
 
+        [Fact]
+        public async Task AReadingWithAnInteractionButNoWavelengthKeepsTheSetpointUntilTheInteractionChanges()
+        {
+            PowerMeterData NoWavelength(string interaction) => new PowerMeterData
+            {
+                LastMeasured = new MeasuredOutputValue { Value = 5, IsValid = true, Interaction = interaction }
+            };
+            var power = new Subject<PowerMeterData>();
+            var feedback = new PowerFeedback(new Injection(), 0, power);
+            var locking = feedback.LockToCurrent();
+            power.OnNext(NoWavelength("SIG"));
+            await locking;
+
+            power.OnNext(NoWavelength("SIG"));
+            Assert.True(feedback.HasValidSetpoint);
+            power.OnNext(NoWavelength("IDL"));
+            Assert.False(feedback.HasValidSetpoint);
+        }
+
         /// <summary>
         /// With an unmoved setpoint the integral keeps adding up: each correction here is far below
         /// one motor step, so the motor stays put and every reading of 9 against 10 reaches the PID.
