@@ -47,7 +47,17 @@ namespace Mint.Sensing
             set
             {
                 if (Equals(Meters, value)) return;
+                if (_Meters != null)
+                {
+                    _Meters.CollectionChanged -= Meters_CollectionChanged;
+                    _Meters.ItemPropertyChanged -= Meters_ItemPropertyChanged;
+                }
                 _Meters = value;
+                if (_Meters != null)
+                {
+                    _Meters.CollectionChanged += Meters_CollectionChanged;
+                    _Meters.ItemPropertyChanged += Meters_ItemPropertyChanged;
+                }
                 OnPropertyChanged(nameof(AllItems));
                 OnPropertyChanged(nameof(Meters));
             }
@@ -60,7 +70,17 @@ namespace Mint.Sensing
             set
             {
                 if (Equals(PowerFeedbacks, value)) return;
+                if (_PowerFeedbacks != null)
+                {
+                    _PowerFeedbacks.CollectionChanged -= PowerFeedbacks_CollectionChanged;
+                    _PowerFeedbacks.ItemPropertyChanged -= PowerFeedbacks_ItemPropertyChanged;
+                }
                 _PowerFeedbacks = value;
+                if (_PowerFeedbacks != null)
+                {
+                    _PowerFeedbacks.CollectionChanged += PowerFeedbacks_CollectionChanged;
+                    _PowerFeedbacks.ItemPropertyChanged += PowerFeedbacks_ItemPropertyChanged;
+                }
                 OnPropertyChanged(nameof(AllItems));
                 OnPropertyChanged(nameof(PowerFeedbacks));
             }
@@ -73,7 +93,17 @@ namespace Mint.Sensing
             set
             {
                 if (Equals(AmbientSensors, value)) return;
+                if (_AmbientSensors != null)
+                {
+                    _AmbientSensors.CollectionChanged -= AmbientSensors_CollectionChanged;
+                    _AmbientSensors.ItemPropertyChanged -= AmbientSensors_ItemPropertyChanged;
+                }
                 _AmbientSensors = value;
+                if (_AmbientSensors != null)
+                {
+                    _AmbientSensors.CollectionChanged += AmbientSensors_CollectionChanged;
+                    _AmbientSensors.ItemPropertyChanged += AmbientSensors_ItemPropertyChanged;
+                }
                 OnPropertyChanged(nameof(AllItems));
                 OnPropertyChanged(nameof(AmbientSensors));
             }
@@ -148,7 +178,7 @@ namespace Mint.Sensing
 
         /// <summary>
         /// Wires the collections held at this moment. A collection assigned later through a setter
-        /// gets none of these handlers.
+        /// is wired by that setter.
         /// </summary>
         private void Setup()
         {
