@@ -211,7 +211,7 @@ namespace Mint.ServiceClients
 
 		public System.Boolean IsReadyFullServerConfigurationAsZip(System.String preparationIdentifer)
 		{
-			var req = new RestRequest("/IsReadyGetFullServerConfigurationAsZip", Method.GET);
+			var req = new RestRequest($"/IsReadyGetFullServerConfigurationAsZip/{preparationIdentifer}", Method.GET);
 			return this.MakeRequestWithReturn_bool(req, null);
 		}
 
@@ -347,7 +347,7 @@ namespace Mint.ServiceClients
 		public void ExecutePreset(System.Int32 index)
 		{
 			var req = new RestRequest("/ExecutePreset", Method.POST);
-			this.MakeVoidRequest(req, null);
+			this.MakeVoidRequest(req, index);
 		}
 
 		public Mint.Services.FullLaserState GetStatus()
@@ -383,7 +383,7 @@ namespace Mint.ServiceClients
 		public System.Collections.Generic.List<Mint.Laser.LaserControlConfiguration> GetLasersByIP(System.String customIP)
 		{
 			var req = new RestRequest("/FindLasersByIP", Method.PUT);
-			return this.MakeRequestWithReturn<System.Collections.Generic.List<Mint.Laser.LaserControlConfiguration>>(req, null);
+			return this.MakeRequestWithReturn<System.Collections.Generic.List<Mint.Laser.LaserControlConfiguration>>(req, customIP);
 		}
 
 		public System.Collections.Generic.List<Mint.Laser.LaserControlConfiguration> GetDefaultLasers()
