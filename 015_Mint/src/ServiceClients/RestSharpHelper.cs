@@ -121,7 +121,7 @@ namespace Mint.ServiceClients
 			var returnBlock = MakeRequestWithReturn_Internal(request, data);
 
 			// A null body becomes an empty stream rather than null.
-			return new MemoryStream(Encoding.UTF8.GetBytes(returnBlock.Content?? ""));
+			return new MemoryStream(returnBlock.RawBytes ?? new byte[0]);
 		}
 
 
