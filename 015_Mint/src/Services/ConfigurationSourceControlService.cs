@@ -86,10 +86,19 @@ namespace Mint.Services
             }
 
             // This is outside the try, so IO failures while zipping are not turned into 404.
-            ZipFile.CreateFromDirectory(exportDirPath, exportArchivePath);
+            try
+            {
+                ZipFile.CreateFromDirectory(exportDirPath, exportArchivePath);
 
-            // The whole archive is read into memory before it is streamed.
-            return SerializationHelpers.ToStream(File.ReadAllBytes(exportArchivePath));                
+                // The whole archive is read into memory before it is streamed.
+                return SerializationHelpers.ToStream(File.ReadAllBytes(exportArchivePath));
+            }
+            finally
+            {
+                if (Directory.Exists(exportDirPath))
+                    Directory.Delete(exportDirPath, true);
+                File.Delete(exportArchivePath);
+            }
         }
 
         private static bool IsInsideFolder(string baseFolder, string path)

@@ -42,9 +42,16 @@ namespace Mint.Services
             var outputTempFile = TempZipFileFromGUID(fileName);
 
             File.Delete(outputTempFile);
-            ZipFile.CreateFromDirectory(ApplicationFolders.ConfigurationFolder, outputTempFile);
+            try
+            {
+                ZipFile.CreateFromDirectory(ApplicationFolders.ConfigurationFolder, outputTempFile);
 
-            return File.ReadAllBytes(outputTempFile).ToStream();
+                return File.ReadAllBytes(outputTempFile).ToStream();
+            }
+            finally
+            {
+                File.Delete(outputTempFile);
+            }
         }
 
         public PassTroughCommandReponse MotorBoardPassTrough(PassTroughCommand command)
