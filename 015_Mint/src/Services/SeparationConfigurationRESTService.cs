@@ -37,7 +37,7 @@ namespace Mint.Services
 		Stream ISeparationConfigurationSystemService.GetImage(string name)
 		{
 
-			var path = Combine(ApplicationFolders.ImagesFolder, name);
+			var path = ImagePath(name);
 			if (!File.Exists(path))
 			{
 				throw RestFault.Create($"Image with name {name} not found.", HttpStatusCode.NotFound);
@@ -67,12 +67,12 @@ namespace Mint.Services
 
 		public void RenameImage(OldNameNewName names)
 		{
-			var path = Combine(ApplicationFolders.ImagesFolder, names.OldName);
+			var path = ImagePath(names.OldName);
 			if (!File.Exists(path))
 			{
 				throw RestFault.Create($"Image with name {names.OldName} not found.", HttpStatusCode.NotFound);
 			}
-			var newPath = Combine(ApplicationFolders.ImagesFolder, names.NewName);
+			var newPath = ImagePath(names.NewName);
 			if (File.Exists(newPath))
 			{
 				File.Delete(newPath);
@@ -82,7 +82,7 @@ namespace Mint.Services
 
 		public void DeleteImage(string name)
 		{
-			var path = Combine(ApplicationFolders.ImagesFolder, name);
+			var path = ImagePath(name);
 			if (!File.Exists(path))
 			{
 				throw RestFault.Create($"Image with name {name} not found.", HttpStatusCode.NotFound);
@@ -98,6 +98,15 @@ namespace Mint.Services
 			{
 				return BitConverter.ToString(hasher.ComputeHash(hashes.ToStream())).Replace("-", "");
 			}
+		}
+
+		private static string ImagePath(string name)
+		{
+			if (GetFileName(name) != name)
+			{
+				throw RestFault.Create($"Invalid image name {name}.", HttpStatusCode.BadRequest);
+			}
+			return Combine(ApplicationFolders.ImagesFolder, name);
 		}
 
 		private string CalculateHashForFile(string file)
