@@ -155,8 +155,9 @@ namespace Mint.Services
                 {
                     if (disposing)
                     {
-                        // Refreshes and saves once more before unsubscribing, so the latest state
-                        // is written to disk.
+                        // Treats the shutter as closed and refreshes and saves once more before
+                        // unsubscribing, so any open period and the latest state are written to disk.
+                        NewShutterState = false;
                         RefreshState();
                         StuffToDispose.ForEach(d =>
                         {
