@@ -600,10 +600,11 @@ namespace Mint
 			// Cancels any sequence still in progress, so only the latest request drives the laser
 			// and the shutters.
 			ShutterChangeCancel?.Cancel();
-			ShutterChangeCancel = new CancellationTokenSource();
+			var cancel = new CancellationTokenSource();
+			ShutterChangeCancel = cancel;
 			try
 			{
-				this._OpenCloseOutput(makeOpen, ShutterChangeCancel.Token);
+				await this._OpenCloseOutput(makeOpen, cancel.Token);
 			}
 			catch (TaskCanceledException)
 			{
@@ -613,9 +614,16 @@ namespace Mint
 			{
 				// its ok - multiple of these happening simulatneoulsy is just bad luck
 			}
+			catch (Exception e)
+			{
+				// This method is async void: an exception left here would end the program.
+				Log.Warning(e, "Opening or closing the main shutter with the laser output failed.");
+			}
 			finally
 			{
-				_IsWaitingForLaserToOpen = false;
+				// A sequence cancelled by a newer one leaves the newer one's waiting flag alone.
+				if (ShutterChangeCancel == cancel)
+					_IsWaitingForLaserToOpen = false;
 			}
 		}
 
