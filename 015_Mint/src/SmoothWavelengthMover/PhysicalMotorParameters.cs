@@ -11,9 +11,9 @@ namespace Mint.SmoothWavelengthMover
     internal class PhysicalMotorParameters
     {
         [DataMember]
-        public double MaxVelocity { get; }
+        public double MaxVelocity { get; private set; }
         [DataMember]
-        public double MinVelocity { get; }
+        public double MinVelocity { get; private set; }
         [DataMember]
         public double Acceleration { get; private set; }
 
