@@ -670,15 +670,15 @@ namespace Mint.SmoothWavelengthMover
             {
                 var expectedMasterStageTime = calc.MotorSpeeds[currentStage][calc.MasterMotorIndex].TimeSpent;
                 var actualTimeSpentInStage = (now - thisSegmentStartTime).TotalSeconds;
-                // A stage is flagged only when both hold: planned minus elapsed seconds exceeds
+                // A stage is flagged only when both hold: elapsed minus planned seconds exceeds
                 // 0.3, and elapsed/planned exceeds 1.2. Only the master motor's planned TimeSpent
                 // is used.
-                var insaneTime = ((expectedMasterStageTime - actualTimeSpentInStage) > 0.3 && (actualTimeSpentInStage / expectedMasterStageTime) > 1.2);
+                var insaneTime = ((actualTimeSpentInStage - expectedMasterStageTime) > 0.3 && (actualTimeSpentInStage / expectedMasterStageTime) > 1.2);
                 if (isLast)
                 {
                     // The last stage, which also waits for every motor to arrive, uses the wider
                     // bounds of 0.6 s and a factor of 2.
-                    insaneTime = ((expectedMasterStageTime - actualTimeSpentInStage) > 0.6 && (actualTimeSpentInStage / expectedMasterStageTime) > 2);
+                    insaneTime = ((actualTimeSpentInStage - expectedMasterStageTime) > 0.6 && (actualTimeSpentInStage / expectedMasterStageTime) > 2);
                 }
 
                 return insaneTime;
@@ -769,6 +769,7 @@ namespace Mint.SmoothWavelengthMover
             }
             catch (Exception ex)
             {
+                IsExecutingScanNow = false;
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterParams>(data))
                 {
                     Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
@@ -813,7 +814,7 @@ namespace Mint.SmoothWavelengthMover
                 }
 
                 /* Note - no errors after this points - all errors are detected during setup */
-                if (dataForward.Repeats < 1)
+                if (dataForward.Repeats == 0)
                 {
                     IsExecutingScanNow = false;
                     return calcForward; /* for debug use*/
@@ -832,10 +833,10 @@ namespace Mint.SmoothWavelengthMover
                             return;
                         }
 
-                        for (int i = 0; i < dataForward.Repeats; i++)
+                        for (int i = 0; dataForward.Repeats < 0 || i < dataForward.Repeats; i++)
                         {
                             // The count includes the pass about to run. Repeats 3 shows 3, 2, 1.
-                            RepeatsLeftForCurrentScan = dataForward.Repeats - i;
+                            RepeatsLeftForCurrentScan = dataForward.Repeats < 0 ? dataForward.Repeats : dataForward.Repeats - i;
                             // Even passes run forward and odd passes run backward. So Repeats 3
                             // goes start → end → start → end.
                             var isForward = i % 2 == 0;
@@ -1027,6 +1028,10 @@ namespace Mint.SmoothWavelengthMover
                 for (double wl = min; wl <= max; wl += wavelengthChange)
                 {
                     wavelengths.Add(wl);
+                    if (wavelengthChange <= 0)
+                    {
+                        break;
+                    }
                 }
 
                 // Accumulated floating-point error can leave the last point short of max or skip

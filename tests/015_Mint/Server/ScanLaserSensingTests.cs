@@ -114,6 +114,16 @@ namespace Mint.Tests.Mint.Server
         }
 
         [Fact]
+        public void SmoothScan_SameStartAndEnd_AnswersAndLeavesTheSetterFree()
+        {
+            var e = Assert.Throws<WebException>(() => Call("Optical/SmoothWavelengthSetter/MoveFromAToB", "PUT",
+                "{\"Interaction\":\"SIG\",\"StartWavelength\":1300,\"EndWavelength\":1300,\"NanometersPerSeconds\":200,\"Repeats\":1}"));
+            Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)e.Response).StatusCode);
+            Assert.True((bool)Scan(1)["IsSuccess"]);
+            WaitUntil(() => !ScanRunning());
+        }
+
+        [Fact]
         public void Laser_FakeLaserRunsPresetsOutputAndStandby()
         {
             Assert.Equal(new[] { "OPA preset", "OPA preset #2" }, Call("LaserControl/Presets").Select(p => (string)p["Name"]));
