@@ -65,6 +65,9 @@ namespace Mint.Tools.Loggers
             // the period.
             lock (_Lock)
             {
+                if (Logger1D == null)
+                    return;
+
                 // One timestamp is shared by all motors in a pass so their entries line up.
                 var now = DateTime.Now;
                 foreach (var nameAndEntry in Motors.Motors)
@@ -114,7 +117,11 @@ namespace Mint.Tools.Loggers
                     // The timer is stopped before the handler so that no new tick starts on a
                     // disposed handler.
                     Log1DTimer?.Dispose();
-                    Logger1D?.Dispose();
+                    lock (_Lock)
+                    {
+                        Logger1D?.Dispose();
+                        Logger1D = null;
+                    }
                 }
 
                 disposedValue = true;
