@@ -229,5 +229,25 @@ namespace Mint.Tests.Mint.Server
             }
             Assert.Empty(Call("Tools/MoveMotorSometimes/State")["Motors"]);
         }
+
+        [Fact]
+        public void MoveMotorSometimes_StepLongerThanTheMotorRange_StopsAtTheEnd()
+        {
+            Call("Tools/MoveMotorSometimes/Config", "PUT", "{\"Motors\":[{\"Index\":1,\"IsEnabled\":true,\"StepsToMove\":20000,\"MoveEveryNHours\":0.0001,\"ForbiddenRanges\":[]}]}");
+            try
+            {
+                WithBeam(() =>
+                {
+                    var start = (int)Call("Motors/")["Motors"][1]["TargetPosition"];
+                    // The Delay motor's range is 0 to 10000 steps.
+                    WaitUntil(() => (int)Call("Motors/")["Motors"][1]["TargetPosition"] != start);
+                    Assert.Contains((int)Call("Motors/")["Motors"][1]["TargetPosition"], new[] { 0, 10000 });
+                });
+            }
+            finally
+            {
+                Call("Tools/MoveMotorSometimes/Config", "PUT", "{\"Motors\":[]}");
+            }
+        }
     }
 }

@@ -416,9 +416,11 @@ namespace Mint.Tools.MoveMotorSometimes
                     hasJumpedOverForbidden)
                     )
                     break;
-                // After a reversal a full step is taken from the current target. Inside a
-                // forbidden range the position advances by one.
+                // After a reversal a full step is taken from the current target, kept within the
+                // motor range. Inside a forbidden range the position advances by one.
                 nextPos += hasBeenOutOfRange ? difAmount : minStep;
+                if (hasBeenOutOfRange)
+                    nextPos = (int)Math.Min(motorRange.To, Math.Max(motorRange.From, nextPos));
             }
 
             return nextPos;
