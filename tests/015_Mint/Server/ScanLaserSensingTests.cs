@@ -114,6 +114,16 @@ namespace Mint.Tests.Mint.Server
         }
 
         [Fact]
+        public void SmoothScan_SameStartAndEnd_AnswersAndLeavesTheSetterFree()
+        {
+            var e = Assert.Throws<WebException>(() => Call("Optical/SmoothWavelengthSetter/MoveFromAToB", "PUT",
+                "{\"Interaction\":\"SIG\",\"StartWavelength\":1300,\"EndWavelength\":1300,\"NanometersPerSeconds\":200,\"Repeats\":1}"));
+            Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)e.Response).StatusCode);
+            Assert.True((bool)Scan(1)["IsSuccess"]);
+            WaitUntil(() => !ScanRunning());
+        }
+
+        [Fact]
         public void Laser_FakeLaserRunsPresetsOutputAndStandby()
         {
             Assert.Equal(new[] { "OPA preset", "OPA preset #2" }, Call("LaserControl/Presets").Select(p => (string)p["Name"]));
@@ -218,6 +228,26 @@ namespace Mint.Tests.Mint.Server
                 Call("Tools/MoveMotorSometimes/Config", "PUT", "{\"Motors\":[]}");
             }
             Assert.Empty(Call("Tools/MoveMotorSometimes/State")["Motors"]);
+        }
+
+        [Fact]
+        public void MoveMotorSometimes_StepLongerThanTheMotorRange_StopsAtTheEnd()
+        {
+            Call("Tools/MoveMotorSometimes/Config", "PUT", "{\"Motors\":[{\"Index\":1,\"IsEnabled\":true,\"StepsToMove\":20000,\"MoveEveryNHours\":0.0001,\"ForbiddenRanges\":[]}]}");
+            try
+            {
+                WithBeam(() =>
+                {
+                    var start = (int)Call("Motors/")["Motors"][1]["TargetPosition"];
+                    // The Delay motor's range is 0 to 10000 steps.
+                    WaitUntil(() => (int)Call("Motors/")["Motors"][1]["TargetPosition"] != start);
+                    Assert.Contains((int)Call("Motors/")["Motors"][1]["TargetPosition"], new[] { 0, 10000 });
+                });
+            }
+            finally
+            {
+                Call("Tools/MoveMotorSometimes/Config", "PUT", "{\"Motors\":[]}");
+            }
         }
     }
 }
