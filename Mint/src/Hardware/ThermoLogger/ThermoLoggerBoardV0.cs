@@ -159,7 +159,7 @@ namespace Mint.Hardware.ThermoLogger
             public bool HasSensor1 => !double.IsNaN(Temperature1) && !double.IsNaN(Humidity1);
         }
 
-        private IDeviceClient<ThermoLoggerBoardError> chf;
+        private IDeviceClient<ThermoLoggerBoardError> _Client;
 
 
 
@@ -184,7 +184,7 @@ namespace Mint.Hardware.ThermoLogger
         /// <value>The object that this instance send/receives data to/from.</value>
         public IDeviceClient<ThermoLoggerBoardError> Client
         {
-            get => this.chf;
+            get => this._Client;
 
             private set
             {
@@ -193,27 +193,27 @@ namespace Mint.Hardware.ThermoLogger
                     return;
                 }
 
-                this.chf = value;
+                this._Client = value;
                 this.OnPropertyChanged(nameof(this.Client));
             }
         }
-        private System.Net.IPAddress chg;
+        private System.Net.IPAddress _Address;
         /// <summary>
         /// Gets the IP address of this board instance
         /// </summary>
         /// <value>The IP address</value>
         public System.Net.IPAddress Address
         {
-            get => this.chg;
+            get => this._Address;
 
             private set
             {
-                if (object.Equals(this.chg, value))
+                if (object.Equals(this._Address, value))
                 {
                     return;
                 }
 
-                this.chg = value;
+                this._Address = value;
                 this.OnPropertyChanged(nameof(this.Address));
             }
         }
@@ -224,107 +224,107 @@ namespace Mint.Hardware.ThermoLogger
         /// <value>The port.</value>
         public int Port
         {
-            private get => this.chh;
+            private get => this._Port;
 
             // Changing the port does not touch the current client; the new port applies only when
             // a client is next created.
             set
             {
-                if (this.chh == value)
+                if (this._Port == value)
                 {
                     return;
                 }
 
-                this.chh = value;
+                this._Port = value;
                 this.OnPropertyChanged(nameof(this.Port));
             }
         }
-        private int chh = 80;
+        private int _Port = 80;
 
         /// <summary>
         /// Limit on the summed response durations of all tries of one command.
         /// </summary>
-        private TimeSpan chi = TimeSpan.FromSeconds(4);
+        private TimeSpan _MaxAllowableCommandDuration = TimeSpan.FromSeconds(4);
         /// <summary>
         /// Gets or sets the maximum amount of time to try repeating the same command, that times out in some way (e.g. empty packet received)
         /// </summary>
         /// <value>The maximum allowable command duration.</value>
         public TimeSpan MaxAllowableCommandDuration
         {
-            get => this.chi;
+            get => this._MaxAllowableCommandDuration;
 
             set
             {
-                if (TimeSpan.Equals(this.chi, value))
+                if (TimeSpan.Equals(this._MaxAllowableCommandDuration, value))
                 {
                     return;
                 }
 
-                this.chi = value;
+                this._MaxAllowableCommandDuration = value;
                 this.OnPropertyChanged(nameof(this.MaxAllowableCommandDuration));
             }
         }
-        private int chj;
+        private int _EmptyPackets;
         /// <summary>
         /// Gets the number of zero bytes recevied.
         /// </summary>
         /// <value>The number of zero bytes received.</value>
         public int EmptyPackets
         {
-            get => this.chj;
+            get => this._EmptyPackets;
 
             private set
             {
-                if (this.chj == value)
+                if (this._EmptyPackets == value)
                 {
                     return;
                 }
 
-                this.chj = value;
+                this._EmptyPackets = value;
                 this.OnPropertyChanged(nameof(this.EmptyPackets));
             }
         }
-        private int chk;
+        private int _Errors;
         /// <summary>
         /// Gets the number of errors that occurred after last resetting
         /// </summary>
         /// <value>The number of errors that occured after last reset.</value>
         public int Errors
         {
-            get => this.chk;
+            get => this._Errors;
 
             private set
             {
-                if (this.chk == value)
+                if (this._Errors == value)
                 {
                     return;
                 }
 
-                this.chk = value;
+                this._Errors = value;
                 this.OnPropertyChanged(nameof(this.Errors));
             }
         }
-        private bool chl;
+        private bool _IgnoreErrors;
         /// <summary>
         /// Gets or sets a value indicating whether this instance should ignore errors and not throw the exceptions.
         /// </summary>
         /// <value><c>true</c> if ignore errors; otherwise, <c>false</c>.</value>
         public bool IgnoreErrors
         {
-            get => this.chl;
+            get => this._IgnoreErrors;
 
             set
             {
-                if (this.chl == value)
+                if (this._IgnoreErrors == value)
                 {
                     return;
                 }
 
-                this.chl = value;
+                this._IgnoreErrors = value;
                 this.OnPropertyChanged(nameof(this.IgnoreErrors));
             }
         }
-        private double chm;
+        private double _LastCommandDuration;
 
         /// <summary>
         /// Gets the last response time of the last issued command
@@ -332,62 +332,62 @@ namespace Mint.Hardware.ThermoLogger
         /// <value>The last response time in miliseconds.</value>
         public double LastCommandDuration
         {
-            get => this.chm;
+            get => this._LastCommandDuration;
 
             set
             {
-                if (this.chm == value)
+                if (this._LastCommandDuration == value)
                 {
                     return;
                 }
 
-                this.chm = value;
+                this._LastCommandDuration = value;
                 this.OnPropertyChanged(nameof(this.LastCommandDuration));
             }
         }
-        private long chn;
+        private long _CommandCount;
         /// <summary>
         /// Gets the total number of commands issued after last reset
         /// </summary>
         /// <value>The total number of commands issued.</value>
         public long CommandCount
         {
-            get => this.chn;
+            get => this._CommandCount;
 
             set
             {
-                if (this.chn == value)
+                if (this._CommandCount == value)
                 {
                     return;
                 }
 
-                this.chn = value;
+                this._CommandCount = value;
                 this.OnPropertyChanged(nameof(this.CommandCount));
             }
         }
 
-        private string cho;
+        private string _Name;
         /// <summary>
         /// Gets the name of this board, as it was configured at the time of read.
         /// </summary>
         /// <value>The name of the board.</value>
         public string Name
         {
-            get => this.cho;
+            get => this._Name;
 
             private set
             {
-                if (string.Equals(this.cho, value, StringComparison.Ordinal))
+                if (string.Equals(this._Name, value, StringComparison.Ordinal))
                 {
                     return;
                 }
 
-                this.cho = value;
+                this._Name = value;
                 this.OnPropertyChanged(nameof(this.Name));
             }
         }
-        private bool chp;
-        private string chq;
+        private bool _IsConnected;
+        private string _HardwareVersion;
 
         /// <summary>
         /// Gets the state of the connection to the board.
@@ -395,16 +395,16 @@ namespace Mint.Hardware.ThermoLogger
         /// <value>The board connected.</value>
         public bool IsConnected
         {
-            get => this.chp;
+            get => this._IsConnected;
 
             private set
             {
-                if (this.chp == value)
+                if (this._IsConnected == value)
                 {
                     return;
                 }
 
-                this.chp = value;
+                this._IsConnected = value;
                 this.OnPropertyChanged(nameof(this.IsConnected));
             }
         }
@@ -415,39 +415,39 @@ namespace Mint.Hardware.ThermoLogger
         /// <value>The hardware version in format PCB CODE + REVISION e.g. M1663A, M1663B,...</value>
         public string HardwareVersion
         {
-            get => this.chq;
+            get => this._HardwareVersion;
 
             private set
             {
-                if (string.Equals(this.chq, value, StringComparison.Ordinal))
+                if (string.Equals(this._HardwareVersion, value, StringComparison.Ordinal))
                 {
                     return;
                 }
 
-                this.chq = value;
+                this._HardwareVersion = value;
                 this.OnPropertyChanged(nameof(this.HardwareVersion));
             }
         }
 
-        private Version chr = new Version();
+        private Version _FirmwareVersion = new Version();
         /// <summary>
         /// Gets the firmware version read from the  board at the time of read.
         /// </summary>
         /// <value>The firmware version.</value>
         public Version FirmwareVersion
         {
-            get => this.chr;
+            get => this._FirmwareVersion;
 
             private set
             {
                 // Version's == compares the numbers, so reading the same version again raises no
                 // event.
-                if (this.chr == value)
+                if (this._FirmwareVersion == value)
                 {
                     return;
                 }
 
-                this.chr = value;
+                this._FirmwareVersion = value;
                 this.OnPropertyChanged(nameof(this.FirmwareVersion));
             }
         }
@@ -458,25 +458,25 @@ namespace Mint.Hardware.ThermoLogger
         /// <value>Always <c>true</c>.</value>
         public bool IsUDPClientUsed => true;
 
-        private bool chs;
-        private Uri cht;
-        private string chu;
+        private bool _UsePassThroughClient;
+        private Uri _PassTroughClientUri;
+        private string _PassTroughClientTargetBoard;
 
         /// <summary>
         /// Gets a value indicating whether [use pass through client] - instead of UdpClient this instance can communicate through a local passthrough client.
         /// </summary>
         public bool UsePassThroughClient
         {
-            get => this.chs;
+            get => this._UsePassThroughClient;
 
             private set
             {
-                if (this.chs == value)
+                if (this._UsePassThroughClient == value)
                 {
                     return;
                 }
 
-                this.chs = value;
+                this._UsePassThroughClient = value;
                 this.OnPropertyChanged(nameof(this.UsePassThroughClient));
             }
         }
@@ -487,17 +487,17 @@ namespace Mint.Hardware.ThermoLogger
         /// <value>The pass trough client URI.</value>
         public Uri PassTroughClientUri
         {
-            get => this.cht;
+            get => this._PassTroughClientUri;
 
             private set
             {
                 // Uri's == compares by value, not by reference.
-                if (this.cht == value)
+                if (this._PassTroughClientUri == value)
                 {
                     return;
                 }
 
-                this.cht = value;
+                this._PassTroughClientUri = value;
                 this.OnPropertyChanged(nameof(this.PassTroughClientUri));
             }
         }
@@ -508,16 +508,16 @@ namespace Mint.Hardware.ThermoLogger
         /// <value>The name of the pass trough client target board - with path, if the board is behind another passthrough client</value>
         public string PassTroughClientTargetBoard
         {
-            get => this.chu;
+            get => this._PassTroughClientTargetBoard;
 
             private set
             {
-                if (string.Equals(this.chu, value, StringComparison.Ordinal))
+                if (string.Equals(this._PassTroughClientTargetBoard, value, StringComparison.Ordinal))
                 {
                     return;
                 }
 
-                this.chu = value;
+                this._PassTroughClientTargetBoard = value;
                 this.OnPropertyChanged(nameof(this.PassTroughClientTargetBoard));
             }
         }
@@ -775,14 +775,14 @@ namespace Mint.Hardware.ThermoLogger
             }
         }
 
-        private Action<Exception, string, MessageResult<ThermoLoggerBoardError>> chv;
+        private Action<Exception, string, MessageResult<ThermoLoggerBoardError>> _IgnoredExceptionsHandler;
         /// <summary>
         /// Gets or sets the handler called when IgnoreErrors flag is set and exception occurs (for logging purposes).
         /// </summary>
         /// <value>The handler called to handle the ignored exceptions.</value>
         public Action<Exception, string, MessageResult<ThermoLoggerBoardError>> IgnoredExceptionsHandler 
         {
-            get => this.chv;
+            get => this._IgnoredExceptionsHandler;
 
             set
             {
@@ -791,7 +791,7 @@ namespace Mint.Hardware.ThermoLogger
                     return;
                 }
 
-                this.chv = value;
+                this._IgnoredExceptionsHandler = value;
                 this.OnPropertyChanged(nameof(this.IgnoredExceptionsHandler));
             }
         }
