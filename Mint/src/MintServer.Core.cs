@@ -46,9 +46,9 @@ namespace Mint
             HardwareConfigurationFileUri = Path.Combine(ApplicationFolders.SettingsFolder, ConfigurationFileNames.Motors);
         }
 
-        private bool vz;
-        private System.Windows.Input.ICommand vw;
-        private System.Windows.Input.ICommand vx;
+        private bool _AlreadyHasFatalFailure;
+        private System.Windows.Input.ICommand _OpenConfigurationFolderCommand;
+        private System.Windows.Input.ICommand _EnumerateAllDevicesCommand;
 
         /// <summary>
         /// Drivers and providers created while the motor services are built; disposed on stop.

@@ -60,15 +60,15 @@ namespace Mint
         /// </summary>
         public bool AlreadyHasFatalFailure
         {
-            get => vz;
+            get => _AlreadyHasFatalFailure;
 
             private set
             {
-                if (vz == value)
+                if (_AlreadyHasFatalFailure == value)
                 {
                     return; // No change
                 }
-                vz = value;
+                _AlreadyHasFatalFailure = value;
                 OnPropertyChanged(nameof(ServerState));
                 OnPropertyChanged(nameof(AlreadyHasFatalFailure));
             }
@@ -471,8 +471,8 @@ namespace Mint
         }
 
         [PostSharpCommand]
-        public ICommand OpenConfigurationFolderCommand { get => vw; set => vw = value; }
+        public ICommand OpenConfigurationFolderCommand { get => _OpenConfigurationFolderCommand; set => _OpenConfigurationFolderCommand = value; }
         [PostSharpCommand]
-        public ICommand EnumerateAllDevicesCommand { get => vx; set => vx = value; }
+        public ICommand EnumerateAllDevicesCommand { get => _EnumerateAllDevicesCommand; set => _EnumerateAllDevicesCommand = value; }
     }
 }
