@@ -12,18 +12,18 @@ namespace Mint.Services
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, UseSynchronizationContext = false, IncludeExceptionDetailInFaults = true)]
     public class AuthenticationService : IAuthenticationService, IPublicAPIAuthenticationService
     {
-        private MintServer Evil => MintServer.Default;
+        private MintServer Server => MintServer.Default;
 
         public AutheticationStatus GetAuthenticationStatus()
         {
-            var interlockStatus = Evil.ShutterInterlock;
+            var interlockStatus = Server.ShutterInterlock;
 
             return new AutheticationStatus()
             {
                 IsAuthenticationInProgress = interlockStatus.IsCountingInterlockSwitches,
                 AuthenticationProgressPercent = interlockStatus.InterlockCounterAuthenticationPercent,
                 CallerHasAccess = GetCallerHasAccess(),
-                AuthenticationHardwareFailure = !Evil.MotorsBoardConnectedOk || Evil.AlreadyHasFatalFailure
+                AuthenticationHardwareFailure = !Server.MotorsBoardConnectedOk || Server.AlreadyHasFatalFailure
             };
         }
 
@@ -33,7 +33,7 @@ namespace Mint.Services
         public bool GetCallerHasAccess()
         {
             string ip = GetCallerIP();
-            return Evil.IpFilter.CheckIpAddress(ip, "PUT");                       
+            return Server.IpFilter.CheckIpAddress(ip, "PUT");                       
         }
 
 
@@ -81,10 +81,10 @@ namespace Mint.Services
 
         private async Task<bool> TryToAuthenticate()
         {
-            Evil.ShutterInterlock.IsCountingInterlockSwitches = true;
+            Server.ShutterInterlock.IsCountingInterlockSwitches = true;
 
             bool authenticationOK = false;
-            var interlocks = Evil.ShutterInterlock;
+            var interlocks = Server.ShutterInterlock;
 
             DateTime started = DateTime.UtcNow;
             while (true)
@@ -114,7 +114,7 @@ namespace Mint.Services
                 if (await TryToAuthenticate())
                 {
                     Log.Information("Successful authentication. Adding IP address {ip} to the whitelist.", ip);
-                    Evil.IpFilter.AddIPToWhiteList(ip);
+                    Server.IpFilter.AddIPToWhiteList(ip);
                 }
                 else
                 {
@@ -130,11 +130,11 @@ namespace Mint.Services
                 if (await TryToAuthenticate())
                 {
                     Log.Information("Successful authentication. Adding PC {name} to the whitelist.", PCName);
-                    Evil.IpFilter.AddPCNameToWhiteList(PCName);
+                    Server.IpFilter.AddPCNameToWhiteList(PCName);
 
                     if (ip != null)
                     {
-                        Evil.IpFilter.AddIPToWhiteList(ip);
+                        Server.IpFilter.AddIPToWhiteList(ip);
                     }
                 }
                 else
@@ -149,12 +149,12 @@ namespace Mint.Services
         {
             var result = new List<AuthenticatedUser>();
 
-            foreach (var ip in Evil.IpFilter.AllAllowedIPs)
+            foreach (var ip in Server.IpFilter.AllAllowedIPs)
             {
                 result.Add(new AuthenticatedUser { IPAddress = ip });
             }
 
-            foreach (var PCName in Evil.IpFilter.AllAllowedPCNames)
+            foreach (var PCName in Server.IpFilter.AllAllowedPCNames)
             {
                 result.Add(new AuthenticatedUser { PCName = PCName });
             }

@@ -28,11 +28,11 @@ namespace Mint.Services
         private List<string> FinishedZipPreparations { get; } = new List<string>();
 
 
-        private MintServer Evil => MintServer.Default;
+        private MintServer Server => MintServer.Default;
 
         public DefaultUserPreferencesData GetDefaultUserPreferences()
         {
-            return Evil.DefaultUserPreferences;
+            return Server.DefaultUserPreferences;
         }
 
         public Stream GetFullServerConfigurationAsZip()
@@ -56,7 +56,7 @@ namespace Mint.Services
 
         public PassTroughCommandReponse MotorBoardPassTrough(PassTroughCommand command)
         {
-            var hardware = Evil.MotorFullService;
+            var hardware = Server.MotorFullService;
             switch (hardware)
             {
                 case MixedHardwareMotorsService mixed:
@@ -160,12 +160,12 @@ namespace Mint.Services
         {
             var result = new GeneralInformationData
             {
-                SerialNumber = Evil.GeneralConfiguration.SerialNumber
+                SerialNumber = Server.GeneralConfiguration.SerialNumber
             };
 
-            result.Nickname = string.IsNullOrWhiteSpace(Evil.GeneralConfiguration.Nickname)
+            result.Nickname = string.IsNullOrWhiteSpace(Server.GeneralConfiguration.Nickname)
                 ? ""
-                : Evil.GeneralConfiguration.Nickname;
+                : Server.GeneralConfiguration.Nickname;
 
             result.PCName =
                 Environment.MachineName;
@@ -179,14 +179,14 @@ namespace Mint.Services
                     .ToString();
             result.ServerName = assemblyName.Name;
 
-            var uptime = DateTime.UtcNow - Evil.ServerCreatedDateTime;
+            var uptime = DateTime.UtcNow - Server.ServerCreatedDateTime;
 
             result.UpTimeInSeconds = (int) uptime.TotalSeconds;
 
             result.WebPageAddress = MintServer.Default.ExternalInterfaces.WebPageAddress;
 
-            result.DeviceModel = Evil.GeneralConfiguration.DeviceModel;
-            result.IsLightComposer = Evil.IsLightComposer;
+            result.DeviceModel = Server.GeneralConfiguration.DeviceModel;
+            result.IsLightComposer = Server.IsLightComposer;
 
             return result;
         }
@@ -244,22 +244,22 @@ namespace Mint.Services
 
         public List<GeneralFailure> GetFailures()
         {
-            return Evil.GetAllSystemsFailures();
+            return Server.GetAllSystemsFailures();
         }
 
         public List<GeneralPurposeMessage> GetMessages()
         {
-            return Evil.GetAllGeneralPurposeMessages();
+            return Server.GetAllGeneralPurposeMessages();
         }
 
         public void FakeFailure(string message)
         {
-            Evil.TempFakeFailures.Add(new GeneralFailure(message));
+            Server.TempFakeFailures.Add(new GeneralFailure(message));
         }
 
         public Stream GetHardwareConfiguration()
         {
-            return JsonConvert.SerializeObject(Evil.HardwareConfiguration, Formatting.Indented).ToStream();
+            return JsonConvert.SerializeObject(Server.HardwareConfiguration, Formatting.Indented).ToStream();
         }
 
         [Obsolete]
@@ -289,24 +289,24 @@ namespace Mint.Services
             var checker = new MotorConfigurationChecker();
 
             if (conf.Version == new HardwareConfiguration().Version)
-                conf.Version = Evil.HardwareConfiguration.Version;
+                conf.Version = Server.HardwareConfiguration.Version;
 
             var textError = checker.CheckSanity(conf);
 
             {
                 if (string.IsNullOrWhiteSpace(textError))
                 {
-                    Evil.HardwareConfiguration = conf;
-                    Evil.SaveHardwareConfiguration();
-                    Evil.ConfSourceControl.Commit("New Motors configuration from client.");
+                    Server.HardwareConfiguration = conf;
+                    Server.SaveHardwareConfiguration();
+                    Server.ConfSourceControl.Commit("New Motors configuration from client.");
                     Task.Factory.StartNew(async () =>
                     {
                         //will not wait for reponse, so that we need some delay
                         await Task.Delay(500);
                         RunOnUiThread(() =>
                         {
-                            Evil.Dispose();
-                            Evil.MainAsNewTask();
+                            Server.Dispose();
+                            Server.MainAsNewTask();
                         });
                     });
 
@@ -363,7 +363,7 @@ namespace Mint.Services
             Task.Factory.StartNew(() =>
             {
                 Log.Debug("Restarting due to the external request.");
-                Evil.RelaunchMyself(false);
+                Server.RelaunchMyself(false);
             });
         }
 
@@ -375,16 +375,16 @@ namespace Mint.Services
             if (!OPADeviceModels.Models.Contains(model))
                 return;
 
-            Evil.GeneralConfiguration.DeviceModel = model;
-            Evil.SaveGeneralConfiguration();
+            Server.GeneralConfiguration.DeviceModel = model;
+            Server.SaveGeneralConfiguration();
         }
 
         public void SetNickname(string nickname)
         {
             if (string.IsNullOrWhiteSpace(nickname))
                 nickname = "";
-            Evil.GeneralConfiguration.Nickname = nickname;
-            Evil.SaveGeneralConfiguration();
+            Server.GeneralConfiguration.Nickname = nickname;
+            Server.SaveGeneralConfiguration();
         }
     }
 }
