@@ -10,19 +10,19 @@ namespace Mint.Hardware.Topas3
         /// motor reads low_word unshifted. The result is cast to byte, so bits above 8 after
         /// shifting are dropped.
         /// </summary>
-        private static byte Exctract(int motorsInSection, int motor, ulong magicA, byte magicB, ulong high_word, ulong low_word)
+        private static byte Extract(int motorsInSection, int motor, ulong mask, byte shift, ulong high_word, ulong low_word)
         {
             if (motor == 0 && motorsInSection == 3)
             {
-                return (byte)((high_word & magicA) >> magicB);
+                return (byte)((high_word & mask) >> shift);
             }
             if ((motor == 1 && motorsInSection == 3) || (motor == 0 && motorsInSection == 2))
             {
                 // Shift binds tighter than &, so the mask moves up 12 bits. For example, 0xE00
                 // becomes 0xE00000 and the shift becomes 21.
-                return (byte)((((ulong)low_word) & magicA << 12) >> (magicB + 12));
+                return (byte)((low_word & mask << 12) >> (shift + 12));
             }
-            return (byte)((low_word & magicA) >> magicB);
+            return (byte)((low_word & mask) >> shift);
         }
 
 
@@ -46,13 +46,13 @@ namespace Mint.Hardware.Topas3
         {
             var result = new Topas3MotorModuleState();
 
-            var magicASetter = new System.Func<ulong, byte, byte>((magicA, magicB) =>
+            var readField = new System.Func<ulong, byte, byte>((mask, shift) =>
             {
-                return Exctract(
+                return Extract(
                     motorCountInSection,
                     motorIndexInSection,
-                    magicA,
-                    magicB,
+                    mask,
+                    shift,
                     high_word,
                     low_word
                 );
@@ -61,17 +61,17 @@ namespace Mint.Hardware.Topas3
 
 
             // Mask 0xE00 shifted by 9 gives a 3-bit load from 0 to 7.
-            result.Load = magicASetter(0xE00ul, 9);
+            result.Load = readField(0xE00ul, 9);
             // Mask 5 with shift 0 keeps bits 0 and 2, giving 0, 1, 4 or 5. Mask 10 with shift 1
             // gives the same set from bits 1 and 3.
-            result.PhaseA = GetPhaseFromExtractedValue(magicASetter(5, 0));
-            result.PhaseB = GetPhaseFromExtractedValue(magicASetter(10, 1));
+            result.PhaseA = GetPhaseFromExtractedValue(readField(5, 0));
+            result.PhaseB = GetPhaseFromExtractedValue(readField(10, 1));
             // These flags test for any non-zero result, so the value left after the shift does not
             // matter.
-            result.IsUndervoltage = magicASetter(0x200, 5) != 0;
-            result.IsOverCurrent = magicASetter(16, 4) != 0;
+            result.IsUndervoltage = readField(0x200, 5) != 0;
+            result.IsOverCurrent = readField(16, 4) != 0;
 
-            var temperature = magicASetter(0xC0, 6);
+            var temperature = readField(0xC0, 6);
 
             if (temperature == 0) result.Temperature = Topas3MotorModuleStateTemperature.OK;
             if (temperature == 1) result.Temperature = Topas3MotorModuleStateTemperature.Warning;
