@@ -481,20 +481,19 @@ namespace Mint
                 WebSockServer = new StateChangedWebSocketServerFleck(websockAddress) { RestartAfterListenError = true };
                 WebServerCTS = new CancellationTokenSource();
 
-                // Despite its name, socketOk set to true means the WebSocket server failed to
-                // start, and in that case the HTTP server is not run.
-                bool socketOk = false;
+                // When the WebSocket server fails to start, the HTTP server is not run.
+                bool webSocketStartFailed = false;
                 try
                 {
                     WebSockServer.StartWithParams();
                 }
                 catch (SocketException ex)
                 {
-                    socketOk = true;
+                    webSocketStartFailed = true;
                     Log.Error(@"Failed to start websocket server for webpage. Webpage won't be available.");
                     Logger.TrackException(new ExceptionTelemetry(ex) { SeverityLevel = SeverityLevel.Error });
                 }
-                if (!socketOk)
+                if (!webSocketStartFailed)
                 {
                     try
                     {
