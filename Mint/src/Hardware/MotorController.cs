@@ -516,12 +516,12 @@ namespace Mint.Hardware
             // True when the move and BacklashCompensationSize point the same way, e.g. going from
             // 100 to 500 steps with a size of +50 gives 1*1 = 1. Only then is the target overshot
             // by the size (to 550) before returning, unless two-sided compensation is on.
-            bool isMotionInOppositeDirection = Math.Sign(_targetPosition - ActualPosition) * Math.Sign(BacklashCompensationSize) == 1;
+            bool isMotionInBacklashDirection = Math.Sign(_targetPosition - ActualPosition) * Math.Sign(BacklashCompensationSize) == 1;
 
 
             if (IsBackLashEnabled && _targetPosition != ActualPosition)
             {
-                if (isMotionInOppositeDirection || UseTwoSidedBacklashCompensation)
+                if (isMotionInBacklashDirection || UseTwoSidedBacklashCompensation)
                 {
                     // The overshoot is used only if the overshoot point is itself a valid
                     // position; otherwise the motor goes straight to the target with no
