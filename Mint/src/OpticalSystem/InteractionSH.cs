@@ -213,16 +213,15 @@ namespace Mint.OpticalSystem
                 return fullName;
             }
 
-            // Despite its name, this list holds every type other than NON, signal included.
-            var nonSignalPulsesInfo = basicTypes.Where(x => x != Non).ToList();
+            var typesOtherThanNon = basicTypes.Where(x => x != Non).ToList();
 
-            if (nonSignalPulsesInfo.Count == 0)
+            if (typesOtherThanNon.Count == 0)
             {
                 return fullName;
             }
-            if (nonSignalPulsesInfo.Count < 2)
+            if (typesOtherThanNon.Count < 2)
             {
-                return nonSignalPulsesInfo.First();
+                return typesOtherThanNon.First();
             }
 
             return string.Join(string.Empty, 
