@@ -129,12 +129,12 @@ namespace Mint.Hardware
         /// <summary>
         /// Returns the given fallback value when no latched position is available.
         /// </summary>
-        private int GetLatchedPostionOrZeroIfNonAvailable(int motorIndex, int magic)
+        private int GetLatchedPositionOrFallback(int motorIndex, int fallback)
         {
             int? latchedPosition = Master.GetLatchedPosition(motorIndex);
             if (!latchedPosition.HasValue)
             {
-                latchedPosition = magic;
+                latchedPosition = fallback;
             }
             return latchedPosition.Value;
 
@@ -160,12 +160,12 @@ namespace Mint.Hardware
             }
         }
 
-        private async Task MoveAwayFromSwitch(CancellationToken cancellationToken, int motorIndex, int magic, int zeroOffsetMicroStep)
+        private async Task MoveAwayFromSwitch(CancellationToken cancellationToken, int motorIndex, int maxStepsToMoveInSecondPass, int zeroOffsetMicroStep)
         {
             // The counter is preset to the second-pass distance, so the later move to 0 covers
             // that distance at most before giving up.
-            Master.SetPositionNoMovement(motorIndex, magic);
-            int target = magic + zeroOffsetMicroStep;
+            Master.SetPositionNoMovement(motorIndex, maxStepsToMoveInSecondPass);
+            int target = maxStepsToMoveInSecondPass + zeroOffsetMicroStep;
             Master.StartMovingToPosition(motorIndex, target);
             bool ok = await WaitTillMotorReachedPosition(cancellationToken, motorIndex,
                 (int actualPos) => { return actualPos == target; }, 20000);
