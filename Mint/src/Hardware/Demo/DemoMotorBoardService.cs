@@ -127,16 +127,16 @@ namespace Mint.Hardware.Demo
         public override double ConvertAccelerationToPhysicalUnits(int motorIndex, int acceleration, object additional)
         {
             // The exponent is 4 + 8 + 29 = 41, so this equals 12000000 / 2^41.
-            var sutf = 12000000 / Math.Pow(2, (Math.Pow(2, 2) + Math.Pow(2, 3) + 29));
-            var kko = 12000000 / Math.Pow(2, 3);
-            return acceleration * sutf * kko * Math.Pow(2, 3);
+            var rampFactor = 12000000 / Math.Pow(2, (Math.Pow(2, 2) + Math.Pow(2, 3) + 29));
+            var stepFactor = 12000000 / Math.Pow(2, 3);
+            return acceleration * rampFactor * stepFactor * Math.Pow(2, 3);
         }
 
         public override int ConvertAccelerationToBoardUnits(int motorIndex, double acceleration, object additional)
         {
-            var sutf = 12000000 / Math.Pow(2, (Math.Pow(2, 2) + Math.Pow(2, 3) + 29));
-            var kko = 12000000 / Math.Pow(2, 3);
-            return (int)Math.Round(acceleration / sutf / kko / Math.Pow(2, 3));
+            var rampFactor = 12000000 / Math.Pow(2, (Math.Pow(2, 2) + Math.Pow(2, 3) + 29));
+            var stepFactor = 12000000 / Math.Pow(2, 3);
+            return (int)Math.Round(acceleration / rampFactor / stepFactor / Math.Pow(2, 3));
         }
 
         /// <summary>
@@ -153,9 +153,9 @@ namespace Mint.Hardware.Demo
         /// </summary>
         public override int ConvertSpeedToBoardUnits(int motorIndex, double speed, object additional)
         {
-            double nom = (Math.Pow(2, Math.Pow(2, 2)) * Math.Pow(2, 3));
+            double numerator = (Math.Pow(2, Math.Pow(2, 2)) * Math.Pow(2, 3));
             double denom = Math.Pow(2, 3);
-            return (int)Math.Round(speed * nom / denom / 183.1054688);
+            return (int)Math.Round(speed * numerator / denom / 183.1054688);
         }
 
         public override int GetMotorAcceleration(int motorIndex)

@@ -766,12 +766,12 @@ namespace Mint.Hardware.Topas3 {
 
     public override double ConvertAccelerationToPhysicalUnits(int motorIndex, int acceleration, dynamic additional) {
       double motorCrystalFreq = 12000000;
-      double magic1 = 2;
+      double baseMultiplier = 2;
       // additional is dynamic; PulseDivision, RampDivision and StepDivision are resolved at run
       // time, and a missing member throws. With PulseDivision 1 and RampDivision 2 the exponent is
       // 2 + 4 + 29 = 35.
-      var clockFactor = motorCrystalFreq / Math.Pow(magic1, (double)(Math.Pow(2, additional.PulseDivision) + Math.Pow(2, additional.RampDivision) + 29.0));
-      var stepFactor = motorCrystalFreq / Math.Pow(magic1, (double)additional.StepDivision);
+      var clockFactor = motorCrystalFreq / Math.Pow(baseMultiplier, (double)(Math.Pow(2, additional.PulseDivision) + Math.Pow(2, additional.RampDivision) + 29.0));
+      var stepFactor = motorCrystalFreq / Math.Pow(baseMultiplier, (double)additional.StepDivision);
 
       // stepFactor divides by 2^StepDivision and the last factor multiplies it back, so
       // StepDivision cancels out.
@@ -780,9 +780,9 @@ namespace Mint.Hardware.Topas3 {
 
     public override int ConvertAccelerationToBoardUnits(int motorIndex, double acceleration, dynamic additional) {
       double motorCrystalFreq = 12000000;
-      double magic1 = 2;
-      var clockFactor = motorCrystalFreq / Math.Pow(magic1, (double)(Math.Pow(2, additional.PulseDivision) + Math.Pow(2, additional.RampDivision) + 29.0));
-      var stepFactor = motorCrystalFreq / Math.Pow(magic1, (double)additional.StepDivision);
+      double baseMultiplier = 2;
+      var clockFactor = motorCrystalFreq / Math.Pow(baseMultiplier, (double)(Math.Pow(2, additional.PulseDivision) + Math.Pow(2, additional.RampDivision) + 29.0));
+      var stepFactor = motorCrystalFreq / Math.Pow(baseMultiplier, (double)additional.StepDivision);
 
       // Inverse of ConvertAccelerationToPhysicalUnits; Math.Round rounds halves to even, so 2.5
       // gives 2.
