@@ -351,43 +351,43 @@ namespace Mint.OpticalSystem
             if (this.GetMotorNameFunc == null)
                 return;
 
-            foreach (var opTick in this.OpticalDevices)
+            foreach (var device in this.OpticalDevices)
             {
-                foreach (var npTicki in opTick.NeutralPositions)
+                foreach (var neutralPosition in device.NeutralPositions)
                 {
-                    var mName = this.GetMotorNameFunc(npTicki.MotorIndex);
+                    var mName = this.GetMotorNameFunc(neutralPosition.MotorIndex);
 
                     if (mName == null)
                         continue;
 
-                    npTicki.MotorTitle = mName;
+                    neutralPosition.MotorTitle = mName;
                 }
 
-                foreach (var iarcTick in opTick.Interactions)
+                foreach (var interaction in device.Interactions)
                 {
-                    foreach (var mpcTick in iarcTick.MotorPositionCurves)
+                    foreach (var curve in interaction.MotorPositionCurves)
                     {
-                        var mName = this.GetMotorNameFunc(mpcTick.MotorIndex);
+                        var mName = this.GetMotorNameFunc(curve.MotorIndex);
 
                         if (mName == null)
                             continue;
 
-                        mpcTick.MotorTitle = mName;
+                        curve.MotorTitle = mName;
                     }
 
-                    foreach (var pmpcTick in iarcTick.ParametricMotorPositionCurves)
+                    foreach (var parametricCurve in interaction.ParametricMotorPositionCurves)
                     {
                         // Motor and target titles are resolved independently; a null for one still
                         // lets the other update.
-                        var mName = this.GetMotorNameFunc(pmpcTick.MotorIndex);
+                        var mName = this.GetMotorNameFunc(parametricCurve.MotorIndex);
 
                         if (mName != null)
-                            pmpcTick.MotorTitle = mName;
+                            parametricCurve.MotorTitle = mName;
 
-                        var tarName = this.GetMotorNameFunc(pmpcTick.TargetMotorIndex);
+                        var targetMotorName = this.GetMotorNameFunc(parametricCurve.TargetMotorIndex);
 
-                        if (tarName != null)
-                            pmpcTick.TargetMotorTitle = tarName;
+                        if (targetMotorName != null)
+                            parametricCurve.TargetMotorTitle = targetMotorName;
                     }
                 }
             }
@@ -530,18 +530,18 @@ namespace Mint.OpticalSystem
 
                 var index = InteractionSH.CalculateDeviceIndex(inputMatch);
 
-                var opTick =
+                var device =
                     this.OpticalDevices.FirstOrDefault(x => x.Index == index);
 
-                if (opTick == null)
+                if (device == null)
                 {
-                    opTick = new OpticalDevice()
+                    device = new OpticalDevice()
                     {
                         Index = index,
                         Title = OpticalDevice.GenerateDefaultNameFromIndex(index),
                     };
 
-                    this.OpticalDevices.Add(opTick);
+                    this.OpticalDevices.Add(device);
                 }
 
                 var io = new Interaction()
@@ -574,7 +574,7 @@ namespace Mint.OpticalSystem
                 tdel.Points.Add(new CurvePoint(0.025, mLLIWantLess - next, CurveFunction.Linear));
                 io.MotorPositionCurves.Add(tdel);
 
-                opTick.Interactions.Add(io);
+                device.Interactions.Add(io);
             }
         }
     }
