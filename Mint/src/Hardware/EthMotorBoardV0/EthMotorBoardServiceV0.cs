@@ -276,10 +276,10 @@ namespace Mint.Hardware.EthMotorBoardV0
                     }
                     else
                     {
-                        var fu = new EthMotorBoardFirmwareUpdate();
+                        var firmwareUpdate = new EthMotorBoardFirmwareUpdate();
 
                         var ctSource = new CancellationTokenSource();
-                        var update = fu.LeaveBootLoaderMode(ip, ctSource.Token);
+                        var update = firmwareUpdate.LeaveBootLoaderMode(ip, ctSource.Token);
                         update.Wait(ctSource.Token);
 
                         if (!update.Result.IsSuccess)
@@ -365,12 +365,12 @@ namespace Mint.Hardware.EthMotorBoardV0
                 // timeout if the connect stops later.
                 Boards.Add(HardwareConfiguration.MotorBoards[i].Index, ethTopasBoard);
 
-                var tim = NetworkAdapterHelper.MeasureSingleCommandRoundTrip(ethTopasBoard);
+                var roundTrip = NetworkAdapterHelper.MeasureSingleCommandRoundTrip(ethTopasBoard);
 
                 // A single command round trip above 15 ms aborts the connect.
-                if (tim.TotalMilliseconds > 15)
+                if (roundTrip.TotalMilliseconds > 15)
                 {
-                    this.HardwareErrorOccuredSub.OnNext(new HardwareErrorOccuredArgs($"Single command round trip time for board at {ethTopasBoard.Address.ToString()} is too high: {tim.TotalMilliseconds:F1} ms\n Check your network settings, ethernet adapter, switch and cables."));
+                    this.HardwareErrorOccuredSub.OnNext(new HardwareErrorOccuredArgs($"Single command round trip time for board at {ethTopasBoard.Address.ToString()} is too high: {roundTrip.TotalMilliseconds:F1} ms\n Check your network settings, ethernet adapter, switch and cables."));
 
                     return false;
                 }
@@ -385,19 +385,19 @@ namespace Mint.Hardware.EthMotorBoardV0
 
                 var motorConfigurationsEnabled = HardwareConfiguration.Motors.Where(d => d.MotorBoardIndex == index && !d.IsHidden);
 
-                bool motorHackFailure = false;
+                bool anyMotorFailed = false;
                 // Every motor on the board is checked before returning, so all driver failures and
                 // thermal shutdowns are reported, not only the first.
                 foreach (var m in motorConfigurationsEnabled)
                 {
                     MotorAddress a = GetMotorAddress(m.Index);
 
-                    bool thisMotorHackFailure = CheckForMotorDriverFailure(a);
-                    if (thisMotorHackFailure)
-                        motorHackFailure = true;
+                    bool hasDriverFailure = CheckForMotorDriverFailure(a);
+                    if (hasDriverFailure)
+                        anyMotorFailed = true;
 
                     if (CheckForMotorHasThermalShutdown(a))
-                        motorHackFailure = true;
+                        anyMotorFailed = true;
 
                     ethTopasBoard.SetLeftLimitSwitchIgnore(a.Socket, m.IgnoreLeftSwitch, m.ReverseDirection);
                     ethTopasBoard.SetRightLimitSwitchIgnore(a.Socket, m.IgnoreRightSwitch, m.ReverseDirection);
@@ -406,7 +406,7 @@ namespace Mint.Hardware.EthMotorBoardV0
                     ethTopasBoard.SetLimitswitchInversion(a.Socket, (m.InverseLeftSwitch ? 0b10 : 0b00) | (m.InverseRightSwitch ? 0b01 : 0b00));
                 }
 
-                if (motorHackFailure)
+                if (anyMotorFailed)
                 {
                     return false;
                 }
@@ -435,26 +435,26 @@ namespace Mint.Hardware.EthMotorBoardV0
                 {
                     // Motor configurations on these boards must be EthV0MotorConfiguration; any
                     // other type throws InvalidCastException.
-                    var mvb = (EthV0MotorConfiguration)m;
+                    var ethMotorConfig = (EthV0MotorConfiguration)m;
 
-                    MotorAddress a = GetMotorAddress(mvb.Index);
+                    MotorAddress a = GetMotorAddress(ethMotorConfig.Index);
 
 
                     ethTopasBoard.GetBemfCompensationParameters(a.Socket, out uint intspd, out uint stslp, out uint fnslpAcc, out uint fnslpDec);
 
 
-                    if (intspd != mvb.Int_Speed || stslp != mvb.St_Slp || fnslpAcc != mvb.Fn_Slp_Acc || fnslpDec != mvb.Fn_Slp_Acc)
+                    if (intspd != ethMotorConfig.Int_Speed || stslp != ethMotorConfig.St_Slp || fnslpAcc != ethMotorConfig.Fn_Slp_Acc || fnslpDec != ethMotorConfig.Fn_Slp_Acc)
                     {
-                        ethTopasBoard.SetBemfCompensationParameters(a.Socket, mvb.Int_Speed, mvb.St_Slp, mvb.Fn_Slp_Acc, mvb.Fn_Slp_Acc);
+                        ethTopasBoard.SetBemfCompensationParameters(a.Socket, ethMotorConfig.Int_Speed, ethMotorConfig.St_Slp, ethMotorConfig.Fn_Slp_Acc, ethMotorConfig.Fn_Slp_Acc);
                     }
 
-                    // motorHackFailure is always false at this point, since any failure returned
+                    // anyMotorFailed is always false at this point, since any failure returned
                     // above, so the last argument is always true.
-                    ethTopasBoard.SetMinimumSpeed(a.Socket, (uint)m.MinimalVelocity, !motorHackFailure);//low velocity
-                    ethTopasBoard.SetStallThreshold(a.Socket, mvb.STALL_TH);
-                    ethTopasBoard.SetFullStepSpeed(a.Socket, mvb.FS_SPD);
+                    ethTopasBoard.SetMinimumSpeed(a.Socket, (uint)m.MinimalVelocity, !anyMotorFailed);//low velocity
+                    ethTopasBoard.SetStallThreshold(a.Socket, ethMotorConfig.STALL_TH);
+                    ethTopasBoard.SetFullStepSpeed(a.Socket, ethMotorConfig.FS_SPD);
                     ethTopasBoard.SetAlarmEnable(a.Socket, 0xFF);
-                    ethTopasBoard.SetOcdThreshold(a.Socket, mvb.Ocd_Th);
+                    ethTopasBoard.SetOcdThreshold(a.Socket, ethMotorConfig.Ocd_Th);
                 }
 
                 // Commands get 8 s in normal use. Failure handling and Dispose cut this to 0.1 s.
@@ -480,8 +480,8 @@ namespace Mint.Hardware.EthMotorBoardV0
             {
                 foreach (var item in AddressDict)
                 {
-                    Mint.Configuration.MotorConfiguration gameMotorConfig = HardwareConfiguration.Motors.First(d => d.Index == item.Key);
-                    this.SetMotorStepDivision(item.Key, gameMotorConfig.StepDivision);
+                    Mint.Configuration.MotorConfiguration motorConfig = HardwareConfiguration.Motors.First(d => d.Index == item.Key);
+                    this.SetMotorStepDivision(item.Key, motorConfig.StepDivision);
                     var motAdr = item.Value;
 
 
@@ -489,7 +489,7 @@ namespace Mint.Hardware.EthMotorBoardV0
 
                     // A stored position that is missing, negative or above the motor's maximal
                     // position starts at 0.
-                    if ((initValue < 0) || (initValue > gameMotorConfig.MaximalPosition))
+                    if ((initValue < 0) || (initValue > motorConfig.MaximalPosition))
                     {
                         initValue = 0;
                     }
@@ -498,7 +498,7 @@ namespace Mint.Hardware.EthMotorBoardV0
 
 
 
-                    this.MotorStates[item.Key].RawSwap = gameMotorConfig.SwapSwitches;
+                    this.MotorStates[item.Key].RawSwap = motorConfig.SwapSwitches;
                     bool swap = this.MotorStates[item.Key].Inverter.Invert ^ this.MotorStates[item.Key].RawSwap;
 
                     Boards[motAdr.Board].SetLimitswitchSwapping(motAdr.Socket, swap);
@@ -551,18 +551,18 @@ namespace Mint.Hardware.EthMotorBoardV0
 
         private bool CheckForMotorHasThermalShutdown(MotorAddress address)
         {
-            var sts = Boards[address.Board].GetStepperStatus(address.Socket);
-            if (sts.Contains(EthTopasBoard.MotorState.ThermalShutdown))
+            var stepperStatus = Boards[address.Board].GetStepperStatus(address.Socket);
+            if (stepperStatus.Contains(EthTopasBoard.MotorState.ThermalShutdown))
             {
                 // hack #11203: motor thermal shutdown sometimes comes randomly (for no reason). 
                 Boards[address.Board].GetStepperStatusAsInt(address.Socket);
 
                 // A first thermal shutdown reading does not fail the motor. Only a flag still
                 // present on the last read does.
-                sts = Boards[address.Board].GetStepperStatus(address.Socket);
+                stepperStatus = Boards[address.Board].GetStepperStatus(address.Socket);
             }
 
-            if (sts.Contains(EthTopasBoard.MotorState.ThermalShutdown))
+            if (stepperStatus.Contains(EthTopasBoard.MotorState.ThermalShutdown))
             {
                 var errorStr = $"Thermal shutdown detected for motor {address.Socket} at board {address.Board}";
                 this.HardwareErrorOccuredSub.OnNext(new HardwareErrorOccuredArgs(errorStr));
@@ -576,16 +576,16 @@ namespace Mint.Hardware.EthMotorBoardV0
 
         private bool CheckForMotorDriverFailure(MotorAddress address)
         {
-            var sts = Boards[address.Board].GetStepperStatus(address.Socket);
-            if (sts.Contains(EthTopasBoard.MotorState.FatalFailure))
+            var stepperStatus = Boards[address.Board].GetStepperStatus(address.Socket);
+            if (stepperStatus.Contains(EthTopasBoard.MotorState.FatalFailure))
             {
                 // the status sometimes comes randomly (for no reason), so read it again.
                 Boards[address.Board].GetStepperStatusAsInt(address.Socket);
 
-                sts = Boards[address.Board].GetStepperStatus(address.Socket);
+                stepperStatus = Boards[address.Board].GetStepperStatus(address.Socket);
             }
 
-            if (sts.Contains(EthTopasBoard.MotorState.FatalFailure))
+            if (stepperStatus.Contains(EthTopasBoard.MotorState.FatalFailure))
             {
                 var errorStr = $"Fatal failure detected for motor driver {address.Socket} at board {address.Board}";
                 this.HardwareErrorOccuredSub.OnNext(new HardwareErrorOccuredArgs(errorStr));
@@ -601,13 +601,13 @@ namespace Mint.Hardware.EthMotorBoardV0
 
         private void LogNetworkAdapters()
         {
-            var ads = EthIntefaceHelper.GetAllAdapters();
+            var adapters = EthIntefaceHelper.GetAllAdapters();
 
             // Telemetry is sent only when the total or active adapter count changes. The first
             // call always sends, and it logs nothing because there is no earlier count to compare.
-            if (this.LastNumberOfNetworkAdapters != ads.Count || this.LastNumberOfActiveNetworkAdapters != ads.Count(d => d.IsOperating))
+            if (this.LastNumberOfNetworkAdapters != adapters.Count || this.LastNumberOfActiveNetworkAdapters != adapters.Count(d => d.IsOperating))
             {
-                var info = JsonConvert.SerializeObject(ads.Select(d => new
+                var info = JsonConvert.SerializeObject(adapters.Select(d => new
                 {
                     Ip = d.IPAddress.ToString(),
                     Name = d.Description,
@@ -618,18 +618,18 @@ namespace Mint.Hardware.EthMotorBoardV0
                 var data = new Dictionary<string, string>
                 {
                    { "Dump", info },
-                   { "ActiveAdapters", ads.Count(d => d.IsOperating).ToString(CultureInfo.InvariantCulture) },
+                   { "ActiveAdapters", adapters.Count(d => d.IsOperating).ToString(CultureInfo.InvariantCulture) },
                 };
 
-                ApplicationInsightsWeaver.Logger.Client.TrackMetric("EthAdapters", ads.Count, data);
+                ApplicationInsightsWeaver.Logger.Client.TrackMetric("EthAdapters", adapters.Count, data);
 
                 if (this.LastNumberOfNetworkAdapters != -1)
-                    Log.Debug("Network adapter count change detected. Was (active/all) " + LastNumberOfActiveNetworkAdapters + "/" + LastNumberOfNetworkAdapters + ", now " + ads.Count(d => d.IsOperating) + "/" + ads.Count + ".");
+                    Log.Debug("Network adapter count change detected. Was (active/all) " + LastNumberOfActiveNetworkAdapters + "/" + LastNumberOfNetworkAdapters + ", now " + adapters.Count(d => d.IsOperating) + "/" + adapters.Count + ".");
             }
 
 
-            this.LastNumberOfNetworkAdapters = ads.Count;
-            this.LastNumberOfActiveNetworkAdapters = ads.Count((d => d.IsOperating));
+            this.LastNumberOfNetworkAdapters = adapters.Count;
+            this.LastNumberOfActiveNetworkAdapters = adapters.Count((d => d.IsOperating));
         }
 
         private string FirmwareFile => Path.Combine(ApplicationFolders.ResourcesFolder, "Firmware", "EthMotorBoardFirmwareLast.bin");
@@ -638,12 +638,12 @@ namespace Mint.Hardware.EthMotorBoardV0
 
         private bool UpdateFirmware(IPAddress ip, Version currrentVersion)
         {
-            var fu = new EthMotorBoardFirmwareUpdate();
+            var firmwareUpdate = new EthMotorBoardFirmwareUpdate();
 
             var ctSource = new CancellationTokenSource();
             string file = this.FirmwareFile;
 
-            var update = fu.UpdateFW(File.ReadAllBytes(file), ip, ctSource.Token);
+            var update = firmwareUpdate.UpdateFW(File.ReadAllBytes(file), ip, ctSource.Token);
             // The token is never cancelled, so this blocks until the update task ends. A failure
             // raises an error event, and Connect carries on either way.
             update.Wait(ctSource.Token);
@@ -657,12 +657,12 @@ namespace Mint.Hardware.EthMotorBoardV0
 
         private bool UpdateBootloader(IPAddress ip, Version currrentVersion)
         {
-            var fu = new EthMotorBoardFirmwareUpdate();
+            var firmwareUpdate = new EthMotorBoardFirmwareUpdate();
 
             var ctSource = new CancellationTokenSource();
             string file = this.BootloaderFile;
 
-            var update = fu.UpdateBootloader(File.ReadAllBytes(file), ip, ctSource.Token);
+            var update = firmwareUpdate.UpdateBootloader(File.ReadAllBytes(file), ip, ctSource.Token);
             update.Wait(ctSource.Token);
 
             if (!update.Result.IsSuccess)
@@ -799,12 +799,12 @@ namespace Mint.Hardware.EthMotorBoardV0
                     var ms = this.MotorStates[item];
                     var address = GetMotorAddress(item);
 
-                    var rr = r[item];
-                    List<EthTopasBoard.MotorState> sts = rr.State;
+                    var boardState = r[item];
+                    List<EthTopasBoard.MotorState> stepperStatus = boardState.State;
 
-                    bool isBusy = sts.Any(d => d == EthTopasBoard.MotorState.Busy);
+                    bool isBusy = stepperStatus.Any(d => d == EthTopasBoard.MotorState.Busy);
 
-                    if (sts.Any(d => d == EthTopasBoard.MotorState.StallOnBridgeA || d == EthTopasBoard.MotorState.StallOnBridgeB))
+                    if (stepperStatus.Any(d => d == EthTopasBoard.MotorState.StallOnBridgeA || d == EthTopasBoard.MotorState.StallOnBridgeB))
                     {
                         Log.Debug("Motor {index} stalling.", item);
                     }
@@ -820,7 +820,7 @@ namespace Mint.Hardware.EthMotorBoardV0
                         }
                         this.SendTargetPosToBoardIfRequired(item, isBusy);
 
-                        var motorPositionRaw = rr.ActualPosition;
+                        var motorPositionRaw = boardState.ActualPosition;
                         if ((ms.ActualPosition == motorPositionRaw) && (ms.BoardTargetPos != ms.ActualPosition))
                         {
                             //REF #8609: per #8568, there is a chance this could get stuck without this hack
@@ -861,8 +861,8 @@ namespace Mint.Hardware.EthMotorBoardV0
                                 ActualPositionChangedSub.OnNext(new PositionChangedArgs(item, motorPositionRaw));
                             }
 
-                            EndSwitchStatusChangedSub.OnNext(new EndSwitchStatusChangedArgs(item, MotorSwitch.Left, rr.LeftSwitch));
-                            EndSwitchStatusChangedSub.OnNext(new EndSwitchStatusChangedArgs(item, MotorSwitch.Right, rr.RightSwitch));
+                            EndSwitchStatusChangedSub.OnNext(new EndSwitchStatusChangedArgs(item, MotorSwitch.Left, boardState.LeftSwitch));
+                            EndSwitchStatusChangedSub.OnNext(new EndSwitchStatusChangedArgs(item, MotorSwitch.Right, boardState.RightSwitch));
                         }
                     }
                 }
@@ -1321,9 +1321,9 @@ namespace Mint.Hardware.EthMotorBoardV0
                 {
                     this.SetMotorTargetPositionNoBusyCheck(motorIndex, position);
 
-                    var sst = Boards[address.Board].GetStepperStatus(address.Socket);
+                    var stepperStatus = Boards[address.Board].GetStepperStatus(address.Socket);
 
-                    setMotorTargetPositionFailedNow = sst.Exists(d => d == EthTopasBoard.MotorState.NotPerformedCommand) && !sst.Any(d => d == EthTopasBoard.MotorState.Idle);
+                    setMotorTargetPositionFailedNow = stepperStatus.Exists(d => d == EthTopasBoard.MotorState.NotPerformedCommand) && !stepperStatus.Any(d => d == EthTopasBoard.MotorState.Idle);
                 }
                 else
                 {
@@ -1677,21 +1677,21 @@ namespace Mint.Hardware.EthMotorBoardV0
 
             // After a failed or cancelled homing, the position is declared to be the zero offset,
             // capped at the maximal position.
-            var posz = Math.Min(zeroOffsetMicroStep, maxMotorPosition);
+            var zeroOffsetPosition = Math.Min(zeroOffsetMicroStep, maxMotorPosition);
             try
             {
                 this.StopMotor(motorIndex);
 
 
-                SetPositionNoMovementInternal(motorIndex, posz);
+                SetPositionNoMovementInternal(motorIndex, zeroOffsetPosition);
             }
             catch (Exception ex)
             {
                 HandleCommunicationError(ex);
             }
 
-            TargetPositionChangedSub.OnNext(new PositionChangedArgs(motorIndex, posz));
-            ActualPositionChangedSub.OnNext(new PositionChangedArgs(motorIndex, posz));
+            TargetPositionChangedSub.OnNext(new PositionChangedArgs(motorIndex, zeroOffsetPosition));
+            ActualPositionChangedSub.OnNext(new PositionChangedArgs(motorIndex, zeroOffsetPosition));
         }
 
         public override void StopMotorHoming(int motorIndex)
