@@ -63,7 +63,7 @@ namespace Mint.Hardware.EthMotorBoardV0
         #region Private: Props
 
         /// <summary>
-        /// Custom homing is for cases where motor has only one limit switch (see #5501). In this case, first we home left limit switch,
+        /// Custom homing is for cases where motor has only one limit switch. In this case, first we home left limit switch,
         /// then we move motor in slight negative direction to turn on right limit switch, then we home right limit switch too.
         /// This dictionary holds the "custom homing step" for our motor.
         /// </summary>
@@ -554,7 +554,7 @@ namespace Mint.Hardware.EthMotorBoardV0
             var stepperStatus = Boards[address.Board].GetStepperStatus(address.Socket);
             if (stepperStatus.Contains(EthTopasBoard.MotorState.ThermalShutdown))
             {
-                // hack #11203: motor thermal shutdown sometimes comes randomly (for no reason). 
+                // Motor thermal shutdown sometimes comes randomly (for no reason). 
                 Boards[address.Board].GetStepperStatusAsInt(address.Socket);
 
                 // A first thermal shutdown reading does not fail the motor. Only a flag still
@@ -823,7 +823,7 @@ namespace Mint.Hardware.EthMotorBoardV0
                         var motorPositionRaw = boardState.ActualPosition;
                         if ((ms.ActualPosition == motorPositionRaw) && (ms.BoardTargetPos != ms.ActualPosition))
                         {
-                            //REF #8609: per #8568, there is a chance this could get stuck without this hack
+                            //There is a chance this could get stuck without this hack
 
                             Log.Debug("Motor {index} set position again.", item);
                             // This resend runs only when the position has not changed since the
@@ -1583,7 +1583,6 @@ namespace Mint.Hardware.EthMotorBoardV0
 
                         if (CustomHomingStates[motorIndex].CustomHomingLogic == MotorConfiguration.CustomHomingLogicEnum.FirstLeftThenRight)
                         {
-                            //REF #12302
                             SetPositionNoMovementInternal(motorIndex, 0);
 
                             // After the first pass the left switch is ignored and the right one
