@@ -42,7 +42,7 @@ namespace Mint.SmoothWavelengthMover
                 // arguments through ExceptionAspect, then rethrow it unchanged.
                 MethodExecutionArgs args = new MethodExecutionArgs(this, new Arguments<string>(propertyName))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -260,7 +260,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterCalculationResult>(calc))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -303,7 +303,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<List<System.Tuple<int, int>>>(targets))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -333,7 +333,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<List<System.Tuple<int, int>>>(targets))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -354,7 +354,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<MotorController, MotorPositionCalculationResult>(motor, pos))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -373,7 +373,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<int, MotorPositionCalculationResult>(motorIndex, pos))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -392,7 +392,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<int>(index))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -419,7 +419,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<Dictionary<int, MotorOneStepData>, bool>(speeds, avoidDeccleration))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -488,7 +488,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<WavelengthCalculationResult>(wavelengthInfo))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -656,7 +656,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterCalculationResult, MoveOneDirectionOptions>(calc, options))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -687,7 +687,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(null, new Arguments<SmoothWavelengthSetterCalculationResult, DateTime, DateTime, int, bool>(calc, thisSegmentStartTime, now, currentStage, isLast))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -723,7 +723,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterCalculationResult, int, List<Tuple<bool, int, double, bool>>>(calc, currentStage, motorStates))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -772,7 +772,7 @@ namespace Mint.SmoothWavelengthMover
                 IsExecutingScanNow = false;
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterParams>(data))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -904,7 +904,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterParams>(data))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -959,7 +959,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterParams>(data))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1005,7 +1005,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterParams>(data))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1074,7 +1074,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterParams>(data))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1132,7 +1132,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterCalculatorParams, bool,bool>(dataIn, isRoundTrip, shouldBeFast))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1158,7 +1158,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSettingMotorsDebugInfo, List<WavelengthCalculationResult>>(positionDebug, wavelengthsInfo))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1181,7 +1181,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSettingMotorsDebugInfo>(pDebug))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1235,7 +1235,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, Arguments.Empty)
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1292,7 +1292,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSettingMotorsDebugInfo, List<WavelengthCalculationResult>>(positionDebug, wavelengthsInfo))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1325,7 +1325,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<MotorOneStepData, int>(current, motorIndex))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1362,7 +1362,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<List<Dictionary<int, MotorOneStepData>>>(stepsInfos))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1391,7 +1391,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterParams>(wavelengthData))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1412,7 +1412,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterCalculatorParams>(wavelengthData))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1431,7 +1431,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<SmoothWavelengthSetterCalculatorParams>(wavelengthData))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1455,7 +1455,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, Arguments.Empty)
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1477,7 +1477,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, Arguments.Empty)
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1498,7 +1498,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, Arguments.Empty)
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1525,7 +1525,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, Arguments.Empty)
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
@@ -1611,7 +1611,7 @@ namespace Mint.SmoothWavelengthMover
             {
                 var args = new MethodExecutionArgs(this, new Arguments<List<int>>(motorIndexes))
                 {
-                    Method = (System.Reflection.MethodBase)MethodBase.GetCurrentMethod()
+                    Method = MethodBase.GetCurrentMethod()
                 };
                 args.Exception = ex;
                 ExceptionAspect.Instance.OnException(args);
