@@ -145,7 +145,7 @@ namespace DataLogViewer
             {
                 try
                 {
-                    ((DataSeries<DateTime, double>)surfaceVm.GraphDataSeries).InvalidateParentSurface(RangeMode.ZoomToFit, true);
+                    surfaceVm.GraphDataSeries.InvalidateParentSurface(RangeMode.ZoomToFit, true);
                 }
                 catch { }
             }

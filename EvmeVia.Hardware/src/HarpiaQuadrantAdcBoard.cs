@@ -101,7 +101,7 @@ namespace EvmeVia.Hardware
             {
                 // On failure this returns ExternalDelayed, not an error value, so callers cannot
                 // tell a real reading from a failed one.
-                var result = myCanController.GetRegister((int)BaseId, 0x101);
+                var result = myCanController.GetRegister(BaseId, 0x101);
                 if (result.Item1)
                 {
                     return (HarpiaQuadrantAdcBoardTriggerSource)BytesArrayToInt(result.Item2);
@@ -123,7 +123,7 @@ namespace EvmeVia.Hardware
             try
             {
                 // The trigger source is sent as its ushort enum value widened to uint.
-                var result = myCanController.SetRegisterAndWaitForResponse((int)BaseId, 0x101, null, (uint)source);
+                var result = myCanController.SetRegisterAndWaitForResponse(BaseId, 0x101, null, (uint)source);
                 if (!result.Item1)
                 {
                     throw new Exception("SetRegisterAndWaitForResponse returned false!");
@@ -144,7 +144,7 @@ namespace EvmeVia.Hardware
         {
             try
             {
-                var result = myCanController.GetRegister((int)BaseId, 0x201, pin);
+                var result = myCanController.GetRegister(BaseId, 0x201, pin);
                 if (result.Item1)
                 {
                     return BytesArrayToFloat(result.Item2);
@@ -165,7 +165,7 @@ namespace EvmeVia.Hardware
         /// </summary>
         public double GetVoltage(int pin)
         {
-            var result = myCanController.GetRegister((int)BaseId, 0x206, pin);
+            var result = myCanController.GetRegister(BaseId, 0x206, pin);
             if (result.Item1)
             {
                 return BytesArrayToFloat(result.Item2);
@@ -193,7 +193,7 @@ namespace EvmeVia.Hardware
         {
             try
             {
-                var result = myCanController.GetRegister((int)BaseId, 0x202);
+                var result = myCanController.GetRegister(BaseId, 0x202);
                 if (result.Item1)
                 {
                     return BytesArrayToFloat(result.Item2);
@@ -214,7 +214,7 @@ namespace EvmeVia.Hardware
             {
                 // The value is narrowed to float before sending, so precision beyond single
                 // precision is lost.
-                var result = myCanController.SetRegisterAndWaitForResponse((int)BaseId, 0x202, null, (float)frequency);
+                var result = myCanController.SetRegisterAndWaitForResponse(BaseId, 0x202, null, (float)frequency);
                 if (!result.Item1)
                 {
                     throw new Exception("SetRegisterAndWaitForResponse returned false!");
@@ -230,7 +230,7 @@ namespace EvmeVia.Hardware
         {
             try
             {
-                var result = myCanController.GetRegister((int)BaseId, 0x203);
+                var result = myCanController.GetRegister(BaseId, 0x203);
                 if (result.Item1)
                 {
                     return BytesArrayToFloat(result.Item2);
@@ -249,7 +249,7 @@ namespace EvmeVia.Hardware
         {
             try
             {
-                var result = myCanController.SetRegisterAndWaitForResponse((int)BaseId, 0x203, null, (float)delay);
+                var result = myCanController.SetRegisterAndWaitForResponse(BaseId, 0x203, null, (float)delay);
                 if (!result.Item1)
                 {
                     throw new Exception("SetRegisterAndWaitForResponse returned false!");
@@ -265,7 +265,7 @@ namespace EvmeVia.Hardware
         {
             try
             {
-                var result = myCanController.GetRegister((int)BaseId, 0x204);
+                var result = myCanController.GetRegister(BaseId, 0x204);
                 if (result.Item1)
                 {
                     var frequency = BytesArrayToFloat(result.Item2);
@@ -280,7 +280,7 @@ namespace EvmeVia.Hardware
             }
             // Returns 0 on failure, not NaN like the other float getters, so a failure looks the
             // same as a zero-frequency reading.
-            return (double)0;
+            return 0;
         }
 
         private int BytesArrayToInt(byte[] data)

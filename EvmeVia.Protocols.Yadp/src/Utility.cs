@@ -84,7 +84,7 @@ namespace EvmeVia.Protocols.Yadp
             int num = data[startPosition + 1] + data[startPosition + 2] * 256;
             // The CRC covers the start byte, both length bytes and the payload, which is why the
             // count is payload length plus 3, and it is stored low byte first.
-            return data.Length >= startPosition + num + 5 && YadpProvider.CalculateCrc16(data, startPosition, num + 3) == (int)(data[startPosition + 2 + num + 1] + data[startPosition + 2 + num + 2] * 256);
+            return data.Length >= startPosition + num + 5 && YadpProvider.CalculateCrc16(data, startPosition, num + 3) == data[startPosition + 2 + num + 1] + data[startPosition + 2 + num + 2] * 256;
         }
 
         /// <summary>

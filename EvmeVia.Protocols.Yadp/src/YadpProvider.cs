@@ -169,7 +169,7 @@ namespace EvmeVia.Protocols.Yadp
                 {
                     if (((num ^ num2) & 32768) != 0)
                     {
-                        num = (ushort)(((int)num << 1) ^ 4129);
+                        num = (ushort)((num << 1) ^ 4129);
                     }
                     else
                     {

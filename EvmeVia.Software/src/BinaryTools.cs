@@ -32,10 +32,10 @@ namespace EvmeVia.Software
         {
             // This is one step of CRC-8 with polynomial 0x07, processed MSB first. Seeding with
             // 0xFF sets the initial value.
-            Byte result = (Byte)((Byte)seed ^ (Byte)newByte);
+            Byte result = (Byte)(seed ^ newByte);
             for (Byte i = 0; i < 8; i++)
             {
-                if ((result & (Byte)0x80) != 0)
+                if ((result & 0x80) != 0)
                 {
                     result = (Byte)(((Byte)(result << 1)) ^ 0x07);
                 }

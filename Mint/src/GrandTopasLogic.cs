@@ -212,7 +212,7 @@ namespace Mint
                 // Anything outside the parent range comes back as null, so the output list always
                 // has the same length as the input.
                 return wavelengths.Select(x => (sourceInteraction.OutputRange.IsValueInRange(x) ? x : double.NaN))
-                                  .Select(x => CurvePointHelpers.CalculateWavelengthAtSpecificOutput(x, sourceInteraction.InputPoints)).Select<double, double?>(x => parentInteraction.OutputRange.IsValueInRange(x) ? x : (double?)null).ToList();
+                                  .Select(x => CurvePointHelpers.CalculateWavelengthAtSpecificOutput(x, sourceInteraction.InputPoints)).Select<double, double?>(x => parentInteraction.OutputRange.IsValueInRange(x) ? x : null).ToList();
                 
             }
             else
@@ -235,7 +235,7 @@ namespace Mint
                     return new List<double?>();
                 }
                 return wavelengths.Select(x => (sourceInteraction.OutputRange.IsValueInRange(x) ? x : double.NaN))
-                                  .Select(x => CurvePointHelpers.CalculateOutputAtSpecificWavelength(x, selectedChild.InputPoints)).Select<double, double?>(x => selectedChild.OutputRange.IsValueInRange(x) ? x : (double?)null).ToList();
+                                  .Select(x => CurvePointHelpers.CalculateOutputAtSpecificWavelength(x, selectedChild.InputPoints)).Select<double, double?>(x => selectedChild.OutputRange.IsValueInRange(x) ? x : null).ToList();
             }
         }
 
@@ -256,7 +256,7 @@ namespace Mint
             // the difference-frequency step.
             double pumpWl = targetInteraction.InputPoints.First().Input;
             return wavelengths.Select(x => (sourceinteraction.OutputRange.IsValueInRange(x) ? x : double.NaN))
-                              .Select(x => Interaction.CalculateDiffFreq(pumpWl, x)).Select<double, double?>(x => targetInteraction.OutputRange.IsValueInRange(x) ? x : (double?)null).ToList();
+                              .Select(x => Interaction.CalculateDiffFreq(pumpWl, x)).Select<double, double?>(x => targetInteraction.OutputRange.IsValueInRange(x) ? x : null).ToList();
         }
 
         private static DoubleRange CalculateSimpleInteractionRealRange(IEnumerable<Interaction> interactions, List<BasicInteractionInfo> allEarlierStagesHaveRealRange, string simpleInteractionType, string sameStageParent)

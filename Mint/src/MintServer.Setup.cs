@@ -301,7 +301,7 @@ namespace Mint
             LaserControl.Start(laserConfiguration.Address, TimeSpan.FromSeconds(5));
             // The controller is returned as a resource for the caller to dispose when setup is
             // undone.
-            resourceList.Add((IDisposable)LaserControl);
+            resourceList.Add(LaserControl);
             return resourceList;
         }
 

@@ -85,7 +85,7 @@ namespace Utils
                 var body = new MemoryStream();
                 stream.CopyTo(body);
                 body.Position = 0;
-                return contentType == null || body.Length == 0 ? Message.CreateMessage(MessageVersion.None, (string)null) : Inner.ReadMessage(body, maxSizeOfHeaders, contentType);
+                return contentType == null || body.Length == 0 ? Message.CreateMessage(MessageVersion.None, null) : Inner.ReadMessage(body, maxSizeOfHeaders, contentType);
             }
 
             public override Message ReadMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType)

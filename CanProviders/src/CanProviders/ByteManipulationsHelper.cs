@@ -68,7 +68,7 @@ namespace CanProviders
             // CRC-8 with polynomial 0x07 and seed 0xFF over bytes 0-2 and 4-7; byte 3 is skipped
             // because it receives the result. Changing the order or the skipped index breaks
             // agreement with any receiver that checks the same layout.
-            byte CrcValue = IterateCrc8Byte((byte)0xFF, message[0]);
+            byte CrcValue = IterateCrc8Byte(0xFF, message[0]);
 
             CrcValue = IterateCrc8Byte(CrcValue, message[1]);
             CrcValue = IterateCrc8Byte(CrcValue, message[2]);

@@ -199,7 +199,7 @@ namespace Mint.Configuration
                 // The numeric output is truncated to int and used as the position unless a named
                 // position resolves. If the name is not found, the truncated output is still
                 // range-checked below.
-                var position = (int) point.Output;
+                var position = point.Output;
                 if (point.UseNamedPositionToResolveValue)
                 {
                     var named = motor.NamedPositions.FirstOrDefault(x => x.Name == point.NamedPosition);

@@ -98,7 +98,7 @@ namespace Mint.Hardware
         /// </summary>
         private int CalculateMaxTimeForSomeSteps(int steps, int zeroOffsetMicroSteps, int maximalPosition, int fullRangeTravel)
         {
-            return (int)((double)fullRangeTravel*(double)steps / (maximalPosition + zeroOffsetMicroSteps));
+            return (int)(fullRangeTravel * (double)steps / (maximalPosition + zeroOffsetMicroSteps));
         }
 
         public async Task MoveToPositionBeforeResetIfApplicable(CancellationToken cancellationToken, int motorIndex, 

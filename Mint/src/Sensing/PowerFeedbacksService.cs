@@ -42,7 +42,7 @@ namespace Mint.Sensing
 			// duplicate indices, lookups by index always return the first match.
 			foreach ( var i in injected.Configuration.PowerFeedbacks.ToList() )
 			{
-				var feedback = new PowerFeedback( ( IPowerFeedbackInjection ) this, i.Index, powerObservable );
+				var feedback = new PowerFeedback(this, i.Index, powerObservable );
 
 				feedback.GeneralMessageOccured.Subscribe( d => GeneralMessageOccuredSub.OnNext( d ) );
 				Feedbacks.Add( feedback );

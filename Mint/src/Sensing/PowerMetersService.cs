@@ -367,7 +367,7 @@ namespace Mint.Sensing
             // When the laser is disconnected the output is treated as possibly open. When
             // connected, it counts as open only if enabled and the attenuator is above 20 %.
             IsLaserOutputOpenOrUnknown = laserState.IsConnected ? laserState.IsOutputEnabled && laserState.AttenuatorPercentage > 20 : true;
-            LaserPulsePicker = laserState.IsConnected ? (int?)laserState.PulsePickerDivider : null;
+            LaserPulsePicker = laserState.IsConnected ? laserState.PulsePickerDivider : null;
 
             AmbientSensorsData = Injected.AmbientSensorsService.GetState();
         }

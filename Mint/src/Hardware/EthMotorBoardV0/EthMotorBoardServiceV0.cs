@@ -1110,7 +1110,7 @@ namespace Mint.Hardware.EthMotorBoardV0
 
             try
             {
-                spd = (uint)Boards[address.Board].GetMinimumSpeed(address.Socket, out bool isLow);
+                spd = Boards[address.Board].GetMinimumSpeed(address.Socket, out bool isLow);
             }
             catch (Exception ex)
             {
@@ -1578,7 +1578,7 @@ namespace Mint.Hardware.EthMotorBoardV0
                         // Only FirstLeftThenRight passes null, so the homer does not go back to
                         // the old position after the first pass. The return to that position
                         // happens after the second pass instead.
-                        int latchedPositionDiff = await this.Homer.HomeAsync(IsMotorHomingDict[motorIndex].Cancel.Token, motorIndex, zeroOffsetMicroStep, MaxPositionInSteps, maxMsForFullRangeTravel, applyCustomHomingLogic ? /*first left switch*/null : (int?)positionBeforeReset);
+                        int latchedPositionDiff = await this.Homer.HomeAsync(IsMotorHomingDict[motorIndex].Cancel.Token, motorIndex, zeroOffsetMicroStep, MaxPositionInSteps, maxMsForFullRangeTravel, applyCustomHomingLogic ? /*first left switch*/null : positionBeforeReset);
 
 
                         if (CustomHomingStates[motorIndex].CustomHomingLogic == MotorConfiguration.CustomHomingLogicEnum.FirstLeftThenRight)

@@ -112,14 +112,14 @@ namespace Mint.Hardware.EthMotorBoardV0
                             notConnectedReadsPerBoard[board.Key] = NotConnectedReads;
                         }
 
-                        if (!String.IsNullOrWhiteSpace(((SylosLogHandlerAny)SylosLogger).dataFolderRoot) && sht11Reads != null && sht11Reads.AnySensorConnected)
+                        if (!String.IsNullOrWhiteSpace(SylosLogger.dataFolderRoot) && sht11Reads != null && sht11Reads.AnySensorConnected)
                         {
                             for (int i = 0; i < 4; i++)
                             {
                                 double d = sht11Reads.Temp01Hum01[i];
                                 // A zero value is not logged.
                                 if (d != 0)
-                                    SylosLogger.logMeasurement(((SylosLogHandlerAny)SylosLogger).dataTypes[(((SylosLogHandlerAny)SylosLogger).dataTypes.Count / Boards.Count) * boardIndex + i], dt, d);
+                                    SylosLogger.logMeasurement(SylosLogger.dataTypes[(SylosLogger.dataTypes.Count / Boards.Count) * boardIndex + i], dt, d);
                             }
                         }
                     }

@@ -87,7 +87,7 @@ namespace Mint.Hardware.EthMotorBoardV0
             CurrentFWSupportsStaticTFTPPort = currentFWSupportsStaticTFTPPort;
             // Receiving starts at once so that no acknowledgement arriving before UploadFile gets
             // going is lost.
-            ControlChannel = currentFWSupportsStaticTFTPPort ? (IChannel)new AlternativeUdpChannel() : new AlternativeUdpChannel(LocalPort);
+            ControlChannel = currentFWSupportsStaticTFTPPort ? new AlternativeUdpChannel() : new AlternativeUdpChannel(LocalPort);
             ControlChannel.BeginReceive(ControlChannelReceiveCallback, null);
 
             Filename = filename;

@@ -146,7 +146,7 @@ namespace Mint.Hardware.HarpiaV0
 				foreach (Configuration.HarpiaV0MotorConfiguration motor in HardwareConfiguration.Motors)
 				{
 					MotorAddress address = GetMotorAddress(motor.Index);
-					Boards[address.Board].SetBemfCompensationParameters((int)address.Socket, motor.Int_Speed,
+					Boards[address.Board].SetBemfCompensationParameters(address.Socket, motor.Int_Speed,
 						motor.St_Slp,
 						motor.Fn_Slp_Acc,
 						motor.Fn_Slp_Dec);
@@ -355,7 +355,7 @@ namespace Mint.Hardware.HarpiaV0
 			uint ret = 0;
 			try
 			{
-				ret = (uint)Boards[address.Board].GetAcceleration(address.Socket);
+				ret = Boards[address.Board].GetAcceleration(address.Socket);
 			}
 			catch (Exception ex)
 			{
@@ -499,7 +499,7 @@ namespace Mint.Hardware.HarpiaV0
 
 			// Values above 3000 are clamped, then scaled to 0..250. For example, 1500 gives
 			// floor(250*1500/3000) = 125, and holdingCurrentSpeed is half of that, 62.
-			uint cur = (uint)Math.Floor(250 * (double)value / (double)maxCurrent); //current is in milliamps
+			uint cur = (uint)Math.Floor(250 * (double)value / maxCurrent); //current is in milliamps
 			uint holdingCurrent = cur;
 			uint runningCurrent = cur;
 			uint holdingCurrentSpeed = runningCurrent / 2;
@@ -815,7 +815,7 @@ namespace Mint.Hardware.HarpiaV0
 						//home
 						bool isSingleSwitchHoming = !(logic == Configuration.MotorConfiguration.CustomHomingLogicEnum.FirstLeftThenRight);
 						var latchedPositionDiff = await Homer.HomeAsync(IsMotorHomingDict[motorIndex].Cancel.Token, motorIndex, zeroOffsetMicroStep, MaxPositionInSteps, maxMsForFullRangeTravel,
-						(isSingleSwitchHoming ? (int?)positionBeforeReset : null));
+						(isSingleSwitchHoming ? positionBeforeReset : null));
 
 						if (CustomHomingStates[motorIndex].CustomHomingLogic == Configuration.MotorConfiguration.CustomHomingLogicEnum.FirstLeftThenRight)
 						{
@@ -1015,7 +1015,7 @@ namespace Mint.Hardware.HarpiaV0
 			List<MotorState> stat = null;
 			for (i = 0; i < 100; i++)
 			{
-				stat = Boards[address.Board].GetStepperStatus((int)address.Socket);
+				stat = Boards[address.Board].GetStepperStatus(address.Socket);
 				isBeingSet = stat.Any(d => d == MotorState.MotorBusy);
 				Thread.Sleep(100);
 				if (!isBeingSet)

@@ -555,7 +555,7 @@ namespace Mint.Hardware.PI
     {
         public static string Axis(this MotorAddress address)
         {
-            return ((int)address.Socket + 1).ToString();
+            return (address.Socket + 1).ToString();
         }
     }
 

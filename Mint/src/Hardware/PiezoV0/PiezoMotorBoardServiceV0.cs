@@ -67,7 +67,7 @@ namespace Mint.Hardware.PiezoV0
                 {
                     Inverter = new MotorDirectionInverter(hardwareConfiguration.Motors.First(d => d.Index == motorIndex).ReverseDirection)
                     {
-                        MaximumNumberOfSteps = (int)motorConfig.PiezoType == 0 ? MaximumNumberOfDirectVoltageSteps : MaximumNumberOfSlipStickSteps,
+                        MaximumNumberOfSteps = motorConfig.PiezoType == 0 ? MaximumNumberOfDirectVoltageSteps : MaximumNumberOfSlipStickSteps,
                         RemapToHalfNegativeHalfPositive = false //this will break things, only for development
                     }
                 };

@@ -244,7 +244,7 @@ namespace Mint.Hardware.Topas3
             // Share of interactions backing the winning name, for example 3 of 5 gives 0.6, which
             // passes the 0.49 threshold, while 2 of 5 gives 0.4, which falls through to range
             // matching.
-            double ratio = (double)max.Item2 / (double)interactions.Count;
+            double ratio = max.Item2 / (double)interactions.Count;
 
             if (resHard != null && ratio > 0.49) //half of interactions where motor is peak strong must be for hard name to be applied
             {

@@ -137,7 +137,7 @@ namespace Mint.Hardware.Topas3 {
       // Error codes are uint, so they are summed as long to avoid wraparound; the sum is zero only
       // when every board returned 0. With no boards configured the sum is also zero and the
       // connection counts as successful.
-      if (ret.Sum(x => (long)x) == 0) {
+      if (ret.Sum(x => x) == 0) {
         foreach (var kvp in AddressDict) {
           var item = kvp.Value;
           var motorConfig = HardwareConfiguration.Motors.First(d => d.Index == kvp.Key) as Topas3MotorConfiguration;

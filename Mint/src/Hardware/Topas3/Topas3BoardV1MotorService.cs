@@ -543,13 +543,13 @@ namespace Mint.Hardware.Topas3
         private int DivisionToPowerOfTwo(byte value)
         {
             // This rounds to the nearest exponent: 8 gives 3, and 6 gives round(2.585), also 3.
-            return (int)Math.Round(Math.Log((double)value, 2));
+            return (int)Math.Round(Math.Log(value, 2));
         }
 
         private byte PowerOfTwoToDivision(int value)
         {
             // Only exponents 0 to 7 fit in a byte: 3 gives 8.
-            return (byte)Math.Pow(2, (double)value);
+            return (byte)Math.Pow(2, value);
         }
         #endregion
         #region setters
@@ -797,7 +797,7 @@ namespace Mint.Hardware.Topas3
                             zeroOffsetMicroStep,
                             MaxPositionInSteps,
                             maxMsForFullRangeTravel,
-                            CustomHomingStates[motorIndex].CustomHomingLogic == MotorConfiguration.CustomHomingLogicEnum.FirstLeftThenRight ? (int?)null : positionBeforeReset);
+                            CustomHomingStates[motorIndex].CustomHomingLogic == MotorConfiguration.CustomHomingLogicEnum.FirstLeftThenRight ? null : positionBeforeReset);
 
                         if (CustomHomingStates[motorIndex].CustomHomingLogic == MotorConfiguration.CustomHomingLogicEnum.FirstLeftThenRight)
                         {

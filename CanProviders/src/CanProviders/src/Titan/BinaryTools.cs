@@ -19,7 +19,7 @@ namespace CanProviders.src.Titan
             crc8 = IterateCrc8Byte(crc8, message[7]);
 
 
-            message[3] = (byte)crc8;
+            message[3] = crc8;
         }
 
 

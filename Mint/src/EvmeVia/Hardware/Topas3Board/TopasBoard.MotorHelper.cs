@@ -359,7 +359,7 @@ namespace EvmeVia.Hardware.Topas3Board
 		public List<Tuple<bool, bool>> GetSwitchesState(byte section)
 		{
 			var switchesActivated = GetMotorParam(
-				address: new Mint.Hardware.MotorAddress(0, (byte)(IsExtensionMotor(section) ? 4 : section), (byte)0),
+				address: new Mint.Hardware.MotorAddress(0, (byte)(IsExtensionMotor(section) ? 4 : section), 0),
 				paramater: MotorParamAddress.MotorParams.ReferenceSwitchPressed);
 			// Section 5 takes its switch bits from the second byte of the reading; every other
 			// section uses the low byte. Each motor d has its pair at bits 2d+1 (first item) and
