@@ -30,7 +30,7 @@ namespace EvmeVia.Protocols.Yadp
             Payload = new byte[Length];
             Array.Copy(data, startPosition + 3, Payload, 0, Length);
             _rawArray = new byte[Length + 5];
-            _rawArray[0] = 170;
+            _rawArray[0] = StartByte;
             _rawArray[1] = (byte)(Length & 0xFF);
             _rawArray[2] = (byte)((Length >> 8) & 0xFF);
             Array.Copy(Payload, 0, _rawArray, 3, Length);
@@ -59,7 +59,7 @@ namespace EvmeVia.Protocols.Yadp
             Payload = new byte[Length];
             Array.Copy(payload, Payload, Length);
             _rawArray = new byte[Length + 5];
-            _rawArray[0] = 170;
+            _rawArray[0] = StartByte;
             _rawArray[1] = (byte)(Length & 0xFF);
             _rawArray[2] = (byte)((Length >> 8) & 0xFF);
             Array.Copy(payload, 0, _rawArray, 3, Length);
@@ -84,7 +84,7 @@ namespace EvmeVia.Protocols.Yadp
             }
             Length = payloadPart1.Length + payloadPart2.Length;
             _rawArray = new byte[Length + 5];
-            _rawArray[0] = 170;
+            _rawArray[0] = StartByte;
             _rawArray[1] = (byte)(Length & 0xFF);
             _rawArray[2] = (byte)((Length >> 8) & 0xFF);
             Array.Copy(payloadPart1, 0, _rawArray, 3, payloadPart1.Length);
