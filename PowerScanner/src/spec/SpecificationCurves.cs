@@ -285,7 +285,7 @@ namespace PowerScanner.src.spec
         {
             var result = new AllInteractionsPowerData();
 
-            var specification = ParseFromShitFaceJson(specRaw);
+            var specification = ParseModelsFromSpecJson(specRaw);
             // Only the values are used; the dictionary keys are ignored and the model is matched
             // by the Name field.
             var allCurves = JsonConvert.DeserializeObject<Dictionary<string, ModelPowerDataRaw>>(curvesRaw)
@@ -430,9 +430,9 @@ namespace PowerScanner.src.spec
         /// Top level maps model name to an array of entries; each entry holds an "info" object plus
         /// one property per interaction.
         /// </summary>
-        private List<ModelInfo> ParseFromShitFaceJson(string shitface)
+        private List<ModelInfo> ParseModelsFromSpecJson(string specJson)
         {
-            var parsed = JObject.Parse(shitface);
+            var parsed = JObject.Parse(specJson);
 
             List<ModelInfo> result = new List<ModelInfo>();
             foreach (JToken child in parsed.Children())
