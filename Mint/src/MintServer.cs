@@ -228,8 +228,8 @@ namespace Mint
                         var usbDriver = new KomodoUsb2Can();
                         usbDriver.Connect();
                         ToDispose.Add(usbDriver);
-                        var hvo = new HarpiaV0MotorBoard(HardwareConfiguration, spread.MotorPositions, usbDriver);
-                        MotorFullService = hvo;
+                        var harpiaBoard = new HarpiaV0MotorBoard(HardwareConfiguration, spread.MotorPositions, usbDriver);
+                        MotorFullService = harpiaBoard;
                         ShutterInterlockHardwareService = new DemoShutterHardware();
                         ShutterButton = new DummyShutterControlButton();
                         break;

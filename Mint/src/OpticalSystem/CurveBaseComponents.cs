@@ -505,9 +505,9 @@ namespace Mint.OpticalSystem
 			Point p3,
 			double x)
 		{
-			var x13 = p2.X - p1.X;
+			var segmentWidth = p2.X - p1.X;
 			// t is 0 at p1 and 1 at p2. Row 0 of Cr makes t = 0 return p1.Y exactly.
-			var t = (x - p1.X) / x13;
+			var t = (x - p1.X) / segmentWidth;
 
 			var T2 = Accord.Math.Matrix.Create<double>(1, 4);
 			var Cr = Accord.Math.Matrix.Create<double>(4, 4);

@@ -234,9 +234,9 @@ namespace Mint.OpticalSystem {
             where T : SeparationCurvePointBase, new() {
             // Input whose tab-field count differs from a fresh T's ToString yields null instead of
             // throwing.
-            var T_ExpectedColumn_coint = new T().ToString().Split('\t').Count();
+            var expectedColumnCount = new T().ToString().Split('\t').Count();
             var splitted = tabulatedString.Split('\t').ToList();
-            if (splitted.Count != T_ExpectedColumn_coint)
+            if (splitted.Count != expectedColumnCount)
                 return null;
 
             // double.Parse uses the current culture, so the decimal separator expected in the

@@ -539,8 +539,8 @@ namespace Mint.SmoothWavelengthMover
                 // targetTime negative, this lowers the speed.
                 if (targetTime <= 0)
                 {
-                    var vawe = targetTime * motorParameters.Acceleration * Math.Sign(positionDifference);
-                    targetSpeed = initialSpeed + vawe;
+                    var speedChange = targetTime * motorParameters.Acceleration * Math.Sign(positionDifference);
+                    targetSpeed = initialSpeed + speedChange;
                 }
                 else
                 {

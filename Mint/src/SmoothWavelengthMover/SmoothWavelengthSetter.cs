@@ -1578,8 +1578,8 @@ namespace Mint.SmoothWavelengthMover
                 // The first motor in the list is passed as the master index.
                 var pDebug = new SmoothWavelengthSettingMotorsDebugInfo(motorIndexes, 10000, motorIndexes.First(), isDirectionForward: true);
                 motorIndexes.ForEach(x => Injected.Motors[x].TargetPosition = startPos);
-                var thidDestList = motorIndexes.Select(x => Tuple.Create(x, startPos)).ToList();
-                var sth = WaitWillAllMotorsReachedTargetDestinations(thidDestList);
+                var startTargets = motorIndexes.Select(x => Tuple.Create(x, startPos)).ToList();
+                var reachedStart = WaitWillAllMotorsReachedTargetDestinations(startTargets);
                 Thread.Sleep(40);
                 var start = PreciseTimer.UtcNow;
                 motorIndexes.ForEach(x => Injected.Motors[x].TargetPosition = endPos);

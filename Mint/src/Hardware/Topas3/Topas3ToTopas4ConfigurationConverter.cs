@@ -331,31 +331,31 @@ namespace Mint.Hardware.Topas3
         {
             // The grating correction runs only when exactly one motor title contains "GRATING".
             // With zero or several matches, nothing changes.
-            var grats = hardwareConfiguration.Motors.Where(x => x.Title.ToUpperInvariant().Contains("GRATING")).ToList();
-            if (grats.Count != 1)
+            var gratingMotors = hardwareConfiguration.Motors.Where(x => x.Title.ToUpperInvariant().Contains("GRATING")).ToList();
+            if (gratingMotors.Count != 1)
             {
                 return;
             }
 
-            int index = grats.Single().Index;
+            int index = gratingMotors.Single().Index;
             // Only curves with more than two points are checked, because interpolating an extra
             // point needs the two preceding points.
             var gratingMotorCurves = conf.AllInteractions.SelectMany(x => x.MotorPositionCurves.Where(y => y.MotorIndex == index && y.Points.Count > 2));
             foreach (var motorCurve in gratingMotorCurves)
             {
                 List<double> outputs = motorCurve.Points.OrderBy(y => y.Input).ThenBy(x => x.Output).Select(x => x.Output).ToList();
-                int asd = 0;
+                int risingSteps = 0;
                 for (int i = 1; i < outputs.Count; i++)
                 {
                     // This counts rising steps in the input-ordered outputs. A majority of them
                     // marks the curve as growing.
                     if (outputs[i] - outputs[i - 1] > 0)
                     {
-                        asd++;
+                        risingSteps++;
                     }
                 }
 
-                var grows = asd > outputs.Count / 2;
+                var grows = risingSteps > outputs.Count / 2;
                 List<CurvePoint> addList = new List<CurvePoint>();
                 var lastOutput = motorCurve.Points.First().Output;
                 foreach (var point in motorCurve.Points)
