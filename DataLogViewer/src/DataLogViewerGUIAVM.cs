@@ -458,8 +458,7 @@ namespace DataLogViewer
 				if (count == 0)
 					return double.NaN;
 
-				var ret = Math.Sqrt(runningSquaresAverage - runningAverage * runningAverage);
-				return ret;
+				return Math.Sqrt(runningSquaresAverage - runningAverage * runningAverage);
 			}
 			finally
 			{

@@ -66,8 +66,7 @@ namespace DataLogViewer
 		}
 		public double GetData()
 		{
-			var x = calc.LastStandardDeviation;
-			return x;
+			return calc.LastStandardDeviation;
 		}
 
 		public void PutData(DateTime timestamp, double value)
@@ -101,8 +100,7 @@ namespace DataLogViewer
 
 		public double GetData()
 		{
-			var x = Calc.LastStandardDeviation;
-			return x;
+			return Calc.LastStandardDeviation;
 		}
 
 		public void PutData(DateTime timestamp, double value)
@@ -125,8 +123,7 @@ namespace DataLogViewer
         }
         public double GetData()
         {
-            var x = calc.LastAverage;
-            return x;
+            return calc.LastAverage;
         }
 
         public void PutData(DateTime timestamp, double value)
@@ -156,8 +153,7 @@ namespace DataLogViewer
 
 		public double GetData()
 		{
-			var x = Calc.LastAverage;
-			return x;
+			return Calc.LastAverage;
 		}
 
 		public void PutData(DateTime timestamp, double value)

@@ -424,8 +424,7 @@ namespace Mint.OpticalSystem
 			var y1 = before.Last().Output;
 			var x2 = after.First().Input;
 			var y2 = after.First().Output;
-			var val = y1 + (x - x1) * (y2 - y1) / (x2 - x1);
-			return val;
+			return y1 + (x - x1) * (y2 - y1) / (x2 - x1);
 		}
 	}
 

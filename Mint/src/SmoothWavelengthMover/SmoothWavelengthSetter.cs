@@ -1405,8 +1405,7 @@ namespace Mint.SmoothWavelengthMover
         {
             try
             {
-                var res = CalculateMaxPossibleSpeedInner(wavelengthData, false, false);
-                return res;
+                return CalculateMaxPossibleSpeedInner(wavelengthData, false, false);
             }
             catch (Exception ex)
             {
@@ -1424,8 +1423,7 @@ namespace Mint.SmoothWavelengthMover
         {
             try
             {
-                var res = CalculateMaxPossibleSpeedInner(wavelengthData, true, false);
-                return res;
+                return CalculateMaxPossibleSpeedInner(wavelengthData, true, false);
             }
             catch (Exception ex)
             {

@@ -98,8 +98,7 @@ namespace CanProviders.Topas4
             var i = data.Split(' ').Skip(wordsToSkip).Select(d => uint.Parse(d, CultureInfo.InvariantCulture));
             // This is the inverse of BytesArrayToUint32String: each word becomes 4 big-endian
             // bytes.
-            var ret = i.SelectMany((d) => BitConverter.GetBytes(d).Reverse()).ToArray();
-            return ret;
+            return i.SelectMany((d) => BitConverter.GetBytes(d).Reverse()).ToArray();
         }
 
         public void SendMessage(int canId, byte[] data)

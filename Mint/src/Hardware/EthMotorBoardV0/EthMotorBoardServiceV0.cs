@@ -1779,8 +1779,7 @@ namespace Mint.Hardware.EthMotorBoardV0
                 // Mirrors the position inside the step range so the homer can drive toward the
                 // right switch with its left-switch logic. The map is its own inverse: 100 becomes
                 // 4194075 and 4194075 becomes 100. That is why it serves both reads and writes.
-                var cs = this.MaximumNumberOfSteps - pos;
-                return cs;
+                return this.MaximumNumberOfSteps - pos;
             }
             else
             {

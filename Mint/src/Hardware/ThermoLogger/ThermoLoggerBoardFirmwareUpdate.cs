@@ -34,8 +34,7 @@ namespace Mint.Hardware.ThermoLogger
                 ips.Add(ip);            
             // Only the given ip is probed, so the candidate list built above has no effect on the
             // search. The 500 is the wait passed to the finder.
-            var bds = UdpServiceFinder.Find(new ThermoLoggerLocationDescription(), new List<IPAddress> { ip }, 500).FirstOrDefault(d=>d.Address.ToString() == ip.ToString());
-            return bds;
+            return UdpServiceFinder.Find(new ThermoLoggerLocationDescription(), new List<IPAddress> { ip }, 500).FirstOrDefault(d=>d.Address.ToString() == ip.ToString());
         }
 
         protected override bool UseTCPClientForNONBootloader(Version firmwareVersion)

@@ -1003,8 +1003,7 @@ namespace Mint.Hardware.ThermoLogger
                 default:
                     throw new NotImplementedException(source.ToString());
             }
-            var rtnval = this.ProcessCommand("SET STATIC_IP_SOURCE " + strSource, ToErrorCode);
-            return rtnval;
+            return this.ProcessCommand("SET STATIC_IP_SOURCE " + strSource, ToErrorCode);
         }
 
         /// <summary>
