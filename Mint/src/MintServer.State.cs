@@ -109,7 +109,7 @@ namespace Mint
 
         /// <summary>
         /// 
-        /// A logger that writes, in a SylosDataLog binary format, information about motor positions.
+        /// A logger that writes, in the SylosDataLog format (comma-separated text lines), information about motor positions.
         /// We use this as an optimization so the GUI won't have to read hardware if the laser is off (it is hard to read hardware through USB-serial)
         /// </summary>
         private MotorPositionsSylosLogger MotorsPositionsLogger { get; set; }
