@@ -290,8 +290,7 @@ namespace EvmeVia.Hardware {
 
 
         /// <summary>
-        /// Reads 6 bytes but decodes only the first 4 as a little-endian Int32. Read can return
-        /// fewer bytes than requested, and that count is not checked.
+        /// Waits for all 6 reply bytes but decodes only the first 4 as a little-endian Int32.
         /// </summary>
         public bool GetOutput(int channel, out int output) {
             output = 0;
