@@ -362,8 +362,8 @@ namespace Mint.Hardware.CyvotraCan
             new Dictionary<int, ConcurrentQueue<ReceivedDataMessage>>();
 
         /// <summary>
-        /// Pending request/reply pairs. The bag is unordered, so removal by TryTake takes an
-        /// arbitrary item.
+        /// Pending request/reply pairs. The bag is unordered, so an entry is removed by taking
+        /// items until it comes up and putting the others back, under a lock on the bag.
         /// </summary>
         private ConcurrentBag<MessageWaitingForReply> MessagesAwaitingReply { get; } =
             new ConcurrentBag<MessageWaitingForReply>();
