@@ -64,7 +64,7 @@ namespace DataLogViewer
 						{
 							row = sr.ReadLine();
 							line++;
-							if (sr.EndOfStream)
+							if (row == null)
 								yield break;
 						} while (line == 1 || row.StartsWith("#"));
 

@@ -49,6 +49,8 @@ namespace Mint.Tests.DataLogViewer
             Assert.Equal(Tuple.Create(Start.AddSeconds(1), "on"), result.TimedComments.Single());
             Assert.False(result.FileFormatOk);
             Assert.False(new DataReader().readWholeFile(Path.Combine(folder, "none.dat")).FileExists);
+            // Line by line, unparsable rows are skipped and reading goes on to the last line.
+            Assert.Equal(new[] { 1.5, 2.5, 9, 4 }, new DataReader().ReadFileLineByLine(path, 0).Select(x => x.Item2));
         }
 
         [Fact]
