@@ -163,9 +163,11 @@ namespace EvmeVia.Hardware {
                         else {
                             WriteToSerialPort($"set:all {flag}\r\n");
                         }
-                        // Busy-waits with no timeout until all n*4 bytes have arrived, so a device
-                        // that never sends them blocks this call while holding the lock.
+                        // Waits up to the read timeout for all n*4 bytes.
+                        var measurementWaitStart = DateTime.UtcNow;
                         while (mySerialPort.BytesToRead < nBytes) {
+                            if ((DateTime.UtcNow - measurementWaitStart).TotalMilliseconds > mySerialPort.ReadTimeout)
+                                throw new TimeoutException();
                             Thread.Sleep(0);
                         }
 

@@ -100,7 +100,7 @@ namespace Mint.Tests.EvmeViaHardware
             using (var timing = new TimingController(logger))
             {
                 device.LinkAs("/dev/ttyUSB98");
-                // Replies are awaited without limit, so the test bounds them.
+                // A hung exchange would block the test run, so the test bounds it.
                 var run = Task.Run(() =>
                 {
                     timing.Initialize();
@@ -112,6 +112,9 @@ namespace Mint.Tests.EvmeViaHardware
                     Assert.True(timing.EnableOutput(1));
                     Assert.True(timing.GetStopwatchDelay(2, out var delays));
                     Assert.Equal(new double[] { 0, 250 }, delays);
+                    // The device has 4 channels: waiting for 16 ends at the read timeout (late bytes
+                    // of the call before cannot make up the 64 bytes).
+                    Assert.False(timing.GetStopwatchDelay(16, out _));
                     timing.MaximumDelay = 200;
                     Assert.False(timing.SetDelay(1, 300));
                     Assert.Equal(250, device.Values["del 1"]);
