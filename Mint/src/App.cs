@@ -220,6 +220,7 @@ namespace Mint
                 .WithParsed<CommandLineParameters>(d =>
                 {
                     CommandLineParams = d;
+                    ApplicationFolders.ConfigurationFolderOption = d.ConfigurationFolder;
                 });
         }
 

@@ -11,9 +11,15 @@ namespace Mint
     {
         /// <summary>
         /// Configuration, temporary, resource and log folders are all relative to the running
-        /// executable's directory, not the working directory.
+        /// executable's directory, not the working directory. The configuration folder may be
+        /// given on the command line, as a full path or relative to that directory.
         /// </summary>
-        public static string ConfigurationFolder => Path.Combine(ExecutableDirectory, "Configuration");
+        public static string ConfigurationFolder => Path.Combine(ExecutableDirectory, ConfigurationFolderOption ?? "Configuration");
+
+        /// <summary>
+        /// The --ConfigurationFolder option, set when the command line is parsed.
+        /// </summary>
+        public static string ConfigurationFolderOption { get; set; }
 
         public static string TempFolder => Path.Combine(ExecutableDirectory, "Temporary");
 

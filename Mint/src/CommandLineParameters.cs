@@ -14,11 +14,7 @@ namespace Mint
         [Option("previouslyRequestedAdmin", Required = false, HelpText = "Had previous admin rights request")]
         public bool HasPreviousAdminRightsRequest { get; set; }
 
-        /// <summary>
-        /// Although the help text describes a path, this is a bool, so it can only mark the option
-        /// as present or absent.
-        /// </summary>
         [Option("ConfigurationFolder", Required = false, HelpText = "Full path to configuration folder or relative, starting from executable directory")]
-        public bool ConfigurationFolder { get; set; }
+        public string ConfigurationFolder { get; set; }
     }
 }

@@ -55,6 +55,7 @@ namespace Mint
             PrepareProcess();
             var parameters = new CommandLineParameters();
             Parser.Default.ParseArguments<CommandLineParameters>(args).WithParsed(p => parameters = p);
+            ApplicationFolders.ConfigurationFolderOption = parameters.ConfigurationFolder;
             Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.Verbose()
                 .WriteTo.File(Path.Combine(ApplicationFolders.LogsFolder, "log_.txt"), LogEventLevel.Verbose,

@@ -21,6 +21,16 @@ namespace Mint.Tests.Mint
         private static List<MotorData> Motors => Enumerable.Range(0, 3).Select(i => new MotorData { Index = i, Title = "M" + i, Factor = 1, MaximalPosition = 1000 }).ToList();
 
         [Fact]
+        public void ConfigurationFolderOptionCarriesItsPath()
+        {
+            var parsed = CommandLine.Parser.Default.ParseArguments<CommandLineParameters>(new[] { "--autostart", "--ConfigurationFolder", "/tmp/conf" });
+
+            var parameters = Assert.IsType<CommandLine.Parsed<CommandLineParameters>>(parsed).Value;
+            Assert.True(parameters.AutoStart);
+            Assert.Equal("/tmp/conf", parameters.ConfigurationFolder);
+        }
+
+        [Fact]
         public void MotorsAreReadBackIntoTheClassOfTheirHardware()
         {
             var conf = JsonConvert.DeserializeObject<HardwareConfiguration>(MotorsJson).DeepCloneUsingJsonSerialization();
