@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -102,25 +103,45 @@ namespace Mint.Tests.Mint
         }
 
         [Fact]
-        public void HarpiaBoardMovesThroughKomodoCan()
+        public void HarpiaBoardsMoveThroughKomodoCan()
         {
-            // Board at CAN base 448: serial number, motor 0 idle, no switch pressed, both enabled; a
-            // GoTo (0x30) or position write lands in the position register (0x11).
+            // Board at CAN base 448, where both configured boards look: serial number, motors 0 and 1
+            // idle, no switch pressed, both enabled; a GoTo (0x30) or position write lands in the
+            // position register (0x11).
             var board = new SimulatedCanBoard(448).Attach();
             board.Registers[(0x01, 0)] = 1234;
-            board.Registers[(0x10, 0)] = 0;
-            board.Registers[(0x20, 0)] = 0;
-            board.Registers[(0x21, 0)] = 3;
+            foreach (var socket in new[] { 0, 1 })
+            {
+                board.Registers[(0x10, socket)] = 0;
+                board.Registers[(0x20, socket)] = 0;
+                board.Registers[(0x21, socket)] = 3;
+            }
             board.WriteAlsoSets[0x30] = 0x11;
             board.WriteAlsoSets[0x31] = 0x11;
-            var conf = Configuration("Harpia_V0", @"{""Index"":0,""Address"":""K0""}", Motor(0, "Harpia_V0", 0));
+            var conf = Configuration("Harpia_V0", @"{""Index"":0,""Address"":""K0""},{""Index"":1,""Address"":""K1""}",
+                Motor(0, "Harpia_V0", 0) + "," + Motor(1, "Harpia_V0", 1, @",""Socket"":""M2"""));
             var komodo = new KomodoUsb2Can();
             try
             {
                 komodo.Connect(0);
                 using (var service = new HarpiaV0MotorBoard(conf, new Dictionary<int, int>(), komodo))
                 {
-                    ConnectAndMove(service, conf, 0);
+                    // Homing before the boards are connected ends as failed; the current is not
+                    // readable on this board, which is refused without failing the board.
+                    MotorHomingResult homing = null;
+                    service.MotorIsHomingChanged.Subscribe(d => homing = d.HomingFinishedResult ?? homing);
+                    service.StartHomingProcedure(0, 0, 1000, 1000);
+                    Assert.True(MintTestData.WaitUntil(() => !service.GetMotorIsHoming(0) && homing != null));
+                    Assert.False(homing.IsSuccess);
+                    Assert.Throws<NotSupportedException>(() => service.GetMotorCurrent(0));
+
+                    ConnectAndMove(service, conf, 0, 1);
+
+                    // A board that stops answering is reported from the poll.
+                    HardwareErrorOccuredArgs error = null;
+                    service.HardwareErrorOccured.Subscribe(d => error = d);
+                    board.Detach();
+                    Assert.True(MintTestData.WaitUntil(() => error != null));
                 }
             }
             finally

@@ -992,7 +992,7 @@ namespace Mint.Hardware.EthMotorBoardV0
             {
                 throw new NotImplementedException();
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is NotImplementedException))
             {
                 HandleCommunicationError(ex);
             }

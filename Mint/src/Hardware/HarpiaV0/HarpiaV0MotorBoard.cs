@@ -104,7 +104,14 @@ namespace Mint.Hardware.HarpiaV0
 			if (IsReadingValuesFromBoardNow)
 				return;
 			IsReadingValuesFromBoardNow = true;
-			ReadValuesFromBoardsAndNotify();
+			try
+			{
+				ReadValuesFromBoardsAndNotify();
+			}
+			catch (Exception ex)
+			{
+				HandleUnmanagedFailure(ex, nameof(ReadValuesFromBoardsAndNotify));
+			}
 			IsReadingValuesFromBoardNow = false;
 		}
 
@@ -141,9 +148,9 @@ namespace Mint.Hardware.HarpiaV0
 					Boards[address.Board].SetLeftLimitSwitchIgnore(address.Socket, true);
 				}
 
-				// The cast requires every configured motor to be a HarpiaV0MotorConfiguration. Any
+				// The cast requires every motor of this board to be a HarpiaV0MotorConfiguration. Any
 				// other type throws InvalidCastException here, outside the try below.
-				foreach (Configuration.HarpiaV0MotorConfiguration motor in HardwareConfiguration.Motors)
+				foreach (Configuration.HarpiaV0MotorConfiguration motor in HardwareConfiguration.Motors.Where(d => d.MotorBoardIndex == boardIndex))
 				{
 					MotorAddress address = GetMotorAddress(motor.Index);
 					Boards[address.Board].SetBemfCompensationParameters(address.Socket, motor.Int_Speed,
@@ -389,7 +396,7 @@ namespace Mint.Hardware.HarpiaV0
             {
 				throw new NotSupportedException();
 			}
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is NotSupportedException))
             {
                 HandleUnmanagedFailure(ex, nameof(GetMotorCurrent));
             }
@@ -880,7 +887,12 @@ namespace Mint.Hardware.HarpiaV0
 					}
 					break;
 				}
-			});
+			}).ContinueWith(homing =>
+			{
+				// Any other exception, such as a failed board read, ends homing as failed.
+				IsMotorHomingDict[motorIndex].IsHoming = false;
+				MotorIsHomingChangedSub.OnNext(new MotorIsHomingChangedArgs(motorIndex, false, new MotorHomingResult(false, "Reset procedure failed. " + homing.Exception.InnerException.Message)));
+			}, TaskContinuationOptions.OnlyOnFaulted);
 		}
 		/// <summary>
 		/// After a failed or cancelled homing, the position is set to zeroOffsetMicroStep and
