@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.IO.Ports;
@@ -31,7 +32,7 @@ namespace Mint.Sensing
         /// <summary>
         /// Gets a list of reused DTO objects, one for each ambientSensor. Use get state to set their values
         /// </summary>
-        private Dictionary<int, SensorState> LastMeasuredValues { get; set; } = new Dictionary<int, SensorState>();
+        private ConcurrentDictionary<int, SensorState> LastMeasuredValues { get; set; } = new ConcurrentDictionary<int, SensorState>();
 
         private Dictionary<int, EthTopasBoard> EthTopasBoards { get; set; } = new Dictionary<int, EthTopasBoard>();
 
@@ -315,7 +316,7 @@ namespace Mint.Sensing
 
             foreach (Tuple<int, EthTopasBoardAdcResponse> item in adcResults)
             {
-                for (int i = 0; i < 7; i++)
+                for (int i = 0; i < 8; i++)
                 {
                     int board = item.Item1;
                     AmbientSensorConfiguration sensor = Injected.Configuration.

@@ -9,6 +9,8 @@ using Mint.Abstractions.Services;
 using Mint.Configuration;
 using Mint.Hardware;
 using Mint.Hardware.EthMotorBoardV0;
+using Mint.Sensing;
+using Mint.Services;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -16,6 +18,12 @@ namespace Mint.Tests.Mint
 {
     public class EthBoardV0Tests
     {
+        private class AmbientSensorsInputs : IAmbientSensorsServiceInjection
+        {
+            public SensingConfiguration Configuration { get; set; }
+            public Dictionary<int, EthTopasBoard> EthMotorBoards { get; set; }
+        }
+
         /// <summary>
         /// A firmware image whose last four bytes carry the version (major, minor, build in bytes 2, 1, 0).
         /// </summary>
@@ -98,6 +106,15 @@ namespace Mint.Tests.Mint
                 Assert.True(MintTestData.WaitUntil(() => !shutters.AreAllShuttersStrictlyClosed()));
                 shutters.OpenCloseShutter(0, false);
                 Assert.True(MintTestData.WaitUntil(() => shutters.AreAllShuttersStrictlyClosed()));
+
+                // An analog ambient sensor on the board's last ADC socket gets readings.
+                var sensing = new SensingConfiguration();
+                sensing.AmbientSensors.Add(new AmbientSensorConfiguration { Index = 3, Name = "Box", HardwareType = AbmientSensorHardwareType.EthMotorBoardADCThermistor10k_V0, EthAnalogSocket = EthMotorBoardDiodeSocketEnum.A7 });
+                using (var ambient = new AmbientSensorsService(new AmbientSensorsInputs { Configuration = sensing, EthMotorBoards = service.GetBoards() }, null, new AmbientLogsConfig(), "SN1"))
+                {
+                    ambient.Connect();
+                    Assert.True(MintTestData.WaitUntil(() => ((IAmbientSensorsService)ambient).GetState().Sensors.Any(d => d.Index == 3 && d.IsCurrentlyActive)));
+                }
             }
             EthMotorBoardFinder.LinuxArpTableFile = "/proc/net/arp";
         }
