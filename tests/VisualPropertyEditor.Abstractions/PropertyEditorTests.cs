@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
@@ -27,6 +28,13 @@ namespace Mint.Tests.VisualPropertyEditor
             [JsonIgnore] public int Ignored { get; set; }
             [Obsolete] public int Old { get; set; }
             public int NoSetter => 3;
+        }
+
+        public class Node
+        {
+            public string Name { get; set; }
+            public List<Node> Children { get; set; } = new List<Node>();
+            public ObservableCollection<string> Tags { get; set; } = new ObservableCollection<string> { "a" };
         }
 
         [DataContract]
@@ -59,6 +67,19 @@ namespace Mint.Tests.VisualPropertyEditor
             Assert.Equal(DayOfWeek.Friday, settings.Day);
             Assert.Equal(new[] { "a", "z" }, settings.Tags);
             Assert.Equal(7, settings.Nested.Count);
+        }
+
+        [Fact]
+        public void SelfNestingListsResolveAndOtherListTypesAreWrittenBack()
+        {
+            var node = new Node { Children = { new Node { Name = "leaf" } } };
+            var result = PropertyHelper.GetTypePropertyDescriptions(typeof(Node), node, true);
+            result.AvailableProperties.Single(p => p.PropertyName == "Tags").ListItems[0].ValueAsString = "b";
+
+            PropertyHelper.SetObjectValuesWithPropertyDescription(node, result.AvailableProperties);
+
+            Assert.Equal(new[] { "b" }, node.Tags);
+            Assert.Equal("leaf", node.Children.Single().Name);
         }
 
         [Fact]

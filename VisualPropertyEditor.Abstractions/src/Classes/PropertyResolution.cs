@@ -375,7 +375,7 @@ namespace VisualPropertyEditor.Abstractions.Classes
                 listPropDes.InnerPropertyDescriptions.Add(innerDes);
                 // The class template is resolved without a source (writeValue false), so it
                 // carries structure only.
-                var innerPropRes = GetTypePropertyDescriptions(listType, null, false, depth);
+                var innerPropRes = GetTypePropertyDescriptions(listType, null, false, innerDepth);
                 var availColl = innerDes.InnerPropertyDescriptions;
                 foreach (var item in innerPropRes.AvailableProperties)
                 {
@@ -539,7 +539,10 @@ namespace VisualPropertyEditor.Abstractions.Classes
                         desc.ListProperty == PossibleTypes.Numeric || desc.ListProperty == PossibleTypes.Enum || desc.ListProperty == PossibleTypes.Class)
                     {
                         Array list = GetValuesFromTypeAndDescription(listType, desc);
-                        prop.SetValue(src, Activator.CreateInstance(typeof(List<>).MakeGenericType(listType), new object[] { list }));
+                        // A List is written unless the property's type cannot hold one; then that
+                        // collection type is built from the items.
+                        var listClass = prop.PropertyType.IsAssignableFrom(typeof(List<>).MakeGenericType(listType)) ? typeof(List<>).MakeGenericType(listType) : prop.PropertyType;
+                        prop.SetValue(src, Activator.CreateInstance(listClass, new object[] { list }));
 
                     }
 
