@@ -73,25 +73,35 @@ namespace LANVIZO
         public async Task<int> BuildFromStreamAsync(Stream stream, CancellationToken cancelToken)
         {
             byte[] tepmBuffer = new byte[HeaderLength];
-            // A single read may return fewer than 22 bytes. The buffer is still parsed, and the
-            // returned count is the only sign of a short read.
-            var taskReader = stream.ReadAsync(tepmBuffer, 0, HeaderLength, cancelToken);
-            var firstComplete = await Task.WhenAny(new[] { taskReader }).ConfigureAwait(false);
-            if (!cancelToken.IsCancellationRequested)
+            // A single read may return fewer than 22 bytes, so reading goes on until the header is
+            // whole or the stream ends. A header cut short is not parsed and stays invalid.
+            int read = 0;
+            Task<int> firstComplete;
+            do
+            {
+                var taskReader = stream.ReadAsync(tepmBuffer, read, HeaderLength - read, cancelToken);
+                firstComplete = await Task.WhenAny(new[] { taskReader }).ConfigureAwait(false);
+                read += firstComplete.Result;
+            } while (firstComplete.Result > 0 && read < HeaderLength);
+            if (!cancelToken.IsCancellationRequested && read == HeaderLength)
             {
 
                 BuildInfoFromBytes(tepmBuffer);
             }
 
-            return (firstComplete).Result;
+            return read;
         }
         public void BuildFromStream(Stream stream)
         {
             byte[] tepmBuffer = new byte[HeaderLength];
-            // The byte count is ignored, so a short read leaves trailing zeros in the parsed
-            // header.
-            stream.Read(tepmBuffer, 0, HeaderLength);
-            BuildInfoFromBytes(tepmBuffer);
+            // Reads until the header is whole or the stream ends; a header cut short stays invalid.
+            int read = 0, count;
+            while (read < HeaderLength && (count = stream.Read(tepmBuffer, read, HeaderLength - read)) > 0)
+            {
+                read += count;
+            }
+            if (read == HeaderLength)
+                BuildInfoFromBytes(tepmBuffer);
         }
         private void BuildInfoFromBytes(byte[] buffer)
         {

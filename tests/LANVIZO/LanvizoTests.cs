@@ -79,6 +79,12 @@ namespace Mint.Tests.Lanvizo
             Assert.Equal(42, answer.RequestId);
         }
 
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 5));
+        }
+
         [Fact]
         public void GzipFrameIsSmallerAndReadsBack()
         {
@@ -90,6 +96,9 @@ namespace Mint.Tests.Lanvizo
             rw.WriteToStream(item, zipped, LANVIZOReaderWriter.CompressionType.gzip, LANVIZOReaderWriter.SerializationType.protobuf, 7);
 
             Assert.True(zipped.Length < plain.Length / 10);
+            // A stream that hands over a few bytes per read still yields the whole frame.
+            Assert.Equal(item.Name, ((Reading)rw.ReadFromStream(new TrickleStream(plain.ToArray())).ReceivedObject).Name);
+            Assert.Equal(item.Name, ((Reading)rw.ReadFromStreamAsync(new TrickleStream(plain.ToArray()), CancellationToken.None).Result.ReceivedObject).Name);
             zipped.Position = 0;
             var answer = rw.ReadFromStream(zipped);
             Assert.Equal(item.Name, ((Reading)answer.ReceivedObject).Name);
