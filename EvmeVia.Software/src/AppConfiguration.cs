@@ -538,6 +538,7 @@ namespace EvmeVia.Software
             catch (Exception exc)
             {
                 Console.WriteLine("CreateEmptyConfigFile exception: " + exc.Message);
+                throw;
             }
         }
 
@@ -576,7 +577,7 @@ namespace EvmeVia.Software
                     foreach (ConfigEntry entry in CurrentConfigurationAsList.Where(entry => entry.Section == sectionName).ToList())
                     {
                         // Parameter becomes the element name, so it must be a valid XML name or
-                        // the whole save fails. Failures are only written to the console.
+                        // the whole save fails. Failures are written to the console and rethrown.
                         var line = new XElement(entry.Parameter, entry.Value);
                         line.Add(new XAttribute("type", entry.Type));
                         // The bool is written as "true" or "false", which matches the (bool)
@@ -595,6 +596,7 @@ namespace EvmeVia.Software
             catch (Exception exc)
             {
                 Console.WriteLine("SaveCurrentConfigurationToFile exception: " + exc.Message);
+                throw;
             }
         }
         #endregion

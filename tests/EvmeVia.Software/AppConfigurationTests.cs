@@ -70,6 +70,10 @@ namespace Mint.Tests.EvmeViaSoftware
             Assert.Equal(new[] { "2", "4" }, AppConfiguration.CurrentConfigurationAsList[1].ChooseFrom);
             Assert.True(AppConfiguration.GetParameterAsBoolOrDefault("Shutter", "Open", false));
             Assert.Equal("Auto", AppConfiguration.GetParameterAsStringOrNull("Shutter", "Mode"));
+
+            // A parameter name that is no XML element name cannot be saved, and the caller learns it.
+            AppConfiguration.SetParameterAsString("Shutter", "Open mode", "Auto");
+            Assert.Throws<System.Xml.XmlException>(() => AppConfiguration.SaveCurrentConfigurationToFile());
         }
 
         [Fact]
