@@ -139,7 +139,8 @@ namespace Mint
 
         /// <summary>
         /// The server gets the current value of _isFrozen, which the base class must set before
-        /// calling this method.
+        /// calling this method. If the server call fails, the value is set back and the failure is
+        /// passed on.
         /// </summary>
         protected override void SetMotorIsFrozen()
         {
@@ -147,7 +148,11 @@ namespace Mint
             {
                 ClientService.SetMotorIsFrozen(Index, _isFrozen);
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                _isFrozen = !_isFrozen;
+                throw;
+            }
         }
         
 

@@ -156,6 +156,11 @@ namespace Mint.Tests.Mint.Server
             WaitUntil(() => motors.GetActualPosition(1) == 210);
             motor.UpdateFromRepresentationalState(motors.GetPropertiesThatChangeOften().Single(m => m.Index == 1));
             Assert.Equal(2.1, motor.ActualPositionInUnits);
+
+            // A freeze the server refuses (it has no motor 9) is not shown as done.
+            var missing = new MotorClient(9, motors, () => "DEMO1", () => "Demo");
+            Assert.Throws<InvalidOperationException>(() => missing.IsFrozen = true);
+            Assert.False(missing.IsFrozen);
         }
     }
 }
