@@ -110,6 +110,28 @@ namespace Mint.Tests.CanProviders
             }
         }
 
+        private class ModeRefusingTitan : TitanAdapterStandIn
+        {
+            protected override byte[] Answer(string command) => command == "O" ? new byte[] { 7 } : base.Answer(command);
+        }
+
+        [Fact]
+        public void TitanOpenFailsWhenTheCanChannelDoesNotOpen()
+        {
+            using (var device = new ModeRefusingTitan())
+            {
+                var wrapper = new global::CanProviders.Titan.SerialPortWrapper();
+                try
+                {
+                    Assert.False(wrapper.OpenSerialPort(device.PortName, TitanMode.Normal));
+                }
+                finally
+                {
+                    wrapper.Dispose();
+                }
+            }
+        }
+
         [Fact]
         public void SysWorXxFailedWriteReleasesTheMutex()
         {

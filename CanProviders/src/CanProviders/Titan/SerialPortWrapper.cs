@@ -42,7 +42,8 @@ namespace CanProviders.Titan
 
         /// <summary>
         /// The CAN channel is closed before the bitrate is set, and the bitrate step is retried
-        /// once. Only the bitrate result is returned; the later setup steps are only traced.
+        /// once. All setup steps are sent; true only when the bitrate, timestamp, filter and mode
+        /// steps all succeeded.
         /// </summary>
         public bool OpenSerialPort(string serialPortName, TitanMode mode, string acceptanceCode = "000", string acceptanceMask = "000")
         {
@@ -63,10 +64,10 @@ namespace CanProviders.Titan
                 }
                 if (result)
                 {
-                    SetTimestamp(serialPort, true);
-                    SetAcceptanceMask(serialPort, acceptanceMask);
-                    SetAcceptanceCode(serialPort, acceptanceCode);
-                    SetMode(serialPort, mode);
+                    result = SetTimestamp(serialPort, true);
+                    result &= SetAcceptanceMask(serialPort, acceptanceMask);
+                    result &= SetAcceptanceCode(serialPort, acceptanceCode);
+                    result &= SetMode(serialPort, mode);
                     GetStatus(serialPort);
                 }
                 return result;
