@@ -281,33 +281,36 @@ namespace Mint
                 Wavelength = result.Output,
                 Interaction = result.Interaction,
             };
-            // Same reset as in ExecuteWavelengthSetting. Otherwise the governor could treat the
-            // new targets as already abandoned.
-            MotorsStillForMs = 0;
-            foreach (var motorPosition in result.MotorPositions)
+            lock (OutputLock)
             {
-                if (motorPosition.Value.IsPositionInSteps)
+                // Same reset as in ExecuteWavelengthSetting. Otherwise the governor could treat the
+                // new targets as already abandoned.
+                MotorsStillForMs = 0;
+                foreach (var motorPosition in result.MotorPositions)
                 {
-                    Injected.Motors[motorPosition.Key].TargetPosition = (int)motorPosition.Value.Position;
+                    if (motorPosition.Value.IsPositionInSteps)
+                    {
+                        Injected.Motors[motorPosition.Key].TargetPosition = (int)motorPosition.Value.Position;
+                    }
+                    else
+                    {
+                        Injected.Motors[motorPosition.Key].TargetPositionInUnits = motorPosition.Value.Position;
+                    }
                 }
-                else
-                {
-                    Injected.Motors[motorPosition.Key].TargetPositionInUnits = motorPosition.Value.Position;
-                }
+                MapWavelengthCalculationResultToOutputData(result, outputData);
+
+
+                // Same swap order as in SetTargetWavelengthCommon. PreviousOutput receives the old
+                // object before Output is overwritten.
+                Output.PropertyChanged -= Output_PropertyChanged;
+                PreviousOutput = Output;
+                Output = outputData;
+                Output.PropertyChanged += Output_PropertyChanged;
+
+                LastWavelengthChangeMessages = result.Messages;
+
+                SignalChanges(true);
             }
-            MapWavelengthCalculationResultToOutputData(result, outputData);
-
-
-            // Same swap order as in SetTargetWavelengthCommon. PreviousOutput receives the old
-            // object before Output is overwritten.
-            Output.PropertyChanged -= Output_PropertyChanged;
-            PreviousOutput = Output;
-            Output = outputData;
-            Output.PropertyChanged += Output_PropertyChanged;
-
-            LastWavelengthChangeMessages = result.Messages;
-
-            SignalChanges(true);
             return true;
         }
 
@@ -465,26 +468,29 @@ namespace Mint
             // from where motors stood.
             MapWavelengthCalculationResultToOutputData(result, outputData);
 
-            // Output and PreviousOutput are replaced only when execution succeeds. On failure both
-            // keep their earlier values.
-            if (ExecuteWavelengthSetting(
-                result, 
-                new WavelengthChangeExecutionOptions { DontTouchShutterOnInteractionChange = options.DontTouchShutterOnInteractionChange }))
+            lock (OutputLock)
             {
-                // Detach from the old output before replacing it, so its later changes no longer
-                // raise our events. Attach to the new one after assignment.
-                Output.PropertyChanged -= Output_PropertyChanged;
-                PreviousOutput = Output;
-                Output = outputData;
-                Output.PropertyChanged += Output_PropertyChanged;
+                // Output and PreviousOutput are replaced only when execution succeeds. On failure both
+                // keep their earlier values.
+                if (ExecuteWavelengthSetting(
+                    result, 
+                    new WavelengthChangeExecutionOptions { DontTouchShutterOnInteractionChange = options.DontTouchShutterOnInteractionChange }))
+                {
+                    // Detach from the old output before replacing it, so its later changes no longer
+                    // raise our events. Attach to the new one after assignment.
+                    Output.PropertyChanged -= Output_PropertyChanged;
+                    PreviousOutput = Output;
+                    Output = outputData;
+                    Output.PropertyChanged += Output_PropertyChanged;
 
-                LastWavelengthChangeMessages = result.Messages;
+                    LastWavelengthChangeMessages = result.Messages;
 
-                SignalChanges(true);
-            }
-            else
-            {
-                result.SetFailed("The wavelength configuration process has encountered a failure, despite the successful calculations for setting the wavelength.", true);
+                    SignalChanges(true);
+                }
+                else
+                {
+                    result.SetFailed("The wavelength configuration process has encountered a failure, despite the successful calculations for setting the wavelength.", true);
+                }
             }
 
             return result;
@@ -834,6 +840,11 @@ namespace Mint
 
         private int MotorsStillForMs = 0;
         private bool IsInitialized = false;
+        /// <summary>
+        /// Held by a governor tick and by each setting while they read and replace Output, the
+        /// stillness counter and the other devices' shutter helpers.
+        /// </summary>
+        private readonly object OutputLock = new object();
 
         private int WaitTillMotorsReallyStill => 490;
 
@@ -847,33 +858,36 @@ namespace Mint
                 // consecutive still ticks (980 ms). A single tick between a target being set and
                 // the motor starting is not mistaken for an end.
                 await Task.Delay(WaitTillMotorsReallyStill, cancel); // should be long enough to wait for motors to start moving (we read MotorController.IsMoving that comes with current position and cache time is 100 ms)
-                if (Injected.Motors.Values.Any(x => x.IsMoving))
+                lock (OutputLock)
                 {
-                    MotorsStillForMs = 0;
-                    continue;
-                }
-                MotorsStillForMs += WaitTillMotorsReallyStill;
-                var otherDevicesNotDone = !CheckOtherDevicesReachedTarget(out bool allStill);
-
-                if (otherDevicesNotDone)
-                {
-                    // While another device is still setting and not waiting for the user, the
-                    // stillness counter restarts. Our setting is then never declared failed while
-                    // that device is still working.
-                    if (!allStill)
+                    if (Injected.Motors.Values.Any(x => x.IsMoving))
                     {
                         MotorsStillForMs = 0;
+                        continue;
                     }
-                }
+                    MotorsStillForMs += WaitTillMotorsReallyStill;
+                    var otherDevicesNotDone = !CheckOtherDevicesReachedTarget(out bool allStill);
 
-                var motorTargetReachedPart = GetMinimalMotorTargetCompletionPart();
-                if (!otherDevicesNotDone && motorTargetReachedPart >= 1)
-                {
-                    ShowMessagesAndFinalize();
-                }
-                else
-                {
-                    WavelengthSetProgressUpdate(motorTargetReachedPart);
+                    if (otherDevicesNotDone)
+                    {
+                        // While another device is still setting and not waiting for the user, the
+                        // stillness counter restarts. Our setting is then never declared failed while
+                        // that device is still working.
+                        if (!allStill)
+                        {
+                            MotorsStillForMs = 0;
+                        }
+                    }
+
+                    var motorTargetReachedPart = GetMinimalMotorTargetCompletionPart();
+                    if (!otherDevicesNotDone && motorTargetReachedPart >= 1)
+                    {
+                        ShowMessagesAndFinalize();
+                    }
+                    else
+                    {
+                        WavelengthSetProgressUpdate(motorTargetReachedPart);
+                    }
                 }
             }
         }
@@ -953,26 +967,29 @@ namespace Mint
         /// </summary>
         public bool FinishWavelengthSettingAfterUserActions(bool restoreShutterState)
         {
-            if (Output.IsWaitingForUserAction && !Output.IsUserActionCompleted)
+            lock (OutputLock)
             {
-                foreach (var output in Output.OtherDevicesOutputs)
+                if (Output.IsWaitingForUserAction && !Output.IsUserActionCompleted)
                 {
-                    OtherDevicesHelper.PerformActionForOtherDevice(output.Key, 
-                        true, 
-                        (service) => service.FinishWavelengthSettingAfterUserActions(new FinishSettingWavelengthOptions { RestoreShutter = restoreShutterState }));
-                    OtherDevicesShutterHelper[output.Key].EndCloseShutterUntilNotice(OtherDeviceCloseShutterId);
+                    foreach (var output in Output.OtherDevicesOutputs)
+                    {
+                        OtherDevicesHelper.PerformActionForOtherDevice(output.Key, 
+                            true, 
+                            (service) => service.FinishWavelengthSettingAfterUserActions(new FinishSettingWavelengthOptions { RestoreShutter = restoreShutterState }));
+                        OtherDevicesShutterHelper[output.Key].EndCloseShutterUntilNotice(OtherDeviceCloseShutterId);
+                    }
+                    Output.IsUserActionCompleted = true;
+                    Output.IsWaitingForUserAction = false; // so that next tick user action is not restored and user actions are marked as completed (even if repreated actions included it is the new that replaces old)
+                    EndSuccessfulWavelengthSetting(); // this also restores shutter
+                    if (!restoreShutterState)
+                    {
+                        // Without restoring, the shutter is set to the state it would have without
+                        // holds, so releasing the hold below cannot reopen it.
+                        Injected.ShutterControl.IsShutterOpen = Injected.ShutterControl.ShutterStateExceptUntilNotice; // so that shutter is still not open when user deemed it should be closed
+                    }
+                    Injected.ShutterControl.EndCloseShutterUntilNotice(CloseShutterId);
+                    return true;
                 }
-                Output.IsUserActionCompleted = true;
-                Output.IsWaitingForUserAction = false; // so that next tick user action is not restored and user actions are marked as completed (even if repreated actions included it is the new that replaces old)
-                EndSuccessfulWavelengthSetting(); // this also restores shutter
-                if (!restoreShutterState)
-                {
-                    // Without restoring, the shutter is set to the state it would have without
-                    // holds, so releasing the hold below cannot reopen it.
-                    Injected.ShutterControl.IsShutterOpen = Injected.ShutterControl.ShutterStateExceptUntilNotice; // so that shutter is still not open when user deemed it should be closed
-                }
-                Injected.ShutterControl.EndCloseShutterUntilNotice(CloseShutterId);
-                return true;
             }
             return false;
         }
@@ -998,8 +1015,8 @@ namespace Mint
         }
 
         /// <summary>
-        /// The shutter is closed before the hold is released, so ending the hold cannot reopen it
-        /// after a failed setting.
+        /// Each shutter, ours and those of the other devices used, is closed before its hold is
+        /// released, so ending the hold cannot reopen it after a failed setting.
         /// </summary>
         private void EndFailedWavelengthSetting()
         {
@@ -1008,6 +1025,11 @@ namespace Mint
             foreach (var motor in Output.MotorPositions.Where(x => !HasMotorReachedTarget(x.Key, x.Value)).ToList())
             {
                 Log.Debug($"motorIndex: {motor.Key} target: {motor.Value}");
+            }
+            foreach (var otherDeviceOutput in Output.OtherDevicesOutputs)
+            {
+                OtherDevicesShutterHelper[otherDeviceOutput.Key].OpenCloseShutter(false);
+                OtherDevicesShutterHelper[otherDeviceOutput.Key].EndCloseShutterUntilNotice(OtherDeviceCloseShutterId);
             }
             SetOutputToUndefined();
             Injected.ShutterControl.IsShutterOpen = false;
