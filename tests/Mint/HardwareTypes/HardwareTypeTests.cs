@@ -10,6 +10,7 @@ using CanProviders.Komodo;
 using Mint.Abstractions.Services;
 using Mint.Configuration;
 using Mint.Hardware;
+using Mint.Hardware.EthMotorBoardV0;
 using Mint.Hardware.HarpiaV0;
 using Mint.Hardware.PI;
 using Mint.Hardware.PiezoV0;
@@ -126,13 +127,8 @@ namespace Mint.Tests.Mint
                 komodo.Connect(0);
                 using (var service = new HarpiaV0MotorBoard(conf, new Dictionary<int, int>(), komodo))
                 {
-                    // Homing before the boards are connected ends as failed; the current is not
-                    // readable on this board, which is refused without failing the board.
-                    MotorHomingResult homing = null;
-                    service.MotorIsHomingChanged.Subscribe(d => homing = d.HomingFinishedResult ?? homing);
-                    service.StartHomingProcedure(0, 0, 1000, 1000);
-                    Assert.True(MintTestData.WaitUntil(() => !service.GetMotorIsHoming(0) && homing != null));
-                    Assert.False(homing.IsSuccess);
+                    // The current is not readable on this board, which is refused without failing
+                    // the board.
                     Assert.Throws<NotSupportedException>(() => service.GetMotorCurrent(0));
 
                     ConnectAndMove(service, conf, 0, 1);
@@ -148,6 +144,28 @@ namespace Mint.Tests.Mint
             {
                 komodo.Dispose();
                 board.Detach();
+            }
+        }
+
+        [Fact]
+        public void HomingBeforeConnectEndsAsFailed()
+        {
+            var services = new MotorBoardMotorsServiceBase[]
+            {
+                new HarpiaV0MotorBoard(Configuration("Harpia_V0", @"{""Index"":0,""Address"":""K0""}", Motor(0, "Harpia_V0", 0)), new Dictionary<int, int>(), new KomodoUsb2Can()),
+                new EthMotorBoardServiceV0(EthBoardV0Tests.EthConfiguration("127.0.0.2"), new Dictionary<int, int>(), "SN1"),
+                new Topas3BoardV1MotorService(Configuration("Topas3_V0", @"{""Index"":0,""Address"":""0"",""Topas3Address"":""T3U09""}", Motor(0, "Topas3_V0", 0)), new Dictionary<int, int>()),
+            };
+            foreach (var service in services)
+            {
+                using (service)
+                {
+                    MotorHomingResult homing = null;
+                    service.MotorIsHomingChanged.Subscribe(d => homing = d.HomingFinishedResult ?? homing);
+                    service.StartHomingProcedure(0, 0, 1000, 1000);
+                    Assert.True(MintTestData.WaitUntil(() => !service.GetMotorIsHoming(0) && homing != null), service.GetType().Name);
+                    Assert.False(homing.IsSuccess);
+                }
             }
         }
 
