@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Mint.Hardware
 {
@@ -70,6 +71,16 @@ namespace Mint.Hardware
 		}
 
 		public abstract void StartHomingProcedure(int motorIndex, int ZeroOffsetMicroSteps, int MaxPositionInSteps, int maxMsForFullRangeTravel);
+
+		/// <summary>
+		/// Continuation of a homing task that threw outside its own handling, such as a failed board
+		/// read: homing ends as failed.
+		/// </summary>
+		protected void EndFaultedHoming(Task homing, int motorIndex)
+		{
+			IsMotorHomingDict[motorIndex].IsHoming = false;
+			MotorIsHomingChangedSub.OnNext(new MotorIsHomingChangedArgs(motorIndex, false, new MotorHomingResult(false, "Reset procedure failed. " + homing.Exception.InnerException.Message, 0)));
+		}
 		public abstract void StopMotorHoming(int motorIndex);
 		public abstract void StopMotor(int motorIndex);
 		public abstract int GetMotorTargetPosition(int motorIndex);

@@ -1656,12 +1656,7 @@ namespace Mint.Hardware.EthMotorBoardV0
                     }
                     break;
                 }
-            }).ContinueWith(homing =>
-            {
-                // Any other exception, such as a failed board read, ends homing as failed.
-                IsMotorHomingDict[motorIndex].IsHoming = false;
-                this.MotorIsHomingChangedSub.OnNext(new MotorIsHomingChangedArgs(motorIndex, false, new MotorHomingResult(false, "Reset procedure failed. " + homing.Exception.InnerException.Message, 0)));
-            }, TaskContinuationOptions.OnlyOnFaulted);
+            }).ContinueWith(homing => EndFaultedHoming(homing, motorIndex), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void UnExpectedHomingEnd(int motorIndex, int zeroOffsetMicroStep, int maxMotorPosition, Tuple<bool, bool> tempSwitchesIgnored, int maxVelocityBeforeReset, Exception ex)

@@ -887,12 +887,7 @@ namespace Mint.Hardware.HarpiaV0
 					}
 					break;
 				}
-			}).ContinueWith(homing =>
-			{
-				// Any other exception, such as a failed board read, ends homing as failed.
-				IsMotorHomingDict[motorIndex].IsHoming = false;
-				MotorIsHomingChangedSub.OnNext(new MotorIsHomingChangedArgs(motorIndex, false, new MotorHomingResult(false, "Reset procedure failed. " + homing.Exception.InnerException.Message)));
-			}, TaskContinuationOptions.OnlyOnFaulted);
+			}).ContinueWith(homing => EndFaultedHoming(homing, motorIndex), TaskContinuationOptions.OnlyOnFaulted);
 		}
 		/// <summary>
 		/// After a failed or cancelled homing, the position is set to zeroOffsetMicroStep and

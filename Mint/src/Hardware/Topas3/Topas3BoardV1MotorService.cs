@@ -871,12 +871,7 @@ namespace Mint.Hardware.Topas3
                     }
                     break;
                 }
-            }).ContinueWith(homing =>
-            {
-                // Any other exception, such as a failed board read, ends homing as failed.
-                IsMotorHomingDict[motorIndex].IsHoming = false;
-                MotorIsHomingChangedSub.OnNext(new MotorIsHomingChangedArgs(motorIndex, false, new MotorHomingResult(false, "Reset procedure failed. " + homing.Exception.InnerException.Message, 0)));
-            }, TaskContinuationOptions.OnlyOnFaulted);
+            }).ContinueWith(homing => EndFaultedHoming(homing, motorIndex), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
